@@ -14,7 +14,10 @@ namespace MW2
 		void Gone(Vector3 point);
 	}
 
-	/// <summary>Owned unit result for presentation.</summary>
+	/// <summary>
+	/// Draws a unit's death, final burst, lost section and being blown apart. Died and Burst
+	/// return whether the game's original effect is drawn as well.
+	/// </summary>
 	public interface IUnitView
 	{
 		bool Died(Mw2MechCombat unit, Vector3 origin);

@@ -307,7 +307,7 @@ namespace MW2
                 // The & 0xff keeps only the low byte of the table priority; for example, 0x1C8
                 // becomes 0xC8. Unknown samples, or a -1 priority, use 0x50.
                 int priority = radio is { Priority: not -1 } ? radio.Value.Priority & 0xff : 0x50; // Tables/Sound.txt
-                _voiceChannel = _channels.Allocate(first, priority, radio?.Copies ?? -1, replace: true);
+                _voiceChannel = _channels.Allocate(first, priority, radio?.Copies ?? -1, protect: true);
                 if (_voiceChannel < 0) { _radioActive = false; return; }
                 // An effect still holding this channel is stopped and destroyed. The voice source
                 // stays on this component and is reused.
@@ -639,7 +639,7 @@ namespace MW2
             var info = Info(id);
             int priority = info is { Priority: not -1 } ? info.Value.Priority & 0xff : 0x32; // Tables/Sound.txt
             int limit = info?.Copies ?? -1;
-            int channel = _channels.Allocate(id, priority, limit, replace: false);
+            int channel = _channels.Allocate(id, priority, limit, protect: false);
             if (channel < 0) return;
 
             if (_channelSources[channel] != null)
@@ -669,7 +669,7 @@ namespace MW2
             ReleaseFinishedSounds();
             var info = Info(id);
             int priority = info is { Priority: not -1 } ? info.Value.Priority & 0xff : 0x32;
-            int channel = _channels.Allocate(id, priority, info?.Copies ?? -1, replace: false);
+            int channel = _channels.Allocate(id, priority, info?.Copies ?? -1, protect: false);
             if (channel < 0) return;
             if (_channelSources[channel] != null)
                 { _channelSources[channel].Stop(); Destroy(_channelSources[channel].gameObject); }

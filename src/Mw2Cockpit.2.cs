@@ -102,12 +102,13 @@ namespace MW2
             GL.End();
             GL.PopMatrix();
 
+            var radar = new RadarFrame { Owner = this, centre = centre, rx = rx, ry = ry };
             if (_director != null)
                 for (int i = 0; i < _director.Navs.Count; i++)
                 {
                     Mw2MissionDirector.NavInfo nav = _director.Navs[i];
                     if (nav.Team != _combat.Team || nav.Type == 0 || (nav.Flags & 1) != 0) continue;
-                    Vector2 v = RadarProject(nav.Position, out bool on, ref centre, ref rx, ref ry);
+                    Vector2 v = ProjectRadar(nav.Position, out bool on, ref radar);
                     if (on) DrawSprite(_director.NavVisited(i) ? RadarNavVisited : RadarNav, v);
                 }
 
@@ -115,14 +116,14 @@ namespace MW2
             {
                 int fl = m.GamepieceFlags;
                 if (m == _combat || (fl & 5120) == 0 || (fl & 18454) != 0) continue;
-                Vector2 v = RadarProject(m.transform.position, out bool on, ref centre, ref rx, ref ry);
+                Vector2 v = ProjectRadar(m.transform.position, out bool on, ref radar);
                 if (on) DrawSprite(BySide(m.Side, RadarFriendly, RadarEnemy, RadarNeutral), v);
             }
             foreach (Mw2Destructible s in Mw2Destructible.All)
             {
                 int fl = s.GtFlags;
                 if ((fl & 5120) == 0 || (fl & 30) != 0) continue;
-                Vector2 v = RadarProject(s.transform.position, out bool on, ref centre, ref rx, ref ry);
+                Vector2 v = ProjectRadar(s.transform.position, out bool on, ref radar);
                 if (on) DrawSprite(BySide(s.Side, RadarFriendly, RadarEnemy, RadarNeutral), v);
             }
             if (_director != null)
@@ -130,7 +131,7 @@ namespace MW2
                 {
                     if (nav < 0 || nav >= _director.Navs.Count) continue;
                     bool visited = _director.NavVisited(nav);
-                    Vector2 at = RadarProject(_director.Navs[nav].Position, out bool on, ref centre, ref rx, ref ry);
+                    Vector2 at = ProjectRadar(_director.Navs[nav].Position, out bool on, ref radar);
                     // Target navs are drawn even when off the dish, with an off-radar sprite at
                     // the projected point.
                     DrawSprite(on ? visited ? RadarNavTargetVisited : RadarNavTarget : visited ? RadarOffEnemy : RadarOffFriendly, at);
@@ -146,8 +147,8 @@ namespace MW2
                 // that bit.
                 bool sensorVisible = (targetFlags & 5120) != 0
                     && (structure != null || (targetFlags & 2048) == 0);
-                Vector2 at = RadarProject(target != null ? target.transform.position : structure.transform.position,
-                    out bool on, ref centre, ref rx, ref ry);
+                Vector2 at = ProjectRadar(target != null ? target.transform.position : structure.transform.position,
+                    out bool on, ref radar);
                 DrawSprite(!on ? BySide(targetSide, RadarOffFriendly, RadarOffEnemy, RadarOffNeutral)
                     : sensorVisible ? BySide(targetSide, RadarTargetFriendly, RadarTargetEnemy, RadarTargetNeutral)
                     : BySide(targetSide, RadarTargetHiddenFriendly, RadarTargetHiddenEnemy, RadarTargetHiddenNeutral), at);

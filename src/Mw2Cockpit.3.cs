@@ -535,7 +535,7 @@ namespace MW2
                 return;
             }
 
-            if (_combat.PowerState == Mw2MechCombat.PowerStates.LostEnemyEye && !_deathHandled)
+            if (_combat.PowerState == 4 && !_deathHandled)
             {
                 _deathHandled = true;
                 _deathCamera = true;
@@ -544,7 +544,7 @@ namespace MW2
             }
 
             // The ejection: a timer holds the ejection camera before the death camera follows.
-            else if(_combat.PowerState == Mw2MechCombat.PowerStates.LostEye)
+            else if(_combat.PowerState == 5)
             {
                 // _deathHandled makes this setup run once per destruction. Later calls only pick
                 // the camera from the timer.

@@ -24,14 +24,14 @@ namespace MW2
             volume.Items.Add(new MainItem { Type = 1, Text = "Music", Value = Volume(2) });
             volume.Items.Add(new MainItem { Type = 1, Text = "Sound Effects", Value = Volume(0) });
             volume.Items.Add(new MainItem { Type = 1, Text = "Voice", Value = Volume(1) });
-            volume.Items.Add(sh());
+            volume.Items.Add(AcceptItem());
 
             var combat = new MainPage { Title = "COMBAT VARIABLES" };
             combat.Items.Add(new MainItem { Type = 1, Text = "Explosion chunks", Value = Toggle(Mw2Options.ChunksGet, Mw2Options.ChunksSet) });
             combat.Items.Add(new MainItem { Type = 1, Text = "Particles", Value = Toggle(Mw2Options.ParticlesGet, Mw2Options.ParticlesSet) });
             combat.Items.Add(new MainItem { Type = 1, Text = "Multiple Lights", Value = Toggle(Mw2Options.LightsGet, Mw2Options.LightsSet) });
             combat.Items.Add(new MainItem { Type = 1, Text = "Shadows", Value = Toggle(Mw2Options.ShadowsGet, Mw2Options.ShadowsSet) });
-            combat.Items.Add(sh());
+            combat.Items.Add(AcceptItem());
 
             var flee = new MainPage { Title = "FLEE TO WINDOWS" };
             flee.Items.Add(new MainItem { Type = 3, Text = "Confirm your cowardice" });
@@ -43,7 +43,7 @@ namespace MW2
             root.Items.Add(new MainItem { Type = 0, Text = "Combat Variables", Sub = combat });
             root.Items.Add(new MainItem { Type = 0, Text = "Cockpit Controls", Sub = BuildControlsMenu() });
             root.Items.Add(new MainItem { Type = 0, Text = "Flee to Windows", Sub = flee });
-            root.Items.Add(sh());
+            root.Items.Add(AcceptItem());
             return root;
         }
 

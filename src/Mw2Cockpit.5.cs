@@ -274,7 +274,7 @@ namespace MW2
                 GL.End();
                 GL.PopMatrix();
             }
-            DrawMapIcons((Vector3 position, out bool drawn) => ProjectWindowPoint(r, vp, position, out drawn), units: false);
+            DrawMapIcons(new ViewProjection { vp = vp, r = r }.Project, units: false);
             DrawFrame(r, 6);
         }
 

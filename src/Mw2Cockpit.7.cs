@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MW2.Formats;
+using MW2.Simulation;
 using UnityEngine;
 
 namespace MW2

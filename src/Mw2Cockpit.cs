@@ -300,17 +300,18 @@ namespace MW2
             }
 
             if (!CockpitView || Eye == null) return false;
-            // Zoom (mercsw.dll 0x100233c1), with a beep on change.
+            // Zoom (mercsw.dll 0x100233c1) from input float 96, the view slot between the eyepoint
+            // (88, 92) and track (100, 104) floats, with the cockpit's toggle beep on change.
             if (IsPlayer && Mw2Input.Loaded)
             {
-                float zoom = Mw2Input.Float(Mw2Engine.Action.Zoom);
+                float zoom = Mw2Input.Float(96);
                 // Zero or negative input keeps the current zoom, and the beep plays only on an
                 // actual change.
                 if (zoom > 0.0f && zoom != Zoom)
                 {
                     Zoom = zoom;
                     if (Mw2Audio.Instance != null)
-                        Mw2Audio.Instance.Play(Mw2Audio.Sound.Zoom, transform.position, true);
+                        Mw2Audio.Instance.Play(240, transform.position, true);
                 }
             }
             var rotation = CockpitRotation();

@@ -435,7 +435,7 @@ namespace MW2
             var anim = Mw2TextureAnimator.Instance;
             if (anim != null && slot.Key >= 0)
             {
-                anim.Restart(slot.Key);
+                anim.Restart(slot.Key, 0);
                 anim.SetSpeed(slot.Key, def.TextureMode);
             }
         }
@@ -935,7 +935,7 @@ namespace MW2
                     if (anim != null && s.Key > 0)
                     {
                         anim.SetSpeed(s.Key, 0);
-                        anim.Restart(s.Key);
+                        anim.Restart(s.Key, 0);
                     }
                 }
             }

@@ -44,13 +44,13 @@ public static class Mw2Lang
         {
             foreach (var mod in Mw2Mods.Catalog.Active)
                 foreach (var relative in mod.Files)
-                    if (relative.StartsWith(ModCatalog.LangDir + "/", StringComparison.OrdinalIgnoreCase))
+                    if (relative.StartsWith(LangPack.Folder + "/", StringComparison.OrdinalIgnoreCase))
                     {
                         string full = Path.Combine(mod.Folder, relative.Replace('/', Path.DirectorySeparatorChar));
                         string shown = Mw2WeaponLooks.Shown(full);
                         // The path inside the language folder. For example, "briefings/m01.txt" is
                         // stored under "m01".
-                        string portion = relative.Substring(ModCatalog.LangDir.Length + 1);
+                        string portion = relative.Substring(LangPack.Folder.Length + 1);
                         try
                         {
                             // Line ends are reduced to "\n".
@@ -111,7 +111,7 @@ public static class Mw2Lang
         if (was != Active || Active)
             Mw2WeaponLooks.Say(Active
                 ? $"Language: {string.Join(", ", used)} ({pack.Count} texts)"
-                : "Language: the game's own");
+                : "Language: the game's own", false);
     }
 
     /// <summary>A runtime-composed line, optionally with %s / %d slots, which a pack may reorder.</summary>

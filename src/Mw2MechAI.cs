@@ -314,7 +314,7 @@ namespace MW2
             TryGetComponent(out Mw2TorsoTwist twist);
             var twistAngle = twist != null ? twist.Current : 0.0f;
             var torsoPitch = twist != null ? twist.Pitch : 0.0f;
-            var hasTarget = _pilotTarget is { Destroyed: false } && _pilotTarget.Kind != AiTarget.TargetKind.Navigation;
+            var hasTarget = _pilotTarget is { Destroyed: false } && _pilotTarget.Kind != AiTarget.TargetKind.Nav;
             var flat = _flat;
             var targetPitch = -_targetPitch;
             // Out-of-range style ids clamp to the table.
@@ -1342,7 +1342,7 @@ namespace MW2
             if (t == null) return true;
             // For these types navpoints never count as done; only objects can be destroyed.
             if (type is 1u or 2u or 4u or 4096u)
-                return t.Kind != AiTarget.TargetKind.Navigation && t.Destroyed;
+                return t.Kind != AiTarget.TargetKind.Nav && t.Destroyed;
             if (type is 8u or 256u)
             {
                 if (t.Kind == AiTarget.TargetKind.Unit) return t.Unit != null && t.Unit.IdentifiedTeams != 0;
@@ -1475,7 +1475,7 @@ namespace MW2
         static float WantedDistance(AiTarget t)
         {
             var wanted = t == null ? 100f
-                       : t.Kind == AiTarget.TargetKind.Navigation ? t.Nav.Radius / 0.01f : 10000f;
+                       : t.Kind == AiTarget.TargetKind.Nav ? t.Nav.Radius / 0.01f : 10000f;
             return wanted < 100f ? 100f : wanted;
         }
 
@@ -1804,7 +1804,7 @@ namespace MW2
                         // FlatDistance is in metres, unlike _flat in units. Non-nav candidates
                         // count as reached within 100 m, navpoints within their radius (at least 1
                         // m).
-                        var threshold = c.Kind == AiTarget.TargetKind.Navigation ? Mathf.Max(1f, c.Nav.Radius) : 100f;
+                        var threshold = c.Kind == AiTarget.TargetKind.Nav ? Mathf.Max(1f, c.Nav.Radius) : 100f;
                         if (!c.Destroyed && FlatDistance(c) < threshold) { candidate = c; return true; }
                     }
                     return false;

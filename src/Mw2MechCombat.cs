@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using MW2.Formats;
+using MW2.Simulation;
 using UnityEngine;
 
 namespace MW2
@@ -1498,6 +1499,48 @@ namespace MW2
         }
 
         /// <summary>
+        /// Takes damage at a 1-based location: armour first (rear armour for a rear hit on the
+        /// three torso sections, the only ones that have it, as the HUD and net state show), then
+        /// internal structure. Fractions of a point are kept per location until they make a whole
+        /// one. Damage reaching the structure sets off one random critical there, as an ammunition
+        /// blast's overflow does; a section brought to 0 is destroyed and the rest passes inward
+        /// (Inner) unless its flag 0x100 keeps it. A section already at 0 passes the whole hit on.
+        /// </summary>
+        void Damage(int location, float amount, bool rear, Mw2MechCombat source)
+        {
+            if (Destroyed || location < 1 || location > 8 || amount <= 0f) return;
+            Autopilot.MissionTelemetry.Damage(this, location, amount, rear, source);
+            int s = location - 1;
+            _carry[s] += amount;
+            int points = (int)_carry[s];
+            _carry[s] -= points;
+            for (; points > 0 && s >= 0 && !Destroyed; s = (SectionFlags[s] & 0x100) != 0 ? -1 : Inner(s))
+            {
+                if (Internal[s] <= 0) continue;
+                bool back = rear && s >= 1 && s <= 3;
+                int[] armour = back ? Rear : Front;
+                int taken = Mathf.Clamp(armour[s], 0, points);
+                armour[s] -= taken;
+                points -= taken;
+                // The player is told once per section when its armour is gone.
+                Mw2Cockpit cockpit;
+                if (armour[s] <= 0 && IsPlayer && !_armorBreachAnnounced[s] && TryGetComponent(out cockpit))
+                {
+                    _armorBreachAnnounced[s] = true;
+                    cockpit.ShowMessage(MekLoadout.SectionNames[s] + " armor breached", 362);
+                }
+                int left = Internal[s] - points;
+                Internal[s] = Mathf.Max(0, left);
+                RaiseNodeDamage(s, back, armour[s]);
+                if (points == 0) return;
+                points = Mathf.Max(0, -left);
+                if (SectionItems != null && SectionItems[s].Count > 0)
+                    Critical(s + 1, UnityEngine.Random.Range(0, SectionItems[s].Count), false, source);
+                if (Internal[s] <= 0) DestroySection(s + 1, source);
+            }
+        }
+
+        /// <summary>
         /// An area hit takes half damage at location 1 and full damage at locations 2..8, stopping
         /// once destroyed. A shut-down or powered-down unit takes double.
         /// </summary>
@@ -2913,6 +2956,15 @@ namespace MW2
             if (_keyReticle) { _keyReticle = false; TargetAtReticle(); Mw2Input.Clear(55); }
             if (HasTarget) ValidateTarget();
         }
+
+        /// <summary>0-based sections, in the order of MekLoadout.SectionNames.</summary>
+        public enum Section { CenterTorso = 2, LeftArm = 5 }
+
+        /// <summary>HUD gauge numbers: 22 is the speed window's (Mw2Cockpit WindowWithMode(9, 22)).</summary>
+        public enum Gauge { Speedo = 22 }
+
+        /// <summary>PowerState values: 0 is the first stage of powering up, set by StartUp.</summary>
+        public enum Power { Gyros = 0 }
 
         /// <summary>
         /// State is -1 for no ammo, 1 ready, 2 firing and 3 recycling. Pool 9999 means the weapon

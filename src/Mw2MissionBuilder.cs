@@ -383,7 +383,7 @@ namespace MW2
                     {
                         Mw2MechCombat.Setup(player, MekLoadout.Decode(mekBytes), weaponTable,
                             mission.SideOf(mission.Spawns.Where(sp => sp.Player).Select(sp => sp.Team).DefaultIfEmpty(0).First()),
-                            allowAi: true, name: mech + " (" + mek + ")");
+                            isPlayer: true, name: mech + " (" + mek + ")");
                         if (player.TryGetComponent(out Mw2MechCombat playerCombat))
                         {
                             playerCombat.MekBytes = mekBytes;
@@ -803,7 +803,7 @@ namespace MW2
                     if (mekData != null)
                     {
                         int side = mission.SideOf(sp.Team);
-                        Mw2MechCombat.Setup(unit, MekLoadout.Decode(mekData), weaponTable, side, allowAi: false, name: sp.DisplayName);
+                        Mw2MechCombat.Setup(unit, MekLoadout.Decode(mekData), weaponTable, side, isPlayer: false, name: sp.DisplayName);
                         var combat = unit.GetComponent<Mw2MechCombat>();
                         combat.MekBytes = mekData; combat.MekName = sp.Loadout;
                         combat.CareerUnit = careerData != null;

@@ -1,7 +1,7 @@
 namespace MW2
 {
     using System.Collections.Generic;
-    using MW2.Formats.WeaponLook;
+    using static MW2.Formats.WeaponLook;
     using UnityEngine;
     using Rendering = UnityEngine.Rendering;
 

@@ -3,7 +3,7 @@ namespace MW2
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using MW2.Formats.WeaponLook;
+    using static MW2.Formats.WeaponLook;
     using UnityEngine;
 
     /// <summary>
@@ -366,7 +366,7 @@ namespace MW2
 
             Mw2WeaponLooks.Say(
                 leftOut ? text + " (the prefab is left out)" : text,
-                log: true);
+                error: true);
         }
 
         /// <summary>

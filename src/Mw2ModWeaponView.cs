@@ -94,6 +94,35 @@ namespace MW2
             /// </summary>
             public bool DrawsOriginal => _look.Shot?.HideOriginal != true && _look.Laser?.HideShot != true;
 
+            /// <summary>
+            /// Puts the look on the shot the game has just made: the laser from the muzzle, and the
+            /// shot's beam, light and riding prefab on the bolt. An instant prefab is placed where
+            /// the shot will stop and lets go there at once, as an instant laser does.
+            /// </summary>
+            public void Started(Transform shot)
+            {
+                var muzzle = new Muzzle(_owner, _muzzle);
+                if (_look.Laser != null)
+                    _laser = Mw2ModLaser.Fire(_look.Laser, muzzle, _direction, _reach, shot, _owner);
+                Formats.WeaponLook.ShotLook look = _look.Shot;
+                if (look == null)
+                    return;
+                if (look.Beam != null)
+                    Mw2ModShot.Attach(shot.gameObject, look.Beam, _muzzle);
+                if (look.Light != null)
+                    Mw2WeaponLooks.Light(look.Light, shot.position, shot);
+                if (look.Prefab == null)
+                    return;
+                bool instant = look.Prefab.Instant;
+                Vector3 at = instant ? Mw2ModLaser.Aim(_owner, _muzzle, _direction.normalized, _reach) : shot.position;
+                _prefab = Mw2ModPrefabs.Place(look.Prefab, at, shot.rotation, instant ? null : shot);
+                if (_prefab == null)
+                    return;
+                _prefab.Ride(muzzle, look.Prefab.Stretch, !instant);
+                if (instant)
+                    _prefab.Release(at);
+            }
+
             public bool Hit(Vector3 point, Vector3 back)
             {
                 // The impact is passed on so that it is drawn only once the effect lets go, after

@@ -117,13 +117,13 @@ namespace MW2 { public sealed class Mw2PaletteFade : MonoBehaviour {
 		if (_flashPending) { _flashes++; HitFlash(_flashes * 3); _flashPending = false; }
 		var player = Player;
 		// The death sequence adds PAL16 over 362 ticks and never removes it - the wreck stays red.
-		if (player != null && player.Destroyed && !_deathFaded && player.PowerState == Mw2MechCombat.EPowerState.Dead)
+		if (player != null && player.Destroyed && !_deathFaded && player.PowerState == 4) // 4 destroyed, not 5 ejected
 		{
 			_deathFaded = true;
 			SetTicksPerFrame();
 			_fade.Fade(16, 362, 1);
 		}
-		if (Mw2Input.Command(EInputReference.kc_infrared)) SetInfrared(!_infrared); // $402638
+		if (Mw2Input.Command(191)) SetInfrared(!_infrared); // $402638; 191 is Light Amplification, as in Systems Status
 		TimeOfDay();
 	}
 	void LateUpdate()

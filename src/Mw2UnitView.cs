@@ -3,54 +3,23 @@ using UnityEngine;
 namespace MW2
 {
     /// <summary>
-    /// Extension point for mech presentation. A visual backend supplies the
-    /// dying animations; gameplay code only talks to this facade. A backend
-    /// that plays a clip returns false and the gameplay-side removal waits
-    /// for it to finish; a backend that does nothing lets gameplay remove
-    /// immediately.
-    /// </summary>
-    public interface IUnitView
-    {
-        /// <summary>
-        /// Unit destroyed by damage. True: the caller removes the unit now.
-        /// </summary>
-        bool Died(Mw2MechCombat unit, Vector3 origin);
-
-        /// <summary>
-        /// Unit destroyed by a blast point. Same removal contract as
-        /// <see cref="Died"/>.
-        /// </summary>
-        bool Burst(Mw2MechCombat unit, Vector3 point);
-
-        /// <summary>
-        /// A section separated from the mech which keeps running.
-        /// No removal contract: the mech is still on its feet.
-        /// </summary>
-        void SectionLost(Mw2MechCombat unit, int location, Vector3 point);
-
-        /// <summary>
-        /// Unit blown apart by an explosion.
-        /// </summary>
-        void BlownApart(Mw2MechCombat unit, Vector3 origin);
-    }
-
-    /// <summary>
     /// Slot for <see cref="IUnitView"/> backends. Exceptions thrown by a
-    /// backend are logged and treated as immediate removal.
+    /// backend are logged and the game's original effect is drawn.
     /// </summary>
     public static class Mw2UnitView
     {
         /// <summary>
-        /// Null means no backend: deaths remove at once and section and blast events do nothing.
+        /// Null means no backend: the original death and burst effects are drawn and section and
+        /// blast events do nothing.
         /// </summary>
         public static IUnitView Current;
 
-        /// <summary>No backend supplies a corpse: removal is immediate.</summary>
+        /// <summary>True when the game's original death effect is drawn as well.</summary>
         public static bool Died(Mw2MechCombat unit, Vector3 origin)
         {
             if (Current == null)
             {
-                // No backend supplies a clip, so the caller removes the unit now.
+                // With no backend only the original is drawn.
                 return true;
             }
 
@@ -61,8 +30,7 @@ namespace MW2
             catch (System.Exception ex)
             {
                 Debug.LogException(ex);
-                // A failing backend counts as immediate removal, so the unit never waits on a clip
-                // that was not started.
+                // A failing backend leaves the original effect drawn.
                 return true;
             }
         }
@@ -81,7 +49,7 @@ namespace MW2
             catch (System.Exception ex)
             {
                 Debug.LogException(ex);
-                // Same rule as Died: a failure means immediate removal.
+                // Same rule as Died: a failure leaves the original drawn.
                 return true;
             }
         }

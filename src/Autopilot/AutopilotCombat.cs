@@ -98,12 +98,12 @@ namespace MW2.Autopilot
             c.pitch = Mathf.Clamp(Mathf.Atan2(toPoint.y,
                 new Vector2(toPoint.x, toPoint.z).magnitude) * Mathf.Rad2Deg - (muzzlePitch - twist.Pitch), -60f, 60f);
             LastAimError = Vector3.Angle(dir, toPoint);
-            bool inRange = sensor.Distance >= def.MinRangeMeters &&
-                           sensor.Distance <= ShotRange(def, tactic == PilotTactic.Guard && sensor.Structure != null);
+            bool targetInRange = sensor.Distance >= def.MinRangeMeters &&
+                                 sensor.Distance <= ShotRange(def, tactic == PilotTactic.Guard && sensor.Structure != null);
             c.fire = sensor.Attackable &&
                      SteadyAim(LastAimError, AimTolerance) &&
                      Time.frameCount - _lastFireFrame >= 3 &&
-                     AutopilotPolicy.FireAllowed(self.Heat, def.Heat, def.Burst, mounted.State == 1, inRange,
+                     AutopilotPolicy.FireAllowed(self.Heat, def.Heat, def.Burst, mounted.State == 1, targetInRange,
                                                  sensor.Clear, LastAimError, def.LockOn, self.Locked);
             if (c.fire && groupFire)
                 c.fire = GroupReady(self, c.weapon, sensor.Distance, tactic == PilotTactic.Guard && sensor.Structure != null);

@@ -333,15 +333,15 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
 
             var objectives = new AutopilotObjectives();
             var sensors    = new AutopilotSensors();
-            sensors.Scan(self, director, objectives, 1f, includeStructures: false,
-                         includeNav: false);
+            sensors.Scan(self, director, objectives, 1f, discretionaryStructures: false,
+                         preferCombatUnits: false);
             Check(self.PilotCanSelect(mech)
                   && sensors.Unit == mech && !sensors.Clear,
                   "Selectable unit fixture reproduces a blocked aggregate-centre ray");
 
             var targeting = new AutopilotSensors { PreferFiringAngles = true };
             targeting.Scan(self, director, objectives, 1f,
-                           includeStructures: false, includeNav: false);
+                           discretionaryStructures: false, preferCombatUnits: false);
             Check(targeting.Unit == mech && targeting.Clear
                   && !targeting.ManualVisual
                   && (targeting.Point - mech.ModelCentre).sqrMagnitude > 1f,
@@ -360,7 +360,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
 
             targeting.AvoidGamepieces = [mech.GamepieceIndex];
             targeting.Scan(self, director, objectives, 1.5f,
-                           includeStructures: false, includeNav: false);
+                           discretionaryStructures: false, preferCombatUnits: false);
             Check(targeting.Unit != mech,
                   "Explicit observed target avoidance cannot select the spared unit");
             targeting.AvoidGamepieces = [];
@@ -371,7 +371,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
                   "Head aim cannot substitute a visible torso when the head renderer is disabled");
             mech.GetComponentsInChildren<Renderer>().ToList().ForEach(r => r.enabled = false);
             targeting.Scan(self, director, objectives, 2f,
-                           includeStructures: false, includeNav: false);
+                           discretionaryStructures: false, preferCombatUnits: false);
             Check(!targeting.Clear,
                   "Disabled rendered parts cannot supply the mobile eye-visible aim point");
         }
@@ -415,9 +415,9 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
             blocker.transform.localScale = new Vector3(20f, 4f, 6f);
             Physics.SyncTransforms();
             Check(!AutopilotSensors.TryStructureAim(self, structure, out var blockedPoint,
-                       aimFromEye: false)
+                       nearest: false)
                   && AutopilotSensors.TryStructureAim(self, structure, out blockedPoint,
-                         aimFromEye: true),
+                         nearest: true),
                   "Guard sees a real GT surface from the weapon eye when GP Origin is blocked by a low wall");
 
             var director = root.AddComponent<Mw2MissionDirector>();
@@ -444,13 +444,13 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
                 .Invoke(director, null);
             var guard = new AutopilotSensors { PrioritizeDefense = true };
             guard.Scan(self, director, new AutopilotObjectives(), 1f,
-                       includeStructures: false, includeNav: false);
+                       discretionaryStructures: false, preferCombatUnits: false);
             Check(guard.Structure == structure && guard.Clear
                   && guard.Attackable && !self.PilotCanSelect(structure),
                   "Eye-visible public mandatory GT remains a manual target without acquiring radar eligibility");
             structure.Flags |= 2048;
             Check(!AutopilotSensors.TryStructureAim(self, structure, out _,
-                       aimFromEye: true),
+                       nearest: true),
                   "Weapon-eye surface aiming still rejects hidden GTs");
         }
         finally
@@ -490,7 +490,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
                        toCenter.magnitude + .5f, out _),
                   "Hollow GT reproduces an unobstructed centre ray that hits no structure");
             var ray = AutopilotSensors.TryStructureAim(self, structure, out var point,
-                aimFromEye: false);
+                nearest: false);
             var toPoint = point - self.Origin;
             // A squared offset above 0.01 means the chosen point is more than 0.1 from the empty
             // centre.
@@ -501,7 +501,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
                   "Test pilot chooses a visible solid GT surface instead of the empty centre");
             structure.Flags |= 2048;
             Check(!AutopilotSensors.TryStructureAim(self, structure,
-                       out _, aimFromEye: false),
+                       out _, nearest: false),
                   "Surface aiming cannot expose a hidden GT");
         }
         finally

@@ -388,8 +388,8 @@ namespace MW2.Autopilot
                     "All 80 original pilot rule/action phase cases match actual AI.Update control retention and stack effects");
 
                 // Listing Idle and Avoid makes the rule's jump to Avoid a valid transition.
-                scene.AiTables[1].States.Add(new AiStateRules { State = AiState.Idle });
-                scene.AiTables[1].States.Add(new AiStateRules { State = AiState.Avoid });
+                scene.AiTables[1].States.Add(new AiStateRules { State = (int)AiState.Idle });
+                scene.AiTables[1].States.Add(new AiStateRules { State = (int)AiState.Avoid });
                 ai.PilotState = AiState.Idle;
                 combat.PoweredDown = false;
                 stack.Clear();

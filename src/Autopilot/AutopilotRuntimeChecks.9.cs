@@ -3,15 +3,64 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using MW2.Compound;
-using MW2.Engine;
-using MW2.Mek;
-using MW2.Mission;
 using UnityEngine;
 namespace MW2.Autopilot
 {
     public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
     {
+        /// <summary>
+        /// Captures the SYSTEMS STATUS window of the running mission as it stands, with the HUD
+        /// off and with image enhancement on, into the output folder.
+        /// </summary>
+        private IEnumerator CaptureSystemsStatus()
+        {
+            oo a=new oo(0);a.bvq=this;return a;
+        }
+
+        /// <summary>
+        /// Flies two real career launches of a new CAMP career, returns from each through the
+        /// shell's own callback and round-trips the career, then runs the debrief and scripted
+        /// player checks.
+        /// </summary>
+        private IEnumerator CheckCareerRoundTrip()
+        {
+            op a=new op(0);a.bvu=this;return a;
+        }
+
+        private sealed partial class oo
+        {
+            private int bvo;
+            private object bvp;
+            public AutopilotRuntimeChecks bvq;
+            private om bvr;
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            public oo(int initialState)
+            {
+                bvo=initialState;
+            }
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            void IDisposable.Dispose()
+            {
+            }
+
+            /// <summary>
+            /// Presses USER_MENU once: queues command 75 and runs one menu pass of the player's
+            /// cockpit, which opens the SYSTEMS STATUS window or folds it when it is open.
+            /// </summary>
+            private static void xf(ref om a)
+            {
+                a.commands.Add(75);
+                typeof(Mw2Cockpit).GetMethod("UpdateMainMenu",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(a.cockpit,null);
+            }
+        }
+
+        private sealed class ns
+        {
+            public Mw2MechCombat player;
+        }
+
         private sealed partial class oo : IEnumerator<object>,IEnumerator,IDisposable
         {
             bool IEnumerator.MoveNext()

@@ -27,6 +27,17 @@ namespace MW2.Autopilot
         readonly Report _report = new Report();
 
         /// <summary>
+        /// The shell messages this check hands to the career and the screens: the message a
+        /// contract is entered with, the briefing's launch, the briefing screen that the launch
+        /// returns to and the debrief's Continue opens, and the debrief's Save/Load interrupt.
+        /// </summary>
+        static class Entry
+        {
+            public const uint ResumeContract = 0xC033, DebriefOk = 0xC00A, MissionStart = Mw2Ev.LaunchMission,
+                MissionLaunch = Mw2Ev.BriefingDone, DebriefAdvance = 0xC02E;
+        }
+
+        /// <summary>
         /// One entry per sortie. model and mek are overwritten with what the director actually
         /// spawned, while assignedModel and assignedMek keep the career's roster choice.
         /// </summary>
@@ -104,7 +115,7 @@ namespace MW2.Autopilot
             // The report is written only into a folder this run created, so an existing evidence
             // folder is never overwritten.
             if (_ownsOutput) SaveReport();
-            Debug.Log("MW2 CAREER SEGMENT: " + _report.stopReason + "; sorties=" + _report.sorties.Count +
+            UnityEngine.Debug.Log("MW2 CAREER SEGMENT: " + _report.stopReason + "; sorties=" + _report.sorties.Count +
                       "; passed=" + _report.passed);
             // Exit code 2 means errors, 0 means passed and 1 means completed without passing.
             Application.Quit(_report.errors.Count > 0 ? 2 : _report.passed ? 0 : 1);
@@ -244,7 +255,7 @@ namespace MW2.Autopilot
                 Require(roster.Count > 0 && roster[0].MekData != null, "Career has no serialized player loadout");
                 Leg leg = new Leg {
                     sortie = index + 1, seed = Plan.seed + index, mission = beforeCareer.Mission,
-                    failureStep = beforeCareer.FailStep(CheckGroup.Failure),
+                    failureStep = beforeCareer.FailStep(0),
                     model = roster[0].Model, mek = roster[0].MekName, fundsBefore = beforeCareer.Funds,
                     playerId = beforeCareer.UnitPilots.First(p => p.Player).Id,
                     mechId = beforeCareer.UnitPilots.First(p => p.Player).MechId, rosterCount = roster.Count,
@@ -408,7 +419,7 @@ namespace MW2.Autopilot
                     _report.stopReason = "NoAssignedMech"; SaveReport(); yield break;
                 }
                 var repair = new MechRepair(_shell.Career, _shell.Data.Tables);
-                repair.Open(); repair.RepairAll();
+                repair.Open(); repair.RepairAll(false);
                 int fundsBeforeRepair = _shell.Career.Funds;
                 Require(repair.Answer(0), "Career cannot pay for the available repairs");
                 leg.fundsAfterRepair = _shell.Career.Funds;

@@ -230,7 +230,7 @@ namespace MW2.Autopilot
             // Sent at most once per Begin, because Begin clears _lanceCommandSent.
             if (self.LanceEngageAtWill && !self._lanceCommandSent
                 && self.Combat.PowerState == 2 && !self.Combat.Destroyed
-                && self.Director.MissionResult == MissionResult.Running)
+                && self.Director.MissionResult == Mw2MissionDirector.Result.Running)
             {
                 commands.Add(25);
                 commands.Add(31);
@@ -292,7 +292,7 @@ namespace MW2.Autopilot
             if(ApplyLanceStandOff(commands)) return;
             Mw2MechCombat target = Sensors.Unit;
             if(!LanceFocusTarget || Combat.PowerState != 2 || Combat.Destroyed
-                || Director.MissionResult != MissionResult.Running || target == null || target.Destroyed
+                || Director.MissionResult != Mw2MissionDirector.Result.Running || target == null || target.Destroyed
                 || !Sensors.Attackable || !Sensors.Clear || !Combat.PilotCanSelect(target)) return;
             // This takes two steps. First the player's own target is selected, and the attack
             // order is issued on a later frame once Combat.Target matches.
@@ -316,7 +316,7 @@ namespace MW2.Autopilot
         internal bool ApplyLanceStandOff(List<int> commands)
         {
             if(!LanceStandOff || Combat.Destroyed || Combat.PowerState != 2
-                || Director.MissionResult != MissionResult.Running || Director.MissionTime < _nextStandOff)
+                || Director.MissionResult != Mw2MissionDirector.Result.Running || Director.MissionTime < _nextStandOff)
                 return false;
             var lance = Mw2MechAI.LanceOf(0);
             // Only the first two lance entries are checked, each with its own command id. At most
@@ -430,7 +430,7 @@ namespace MW2.Autopilot
             // _now counts only frames on which Step runs, so it is pilot time, not game time.
             _now += Time.deltaTime;
             ReadPlayerOrders();
-            bool mission = Combat.Destroyed || Director.MissionResult != MissionResult.Running;
+            bool mission = Combat.Destroyed || Director.MissionResult != Mw2MissionDirector.Result.Running;
             if (!mission && _now >= _nextScan)
             {
                 _nextScan = _now + 0.1f;

@@ -1,5 +1,4 @@
 using MW2.Formats;
-using MW2.Scene;
 using UnityEngine;
 
 namespace MW2.Autopilot

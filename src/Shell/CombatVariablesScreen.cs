@@ -202,8 +202,8 @@ public static class CombatVariablesScreen
         if (pass == 0 || s.MouseRightClicked || s.ReadKey(out _) != 0)
         {
             s.Hook = null;
-            s.Menu.Enable(Mw2Ev.OptionsCombatVariables, true);
-            s.Menu.Enable(Mw2Ev.OptionsHitLocations, true);
+            s.Menu.Enable(ShellMenu.CombatVariables, true);
+            s.Menu.Enable(ShellMenu.SaveLoad, true);
             _list.Free();
             Write("MW2SND.CFG", Sound); Write("MW2DIF.CFG", Difficulty);
             _sound.Release();

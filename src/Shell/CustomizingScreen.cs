@@ -59,28 +59,28 @@ namespace MW2.Shell
         /// </summary>
         private static readonly ShellRegions.Entry[] Spots = new[]
         {
-            new ShellRegions.Entry(502, 432, 604, 473, KeyCode.None, 0, ""), // 0 Exit
-            new ShellRegions.Entry(399, 432, 501, 473, KeyCode.None, 0, ""), // 1
-            new ShellRegions.Entry(8, 8, 100, 44, KeyCode.None, 0, ""), // 2 tab
-            new ShellRegions.Entry(101, 8, 190, 44, KeyCode.None, 0, ""), // 3 tab
-            new ShellRegions.Entry(191, 8, 280, 44, KeyCode.None, 0, ""), // 4 tab
-            new ShellRegions.Entry(281, 8, 369, 44, KeyCode.None, 0, ""), // 5 tab
-            new ShellRegions.Entry(370, 8, 462, 44, KeyCode.None, 0, ""), // 6 tab
-            new ShellRegions.Entry(28, 384, 124, 431, KeyCode.None, 0, ""), // 7 previous mech
-            new ShellRegions.Entry(125, 384, 219, 431, KeyCode.None, 0, ""), // 8 next mech
-            new ShellRegions.Entry(281, 378, 386, 418, KeyCode.None, 0, ""), // 9 Remove
-            new ShellRegions.Entry(485, 378, 590, 418, KeyCode.None, 0, ""), // 10 Add
-            new ShellRegions.Entry(104, 122, 135, 157, KeyCode.None, 0, ""), // 11 head
-            new ShellRegions.Entry(164, 121, 218, 228, KeyCode.None, 0, ""), // 12 left arm
-            new ShellRegions.Entry(18, 121, 67, 228, KeyCode.None, 0, ""), // 13 right arm
-            new ShellRegions.Entry(99, 156, 140, 229, KeyCode.None, 0, ""), // 14 center torso
-            new ShellRegions.Entry(135, 101, 163, 156, KeyCode.None, 0, ""), // 15 left torso
-            new ShellRegions.Entry(74, 101, 104, 156, KeyCode.None, 0, ""), // 16 right torso
-            new ShellRegions.Entry(143, 228, 231, 355, KeyCode.None, 0, ""), // 17 left leg
-            new ShellRegions.Entry(7, 228, 107, 354, KeyCode.None, 0, ""), // 18 right leg
-            new ShellRegions.Entry(70, 429, 170, 471, KeyCode.None, 0, ""), // 19 summary
-            new ShellRegions.Entry(179, 429, 282, 471, KeyCode.None, 0, ""), // 20
-            new ShellRegions.Entry(23, 55, 217, 87, KeyCode.None, 0, ""), // 21 rename
+            new ShellRegions.Entry(502, 432, 604, 473, 0, 0, ""), // 0 Exit
+            new ShellRegions.Entry(399, 432, 501, 473, 0, 0, ""), // 1
+            new ShellRegions.Entry(8, 8, 100, 44, 0, 0, ""), // 2 tab
+            new ShellRegions.Entry(101, 8, 190, 44, 0, 0, ""), // 3 tab
+            new ShellRegions.Entry(191, 8, 280, 44, 0, 0, ""), // 4 tab
+            new ShellRegions.Entry(281, 8, 369, 44, 0, 0, ""), // 5 tab
+            new ShellRegions.Entry(370, 8, 462, 44, 0, 0, ""), // 6 tab
+            new ShellRegions.Entry(28, 384, 124, 431, 0, 0, ""), // 7 previous mech
+            new ShellRegions.Entry(125, 384, 219, 431, 0, 0, ""), // 8 next mech
+            new ShellRegions.Entry(281, 378, 386, 418, 0, 0, ""), // 9 Remove
+            new ShellRegions.Entry(485, 378, 590, 418, 0, 0, ""), // 10 Add
+            new ShellRegions.Entry(104, 122, 135, 157, 0, 0, ""), // 11 head
+            new ShellRegions.Entry(164, 121, 218, 228, 0, 0, ""), // 12 left arm
+            new ShellRegions.Entry(18, 121, 67, 228, 0, 0, ""), // 13 right arm
+            new ShellRegions.Entry(99, 156, 140, 229, 0, 0, ""), // 14 center torso
+            new ShellRegions.Entry(135, 101, 163, 156, 0, 0, ""), // 15 left torso
+            new ShellRegions.Entry(74, 101, 104, 156, 0, 0, ""), // 16 right torso
+            new ShellRegions.Entry(143, 228, 231, 355, 0, 0, ""), // 17 left leg
+            new ShellRegions.Entry(7, 228, 107, 354, 0, 0, ""), // 18 right leg
+            new ShellRegions.Entry(70, 429, 170, 471, 0, 0, ""), // 19 summary
+            new ShellRegions.Entry(179, 429, 282, 471, 0, 0, ""), // 20
+            new ShellRegions.Entry(23, 55, 217, 87, 0, 0, ""), // 21 rename
         };
         /// <summary>
         /// Indexed by spot id minus 11 and gives a section number, e.g. spot 12 (left arm) gives 5,

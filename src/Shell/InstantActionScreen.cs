@@ -210,7 +210,7 @@ namespace MW2.Shell
         private static void Tick(uint ev)
         {
             var s = _s;
-            if (ev == ShellMsg.Blank)
+            if (ev == Mw2Ev.Tick)
             {
                 s.Anims.Step();
                 // A click can hit a list row and a region on the same tick; the row is handled
@@ -272,7 +272,7 @@ namespace MW2.Shell
                 }
             }
             // Any non-Blank event, including one passed in, closes the screen.
-            if (ev != ShellMsg.Blank) Leave(ev);
+            if (ev != Mw2Ev.Tick) Leave(ev);
         }
 
         /// <summary>Opens the mech lab for the selected point, refusing when no point or chassis is chosen,
@@ -281,16 +281,16 @@ namespace MW2.Shell
         {
             var s = _s;
             var entry = SelectedEntry();
-            if (entry == null) { s.Dialog("Select point first!#Ok"); return ShellMsg.Blank; }
+            if (entry == null) { s.Dialog("Select point first!#Ok"); return Mw2Ev.Tick; }
             InstantAction.Selected = entry.Data;
             int chassis = InstantAction.Chassis[entry.Data];
-            if (chassis == -1) { s.Dialog("Select mech type first!#Ok"); return ShellMsg.Blank; }
-            if (chassis == -2) { s.Dialog("Random mechs cannot be customized!#Ok"); return ShellMsg.Blank; }
+            if (chassis == -1) { s.Dialog("Select mech type first!#Ok"); return Mw2Ev.Tick; }
+            if (chassis == -2) { s.Dialog("Random mechs cannot be customized!#Ok"); return Mw2Ev.Tick; }
             // Upper-cased so the ELE and ISB checks ignore case.
             string code = Code(chassis).ToUpperInvariant();
-            if (code == "ELE" || code == "ISB") { s.Dialog("This mech chassis may not be customized#Ok"); return ShellMsg.Blank; }
+            if (code == "ELE" || code == "ISB") { s.Dialog("This mech chassis may not be customized#Ok"); return Mw2Ev.Tick; }
             // MakeLabMech reports its own failures through the dialog; on false the screen stays.
-            if (!InstantAction.MakeLabMech(s.Data, s.Career, x => s.Dialog(x))) return ShellMsg.Blank;
+            if (!InstantAction.MakeLabMech(s.Data, s.Career, x => s.Dialog(x))) return Mw2Ev.Tick;
             s.Anims.Step();
             InstantAction.Select(0, -1, -1, -1, -1);
             return 49199u;

@@ -233,7 +233,7 @@ namespace MW2.Shell
         private static void Tick(uint ev)
         {
             var shell = _shell;
-            if (ev == ShellMsg.Blank)
+            if (ev == Mw2Ev.Tick)
             {
                 shell.TickCounter++;
                 shell.Anims.Step();
@@ -271,7 +271,7 @@ namespace MW2.Shell
                     }
                 }
             }
-            if (ev == ShellMsg.Blank) return;
+            if (ev == Mw2Ev.Tick) return;
             foreach (var line in Lines) line.Hide();
             Lines.Clear();
             _regions.Dispose(); _regions = null;

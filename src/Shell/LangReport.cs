@@ -220,7 +220,7 @@ namespace MW2.Shell {
 
         private static string GameText(ShellData data, string resource) {
             byte[] bwd = data.ReadBwd(resource);
-            return bwd == null ? null : LangTemplate.WholeText(bwd).Text;
+            return bwd == null ? null : LangTemplate.WholeText(bwd).Orders;
         }
 
         private static void Widths(Result r, string file, IEnumerable<ShellTextPage> pages, ShellFont font, int width) {

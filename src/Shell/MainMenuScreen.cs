@@ -96,7 +96,7 @@ namespace MW2.Shell
         {
             var s = _s;
             var a = s.Career;
-            if (ev == ShellMsg.Blank)
+            if (ev == Mw2Ev.Tick)
             {
                 s.TickCounter++;
                 s.Anims.Step();
@@ -133,7 +133,7 @@ namespace MW2.Shell
                     else _notRegistered?.Play();
                 }
             }
-            if (ev == ShellMsg.Blank) return;
+            if (ev == Mw2Ev.Tick) return;
             _regions.Dispose(); _regions = null;
             s.Anims.Clear();
             s.Surface.DrawAfter.Clear();

@@ -35,7 +35,7 @@ namespace MW2.Shell
 
         // '|' lines, '#' Ok / Yes / No buttons (ShellMessageBoxFormatString,
         // ShellCore.c:23410).
-        public void Dialog(string text, System.Action<int> done)
+        public void Dialog(string text, System.Action<int> done = null)
         {
             // the 20 replacement strings (ShellCore.c:23462) are filled in
             // beforehand by whoever queues the sequence: translate here

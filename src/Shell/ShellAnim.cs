@@ -52,7 +52,7 @@ namespace MW2.Shell
 
         public bool Has(uint f) => (Flags & f) != 0;
 
-        public ShellAnim(ShellAnimList list, string name, int x, int y, uint flags, int fps)
+        public ShellAnim(ShellAnimList list, string name, int x, int y, uint flags = 0, int fps = 0)
         {
             _list = list;
             _surface = list.Surface;

@@ -18,6 +18,9 @@ namespace MW2.Shell
 
         public int Count => _offset.Length;
 
+        /// <summary>The entries holding the 7- and 11-point shell fonts (Mw2Shell's Font7 and Font11).</summary>
+        public const int SlotFont7 = 7, SlotFont11 = 11;
+
         public ShellDatabase(string path)
         {
             _pictureFolder = "shell/backgrounds/" + Path.GetFileNameWithoutExtension(path).ToLowerInvariant() + "/";

@@ -31,6 +31,8 @@ namespace MW2.Shell
       int p = o; while (p < o + max && p < Data.Length && Data[p] != 0) p++;
       return Encoding.ASCII.GetString(Data, o, p - o);
     }
+    /// <summary>The string at o, up to its NUL or the end of the record.</summary>
+    public string Str(int o) => Str(o, Data.Length - o);
     public void SetStr(int o, string s)
     {
       // The caller must keep the string shorter than the field, because the NUL is written at o +

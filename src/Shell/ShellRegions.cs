@@ -17,7 +17,7 @@ namespace MW2.Shell
         {
             public int X0, Y0, X1, Y1, LabelX, LabelY;
             public string Label;
-            public Entry(int x0, int y0, int x1, int y1, int lx, int ly, string label)
+            public Entry(int x0, int y0, int x1, int y1, int lx = 0, int ly = 0, string label = null)
             { X0 = x0; Y0 = y0; X1 = x1; Y1 = y1; LabelX = lx; LabelY = ly; Label = label; }
         }
 

@@ -1,3 +1,5 @@
+using MW2.Formats;
+
 namespace MW2.Simulation
 {
 	/// <summary>
