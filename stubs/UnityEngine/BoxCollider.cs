@@ -15,6 +15,11 @@ namespace UnityEngine
         [SerializeField] private Vector3 m_Center;
         [SerializeField] private Vector3 m_Size = Vector3.one;
 
+        // The world-to-local matrix for ray tests, kept while the Transform does not move.
+        private Matrix4x4 _inverse;
+        private Matrix4x4 _inverseOf;
+        private bool _inverseValid;
+
         public Vector3 center
         {
             get { return m_Center; }
@@ -39,7 +44,14 @@ namespace UnityEngine
         internal override bool RaycastWorld(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
             hit = default(RaycastHit);
-            Matrix4x4 toLocal = transform.localToWorldMatrix.inverse;
+            Matrix4x4 matrix = transform.localToWorldMatrix;
+            if (!_inverseValid || !matrix.Equals(_inverseOf))
+            {
+                _inverse = matrix.inverse;
+                _inverseOf = matrix;
+                _inverseValid = true;
+            }
+            Matrix4x4 toLocal = _inverse;
             Vector3 o = toLocal.MultiplyPoint3x4(origin);
             Vector3 d = toLocal.MultiplyVector(direction);
             Vector3 half = m_Size * 0.5f;

@@ -40,8 +40,18 @@ namespace UnityEngine
         private IndexFormat m_IndexFormat = IndexFormat.UInt16;
         private bool m_IsReadable = true;
 
-        /// <summary>Grows whenever positions or indices change, so colliders know to rebuild their caches.</summary>
-        internal int _version;
+        private static int s_versions;
+
+        /// <summary>Changes (to a number no mesh had before) whenever positions or indices change, so colliders know to rebuild their caches.</summary>
+        internal int _version = NextVersion();
+
+        /// <summary>The ray search tree of this data version, made by the first MeshCollider ray test.</summary>
+        internal MeshRayTree _rayTree;
+
+        private static int NextVersion()
+        {
+            return System.Threading.Interlocked.Increment(ref s_versions);
+        }
 
         public Mesh()
         {
@@ -70,7 +80,7 @@ namespace UnityEngine
             set
             {
                 m_Vertices = value != null ? (Vector3[])value.Clone() : Array.Empty<Vector3>();
-                _version++;
+                _version = NextVersion();
             }
         }
 
@@ -153,7 +163,7 @@ namespace UnityEngine
                 SubMesh s = new SubMesh();
                 s.Indices = value != null ? (int[])value.Clone() : Array.Empty<int>();
                 m_SubMeshes.Add(s);
-                _version++;
+                _version = NextVersion();
                 RecalculateBounds();
             }
         }
@@ -172,7 +182,7 @@ namespace UnityEngine
                 {
                     m_SubMeshes.RemoveRange(value, m_SubMeshes.Count - value);
                 }
-                _version++;
+                _version = NextVersion();
             }
         }
 
@@ -190,7 +200,7 @@ namespace UnityEngine
             m_SubMeshes.Clear();
             m_SubMeshes.Add(new SubMesh());
             m_Bounds = new Bounds();
-            _version++;
+            _version = NextVersion();
         }
 
         /// <summary>A hint for the renderer; nothing to do here.</summary>
@@ -210,7 +220,7 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices)
         {
             m_Vertices = inVertices != null ? inVertices.ToArray() : Array.Empty<Vector3>();
-            _version++;
+            _version = NextVersion();
         }
 
         public void SetVertices(Vector3[] inVertices)
@@ -379,7 +389,7 @@ namespace UnityEngine
             s.Indices = indices != null ? (int[])indices.Clone() : Array.Empty<int>();
             s.Topology = topology;
             s.BaseVertex = baseVertex;
-            _version++;
+            _version = NextVersion();
             if (calculateBounds)
             {
                 RecalculateBounds();
@@ -524,9 +534,10 @@ namespace UnityEngine
             {
                 copy.m_SubMeshes.Add(s.Copy());
             }
-            copy._version = 0;
+            copy._version = NextVersion();
             copy._flatTriangles = null;
             copy._flatVersion = -1;
+            copy._rayTree = null;
             return copy;
         }
     }

@@ -5,7 +5,8 @@ namespace UnityEngine
 {
     /// <summary>
     /// The triangles of sharedMesh, placed by the Transform's world matrix. Rays are tested against
-    /// every triangle of the triangle sub-meshes, from either side. convex is kept as a setting only.
+    /// every triangle of the triangle sub-meshes (Möller–Trumbore), from either side. convex is kept
+    /// as a setting only.
     /// </summary>
     public class MeshCollider : Collider
     {
@@ -19,6 +20,11 @@ namespace UnityEngine
         private Matrix4x4 _cachedMatrix;
         private Bounds _worldBounds;
 
+        // The world-to-local matrix for ray tests, kept while the Transform does not move.
+        private Matrix4x4 _inverse;
+        private Matrix4x4 _inverseOf;
+        private bool _inverseValid;
+
         public Mesh sharedMesh
         {
             get { return m_SharedMesh; }
@@ -31,7 +37,7 @@ namespace UnityEngine
             set { m_Convex = value; }
         }
 
-        /// <summary>Brings the world-space vertex cache up to date; false when there is no mesh.</summary>
+        /// <summary>Brings the world-space vertex cache (for bounds) up to date; false when there is no mesh.</summary>
         private bool UpdateCache()
         {
             Mesh mesh = m_SharedMesh;
@@ -84,94 +90,48 @@ namespace UnityEngine
             return _worldBounds;
         }
 
-        /// <summary>The nearest triangle hit within maxDistance (Möller–Trumbore, both faces); the normal faces the ray.</summary>
+        /// <summary>
+        /// The nearest triangle hit within maxDistance, from either side; the normal faces the ray.
+        /// The ray is taken into the mesh's space, where the mesh's search tree is tested; the ray
+        /// parameter there is still the world distance.
+        /// </summary>
         internal override bool RaycastWorld(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
             hit = default(RaycastHit);
-            if (!UpdateCache())
+            Mesh mesh = m_SharedMesh;
+            if (mesh == null)
             {
                 return false;
             }
-            Bounds box = _worldBounds;
-            box.Expand(0.001f + 1e-5f * box.extents.magnitude);
-            if (!box.Contains(origin) && (!box.IntersectRay(new Ray(origin, direction), out float boxDistance) || boxDistance > maxDistance))
+            Matrix4x4 matrix = transform.localToWorldMatrix;
+            if (!_inverseValid || !matrix.Equals(_inverseOf))
+            {
+                _inverse = matrix.inverse;
+                _inverseOf = matrix;
+                _inverseValid = true;
+            }
+            Vector3 o = _inverse.MultiplyPoint3x4(origin);
+            Vector3 d = _inverse.MultiplyVector(direction);
+            MeshRayTree tree = MeshRayTree.Of(mesh);
+            int triangle = tree.Raycast(o, d, maxDistance, out double t, out double u, out double v);
+            if (triangle < 0)
             {
                 return false;
             }
-            Vector3[] v = _worldVertices;
-            double ox = origin.x, oy = origin.y, oz = origin.z;
-            double dx = direction.x, dy = direction.y, dz = direction.z;
-            double best = maxDistance;
-            int bestTriangle = -1;
-            double bestU = 0.0, bestV = 0.0;
-            int bestA = 0, bestB = 0, bestC = 0;
-            int[] tris = m_SharedMesh.FlatTriangles;
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                int a = tris[i];
-                int b = tris[i + 1];
-                int c = tris[i + 2];
-                if ((uint)a >= (uint)v.Length || (uint)b >= (uint)v.Length || (uint)c >= (uint)v.Length)
-                {
-                    continue;
-                }
-                Vector3 p0 = v[a];
-                double e1x = v[b].x - p0.x, e1y = v[b].y - p0.y, e1z = v[b].z - p0.z;
-                double e2x = v[c].x - p0.x, e2y = v[c].y - p0.y, e2z = v[c].z - p0.z;
-                // p = d x e2
-                double px = dy * e2z - dz * e2y;
-                double py = dz * e2x - dx * e2z;
-                double pz = dx * e2y - dy * e2x;
-                double det = e1x * px + e1y * py + e1z * pz;
-                if (Math.Abs(det) < 1e-18)
-                {
-                    continue;
-                }
-                double inv = 1.0 / det;
-                double sx = ox - p0.x, sy = oy - p0.y, sz = oz - p0.z;
-                double u = (sx * px + sy * py + sz * pz) * inv;
-                if (u < -1e-9 || u > 1.0 + 1e-9)
-                {
-                    continue;
-                }
-                // q = s x e1
-                double qx = sy * e1z - sz * e1y;
-                double qy = sz * e1x - sx * e1z;
-                double qz = sx * e1y - sy * e1x;
-                double w = (dx * qx + dy * qy + dz * qz) * inv;
-                if (w < -1e-9 || u + w > 1.0 + 1e-9)
-                {
-                    continue;
-                }
-                double t = (e2x * qx + e2y * qy + e2z * qz) * inv;
-                if (t < 0.0 || t > best)
-                {
-                    continue;
-                }
-                if (bestTriangle >= 0 && t == best)
-                {
-                    continue;
-                }
-                best = t;
-                bestTriangle = i / 3;
-                bestU = u;
-                bestV = w;
-                bestA = a;
-                bestB = b;
-                bestC = c;
-            }
-            if (bestTriangle < 0)
-            {
-                return false;
-            }
-            Vector3 normal = Vector3.Cross(v[bestB] - v[bestA], v[bestC] - v[bestA]).normalized;
+            tree.Corners(triangle, out Vector3 a, out Vector3 b, out Vector3 c);
+            Vector3 local = Vector3.Cross(b - a, c - a);
+            // Normals go to the world by the inverse transpose.
+            Vector3 normal = new Vector3(
+                _inverse.m00 * local.x + _inverse.m10 * local.y + _inverse.m20 * local.z,
+                _inverse.m01 * local.x + _inverse.m11 * local.y + _inverse.m21 * local.z,
+                _inverse.m02 * local.x + _inverse.m12 * local.y + _inverse.m22 * local.z).normalized;
             if (Vector3.Dot(normal, direction) > 0f)
             {
                 normal = -normal;
             }
-            float distance = (float)best;
-            Vector3 barycentric = new Vector3((float)(1.0 - bestU - bestV), (float)bestU, (float)bestV);
-            hit = new RaycastHit(origin + direction * distance, normal, distance, this, bestTriangle, barycentric);
+            float distance = (float)t;
+            Vector3 barycentric = new Vector3((float)(1.0 - u - v), (float)u, (float)v);
+            hit = new RaycastHit(origin + direction * distance, normal, distance, this, triangle, barycentric);
             return true;
         }
     }
