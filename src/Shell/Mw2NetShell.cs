@@ -125,6 +125,7 @@ namespace MW2.Shell
             // values into the room after this returns.
             _session.OpenHost(_missions[mission].Prefix, options, team, 0, 0, _hostTimeOfDay);
             _screen = Screen.Ready;
+            Debug.Log($"MercNet: hosting {_net.SessionName} on port {_net.Port}, mission {_missions[mission].Prefix}");
         }
 
         public void JoinRoom(string callsign, IPEndPoint host, string password = "")
@@ -133,6 +134,7 @@ namespace MW2.Shell
             _callsign = callsign;
             _net = new NetTransport(callsign, 0) { ModSet = Mw2Mods.Catalog.Fingerprint() };
             _net.Join(host, password);
+            Debug.Log($"MercNet: joining {host}");
             _session = new NetLobbySession(_net) { WantMech = (ushort)((_chassis << 7) | _variant) };
             _screen = Screen.Ready;
         }
@@ -158,8 +160,8 @@ namespace MW2.Shell
             {
                 _session.Poll(Time.realtimeSinceStartup);
                 // A refusal or a lost session drops back to the room list and shows its reason.
-                if (_net.RefuseReason != null) { _status = _net.RefuseReason; Close(); _screen = Screen.Rooms; return; }
-                if (_session.Lost) { _status = _session.LostReason; Close(); _screen = Screen.Rooms; return; }
+                if (_net.RefuseReason != null) { _status = _net.RefuseReason; Debug.Log("MercNet: refused: " + _status); Close(); _screen = Screen.Rooms; return; }
+                if (_session.Lost) { _status = _session.LostReason; Debug.Log("MercNet: " + _status); Close(); _screen = Screen.Rooms; return; }
                 // Moving to Loading stops Update from polling, so the launch flag starts this
                 // coroutine only once.
                 if (_session.Launch) { _screen = Screen.Loading; StartCoroutine(Launch()); }
@@ -183,6 +185,7 @@ namespace MW2.Shell
             var files = NetRoster.Files(units, room.TeamGame, room.Options);
             int me = room.Find(_net.MyId);
             NetRoster.Unit own = units[me];
+            Debug.Log("MercNet: roster " + string.Join(", ", units.Select(u => u.Pilot + " " + u.Mek)));
 
             // Roster files take precedence over the mission's own files. The finally below clears
             // this hook so a later build does not see this room's files.
@@ -218,6 +221,7 @@ namespace MW2.Shell
             if (combat.Length != room.Players.Count)
                 Debug.LogError($"MercNet: {combat.Length} units for {room.Players.Count} players");
             Game = Mw2NetGame.Begin(_root, _net, room, combat);
+            Debug.Log($"MercNet: launched {mission.Prefix} as player {me + 1} of {room.Players.Count}, {combat.Length} units");
             Mw2Cockpit.MissionLeft = OnMissionLeft;
             _screen = Screen.Battle;
         }
@@ -265,6 +269,7 @@ namespace MW2.Shell
             Game = null;
             Close();
             _screen = Screen.Scores;
+            Debug.Log("MercNet: scores\n" + LastScores);
         }
 
         // What the debriefing prints, in the game's own terms. A finished room reads
