@@ -25,6 +25,8 @@ namespace MW2
         public bool Started { get; private set; }
         public int SentStates { get; private set; }
         public int ReceivedStates { get; private set; }
+        public int SentWeapons { get; private set; }
+        public int ReceivedWeapons { get; private set; }
         public int WinnerIndex = -1;
         public bool WaitingToRegenerate { get; private set; }
 
@@ -187,6 +189,7 @@ namespace MW2
             if (_fired == 0) return;
             Send(0, EncodeWeapons((byte)Me, _fired), false);
             _fired = 0;
+            SentWeapons++;
         }
 
         void SendState()
@@ -295,6 +298,7 @@ namespace MW2
                 case "DA" when d.Length == 141:
                     ApplyState(index, DecodeState(d)); break;
                 case "WE" when d.Length == 5:
+                    ReceivedWeapons++;
                     Units[index].NetFire(BitConverter.ToUInt16(d, 3)); break;
                 // Each player sends its own victim column: one short per scorer after the tag,
                 // replacing Kills[scorer, sender] entirely.
@@ -494,6 +498,10 @@ namespace MW2
         {
             if (_exitSent) return;
             _exitSent = true;
+            // What this player sent and heard, and where every unit stands, for the log.
+            Debug.Log($"MW2 net: leaving at frame {Time.frameCount} ({Time.realtimeSinceStartup:0.0} s): states sent {SentStates}, received {ReceivedStates}; "
+                + $"fire sent {SentWeapons}, received {ReceivedWeapons}; units "
+                + string.Join("; ", Units.Select((u, i) => u == null ? "-" : $"{NameOf(i)} at {u.transform.position} armour {u.Front.Sum()}+{u.Internal.Sum()} {(u.Destroyed ? "destroyed" : "standing")}")));
             Send(0, EncodeTag("SS"), reliable: true);
         }
 

@@ -62,7 +62,7 @@ namespace MW2.Tests
             public double nan = double.NaN;
             public float inf = float.NegativeInfinity;
             public int[] list = { 1, 2 };
-            public object none;
+            public object none = null;
             public Sample inner;
             public static int Shared = 7;
             public int Property => 3;

@@ -83,6 +83,8 @@ namespace SampleGame
             files.Add(("SMK/mintro.smk", SmackerWriter.Blank(320, 200, IntroFrames, IntroMsPerFrame, c.R, c.G, c.B)));
             foreach (var b in TitleButtons)
                 files.Add(("SMK/" + b.Name + ".shp", ShapeWriter.WriteFrames(2, ButtonWidth, ButtonHeight, ButtonColour)));
+            SampleMission.AddTo(files);
+            SampleNet.Add(files);
             return files;
         }
 

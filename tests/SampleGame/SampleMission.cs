@@ -29,7 +29,7 @@ namespace SampleGame
         /// <summary>The world file and the geometry file that holds the structures.</summary>
         public const string World = "SMPLWLD1", Geometry = "SMPLGEO1";
         /// <summary>The player team's time limit in seconds.</summary>
-        public const int TimeLimitSeconds = 300;
+        public const int TimeLimitSeconds = 90;
         /// <summary>Weapon registry ids: type 1 (a laser) and type 2 (an autocannon with ammo).</summary>
         public const int LaserId = 100, CannonId = 200;
 
@@ -44,12 +44,29 @@ namespace SampleGame
         static int _nextId = 5000;
 
         /// <summary>
-        /// Adds the mission's entries to the archive and puts its weapon, effect and HUD records
-        /// into dir/mercsw.dll, which must be written before. SKYGND.PAR is left to the caller's
-        /// list of prefixes (<see cref="Prefix"/>).
+        /// Puts the mission into the sample folder's file list: the archive (MW2.PRJ, which the
+        /// start writes with no entries) is replaced by one holding the mission, the weapon,
+        /// effect, HUD and input records go into the mercsw.dll bytes, and SKYGND.PAR and
+        /// inputw.map are added.
         /// </summary>
-        public static void Add(PrjWriter prj, string dir)
+        public static void AddTo(List<(string Path, byte[] Bytes)> files)
         {
+            var prj = new PrjWriter();
+            Add(prj);
+            int at = files.FindIndex(f => f.Path == "MW2.PRJ");
+            if (at >= 0) files[at] = ("MW2.PRJ", prj.ToBytes());
+            else files.Add(("MW2.PRJ", prj.ToBytes()));
+            foreach (var (path, bytes) in files)
+                if (string.Equals(path, "mercsw.dll", StringComparison.OrdinalIgnoreCase)) PatchMercsw(bytes);
+            files.Add((SkyGroundWriter.FileName, Encoding.ASCII.GetBytes(SkyGroundWriter.Line(Prefix) + "\r\n")));
+            files.Add(("inputw.map", Encoding.ASCII.GetBytes(string.Join("\r\n", InputMap()) + "\r\n")));
+        }
+
+        /// <summary>Adds the mission's entries (scene, models, loadouts, AI tables, shots, cockpit
+        /// resources) to an archive.</summary>
+        public static void Add(PrjWriter prj)
+        {
+            _nextId = 5000;
             prj.Add("PAL", "SMPLPAL", PaletteId, PaletteBytes());
             prj.Add("CEL", "SMPLGRND", GroundCelId, CelBytes(64, 64, 40));
 
@@ -94,9 +111,6 @@ namespace SampleGame
             // Cockpit and HUD.
             AddHud(prj);
 
-            PatchMercsw(Path.Combine(dir, "mercsw.dll"));
-            string inputMap = Path.Combine(dir, "inputw.map");
-            if (!File.Exists(inputMap)) File.WriteAllLines(inputMap, InputMap());
         }
 
         static int NextId() => _nextId++;
@@ -257,7 +271,8 @@ namespace SampleGame
         static byte[] MechBwd(string geometry)
         {
             var w = new BwdWriter();
-            w.Add("GP", Concat(S16(0), S16(0)));
+            // GP: game piece type 1, a battlemech.
+            w.Add("GP", Concat(S16(0), S16(1)));
             w.Add("MGDF", Concat(S16(0), Text(geometry, geometry.Length + 1)));
             w.Add("ANIM", Concat(S16(0), Text("SMPLWALK", 9)));
             w.Add("TSK", Concat(S16(3), new byte[4], Text("0;30,128,0", 11)));
@@ -485,18 +500,18 @@ namespace SampleGame
         /// Writes the mission's weapon, effect and HUD records into the game folder's mercsw.dll
         /// (written before, with its tables zero): weapon type 1 a laser, type 2 an autocannon
         /// with ammunition, both fired as projectiles; 36 short effects, the first six shown with
-        /// the blast model; 34 HUD gauge rectangles. Nothing is done when the DLL is not there.
+        /// the blast model; 34 HUD gauge rectangles; and, where the input and pilot voice tables
+        /// are empty, the piloting channels and silent voices.
         /// </summary>
-        public static void PatchMercsw(string dllPath)
+        public static void PatchMercsw(byte[] d)
         {
-            if (!File.Exists(dllPath)) return;
-            byte[] d = File.ReadAllBytes(dllPath);
             for (uint t = 1; t <= 2; t++)
             {
                 bool laser = t == 1;
                 int o = FileOffset(d, WeaponTableVa + t * WeaponRecordSize);
                 Put32(d, o + 0, 0);
                 Put32(d, o + 4, unchecked((int)ProjectileFireHook));
+                Put32(d, o + 8, 4);                         // flags: the pilot may select it
                 Put32(d, o + 16, laser ? 1 : 2);            // projectile (shot model) type
                 Put32(d, o + 20, 1);                        // impact effect
                 Put32(d, o + 44, 1);                        // burst
@@ -535,7 +550,6 @@ namespace SampleGame
                 int o = FileOffset(d, PilotVoicesVa + i * 4);
                 if (BitConverter.ToUInt32(d, o) == 0) Put32(d, o, unchecked((int)SilentVoiceVa));
             }
-            File.WriteAllBytes(dllPath, d);
         }
 
         // The input tables InputSystem.FromDll reads, and a free stretch of the data section

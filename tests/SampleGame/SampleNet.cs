@@ -25,6 +25,9 @@ namespace SampleGame
         public const string MissionFile = "NET1.mwm";
         /// <summary>The players the mission takes.</summary>
         public const int MaxPlayers = 2;
+        /// <summary>The battle's length in mission seconds; its end takes both players to the
+        /// scores.</summary>
+        public const int TimeLimitSeconds = 90;
 
         /// <summary>The chassis list: code, model, name, tons and the sample loadout each one's
         /// standard variant copies. The first is the lobby's starting chassis.</summary>
@@ -38,25 +41,16 @@ namespace SampleGame
         public static string StandardMek(string code) => code + "00STD";
 
         /// <summary>The hook for SampleFolder's file list: replaces its MW2.PRJ (which must
-        /// already hold the sample mission) with one that adds the chassis list and loadouts, and
-        /// adds MISSIONS/NET1.mwm.</summary>
+        /// already hold the sample mission) with one that adds the chassis list and loadouts, adds
+        /// the mission's line to SKYGND.PAR, and adds MISSIONS/NET1.mwm.</summary>
         public static void Add(List<(string Path, byte[] Bytes)> files)
         {
             int at = files.FindIndex(f => f.Path == "MW2.PRJ");
             byte[] prj = AddToArchive(files[at].Bytes);
             files[at] = ("MW2.PRJ", prj);
+            int sky = files.FindIndex(f => f.Path == SkyGroundWriter.FileName);
+            files[sky] = (SkyGroundWriter.FileName, Concat(files[sky].Bytes, Encoding.ASCII.GetBytes(SkyGroundWriter.Line(Prefix) + "\r\n")));
             files.Add(("MISSIONS/" + MissionFile, MissionArchive(prj)));
-        }
-
-        /// <summary>The same for a folder already written: rewrites dir/MW2.PRJ and writes
-        /// dir/MISSIONS/NET1.mwm.</summary>
-        public static void Write(string dir)
-        {
-            string prjPath = Path.Combine(dir, "MW2.PRJ");
-            byte[] prj = AddToArchive(File.ReadAllBytes(prjPath));
-            File.WriteAllBytes(prjPath, prj);
-            Directory.CreateDirectory(Path.Combine(dir, "MISSIONS"));
-            File.WriteAllBytes(Path.Combine(dir, "MISSIONS", MissionFile), MissionArchive(prj));
         }
 
         /// <summary>The archive with MTAB/MECH and one MEK CODE00STD per chassis added after its
@@ -175,23 +169,25 @@ namespace SampleGame
             w.Add("INCL", Incl(SampleMission.NavEnemy));
             w.Add("INCL", Incl(SampleMission.World));
             // Each team's first order names its start (team 0 the player's start, team 1 the
-            // enemy's); the second, mandatory, is to destroy the other player, whose unit comes
-            // from the other roster file.
-            w.Add("MTBL", Orders(0, Order(0x100, false, SampleMission.NavStart, "Start"),
-                Order(0x8, true, "en01star", "Destroy the other pilot")));
-            w.Add("MTBL", Orders(1, Order(0x100, false, SampleMission.NavEnemy, "Start"),
-                Order(0x8, true, "en00star", "Destroy the other pilot")));
+            // enemy's); the second, mandatory, waits for ever, so the battle runs until the time
+            // limit ends it for both.
+            w.Add("MTBL", Orders(0, TimeLimitSeconds, Order(0x100, false, SampleMission.NavStart, "Start"),
+                Order(0x0, true, "", "Fight until the time runs out")));
+            w.Add("MTBL", Orders(1, TimeLimitSeconds, Order(0x100, false, SampleMission.NavEnemy, "Start"),
+                Order(0x0, true, "", "Fight until the time runs out")));
             // The roster files the lobby hands over at launch, one per player.
             for (int t = 0; t < MaxPlayers; t++)
                 w.Add("INCL", Incl(string.Format("en{0:00}star", t)));
             return w.ToBytes();
         }
 
-        /// <summary>An MTBL body: the team, no time limit, no sounds, then the orders.</summary>
-        static byte[] Orders(int team, params byte[][] orders)
+        /// <summary>An MTBL body: the team, its time limit in seconds, no sounds, then the
+        /// orders.</summary>
+        static byte[] Orders(int team, int timeLimit, params byte[][] orders)
         {
             var d = new byte[30 + orders.Length * 151];
             Put32(d, 0, team);
+            Put32(d, 4, timeLimit);
             for (int i = 0; i < orders.Length; i++)
                 Buffer.BlockCopy(orders[i], 0, d, 30 + i * 151, 151);
             return d;
