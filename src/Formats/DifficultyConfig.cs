@@ -3,12 +3,12 @@ using System.IO;
 namespace MW2.Formats
 {
     /// <summary>
-    /// The optional mw2dif.cfg switches file: 23 bytes. It is read from the user folder when that
+    /// The optional MW2DIF.CFG switches file: 23 bytes. It is read from the user folder when that
     /// folder holds one, else from the game folder.
     /// </summary>
     public sealed class DifficultyConfig
     {
-        /// <summary>A folder checked for mw2dif.cfg before the game folder.</summary>
+        /// <summary>A folder checked for MW2DIF.CFG before the game folder.</summary>
         public static string UserFolder;
 
         /// <summary>The file's size in bytes.</summary>
@@ -34,11 +34,11 @@ namespace MW2.Formats
             // A missing or unreadable folder name leaves primary null, so only the user folder can
             // supply the file.
             var cfg = new DifficultyConfig();
-            string primary = string.IsNullOrEmpty(gameFolder) ? null : Path.Combine(gameFolder, "mw2dif.cfg");
+            string primary = string.IsNullOrEmpty(gameFolder) ? null : Path.Combine(gameFolder, "MW2DIF.CFG");
             string file = primary;
             // A file in the user folder wins even when the game folder also holds one.
-            if (!string.IsNullOrEmpty(UserFolder) && File.Exists(Path.Combine(UserFolder, "mw2dif.cfg")))
-                file = Path.Combine(UserFolder, "mw2dif.cfg");
+            if (!string.IsNullOrEmpty(UserFolder) && File.Exists(Path.Combine(UserFolder, "MW2DIF.CFG")))
+                file = Path.Combine(UserFolder, "MW2DIF.CFG");
             if (file != null && File.Exists(file))
             {
                 byte[] d = File.ReadAllBytes(file);

@@ -4,7 +4,7 @@ using System.IO;
 namespace MW2.Formats
 {
     /// <summary>
-    /// mw2snd.cfg: 21 little-endian DWORDs, starting with four sound levels
+    /// MW2SND.CFG: 21 little-endian DWORDs, starting with four sound levels
     /// and a flags word.
     /// </summary>
     public sealed class SoundConfig
@@ -56,11 +56,11 @@ namespace MW2.Formats
             return d;
         }
 
-        /// <summary>Writes mw2snd.cfg.  Returns false only on an I/O failure.</summary>
+        /// <summary>Writes MW2SND.CFG.  Returns false only on an I/O failure.</summary>
         public bool Save(string folder)
         {
             if (string.IsNullOrEmpty(folder)) return false;
-            try { Directory.CreateDirectory(folder); File.WriteAllBytes(Path.Combine(folder, "mw2snd.cfg"), ToBytes()); return true; }
+            try { Directory.CreateDirectory(folder); File.WriteAllBytes(Path.Combine(folder, "MW2SND.CFG"), ToBytes()); return true; }
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
         }
@@ -71,9 +71,9 @@ namespace MW2.Formats
         /// </summary>
         public static SoundConfig Load(string gameFolder)
         {
-            string path = string.IsNullOrEmpty(gameFolder) ? null : Path.Combine(gameFolder, "mw2snd.cfg");
-            if (!string.IsNullOrEmpty(UserFolder) && File.Exists(Path.Combine(UserFolder, "mw2snd.cfg")))
-                path = Path.Combine(UserFolder, "mw2snd.cfg");
+            string path = string.IsNullOrEmpty(gameFolder) ? null : Path.Combine(gameFolder, "MW2SND.CFG");
+            if (!string.IsNullOrEmpty(UserFolder) && File.Exists(Path.Combine(UserFolder, "MW2SND.CFG")))
+                path = Path.Combine(UserFolder, "MW2SND.CFG");
             if (path == null || !File.Exists(path)) return Defaults();
             var bytes = File.ReadAllBytes(path);
             return bytes.Length >= 84 ? Parse(bytes) : Defaults();

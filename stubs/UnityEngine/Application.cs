@@ -77,10 +77,10 @@ namespace UnityEngine
             get { return RuntimePlatform.LinuxPlayer; }
         }
 
-        /// <summary>The company name of the build settings, left at Unity's default.</summary>
+        /// <summary>The company name of the build settings: the folder under unity3d that persistentDataPath names.</summary>
         public static string companyName
         {
-            get { return "DefaultCompany"; }
+            get { return "MW2"; }
         }
 
         /// <summary>The "MW2_Data" folder beside the player's executable.</summary>

@@ -52,13 +52,13 @@ namespace MW2.Tests
                 var bytes = new byte[30];
                 for (int i = 0; i < bytes.Length; i++) bytes[i] = 0xFF;
                 bytes[2] = 0;
-                File.WriteAllBytes(Path.Combine(game, "mw2dif.cfg"), bytes);
+                File.WriteAllBytes(Path.Combine(game, "MW2DIF.CFG"), bytes);
                 DifficultyConfig full = DifficultyConfig.Load(game);
                 Assert.Equal(-1, full.Difficulty);
                 Assert.True(full.AreaDamageToUnits);
                 for (int i = 11; i < DifficultyConfig.Size; i++) Assert.Equal(0, full.Bytes[i]);
 
-                File.WriteAllBytes(Path.Combine(user, "mw2dif.cfg"), new byte[] { 1 });
+                File.WriteAllBytes(Path.Combine(user, "MW2DIF.CFG"), new byte[] { 1 });
                 DifficultyConfig fromUser = DifficultyConfig.Load(game);
                 Assert.True(fromUser.UnlimitedAmmo);
                 Assert.False(fromUser.Invulnerable);
@@ -83,13 +83,13 @@ namespace MW2.Tests
                 Assert.Equal(11, missing.Flags);
                 Assert.Equal(8, missing.Word[13]);
 
-                File.WriteAllBytes(Path.Combine(game, "mw2snd.cfg"), new byte[80]);
+                File.WriteAllBytes(Path.Combine(game, "MW2SND.CFG"), new byte[80]);
                 Assert.Equal(0x10000, SoundConfig.Load(game).Betty);
 
                 var saved = SoundConfig.Defaults();
                 saved.Voice = 123;
                 Assert.True(saved.Save(game));
-                Assert.Equal(84, new FileInfo(Path.Combine(game, "mw2snd.cfg")).Length);
+                Assert.Equal(84, new FileInfo(Path.Combine(game, "MW2SND.CFG")).Length);
                 Assert.Equal(123, SoundConfig.Load(game).Voice);
             }
             finally
