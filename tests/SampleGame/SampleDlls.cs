@@ -68,7 +68,7 @@ namespace SampleGame
             var difficulty = new byte[23];
             difficulty[2] = difficulty[3] = difficulty[4] = difficulty[9] = 1;
             pe.PutBytes(DifficultyVa, difficulty);
-            pe.Put32(HighScoreVa, 0);
+            pe.PutBytes(HighScoreVa, SampleCareerMission.HighScoreTable());
             pe.Put32(LabEquipmentVa, -1);
             pe.AddResource(MenuType, MenuResource, MenuTemplate());
             return pe.ToBytes();

@@ -85,6 +85,10 @@ namespace SampleGame
                 files.Add(("SMK/" + b.Name + ".shp", ShapeWriter.WriteFrames(2, ButtonWidth, ButtonHeight, ButtonColour)));
             SampleMission.AddTo(files);
             SampleNet.Add(files);
+            SampleCareer.AddTo(files);
+            SampleCareerMission.AddTo(files);
+            SampleOptions.AddTo(files);
+            SampleInstantAction.AddTo(files);
             return files;
         }
 

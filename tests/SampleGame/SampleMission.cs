@@ -38,7 +38,7 @@ namespace SampleGame
         const int DamageShapeId = 900;
 
         // POLY ids.
-        const int PolyHut = 2001, PolyTower = 2002, PolyWall = 2003, PolyDepot = 2004, PolyRubble = 2005;
+        internal const int PolyHut = 2001, PolyTower = 2002, PolyWall = 2003, PolyDepot = 2004, PolyRubble = 2005;
         const int PolyLegs = 2101, PolyTorso = 2102, PolyArm = 2103, PolyShot = 2104, PolyBlast = 2105;
 
         static int _nextId = 5000;
@@ -58,7 +58,10 @@ namespace SampleGame
             else files.Add(("MW2.PRJ", prj.ToBytes()));
             foreach (var (path, bytes) in files)
                 if (string.Equals(path, "mercsw.dll", StringComparison.OrdinalIgnoreCase)) PatchMercsw(bytes);
-            files.Add((SkyGroundWriter.FileName, Encoding.ASCII.GetBytes(SkyGroundWriter.Line(Prefix) + "\r\n")));
+            var sky = new StringBuilder(SkyGroundWriter.Line(Prefix) + "\r\n");
+            foreach (string prefix in SampleTestModes.Missions) sky.Append(SkyGroundWriter.Line(prefix) + "\r\n");
+            foreach (string line in SamplePlay.SkyLines()) sky.Append(line + "\r\n");
+            files.Add((SkyGroundWriter.FileName, Encoding.ASCII.GetBytes(sky.ToString())));
             files.Add(("inputw.map", Encoding.ASCII.GetBytes(string.Join("\r\n", InputMap()) + "\r\n")));
         }
 
@@ -88,9 +91,9 @@ namespace SampleGame
             prj.Add("BWD", Prefix + "SCN1", NextId(), SceneBwd());
             prj.Add("BWD", World, NextId(), new BwdWriter().Add("INCL", Incl(Geometry)).ToBytes());
             prj.Add("BWD", Geometry, NextId(), GeometryBwd());
-            prj.Add("BWD", NavStart, NextId(), NavBwd(0, 0, 0, 0, "Start"));
-            prj.Add("BWD", NavEnemy, NextId(), NavBwd(0, 0, 12000, 180, "Enemy"));
-            prj.Add("BWD", NavTarget, NextId(), NavBwd(3000, 0, 6000, 0, "Depot"));
+            prj.Add("BWD", NavStart, NextId(), NavBwd(0, 0, 0, 0, "Start", 0));
+            prj.Add("BWD", NavEnemy, NextId(), NavBwd(0, 0, 12000, 180, "Enemy", 1));
+            prj.Add("BWD", NavTarget, NextId(), NavBwd(3000, 0, 6000, 0, "Depot", 0));
 
             // The mechs.
             prj.Add("BWD", PlayerMech, NextId(), MechBwd("SMPLGEO"));
@@ -111,13 +114,20 @@ namespace SampleGame
             // Cockpit and HUD.
             AddHud(prj);
 
+            // The missions and mechs that the test modes name.
+            SampleTestModes.Add(prj);
+            // The missions played by keys: piloting and a duel.
+            SamplePlay.Add(prj);
+
         }
 
         static int NextId() => _nextId++;
 
         // ---- scene -------------------------------------------------------------------------
 
-        static byte[] SceneBwd()
+        /// <summary>The root scene file: the player's and the enemy's orders (the sample's own
+        /// when null), and any more files it includes after the world file.</summary>
+        internal static byte[] SceneBwd(byte[] playerOrders = null, byte[] enemyOrders = null, params string[] includes)
         {
             var w = new BwdWriter();
             // PALG: one palette id for every period.
@@ -148,12 +158,13 @@ namespace SampleGame
             w.Add("INCL", Incl(NavEnemy));
             w.Add("INCL", Incl(NavTarget));
             w.Add("INCL", Incl(World));
+            foreach (string name in includes) w.Add("INCL", Incl(name));
             // Orders: the player reaches its start, then must destroy the depot in the time
             // limit; the enemy starts at its nav and hunts the player.
-            w.Add("MTBL", Orders(0, TimeLimitSeconds,
+            w.Add("MTBL", playerOrders ?? Orders(0, TimeLimitSeconds,
                 Order(0x100, false, false, NavStart, "Start"),
                 Order(0x1, true, true, Geometry, "Destroy the depot")));
-            w.Add("MTBL", Orders(1, 0,
+            w.Add("MTBL", enemyOrders ?? Orders(1, 0,
                 Order(0x100, false, false, NavEnemy, "Enemy start"),
                 Order(0x8, false, false, "userstar", "Destroy the intruder")));
             // The player's lance (the player and two lancemates) and the enemy lance.
@@ -175,31 +186,34 @@ namespace SampleGame
             w.Add("OBJ", Obj(3, -1, 1, 3000, 0, 6000, 0, 0, PolyDepot));
             w.Add("OBJ", Obj(4, -1, 3, 3000, 0, 6000, 0, 0, PolyRubble));
             // GT: the depot (node 3), its rubble (node 4), strength 20, objective mask 0x1 (read as
-            // 0x3: the order succeeds once it is destroyed).
+            // 0x3: the order succeeds once it is destroyed), flags 0x400 (targetable).
             var gt = new byte[46 + 22];
             Put16(gt, 0, 3);
             Put16(gt, 2, 4);
             Put16(gt, 16, 20);
             Put16(gt, 18, 0x1);
-            Put16(gt, 20, 0);
+            Put16(gt, 20, 0x400);
             Encoding.ASCII.GetBytes("Depot", 0, 5, gt, 24);
             w.Add("GT", gt);
             return w.ToBytes();
         }
 
-        static byte[] NavBwd(int xCm, int yCm, int zCm, int headingDegrees, string name)
+        /// <summary>A NAV file: one NAVP of type 1 (a public NAV, shown on the map) for the team, 100 m across.</summary>
+        internal static byte[] NavBwd(int xCm, int yCm, int zCm, int headingDegrees, string name, int team)
         {
             var body = new byte[28 + name.Length + 1];
             Put32(body, 0, xCm);
             Put32(body, 4, yCm);
             Put32(body, 8, zCm);
             Put32(body, 12, headingDegrees * 65536);
-            Put16(body, 24, 3000);
+            Put16(body, 16, 1);
+            Put16(body, 22, team);
+            Put16(body, 24, 100);       // arrival radius, metres
             Encoding.ASCII.GetBytes(name, 0, name.Length, body, 28);
             return new BwdWriter().Add("NAVP", body).ToBytes();
         }
 
-        static byte[] Orders(int team, int timeLimit, params byte[][] orders)
+        internal static byte[] Orders(int team, int timeLimit, params byte[][] orders)
         {
             // 30 bytes of header after the chunk's own 8: team, time limit, then the success and
             // failure sound names.
@@ -211,7 +225,7 @@ namespace SampleGame
             return d;
         }
 
-        static byte[] Order(uint mask, bool vital, bool mandatory, string target, string text)
+        internal static byte[] Order(uint mask, bool vital, bool mandatory, string target, string text)
         {
             var o = new byte[151];
             Put32(o, 0, (int)mask);
@@ -228,13 +242,13 @@ namespace SampleGame
             return o;
         }
 
-        static byte[] Spawn(int team, bool player, bool leader, string model, string loadout, string name, int objectiveMask)
+        internal static byte[] Spawn(int team, bool player, bool leader, string model, string loadout, string name, int objectiveMask)
         {
             var d = new byte[68 + 16];
             d[4] = (byte)team;
             d[5] = leader ? (byte)1 : (byte)0;
             d[6] = player ? (byte)0 : (byte)1;
-            d[8] = 50;                  // fire chance
+            d[8] = 1;                   // fire chance: a 1 in 2 roll at each fire check
             Put16(d, 10, 400);          // near, far and detect ranges
             Put16(d, 12, 800);
             Put16(d, 14, 1500);
@@ -242,6 +256,7 @@ namespace SampleGame
             d[18] = 3;                  // temper: never flees
             Put16(d, 20, 1);            // AI style
             Put16(d, 24, objectiveMask);
+            Put16(d, 26, 0x400);        // targetable, on the radar
             Encoding.ASCII.GetBytes(model, 0, Math.Min(9, model.Length), d, 28);
             Encoding.ASCII.GetBytes(loadout, 0, Math.Min(9, loadout.Length), d, 37);
             Encoding.ASCII.GetBytes(name, 0, Math.Min(22, name.Length), d, 46);
@@ -253,7 +268,7 @@ namespace SampleGame
 
         /// <summary>An OBJ record: node, parent, collision type, position in cm, rotation about
         /// y in degrees, flags and POLY id.</summary>
-        static byte[] Obj(int node, int parent, int collision, int xCm, int yCm, int zCm, int yawDegrees, uint flags, int polyId)
+        internal static byte[] Obj(int node, int parent, int collision, int xCm, int yCm, int zCm, int yawDegrees, uint flags, int polyId)
         {
             var d = new byte[52];
             Put16(d, 0, node);
@@ -268,7 +283,7 @@ namespace SampleGame
             return d;
         }
 
-        static byte[] MechBwd(string geometry)
+        internal static byte[] MechBwd(string geometry)
         {
             var w = new BwdWriter();
             // GP: game piece type 1, a battlemech.
@@ -322,7 +337,7 @@ namespace SampleGame
 
         /// <summary>A MEK record: a laser in the right arm, an autocannon in the left with one
         /// ton of ammunition in the centre torso.</summary>
-        static byte[] MekBytes(int tons, int walkMp, int jumpMp, int heatSinks, string name)
+        internal static byte[] MekBytes(int tons, int walkMp, int jumpMp, int heatSinks, string name)
         {
             const int weapons = 2, ammo = 1;
             var d = new byte[344 + weapons * 8 + ammo * 8 + 50];
@@ -707,16 +722,16 @@ namespace SampleGame
 
         // ---- bytes -------------------------------------------------------------------------
 
-        static byte[] Incl(string name) => Concat(S16(0), Text(name, name.Length + 1));
+        internal static byte[] Incl(string name) => Concat(S16(0), Text(name, name.Length + 1));
 
-        static byte[] Text(string s, int size)
+        internal static byte[] Text(string s, int size)
         {
             var d = new byte[size];
             Encoding.ASCII.GetBytes(s, 0, Math.Min(s.Length, size), d, 0);
             return d;
         }
 
-        static byte[] S16(int v) => new[] { (byte)v, (byte)(v >> 8) };
+        internal static byte[] S16(int v) => new[] { (byte)v, (byte)(v >> 8) };
 
         static byte[] U16s(params int[] values)
         {
@@ -725,7 +740,7 @@ namespace SampleGame
             return d;
         }
 
-        static byte[] Concat(params byte[][] parts)
+        internal static byte[] Concat(params byte[][] parts)
         {
             int n = 0;
             foreach (var p in parts) n += p.Length;
@@ -735,13 +750,13 @@ namespace SampleGame
             return d;
         }
 
-        static void Put16(byte[] d, int o, int v)
+        internal static void Put16(byte[] d, int o, int v)
         {
             d[o] = (byte)v;
             d[o + 1] = (byte)(v >> 8);
         }
 
-        static void Put32(byte[] d, int o, int v)
+        internal static void Put32(byte[] d, int o, int v)
         {
             d[o] = (byte)v;
             d[o + 1] = (byte)(v >> 8);

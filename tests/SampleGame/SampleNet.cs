@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using static SampleGame.SampleMission;
 
 namespace SampleGame
 {
@@ -148,10 +149,10 @@ namespace SampleGame
         static byte[] SceneBwd(int paletteId)
         {
             var w = new BwdWriter();
-            w.Add("PALG", U16(paletteId));
+            w.Add("PALG", S16(paletteId));
             // The sample mission's ground texture: CEL 3300 as texture 330.
-            w.Add("BMPJ", Concat(U16(3300), Text("SMPLGRND", 9)));
-            w.Add("BMID", Concat(U16(330), U16(-1)));
+            w.Add("BMPJ", Concat(S16(3300), Text("SMPLGRND", 9)));
+            w.Add("BMID", Concat(S16(330), S16(-1)));
             // STAR: each player's team is its own side and paint, formation DUEL.
             var star = new byte[MaxPlayers * 24];
             for (int t = 0; t < MaxPlayers; t++)
@@ -171,43 +172,14 @@ namespace SampleGame
             // Each team's first order names its start (team 0 the player's start, team 1 the
             // enemy's); the second, mandatory, waits for ever, so the battle runs until the time
             // limit ends it for both.
-            w.Add("MTBL", Orders(0, TimeLimitSeconds, Order(0x100, false, SampleMission.NavStart, "Start"),
-                Order(0x0, true, "", "Fight until the time runs out")));
-            w.Add("MTBL", Orders(1, TimeLimitSeconds, Order(0x100, false, SampleMission.NavEnemy, "Start"),
-                Order(0x0, true, "", "Fight until the time runs out")));
+            w.Add("MTBL", Orders(0, TimeLimitSeconds, Order(0x100, false, false, SampleMission.NavStart, "Start"),
+                Order(0x0, false, true, "", "Fight until the time runs out")));
+            w.Add("MTBL", Orders(1, TimeLimitSeconds, Order(0x100, false, false, SampleMission.NavEnemy, "Start"),
+                Order(0x0, false, true, "", "Fight until the time runs out")));
             // The roster files the lobby hands over at launch, one per player.
             for (int t = 0; t < MaxPlayers; t++)
                 w.Add("INCL", Incl(string.Format("en{0:00}star", t)));
             return w.ToBytes();
-        }
-
-        /// <summary>An MTBL body: the team, its time limit in seconds, no sounds, then the
-        /// orders.</summary>
-        static byte[] Orders(int team, int timeLimit, params byte[][] orders)
-        {
-            var d = new byte[30 + orders.Length * 151];
-            Put32(d, 0, team);
-            Put32(d, 4, timeLimit);
-            for (int i = 0; i < orders.Length; i++)
-                Buffer.BlockCopy(orders[i], 0, d, 30 + i * 151, 151);
-            return d;
-        }
-
-        /// <summary>A 151-byte order: mask, no conditions, not vital, mandatory or not, its
-        /// target file and its text.</summary>
-        static byte[] Order(uint mask, bool mandatory, string target, string text)
-        {
-            var o = new byte[151];
-            Put32(o, 0, (int)mask);
-            o[6] = 1;
-            Put32(o, 42, -1);
-            o[46] = 1;
-            o[47] = mandatory ? (byte)'M' : (byte)0;
-            Encoding.ASCII.GetBytes(target, 0, Math.Min(9, target.Length), o, 74);
-            Put16(o, 83, -1);
-            Put16(o, 85, -1);
-            Encoding.ASCII.GetBytes(text, 0, Math.Min(63, text.Length), o, 87);
-            return o;
         }
 
         /// <summary>A ustar archive: a 512-byte header per file (name, mode, size in octal,
@@ -249,46 +221,11 @@ namespace SampleGame
 
         // ---- bytes -------------------------------------------------------------------------
 
-        static byte[] Incl(string name) => Concat(U16(0), Text(name, name.Length + 1));
-
-        static byte[] Text(string s, int size)
-        {
-            var d = new byte[size];
-            Encoding.ASCII.GetBytes(s, 0, Math.Min(s.Length, size), d, 0);
-            return d;
-        }
-
         static string Ascii(byte[] d, int at, int max)
         {
             int n = 0;
             while (n < max && d[at + n] != 0) n++;
             return Encoding.ASCII.GetString(d, at, n);
-        }
-
-        static byte[] U16(int v) => new[] { (byte)v, (byte)(v >> 8) };
-
-        static byte[] Concat(params byte[][] parts)
-        {
-            int n = 0;
-            foreach (var part in parts) n += part.Length;
-            var d = new byte[n];
-            int o = 0;
-            foreach (var part in parts) { Buffer.BlockCopy(part, 0, d, o, part.Length); o += part.Length; }
-            return d;
-        }
-
-        static void Put16(byte[] d, int o, int v)
-        {
-            d[o] = (byte)v;
-            d[o + 1] = (byte)(v >> 8);
-        }
-
-        static void Put32(byte[] d, int o, int v)
-        {
-            d[o] = (byte)v;
-            d[o + 1] = (byte)(v >> 8);
-            d[o + 2] = (byte)(v >> 16);
-            d[o + 3] = (byte)(v >> 24);
         }
     }
 }

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace SampleGame
+{
+    /// <summary>
+    /// What the career's mission round reads, added to the sample folder after the career's own
+    /// data: the contracts made combat steps (CPGN type 2, one mission that ends the contract), the
+    /// sample mission's briefing (SMPLBRF1) and its debriefings on success and failure (SMPLDBFS,
+    /// SMPLDBFF) as ORDR pages, the hall of fame's ten default rows (written into
+    /// MW2SHELL.DLL by SampleDlls), and the shapes of the main menu's drop ship door and of the
+    /// salvage screen.
+    /// </summary>
+    public static class SampleCareerMission
+    {
+        /// <summary>The step type of the contracts: a combat step that ends with its mission.</summary>
+        public const int ContractType = 2;
+        /// <summary>The briefing's and debriefings' texts (\p is the pilot, \m the unit, \q the objectives).</summary>
+        public const string Briefing = "Sample briefing for \\p of \\m: destroy the depot.";
+        public const string DebriefWon = "Sample debriefing: \\m won.\\n\\q";
+        public const string DebriefLost = "Sample debriefing: \\m lost.\\n\\q";
+
+        /// <summary>The drop ship door and the salvage screen's buttons, tabs and sections
+        /// (sections show frames 0 to 5).</summary>
+        public static readonly string[] Shapes =
+        {
+            "sdoorb", "bcexit", "rchass", "take", "leave", "arrow", "bcmiss", "bcenrg", "bcproj", "bcequp",
+            "bcammo", "chss", "head", "rtor", "ctor", "ltor", "rarm", "larm", "rleg", "lleg",
+        };
+
+        /// <summary>The hall of fame's default rows: pilot, unit and funds at cash out, best first.</summary>
+        public static readonly (string Pilot, string Unit, int Score)[] HighScores =
+        {
+            ("HIGH ONE", "FIRST LANCE", 9000000), ("HIGH TWO", "SECOND LANCE", 8000000), ("HIGH THREE", "THIRD LANCE", 7000000),
+            ("HIGH FOUR", "FOURTH LANCE", 6000000), ("HIGH FIVE", "FIFTH LANCE", 5000000), ("HIGH SIX", "SIXTH LANCE", 4000000),
+            ("HIGH SEVEN", "SEVENTH LANCE", 3000000), ("HIGH EIGHT", "EIGHTH LANCE", 2000000), ("HIGH NINE", "NINTH LANCE", 1000000),
+            ("HIGH TEN", "TENTH LANCE", 500000),
+        };
+
+        /// <summary>The shell DLL's high score table: the count, then a 69-byte row each (pilot
+        /// and unit in 32 bytes, the score, the new-record byte).</summary>
+        public static byte[] HighScoreTable()
+        {
+            var d = new byte[4 + HighScores.Length * 69];
+            BitConverter.GetBytes(HighScores.Length).CopyTo(d, 0);
+            for (int i = 0; i < HighScores.Length; i++)
+            {
+                int o = 4 + i * 69;
+                Encoding.ASCII.GetBytes(HighScores[i].Pilot).CopyTo(d, o);
+                Encoding.ASCII.GetBytes(HighScores[i].Unit).CopyTo(d, o + 32);
+                BitConverter.GetBytes(HighScores[i].Score).CopyTo(d, o + 64);
+            }
+            return d;
+        }
+
+        /// <summary>The hook for SampleFolder's file list; runs after SampleCareer.AddTo.</summary>
+        public static void AddTo(List<(string Path, byte[] Bytes)> files)
+        {
+            int at = files.FindIndex(f => f.Path == "MW2.PRJ");
+            files[at] = ("MW2.PRJ", Rebuild(files[at].Bytes));
+            foreach (string name in Shapes)
+                if (!files.Exists(f => f.Path == "SMK/" + name + ".shp"))
+                    files.Add(("SMK/" + name + ".shp", ShapeWriter.WriteFrames(6, 40, 30, SampleFolder.ButtonColour)));
+        }
+
+        /// <summary>The archive with the contracts' type set and the briefing resources added on the next free ids.</summary>
+        static byte[] Rebuild(byte[] archive)
+        {
+            var prj = new PrjWriter();
+            int nextId = 1, count = BitConverter.ToInt32(archive, 4);
+            for (int i = 0; i < count; i++)
+            {
+                int r = 8 + i * 32;
+                int id = BitConverter.ToInt32(archive, r + 20), offset = BitConverter.ToInt32(archive, r + 24), length = BitConverter.ToInt32(archive, r + 28);
+                var data = new byte[length];
+                Buffer.BlockCopy(archive, offset, data, 0, length);
+                string name = Ascii(archive, r + 4, 16);
+                if (name == SampleCareer.Contract1 || name == SampleCareer.Contract2) SetStepType(data, ContractType);
+                prj.Add(Ascii(archive, r, 4), name, id, data);
+                nextId = Math.Max(nextId, id + 1);
+            }
+            prj.Add("BWD", SampleMission.Prefix + "BRF1", nextId++, Orders(Briefing));
+            prj.Add("BWD", SampleMission.Prefix + "DBFS", nextId++, Orders(DebriefWon));
+            prj.Add("BWD", SampleMission.Prefix + "DBFF", nextId++, Orders(DebriefLost));
+            return prj.ToBytes();
+        }
+
+        /// <summary>Writes the type into the step's CPGN chunk (its first int).</summary>
+        static void SetStepType(byte[] bwd, int type)
+        {
+            for (int p = 12; p + 8 <= bwd.Length; p += BitConverter.ToInt32(bwd, p + 4))
+                if (Ascii(bwd, p, 4) == "CPGN")
+                {
+                    BitConverter.GetBytes(type).CopyTo(bwd, p + 8);
+                    return;
+                }
+        }
+
+        static byte[] Orders(string text) => new BwdWriter().Add("ORDR", Encoding.ASCII.GetBytes(text + "\0")).ToBytes();
+
+        static string Ascii(byte[] d, int o, int max)
+        {
+            int e = o;
+            while (e < o + max && d[e] != 0) e++;
+            return Encoding.ASCII.GetString(d, o, e - o);
+        }
+    }
+}

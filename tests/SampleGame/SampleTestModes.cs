@@ -1,0 +1,108 @@
+using System.Collections.Generic;
+using System.Text;
+
+namespace SampleGame
+{
+    /// <summary>
+    /// The missions and mechs that the game's test modes name, added to the sample archive:
+    /// BET3 and TRA2 fly the sample mission's scene under their own names; TRA1 flies the same
+    /// ground with a table of orders that holds one archived source for each order kind the
+    /// mission behaviour checks look up (a goto bound to a NAV and one bound to none, a leave, a
+    /// destroy, protect and recon order bound to units and to structures); COMMANDO and
+    /// CMD00STD are the sample player's mech and loadout under the names the self-test builds.
+    /// </summary>
+    public static class SampleTestModes
+    {
+        /// <summary>The test modes' mission prefixes; each has a line in SKYGND.PAR.</summary>
+        public static readonly string[] Missions = { "BET3", "TRA1", "TRA2" };
+        /// <summary>The mech and loadout that the self-test and the plan's defaults name.</summary>
+        public const string Mech = "COMMANDO", Mek = "CMD00STD";
+        /// <summary>TRA1's own files: its world (a second geometry file), the geometry with one
+        /// structure bound to protect and recon orders, a unit file bound to destroy and recon
+        /// orders, and a NAV that no order of the sample names.</summary>
+        public const string TrainingWorld = "TRA1WLD1", TrainingGeometry = "TRA1GEO", TrainingFoe = "TRA1FOE";
+        /// <summary>TRA2's own world and its geometry: a parked aircraft, the enemy's structure
+        /// "Fighter" (affiliation 1, the enemy's paint; flags 1024) that no order names.</summary>
+        public const string AircraftWorld = "TRA2WLD1", AircraftGeometry = "TRA2GEO";
+        /// <summary>The target of TRA1's enemy goto order, which no NAV file answers.</summary>
+        public const string NoNav = "TRA1NONE";
+
+        const int FirstId = 7000;
+
+        /// <summary>Adds the missions and the mech to the archive.</summary>
+        public static void Add(PrjWriter prj)
+        {
+            int id = FirstId;
+            prj.Add("BWD", "BET3SCN1", id++, SampleMission.SceneBwd());
+            prj.Add("BWD", "TRA2SCN1", id++, SampleMission.SceneBwd(null, null, AircraftWorld));
+            prj.Add("BWD", AircraftWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(AircraftGeometry)).ToBytes());
+            prj.Add("BWD", AircraftGeometry, id++, AircraftGeometryBwd());
+            prj.Add("BWD", "TRA1SCN1", id++, SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), TrainingWorld, TrainingFoe));
+            prj.Add("BWD", TrainingWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(TrainingGeometry)).ToBytes());
+            prj.Add("BWD", TrainingGeometry, id++, TrainingGeometryBwd());
+            prj.Add("BWD", TrainingFoe, id++, new BwdWriter()
+                .Add("GPS", SampleMission.Spawn(1, false, false, SampleMission.EnemyMech, SampleMission.EnemyMek, "Training foe", 0x2 | 0x8))
+                .ToBytes());
+            prj.Add("BWD", Mech, id++, SampleMission.MechBwd("SMPLGEO"));
+            prj.Add("MEK", Mek, id++, SampleMission.MekBytes(35, 5, 0, 10, "Sample commando"));
+        }
+
+        /// <summary>TRA1's player orders: goto the start, leave past the depot's NAV, destroy the
+        /// training foe and the depot, protect and recon the training structure, recon the foe.</summary>
+        static byte[] TrainingOrders()
+        {
+            return SampleMission.Orders(0, SampleMission.TimeLimitSeconds,
+                SampleMission.Order(0x100, false, true, SampleMission.NavStart, "Alpha"),
+                SampleMission.Order(0x2000, false, false, SampleMission.NavTarget, "Stay in the area"),
+                SampleMission.Order(0x2, false, false, TrainingFoe, "Destroy the training foe"),
+                SampleMission.Order(0x2, false, false, SampleMission.Geometry, "Destroy the depot"),
+                SampleMission.Order(0x4, false, false, TrainingGeometry, "Protect the shed"),
+                SampleMission.Order(0x8, false, false, TrainingFoe, "Identify the training foe"),
+                SampleMission.Order(0x8, false, false, TrainingGeometry, "Identify the shed"));
+        }
+
+        /// <summary>TRA1's enemy orders: goto its start, goto a NAV that no file holds, hunt.</summary>
+        static byte[] EnemyOrders()
+        {
+            return SampleMission.Orders(1, 0,
+                SampleMission.Order(0x100, false, false, SampleMission.NavEnemy, "Enemy start"),
+                SampleMission.Order(0x100, false, false, NoNav, "Nowhere"),
+                SampleMission.Order(0x8, false, false, "userstar", "Destroy the intruder"));
+        }
+
+        /// <summary>TRA2's parked aircraft (node 0) and its wreck (node 1), strength 10, objective
+        /// mask 0x2 (a destroy binding), after AFFL 1.</summary>
+        static byte[] AircraftGeometryBwd()
+        {
+            var w = new BwdWriter();
+            w.Add("OBJ", SampleMission.Obj(0, -1, 1, 4000, 0, 2000, 0, 0, SampleMission.PolyHut));
+            w.Add("OBJ", SampleMission.Obj(1, -1, 3, 4000, 0, 2000, 0, 0, SampleMission.PolyRubble));
+            w.Add("AFFL", new byte[] { 1, 0, 0, 0 });
+            var gt = new byte[46 + 22];
+            SampleMission.Put16(gt, 0, 0);
+            SampleMission.Put16(gt, 2, 1);
+            SampleMission.Put16(gt, 16, 10);
+            SampleMission.Put16(gt, 18, 0x2);
+            SampleMission.Put16(gt, 20, 1024);
+            Encoding.ASCII.GetBytes("Fighter", 0, 7, gt, 24);
+            w.Add("GT", gt);
+            return w.ToBytes();
+        }
+
+        /// <summary>A shed (node 0) and its rubble (node 1), strength 10, objective mask 0x4 | 0x8.</summary>
+        static byte[] TrainingGeometryBwd()
+        {
+            var w = new BwdWriter();
+            w.Add("OBJ", SampleMission.Obj(0, -1, 1, -3000, 0, 8000, 0, 0, SampleMission.PolyHut));
+            w.Add("OBJ", SampleMission.Obj(1, -1, 3, -3000, 0, 8000, 0, 0, SampleMission.PolyRubble));
+            var gt = new byte[46 + 22];
+            SampleMission.Put16(gt, 0, 0);
+            SampleMission.Put16(gt, 2, 1);
+            SampleMission.Put16(gt, 16, 10);
+            SampleMission.Put16(gt, 18, 0x4 | 0x8);
+            Encoding.ASCII.GetBytes("Shed", 0, 4, gt, 24);
+            w.Add("GT", gt);
+            return w.ToBytes();
+        }
+    }
+}
