@@ -1,14 +1,15 @@
 namespace MW2.Shell
 {
 /// <summary>Weapon group numbers in the mech record: bits 8-10 of the
-/// dword at 0x2fc + slot * 8.</summary>
+/// dword at 0x2f4 + slot * 8, the second dword of the
+/// slot's weapon entry (0x2f0 + slot * 8).</summary>
 public static class WeaponGroups
 {
-public static int Group(MechRecord m, int slot) { return (m.I32(0x2fc + slot * 8) & 0x700) >> 8; }
+public static int Group(MechRecord m, int slot) { return (m.I32(0x2f4 + slot * 8) & 0x700) >> 8; }
 /// <summary>
 /// The group is written at bit 8 and the other bits of the dword are kept.
 /// </summary>
-private static void Set(MechRecord m, int slot, int group) { m.SetI32(0x2fc + slot * 8, m.I32(0x2fc + slot * 8) & ~0xF00 | group << 8); }
+private static void Set(MechRecord m, int slot, int group) { m.SetI32(0x2f4 + slot * 8, m.I32(0x2f4 + slot * 8) & ~0xF00 | group << 8); }
 
 /// <summary>Resets a slot whose group is above 4 to group 0.</summary>
 public static void Clamp(MechRecord m, int slot) { if (Group(m, slot) > 4) Set(m, slot, 0); }

@@ -125,7 +125,6 @@ namespace UnityEngine
             if (!s_quitRequested)
             {
                 s_quitRequested = true;
-                System.Console.WriteLine("TEMPDEBUG quit " + System.Environment.StackTrace);
                 s_exitCode = exitCode;
             }
         }

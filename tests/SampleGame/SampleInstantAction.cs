@@ -15,9 +15,9 @@ namespace SampleGame
     /// <item>RMG/: the generator's maps, one scene for each template the generator can pick
     /// (mis0scn1 .. mis9scn2: the palette group, the teams, the player's start, the world, the
     /// user star and the orders), and the objective areas it copies (a target depot).</item>
-    /// <item>The filler rooms, the planet file and the player's start nav beside MW2.PRJ, which a
-    /// generated mission includes by name; mw2rmg.cfg; a SKYGND.PAR line for RAN0; the shapes
-    /// of the instant action and mission settings screens.</item>
+    /// <item>The filler rooms, the planet file, the player's start nav and the (empty) objective
+    /// steps beside MW2.PRJ, which a generated mission includes by name; mw2rmg.cfg; a SKYGND.PAR
+    /// line for RAN0; the shapes of the instant action and mission settings screens.</item>
     /// </list>
     /// </summary>
     public static class SampleInstantAction
@@ -44,17 +44,19 @@ namespace SampleGame
         };
         /// <summary>The planet file prefix every world uses; the planet file is "pl" + prefix.</summary>
         public const string PlanetPrefix = "smpl";
-        /// <summary>The objective areas (the template's buildings) and the filler rooms.</summary>
+        /// <summary>The objective areas (the template's buildings) and the filler rooms (slots
+        /// Buildings to Rooms; a mission includes each file once, so every slot has its own).</summary>
         public static readonly string[] ObjectiveAreas = { "rmgdepot", "rmgtank", "rmgbunkr" };
-        public static readonly string[] FillerAreas = { "rmghut", "rmgwall", "rmgtower" };
-        /// <summary>Rooms in the template (objectives come from the first Buildings areas).</summary>
-        public const int TemplateRooms = 6, TemplateBuildings = 3;
+        public static readonly string[] FillerAreas = { "rmgroom3", "rmgroom4", "rmgroom5", "rmgroom6", "rmgroom7", "rmgroom8", "rmgroom9" };
+        /// <summary>Rooms in the template: objectives come from the first Buildings areas, fillers
+        /// from the rest, Rooms - Buildings + 1 areas in all (seven: a second row of rooms).</summary>
+        public const int TemplateRooms = 9, TemplateBuildings = 3;
         /// <summary>A room's width and depth in cm.</summary>
-        public const float RoomSize = 10000f;
+        public const float RoomSize = 20000f;
         /// <summary>The player's start nav file, beside MW2.PRJ.</summary>
         public const string StartNav = "rmgstart";
         /// <summary>The player team's time limit in a generated mission, in seconds.</summary>
-        public const int TimeLimitSeconds = 30;
+        public const int TimeLimitSeconds = 20;
         /// <summary>The generator's file name patterns (printf style).</summary>
         public const string WorldFile = "ran%dwld1.bwd", SceneFile = "ran%dscn1.bwd", AreaSource = "RMG\\%s.bwd",
             SceneSource = "RMG\\%s.bwd", AreaFile = "%.4sobj%d.bwd", NavFile = "rannav%d.bwd", EnemyStarFile = "en%02dstar.bwd";
@@ -140,7 +142,11 @@ namespace SampleGame
             foreach (string area in ObjectiveAreas) files.Add(("RMG/" + area + ".bwd", ObjectiveArea()));
             for (int i = 0; i < FillerAreas.Length; i++) files.Add((FillerAreas[i] + ".bwd", FillerArea(i)));
             files.Add(("pl" + PlanetPrefix + ".bwd", PlanetFile()));
-            files.Add((StartNav + ".bwd", SampleMission.NavBwd(-30000, 0, -90000, 180, "Start", 0)));
+            files.Add((StartNav + ".bwd", SampleMission.NavBwd(0, 0, -40000, 180, "Start", 0)));
+            // The objective steps the world includes in each objective room: empty here.
+            for (int g = 0; g < 10; g++)
+                for (int j = 1; j <= 2; j++)
+                    files.Add(($"mis{g}stp{j}.bwd", new BwdWriter().ToBytes()));
             files.Add(("mw2rmg.cfg", RmgConfig()));
             int sky = files.FindIndex(f => f.Path == SkyGroundWriter.FileName);
             files[sky] = (SkyGroundWriter.FileName, Concat(files[sky].Bytes, Encoding.ASCII.GetBytes(SkyGroundWriter.Line("RAN0") + "\r\n")));
@@ -218,11 +224,11 @@ namespace SampleGame
             return w.ToBytes();
         }
 
-        /// <summary>A filler room: a hut, a wall or a tower.</summary>
+        /// <summary>A filler room: a hut, a wall or a tower in turn.</summary>
         static byte[] FillerArea(int i)
         {
             int[] polys = { SampleMission.PolyHut, SampleMission.PolyWall, SampleMission.PolyTower };
-            return new BwdWriter().Add("OBJ", SampleMission.Obj(0, -1, 1, 0, 0, 0, 0, 0, polys[i])).ToBytes();
+            return new BwdWriter().Add("OBJ", SampleMission.Obj(0, -1, 1, 0, 0, 0, 0, 0, polys[i % 3])).ToBytes();
         }
 
         /// <summary>The planet file: normal gravity, a day of 24 hours, 20 degrees, a breathable
@@ -280,14 +286,15 @@ namespace SampleGame
                 InPlace(Texts[i].Va, Texts[i].Text);
             }
 
-            // The template: rooms and buildings, then 57 area slots (11-byte name, width, flag,
-            // depth); the first Buildings slots are the objective areas, every later one a filler.
+            // The template: rooms and buildings, then the area slots (11-byte name, width, flag,
+            // depth): the objective areas, then the fillers up to slot Rooms (which a draw of
+            // 32767 reaches); the later slots of the 57 stay empty.
             P16(TemplateVa + 15, TemplateRooms);
             P16(TemplateVa + 17, TemplateBuildings);
-            for (uint i = 0; i < 57; i++)
+            for (uint i = 0; i <= TemplateRooms; i++)
             {
                 uint a = TemplateVa + 19 + i * 23;
-                string name = i < TemplateBuildings ? ObjectiveAreas[i % ObjectiveAreas.Length] : FillerAreas[i % FillerAreas.Length];
+                string name = i < TemplateBuildings ? ObjectiveAreas[i] : FillerAreas[i - TemplateBuildings];
                 InPlace(a, name);
                 P32(a + 11, BitConverter.SingleToInt32Bits(RoomSize));
                 P32(a + 15, 0);

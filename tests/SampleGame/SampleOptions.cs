@@ -13,7 +13,7 @@ namespace SampleGame
     /// settings (22), crew bios (33) and credits (48) screens, the volume slider's shape (3, raw),
     /// and the screens' sounds (53 to 57, 121).</item>
     /// <item>SHELLFIX.MW2: the instant action screen's picture (3).</item>
-    /// <item>gamekey.map: two commands, whose names are written into mercsw.dll's command table
+    /// <item>gamekey.map: the commands, whose names are written into mercsw.dll's command table
     /// with the names of the Shift and Ctrl keys.</item>
     /// </list>
     /// The databases are read back and written again with the additions, so other parts of the
@@ -34,6 +34,8 @@ namespace SampleGame
         public static readonly (string Name, int Id, string Key)[] Commands =
         {
             ("weapon_next", 83, "n"), ("legs_to_torso", 40, "l"),
+            ("pause", 112, "p"), ("main_menu", 74, "m"), ("radar_map", 73, "b"), ("radar_zoom", 70, "r"),
+            ("lance_follow", 30, "f"),
         };
 
         /// <summary>The names of the keyboard's Shift and Ctrl bits (118, 119), which chords name.</summary>

@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MW2.Formats;
+using MW2.Shell;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace MW2.Tests
+{
+    /// <summary>
+    /// The career's mission round on the sample game folder, driven by a device script from a new
+    /// career with the second contract accepted: the briefing, the launch, the mission (flown by
+    /// the autopilot), the debrief and back at base; the hall of fame after a retirement; the Game
+    /// menu's Sell Out and Exit to Main; and the rules these rest on.
+    /// </summary>
+    [Collection("Engine")]
+    public class CareerMissionTests : IDisposable
+    {
+        readonly ITestOutputHelper _out;
+        string _folder, _home, _oldHome;
+        Mw2Shell _shell;
+        int _frame;
+        HashSet<int> _clicks = new HashSet<int>();
+        int _launchFrames;
+        bool _ended;
+
+        public CareerMissionTests(ITestOutputHelper output)
+        {
+            _out = output;
+            PlayerLoop.Reset();
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+            TableStore.Default = null;
+            // The screens' statics outlast the run: a retirement ends the career, Exit to Main marks the save.
+            DebriefScreen.CareerEnded = false;
+            SaveLoadScreen.BeforeNewCareer = false;
+            Environment.SetEnvironmentVariable("HOME", _oldHome);
+            if (_folder != null) Directory.Delete(_folder, true);
+        }
+
+        /// <summary>A new career to the news terminal and the main menu (as CareerJobsTests), the
+        /// second contract accepted from the office's computer, back through the office to the
+        /// main menu at frame 1200.</summary>
+        static readonly string[] Accepted =
+        {
+            "5 key Space", "40 mouse 500 70", "60 click 500 70",
+            "200 click 260 320", "300 key Return", "320 text Ace", "340 key Return", "360 text Wolves", "380 key Return",
+            "450 click 560 450",
+            "500 mouse 300 5", "502 button Facilities", "504 button Contracts", "600 click 180 400", "700 click 450 450",
+            "900 click 560 450", "1000 click 150 250",
+        };
+
+        /// <summary>From the main menu: board the drop ship, mission command, the drop ship's
+        /// launch, the briefing's launch (the mission is built at about frame 1511).</summary>
+        static readonly string[] ToLaunch =
+        {
+            "1200 click 470 330", "1300 click 280 250", "1400 click 120 420", "1500 click 420 445",
+        };
+
+        Mw2Shell Start(int frames, params string[] script)
+        {
+            _folder = Path.Combine(Path.GetTempPath(), "mw2-mission-" + Guid.NewGuid().ToString("N"));
+            _home = Path.Combine(_folder, "home");
+            string game = Path.Combine(_folder, "game");
+            SampleGame.SampleFolder.Write(game);
+            Directory.CreateDirectory(_home);
+            _oldHome = Environment.GetEnvironmentVariable("HOME");
+            Environment.SetEnvironmentVariable("HOME", _home);
+            TableStore.Default = null;
+            string path = Path.Combine(_folder, "input.txt");
+            File.WriteAllLines(path, script);
+            _clicks = new HashSet<int>(script.Where(l => l.Split(' ')[1] == "click").Select(l => int.Parse(l.Split(' ')[0])));
+            PlayerLoop.Start(new[] { "--input", path });
+            PlayerPrefs.SetString("MW2.GameFolder", game);
+            _shell = new GameObject("Shell").AddComponent<Mw2Shell>();
+            RunTo(frames);
+            return _shell;
+        }
+
+        string Screen => _shell.Handler?.Method.DeclaringType?.Name;
+
+        void RunTo(int frame)
+        {
+            string last = null;
+            while (_frame < frame)
+            {
+                if (_clicks.Contains(_frame + 1)) System.Threading.Thread.Sleep(210);
+                // The launch window waits two seconds of the wall clock, counted from the frame after
+                // it opens, before the mission is built.
+                if (_launchFrames < 2 && UnityEngine.Object.FindAnyObjectByType<Mw2LaunchScreen>() != null && ++_launchFrames == 2)
+                    System.Threading.Thread.Sleep(2100);
+                if (!PlayerLoop.Step())
+                {
+                    _ended = true;
+                    break;
+                }
+                _frame++;
+                var dir = UnityEngine.Object.FindAnyObjectByType<Mw2MissionDirector>();
+                string now = Screen + (_shell.DialogOpen ? "+dialog" : "") + (dir != null ? " mission " + dir.MissionResult : "");
+                if (now != last) _out.WriteLine(_frame + ": " + now + " msg " + _shell.Career.Msg23C7.ToString("x"));
+                last = now;
+            }
+        }
+
+        /// <summary>The player's pilot handed to the autopilot: Ctrl+Shift+F8 after the mission is built.</summary>
+        static readonly string[] Autopilot =
+        {
+            "1800 down LeftControl", "1801 down LeftShift", "1802 key F8", "1804 up LeftShift", "1805 up LeftControl",
+        };
+
+        /// <summary>A menu command as a player picks it (the pointer to the top edge, the popup, the item).</summary>
+        static string[] Menu(int frame, string popup, string item) =>
+            new[] { frame + " mouse 300 5", (frame + 2) + " button " + popup, (frame + 4) + " button " + item };
+
+        [Fact]
+        public void MissionRound_TheBriefingLaunchesTheMissionAndTheDebriefPaysTheWinThenReturnsToBase()
+        {
+            Mw2Shell s = Start(1600, Accepted.Concat(ToLaunch).Concat(Autopilot).Concat(new[] { "4000 click 520 445" }).ToArray());
+            // The launch built the contract's mission; the shell is off while it runs.
+            var director = UnityEngine.Object.FindAnyObjectByType<Mw2MissionDirector>();
+            Assert.NotNull(director);
+            Assert.NotNull(director.Player);
+            Assert.False(s.enabled);
+            Assert.Equal("SMPLSCN1", s.Career.Mission);
+
+            RunTo(3900);
+            Assert.Equal("DebriefScreen", Screen);
+            Career c = s.Career;
+            // The mission report says won, the combat record is in the career, and the win is booked.
+            Assert.Equal(2, new ShellMissionReport(s.MissionReportFile).TeamByte38);
+            Assert.Equal(s.CombatCareerFile.Take(80), c.Data.Skip(11791).Take(80));
+            Assert.NotNull(s.SalvageFile);
+            Assert.True(c.Outcome239C);
+            Assert.True(c.Finished239D);
+
+            // The hangar: the contract's pay, the depot's target pay and the kills' bounties, less the expenses.
+            int kills = BitConverter.ToUInt16(s.CombatCareerFile, 30) + BitConverter.ToUInt16(s.CombatCareerFile, 74);
+            int expenses = c.UnitExpenses(false);
+            RunTo(4300);
+            Assert.Equal("MainMenuScreen", Screen);
+            Assert.Equal(SampleGame.SampleCareer.StartFunds + SampleGame.SampleCareer.SuccessPay + c.TargetPay
+                + kills * c.BountyPay - expenses, c.Funds);
+            Assert.Null(s.SalvageFile);
+        }
+
+        [Fact]
+        public void HallOfFame_ARetiredCareerStandsInTheLordsTable()
+        {
+            Mw2Shell s = Start(1300, Accepted.Concat(Menu(1200, "Facilities", "Retire")).Concat(new[] { "1210 button Yes" })
+                .Concat(Menu(1400, "Game", "Lords")).Concat(new[] { "1500 rclick 300 300" }).ToArray());
+            Assert.Equal("TitleScreen", Screen);
+            int score = s.Career.Funds + ShellEconomy.UnitAssets(s.Career, s.Data.Tables);
+            RunTo(1450);
+            Assert.NotNull(s.Hook);
+            HighScores table = s.LoadHighScores();
+            int row = SampleGame.SampleCareerMission.HighScores.Count(h => h.Score >= score);
+            // The score went in below the better rows, flagged as new.
+            Assert.Equal(new object[] { "ACE", "WOLVES", score }, new object[] { table.Pilot(row), table.Unit(row), table.Score(row) });
+            Assert.Equal(SampleGame.SampleCareerMission.HighScores[row - 1].Pilot, table.Pilot(row - 1));
+            Assert.Contains(Enumerable.Range(0, HighScores.Count), i => table.Pilot(i) == "ACE" && table.NewRecord(i));
+            RunTo(1550);
+            Assert.Null(s.Hook);
+        }
+
+        [Theory]
+        [InlineData("Sell Out", "Yes")]
+        [InlineData("Exit to Main", "No")]
+        [InlineData("Exit to Main", "Yes")]
+        public void MenuCommands_SellOutQuitsAndExitToMainLeavesForANewCareerOrTheSaveScreen(string item, string answer)
+        {
+            var script = Accepted.Concat(Menu(1200, "Game", item)).Concat(new[] { "1210 button " + answer });
+            if (answer == "No") script = script.Concat(new[] { "1300 click 500 70" });
+            Mw2Shell s = Start(1400, script.ToArray());
+            // None of them records a score.
+            Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "mw2high.cfg")));
+            if (item == "Sell Out")
+            {
+                // The game quits.
+                Assert.True(_ended);
+                Assert.Equal(0, PlayerLoop.ExitCode);
+            }
+            else if (answer == "No")
+            {
+                // The title, and its first button starts a new career from nothing.
+                Assert.Equal("MainMenuScreen", Screen);
+                Assert.False(s.Career.Registered);
+                Assert.Empty(s.Career.UnitPilots);
+            }
+            else
+            {
+                // Yes saves first: the save screen, marked as before a new career.
+                Assert.Equal("SaveLoadScreen", Screen);
+                Assert.True(SaveLoadScreen.BeforeNewCareer);
+            }
+        }
+
+        [Fact]
+        public void SalvageAllowed_OnlyTheListedMissionFamiliesAndTheirStepsOfferSalvage()
+        {
+            // The sample mission's family is not listed, so its debrief offers no salvage.
+            Assert.False(Debriefing.SalvageAllowed(SampleGame.SampleMission.Prefix + "SCN1"));
+            Assert.True(Debriefing.SalvageAllowed("SPA1SCN1"));
+            Assert.True(Debriefing.SalvageAllowed("bet3scn1"));
+            Assert.False(Debriefing.SalvageAllowed("BET2SCN1"));
+            Assert.False(Debriefing.SalvageAllowed("betXscn1"));
+            Assert.False(Debriefing.SalvageAllowed(null));
+        }
+
+        [Fact]
+        public void CareerEnd_AScoreMustBeatTheLowestRowAndTheEndingFlicFollowsTheWorth()
+        {
+            var defaults = new ShellDefaultTables();
+            for (int i = 0; i < HighScores.Count; i++)
+                defaults.HighScores.Add(new HighScoreDef { Pilot = "P" + i, Unit = "U" + i, Score = 1000 * (10 - i) });
+            var tables = new ShellTables("none.dll", new ShellEconomyTables(), new ShellLabTables(), new ShellRmgTables(),
+                new ShellInstantActionTables(), defaults);
+            var career = new Career { Mode = 1, Funds = 1000 };
+            var pilot = new PilotRecord();
+            pilot.SetStr(0, "ACE");
+            career.UnitPilots.Add(pilot);
+            HighScores table = HighScores.Load(null, tables);
+            // Without the player's pilot nothing is offered; a tie with the lowest row does not enter.
+            Assert.False(table.Offer(career, tables));
+            pilot.Data[8292] = 1;
+            Assert.False(table.Offer(career, tables));
+            career.Funds = 5500;
+            Assert.True(table.Offer(career, tables));
+            Assert.Equal(new object[] { "P4", "ACE", 5500, true, "P5" }, new object[] { table.Pilot(4), table.Pilot(5), table.Score(5), table.NewRecord(5), table.Pilot(6) });
+            Assert.Equal("P8", table.Pilot(9));
+            // The saved table comes back; a file with another count falls back to the defaults.
+            Assert.Equal("ACE", HighScores.Load(table.Save(), tables).Pilot(5));
+            byte[] bad = table.Save();
+            bad[0] = 9;
+            Assert.Equal("P5", HighScores.Load(bad, tables).Pilot(5));
+
+            Assert.Equal("mpoorw", career.EndingFlic(tables));
+            career.Funds = 15000000;
+            Assert.Equal("mrich", career.EndingFlic(tables));
+            Assert.Equal(4, career.StepType);
+        }
+
+        [Fact]
+        public void Briefing_TheMissionsPagesAreNamedFromItsFirstFourLettersAndNameThePilotAndUnit()
+        {
+            Assert.Equal("SMPLBRF1", ShellBriefing.ResourceName("smplscn1"));
+            Assert.Equal("AB__BRF1", ShellBriefing.ResourceName("ab.map"));
+            var career = new Career { UnitName = "WOLVES" };
+            var pilot = new PilotRecord();
+            pilot.SetStr(0, "ACE");
+            career.UnitPilots.Add(pilot);
+            // \p is the player's pilot (none yet), \m the unit, \q the insert, \r dropped, others kept.
+            Assert.Equal("[] of WOLVES: 2 \\x", ShellBriefing.ExpandNames("[\\p] of \\m: \\q\\r \\x", career, "2"));
+            pilot.Data[8292] = 1;
+            Assert.Equal("ACE", ShellBriefing.ExpandNames("\\P", career));
+        }
+    }
+}
