@@ -33,9 +33,9 @@ namespace SampleGame
         /// <summary>The factions: name, short name (for unit names) and code (a contract's employer).</summary>
         public static readonly (string Name, string Short, string Code)[] Factions =
         {
-            ("House Alpha", "HA", "ALPHA"), ("House Beta", "HB", "BETA"), ("House Gamma", "HG", "GAMMA"),
-            ("Clan Delta", "CD", "DELTA"), ("Clan Epsilon", "CE", "EPSILON"), ("Clan Zeta", "CZ", "ZETA"),
-            ("Clan Eta", "CH", "ETA"), ("Pirates", "PI", "PIRATE"),
+            ("Alpha League", "AL", "ALPHA"), ("Beta League", "BL", "BETA"), ("Gamma League", "GL", "GAMMA"),
+            ("Delta Band", "DB", "DELTA"), ("Epsilon Band", "EB", "EPSILON"), ("Zeta Band", "ZB", "ZETA"),
+            ("Eta Band", "HB", "ETA"), ("Raiders", "RA", "RAIDER"),
         };
         /// <summary>The pilots the generator names enemy mechs after.</summary>
         public static readonly string[] Pilots =
@@ -108,18 +108,18 @@ namespace SampleGame
             (0x100B6DB4, SceneSource),
             (0x100B6DC0, SceneFile),
             (0x100B6DD0, "scene %s %s\n"),
-            (0x100B6DE4, "%s hires you for a %s mission against %s on %s. Land on %s. Pay %s C-bills. " +
+            (0x100B6DE4, "%s hires you for a %s mission against %s on %s. Land on %s. Pay %s credits. " +
                 "Expect %d enemy mechs. %s well; a failed %s pays nothing more."),
             (0x100B7074, "ran%dbrf.bwd"),
             (0x100B7084, "The mission failed."),
             (0x100B70F0, "ran%ddbf.bwd"),
-            (0x100B7100, "The mission succeeded: %s C-bills paid."),
+            (0x100B7100, "The mission succeeded: %s credits paid."),
             (0x100B7180, "ran%ddbs.bwd"),
             (0x100B7190, "light"),
             (0x100B7198, "medium"),
             (0x100B71A0, "heavy"),
             (0x100B71A8, "Employer: %s. %s offers a %s contract on %s against %s (%s resistance). " +
-                "%s pays on %s for the %s: %s C-bills, %d mechs expected."),
+                "%s pays on %s for the %s: %s credits, %d mechs expected."),
             (0x100B73DC, "rnd%dcam1.bwd"),
             (0x100B74AC, "%s %s"),
             (0x100B74B4, "%s00std"),

@@ -559,12 +559,13 @@ namespace SampleGame
             if (BitConverter.ToUInt32(d, FileOffset(d, ControlTableVa)) == 0)
                 PutInputTables(d);
             // Each of the 33 pilot voices points at its eight radio lines: here all at one row of
-            // silent lines (zero sound, no text).
+            // lines with no text and no sound, but for line 4 (the reply to a follow order).
             for (uint i = 0; i < 33; i++)
             {
                 int o = FileOffset(d, PilotVoicesVa + i * 4);
                 if (BitConverter.ToUInt32(d, o) == 0) Put32(d, o, unchecked((int)SilentVoiceVa));
             }
+            Put32(d, FileOffset(d, SilentVoiceVa + 4 * 12), SamplePlay.FollowReplySound);
         }
 
         // The input tables InputSystem.FromDll reads, and a free stretch of the data section

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace SampleGame
@@ -6,7 +7,7 @@ namespace SampleGame
     /// Two more missions on the sample mission's ground, for piloting and fighting by keys:
     /// WALK adds a low walkable platform in front of the wall, so a mech walked straight ahead
     /// steps up onto it and stops at the wall; DUEL brings the enemy lance to a NAV 40 m ahead
-    /// of the player, with a 40 second time limit.
+    /// of the player, with a 40 second time limit. WALK's world names a CD track for its music.
     /// </summary>
     public static class SamplePlay
     {
@@ -20,20 +21,37 @@ namespace SampleGame
         /// <summary>DUEL's time limit in seconds.</summary>
         public const int DuelSeconds = 40;
 
+        /// <summary>The mission sounds (SNDS): the map's opening tone, the tone on leaving the
+        /// pause, and the pilots' reply to a follow order; silent, of these lengths in seconds.</summary>
+        public const int MapSound = 253, ResumeSound = 349, FollowReplySound = 900;
+        public const float MapSoundSeconds = 0.5f, ResumeSoundSeconds = 0.25f, FollowReplySeconds = 1f;
+
+        /// <summary>WALK's music entry (MUS), which names SampleMusic.Track.</summary>
+        public const string WalkMusic = "WALKMUS";
+        const int WalkMusicId = 7590;
+
         const int PolyPlatform = 2006;
         const int FirstId = 7500;
 
-        /// <summary>Adds the missions and the platform model to the archive.</summary>
+        /// <summary>Adds the missions, the platform model and the mission sounds to the archive.</summary>
         public static void Add(PrjWriter prj)
         {
             int id = FirstId;
+            prj.Add("SNDS", "MAPTONE", MapSound, SoundWriter.Silence((int)(MapSoundSeconds * 1000)));
+            prj.Add("SNDS", "RESUME", ResumeSound, SoundWriter.Silence((int)(ResumeSoundSeconds * 1000)));
+            prj.Add("SNDS", "FOLLOWME", FollowReplySound, SoundWriter.Silence((int)(FollowReplySeconds * 1000)));
             prj.Add("POLY", "PLATFORM", PolyPlatform, PolyWriter.Write(new PolyWriter.Box
             {
                 Name = "PLATFORM", Y = (int)(PlatformTop * 50), SizeX = 1200, SizeY = (int)(PlatformTop * 100),
                 SizeZ = (int)((PlatformFar - PlatformNear) * 100), Material = 0x2040,
             }));
             prj.Add("BWD", Walk + "SCN1", id++, SampleMission.SceneBwd(null, null, WalkWorld));
-            prj.Add("BWD", WalkWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(WalkGeometry)).ToBytes());
+            // WALK's music: a MUS entry naming the disc's audio track, bound by the world's MUSI.
+            prj.Add("MUS", WalkMusic, WalkMusicId, System.Text.Encoding.ASCII.GetBytes(SampleMusic.Track.ToString("00")));
+            var musi = new byte[2 + WalkMusic.Length + 1];
+            BitConverter.GetBytes((short)WalkMusicId).CopyTo(musi, 0);
+            System.Text.Encoding.ASCII.GetBytes(WalkMusic).CopyTo(musi, 2);
+            prj.Add("BWD", WalkWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(WalkGeometry)).Add("MUSI", musi).ToBytes());
             // Collision type 0: a walkable box.
             prj.Add("BWD", WalkGeometry, id++, new BwdWriter()
                 .Add("OBJ", SampleMission.Obj(0, -1, 0, 0, 0, (int)((PlatformNear + PlatformFar) * 50), 0, 0, PolyPlatform))
