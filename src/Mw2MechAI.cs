@@ -348,7 +348,9 @@ namespace MW2
                     if ((unit != null && unit.IsPlayer) || UnityEngine.Random.Range(0, 3) == 0)
                     {
                         if (!usesFrames) Look(_pilotTarget);
+                        // The torso pitch set below follows the pitch this Look cached.
                         flat = _flat;
+                        targetPitch = -_targetPitch;
                         if (random == 0)
                         {
                             var choice = style.GroupFire == 0

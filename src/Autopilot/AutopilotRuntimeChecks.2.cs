@@ -33,10 +33,12 @@ namespace MW2.Autopilot
             bool priorMenu = Mw2Input.MenuMode;
             bool priorMenuOpen = Mw2Pause.MainMenuOpen;
 
-            // Each press queues one command and one key in the shared input lists and runs exactly
-            // one UpdateMainMenu pass.
+            // Each press replaces the shared input lists with one command and one key, as one
+            // frame's input, and runs exactly one UpdateMainMenu pass.
             void Press(int command, int key)
             {
+                commands.Clear();
+                keys.Clear();
                 commands.Add(command);
                 keys.Add(key);
                 update.Invoke(cockpit, null);

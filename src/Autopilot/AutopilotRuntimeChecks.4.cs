@@ -369,7 +369,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
             using var prj = new PrjArchive(Path.Combine(Plan!.gameFolder, "MW2.PRJ"));
             var material = scene.Player!.GetComponentInChildren<Renderer>().sharedMaterial;
             var instance = MechAssembler.Build(prj, "ATLAS",
-                new Color32[256], material, 1);
+                new Color32[256], material, 1, allLods: true);
             instance.transform.SetParent(holder.transform);
             // The mech is placed far from the mission scene so the rays meet only its own
             // colliders.

@@ -46,13 +46,14 @@ namespace MW2.Tests
         {
             var (home, game, output) = Folders();
             var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-selftest", "--output", output, "-batchmode");
-            // The sample holds no POLY DUMMY or TL1CBLOK, so the run fails there with code 2.
+            // The title check's child runs the mission checks, whose original TRA1 table cases
+            // fail on the sample, so the run fails there with code 2.
             Assert.Equal(2, code);
             string report = File.ReadAllText(Path.Combine(output, "selftest.json"));
             Assert.Contains("\"passed\":false", report);
             Assert.Contains("BET3 uses a public NAV instead of 40 km dummy objectives", report);
             Assert.Contains("Archived TRA2 Fighter is an enemy selectable GT without a visible direct destroy binding", report);
-            Assert.Contains("POLY DUMMY", report);
+            Assert.Contains("Title lifecycle child actually executes its mission checks", report);
         }
 
         [Fact]

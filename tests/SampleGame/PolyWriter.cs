@@ -50,6 +50,18 @@ namespace SampleGame
             return stream.ToArray();
         }
 
+        /// <summary>A model of one object holding a single vertex at the origin and one
+        /// single-index polygon of the given material: a point with no surface.</summary>
+        public static byte[] Point(string name, ushort material)
+        {
+            using var stream = new MemoryStream();
+            using var w = new BinaryWriter(stream);
+            w.Write(1);
+            w.Write(ObjectBytes(name, 0, new[] { (0, 0, 0) }, new List<(ushort, int[])> { (material, new[] { 0 }) }));
+            w.Flush();
+            return stream.ToArray();
+        }
+
         // Corner i has the high x, y and z side where bits 0, 1 and 2 are set.
         static byte[] BoxObject(Box box)
         {

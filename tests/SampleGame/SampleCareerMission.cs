@@ -10,7 +10,10 @@ namespace SampleGame
     /// sample mission's briefing (SMPLBRF1) and its debriefings on success and failure (SMPLDBFS,
     /// SMPLDBFF) as ORDR pages, the hall of fame's ten default rows (written into
     /// MW2SHELL.DLL by SampleDlls), and the shapes of the main menu's drop ship door and of the
-    /// salvage screen.
+    /// salvage screen. The first contract flies the salvage mission instead: the sample scene
+    /// under a family whose missions offer salvage (WOL1SCN1, with its pages and SKYGND.PAR
+    /// line), where the player alone must destroy one foe of the mech table's second chassis
+    /// (loadout SMB00STD) that closes in to a NAV 40 m ahead, so its wreck is the salvage.
     /// </summary>
     public static class SampleCareerMission
     {
@@ -20,6 +23,16 @@ namespace SampleGame
         public const string Briefing = "Sample briefing for \\p of \\m: destroy the depot.";
         public const string DebriefWon = "Sample debriefing: \\m won.\\n\\q";
         public const string DebriefLost = "Sample debriefing: \\m lost.\\n\\q";
+
+        /// <summary>The salvage mission's prefix (a family whose every step offers salvage), its
+        /// foe's NAV and the foe's loadout, a variant of the mech table's "SMB".</summary>
+        public const string SalvagePrefix = "WOL1", SalvageNav = "WOL1NVA", SalvageFoeMek = "SMB01SLV";
+        /// <summary>The foe's criticals: a heat sink in each leg, and the engine as the centre
+        /// torso's only item, so the first shot into its structure wrecks the foe with the torso
+        /// standing and the chassis can be recovered when the roll allows.</summary>
+        public const int HeatSinkCrit = 8000, EngineCrit = 7750;
+        /// <summary>The salvage mission's time limit in seconds.</summary>
+        public const int SalvageSeconds = 120;
 
         /// <summary>The drop ship door and the salvage screen's buttons, tabs and sections
         /// (sections show frames 0 to 5).</summary>
@@ -59,6 +72,8 @@ namespace SampleGame
         {
             int at = files.FindIndex(f => f.Path == "MW2.PRJ");
             files[at] = ("MW2.PRJ", Rebuild(files[at].Bytes));
+            int sky = files.FindIndex(f => f.Path == SkyGroundWriter.FileName);
+            files[sky] = (SkyGroundWriter.FileName, SampleMission.Concat(files[sky].Bytes, Encoding.ASCII.GetBytes(SkyGroundWriter.Line(SalvagePrefix) + "\r\n")));
             foreach (string name in Shapes)
                 if (!files.Exists(f => f.Path == "SMK/" + name + ".shp"))
                     files.Add(("SMK/" + name + ".shp", ShapeWriter.WriteFrames(6, 40, 30, SampleFolder.ButtonColour)));
@@ -77,13 +92,48 @@ namespace SampleGame
                 Buffer.BlockCopy(archive, offset, data, 0, length);
                 string name = Ascii(archive, r + 4, 16);
                 if (name == SampleCareer.Contract1 || name == SampleCareer.Contract2) SetStepType(data, ContractType);
+                if (name == SampleCareer.Contract1) SetStepMission(data, SalvagePrefix + "SCN1");
                 prj.Add(Ascii(archive, r, 4), name, id, data);
                 nextId = Math.Max(nextId, id + 1);
             }
             prj.Add("BWD", SampleMission.Prefix + "BRF1", nextId++, Orders(Briefing));
             prj.Add("BWD", SampleMission.Prefix + "DBFS", nextId++, Orders(DebriefWon));
             prj.Add("BWD", SampleMission.Prefix + "DBFF", nextId++, Orders(DebriefLost));
+            prj.Add("BWD", SalvagePrefix + "SCN1", nextId++, SalvageScene());
+            prj.Add("MEK", SalvageFoeMek, nextId++, SalvageFoeMekBytes());
+            prj.Add("BWD", SalvageNav, nextId++, SampleMission.NavBwd(0, 0, 4000, 180, "Close in", 1));
+            prj.Add("BWD", SalvagePrefix + "BRF1", nextId++, Orders(Briefing));
+            prj.Add("BWD", SalvagePrefix + "DBFS", nextId++, Orders(DebriefWon));
+            prj.Add("BWD", SalvagePrefix + "DBFF", nextId++, Orders(DebriefLost));
             return prj.ToBytes();
+        }
+
+        /// <summary>The salvage mission's scene: the sample scene's chunks with its own orders
+        /// (the player reaches its start and must destroy the units of this file; the foe closes
+        /// in to its NAV and hunts the player) and its spawns replaced by the player alone and
+        /// one foe bound to the destroy order.</summary>
+        static byte[] SalvageScene()
+        {
+            byte[] scene = SampleMission.SceneBwd(
+                SampleMission.Orders(0, SalvageSeconds,
+                    SampleMission.Order(0x100, false, false, SampleMission.NavStart, "Start"),
+                    SampleMission.Order(0x1, true, true, SalvagePrefix + "SCN1", "Destroy the foe")),
+                SampleMission.Orders(1, 0,
+                    SampleMission.Order(0x100, false, false, SalvageNav, "Close in"),
+                    SampleMission.Order(0x8, false, false, "userstar", "Destroy the intruder")),
+                SalvageNav);
+            var w = new BwdWriter();
+            for (int p = 12; p + 8 <= scene.Length; p += BitConverter.ToInt32(scene, p + 4))
+            {
+                string tag = Ascii(scene, p, 4);
+                if (tag == "GPS") continue;
+                var body = new byte[BitConverter.ToInt32(scene, p + 4) - 8];
+                Buffer.BlockCopy(scene, p + 8, body, 0, body.Length);
+                w.Add(tag, body);
+            }
+            w.Add("GPS", SampleMission.Spawn(0, true, true, SampleMission.PlayerMech, SampleMission.PlayerMek, "Player", 0x8));
+            w.Add("GPS", SampleMission.Spawn(1, false, true, SampleMission.EnemyMech, SalvageFoeMek, "Salvage foe", 0x1 | 0x8));
+            return w.ToBytes();
         }
 
         /// <summary>Writes the type into the step's CPGN chunk (its first int).</summary>
@@ -93,6 +143,40 @@ namespace SampleGame
                 if (Ascii(bwd, p, 4) == "CPGN")
                 {
                     BitConverter.GetBytes(type).CopyTo(bwd, p + 8);
+                    return;
+                }
+        }
+
+        /// <summary>The salvage foe's MEK: the sample foe's loadout with two points of front
+        /// armour a section, no rear armour, the ammunition moved to the left torso, the engine
+        /// in the centre torso and a heat sink in each leg.</summary>
+        static byte[] SalvageFoeMekBytes()
+        {
+            byte[] d = SampleMission.MekBytes(30, 4, 0, 10, "Sample salvage foe");
+            SampleMission.Put16(d, 24 + 1 * 40 + 12, SampleMission.CannonId + 50);
+            SampleMission.Put16(d, 24 + 1 * 40 + 36, 1);
+            SampleMission.Put16(d, 24 + 2 * 40 + 12, EngineCrit);
+            for (int s = 0; s < 8; s++)
+            {
+                SampleMission.Put32(d, 24 + s * 40, 2);
+                SampleMission.Put32(d, 24 + s * 40 + 4, 0);
+            }
+            for (int s = 6; s < 8; s++)
+            {
+                SampleMission.Put16(d, 24 + s * 40 + 12, HeatSinkCrit);
+                SampleMission.Put16(d, 24 + s * 40 + 36, 1);
+            }
+            return d;
+        }
+
+        /// <summary>Writes the mission name into the step's CPGN chunk (16 bytes at its offset 12).</summary>
+        static void SetStepMission(byte[] bwd, string mission)
+        {
+            for (int p = 12; p + 8 <= bwd.Length; p += BitConverter.ToInt32(bwd, p + 4))
+                if (Ascii(bwd, p, 4) == "CPGN")
+                {
+                    Array.Clear(bwd, p + 8 + 12, 16);
+                    Encoding.ASCII.GetBytes(mission, 0, mission.Length, bwd, p + 8 + 12);
                     return;
                 }
         }

@@ -506,10 +506,10 @@ namespace SampleGame
 
         // Where the project's extractors read the tables in mercsw.dll (the values of their
         // constants): WeaponTable, its pilot values, EffectTable and HudLayout.
-        const uint WeaponTableVa = 0x1009A038, WeaponRecordSize = 104, PilotValueVa = 0x10098758;
+        internal const uint WeaponTableVa = 0x1009A038, WeaponRecordSize = 104, PilotValueVa = 0x10098758;
         const uint EffectTableVa = 0x1009BB08, EffectRecordSize = 44;
         const uint HudRectVa = 0x1008F598, HudOriginVa = 0x1008F840;
-        const uint ProjectileFireHook = 0x1006C554;
+        internal const uint ProjectileFireHook = 0x1006C554;
 
         /// <summary>
         /// Writes the mission's weapon, effect and HUD records into the game folder's mercsw.dll
@@ -520,6 +520,7 @@ namespace SampleGame
         /// </summary>
         public static void PatchMercsw(byte[] d)
         {
+            SampleTestModes.PatchMercsw(d);
             for (uint t = 1; t <= 2; t++)
             {
                 bool laser = t == 1;
@@ -678,7 +679,7 @@ namespace SampleGame
         }
 
         /// <summary>The file offset of a virtual address, through the PE section headers.</summary>
-        static int FileOffset(byte[] d, uint va)
+        internal static int FileOffset(byte[] d, uint va)
         {
             int pe = BitConverter.ToInt32(d, 0x3C);
             int sections = BitConverter.ToUInt16(d, pe + 6);
@@ -695,7 +696,7 @@ namespace SampleGame
             throw new InvalidDataException($"VA {va:x} is not in the DLL's data");
         }
 
-        static void PutF(byte[] d, int o, float v) => Put32(d, o, BitConverter.SingleToInt32Bits(v));
+        internal static void PutF(byte[] d, int o, float v) => Put32(d, o, BitConverter.SingleToInt32Bits(v));
 
         // ---- pictures and palette ----------------------------------------------------------
 

@@ -9,7 +9,11 @@ namespace SampleGame
     /// ground with a table of orders that holds one archived source for each order kind the
     /// mission behaviour checks look up (a goto bound to a NAV and one bound to none, a leave, a
     /// destroy, protect and recon order bound to units and to structures); COMMANDO and
-    /// CMD00STD are the sample player's mech and loadout under the names the self-test builds.
+    /// CMD00STD are the sample player's mech and loadout under the names the self-test builds;
+    /// DUMMY is a point model (one vertex, no surface), TL1CBLOK a flat street block, and
+    /// ATLAS a mech of four levels of detail with nothing but a right arm box in the first
+    /// (AT1_RARM) and the fourth (AT4_RARM): the models whose meshes and bounds the self-test
+    /// reads.
     /// </summary>
     public static class SampleTestModes
     {
@@ -27,6 +31,9 @@ namespace SampleGame
         /// <summary>The target of TRA1's enemy goto order, which no NAV file answers.</summary>
         public const string NoNav = "TRA1NONE";
 
+        /// <summary>COMMANDO's geometry: the sample mech's, with the eye at the origin's height.</summary>
+        public const string MechGeometry = "CMDGEO";
+
         const int FirstId = 7000;
 
         /// <summary>Adds the missions and the mech to the archive.</summary>
@@ -43,8 +50,56 @@ namespace SampleGame
             prj.Add("BWD", TrainingFoe, id++, new BwdWriter()
                 .Add("GPS", SampleMission.Spawn(1, false, false, SampleMission.EnemyMech, SampleMission.EnemyMek, "Training foe", 0x2 | 0x8))
                 .ToBytes());
-            prj.Add("BWD", Mech, id++, SampleMission.MechBwd("SMPLGEO"));
+            prj.Add("BWD", Mech, id++, SampleMission.MechBwd(MechGeometry));
+            prj.Add("MGEO", MechGeometry, id++, MechGeometryBytes());
             prj.Add("MEK", Mek, id++, SampleMission.MekBytes(35, 5, 0, 10, "Sample commando"));
+            prj.Add("POLY", "DUMMY", id++, PolyWriter.Point("DUMMY", 0x2010));
+            int arm = id++, farArm = id++;
+            prj.Add("POLY", "AT1_RARM", arm, PolyWriter.Write(new PolyWriter.Box { Name = "AT1_RARM", Y = -100, SizeX = 100, SizeY = 300, SizeZ = 100, Material = 0x20A0 }));
+            prj.Add("POLY", "AT4_RARM", farArm, PolyWriter.Write(new PolyWriter.Box { Name = "AT4_RARM", Y = -100, SizeX = 120, SizeY = 300, SizeZ = 120, Material = 0x20A0 }));
+            prj.Add("BWD", "ATLAS", id++, new BwdWriter()
+                .Add("GP", SampleMission.Concat(SampleMission.S16(0), SampleMission.S16(1)))
+                .Add("REPR", new byte[0]).Add("OBJ", SampleMission.Obj(0, -1, 0, 0, 0, 0, 0, 0, arm))
+                .Add("REPR", new byte[0]).Add("REPR", new byte[0])
+                .Add("REPR", new byte[0]).Add("OBJ", SampleMission.Obj(0, -1, 0, 0, 0, 0, 0, 0, farArm))
+                .ToBytes());
+            prj.Add("POLY", "TL1CBLOK", id++, PolyWriter.Write(new PolyWriter.Box { Name = "TL1CBLOK", SizeX = 4000, SizeY = 20, SizeZ = 4000, Material = 0x2020 }));
+        }
+
+        /// <summary>
+        /// The weapon records the self-test mounts, written into mercsw.dll before the sample
+        /// mission's own: type 0 only a speed of 100 units a tick and a lifetime (the lead check
+        /// matches a target moving at exactly that speed); type 53 a projectile weapon like the
+        /// sample laser (projectile type 1, impact effect 1).
+        /// </summary>
+        public static void PatchMercsw(byte[] d)
+        {
+            int first = SampleMission.FileOffset(d, SampleMission.WeaponTableVa);
+            SampleMission.PutF(d, first + 60, 100f);
+            SampleMission.Put32(d, first + 92, 500);
+            int o = SampleMission.FileOffset(d, SampleMission.WeaponTableVa + 53 * SampleMission.WeaponRecordSize);
+            SampleMission.Put32(d, o + 4, unchecked((int)SampleMission.ProjectileFireHook));
+            SampleMission.Put32(d, o + 16, 1);              // projectile (shot model) type
+            SampleMission.Put32(d, o + 20, 1);              // impact effect
+            SampleMission.Put32(d, o + 44, 1);              // burst
+            SampleMission.PutF(d, o + 60, 60f);             // speed, units per tick
+            SampleMission.PutF(d, o + 64, 5f);              // damage
+            SampleMission.PutF(d, o + 80, 45000f);          // range in cm
+            SampleMission.Put32(d, o + 84, 90);             // recycle ticks
+            SampleMission.Put32(d, o + 92, 500);            // lifetime ticks
+            byte[] name = Encoding.ASCII.GetBytes("SMSHOT53");
+            System.Buffer.BlockCopy(name, 0, d, o + 96, name.Length);
+        }
+
+        /// <summary>An MGEO record: origin height 0, eye offset 0 (the eye level with the
+        /// origin, as the self-test's aim-ray fixture puts a 1 m cube there), torso twist limit
+        /// 90 degrees, unit radius 4 m.</summary>
+        static byte[] MechGeometryBytes()
+        {
+            var d = new byte[28];
+            SampleMission.Put32(d, 20, 90 * 65536);
+            SampleMission.Put32(d, 24, 400);
+            return d;
         }
 
         /// <summary>TRA1's player orders: goto the start, leave past the depot's NAV, destroy the
