@@ -19,7 +19,8 @@ namespace SampleGame
     {
         /// <summary>The first step of a new career (CAMP commands a unit, NOVICE joins one).</summary>
         public const string CampStep = "CAMP", NoviceStep = "NOVICE";
-        /// <summary>The contracts offered after the first step; both fly the sample mission.</summary>
+        /// <summary>The contracts offered after the first step; both fly the sample mission
+        /// (SampleCareerMission then moves the first to its salvage mission).</summary>
         public const string Contract1 = "SMPLC1", Contract2 = "SMPLC2";
         /// <summary>The career's year and month, and its starting funds (the step's success pay).</summary>
         public const int Year = 3050, Month = 3, StartFunds = 3000000;
