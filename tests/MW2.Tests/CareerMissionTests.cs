@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MW2.Formats;
@@ -19,42 +18,25 @@ namespace MW2.Tests
     [Collection("Engine")]
     public class CareerMissionTests : IDisposable
     {
-        readonly ITestOutputHelper _out;
-        string _folder, _home, _oldHome;
-        Mw2Shell _shell;
-        int _frame;
-        HashSet<int> _clicks = new HashSet<int>();
-        int _launchFrames;
-        bool _ended;
+        readonly ShellSession _run;
 
         public CareerMissionTests(ITestOutputHelper output)
         {
-            _out = output;
-            PlayerLoop.Reset();
+            _run = new ShellSession(output, true);
         }
 
         public void Dispose()
         {
-            PlayerLoop.Reset();
-            TableStore.Default = null;
-            // The screens' statics outlast the run: a retirement ends the career, Exit to Main marks the save.
-            DebriefScreen.CareerEnded = false;
-            SaveLoadScreen.BeforeNewCareer = false;
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            if (_folder != null) Directory.Delete(_folder, true);
+            _run.Dispose();
         }
 
         /// <summary>A new career to the news terminal and the main menu (as CareerJobsTests), the
         /// second contract accepted from the office's computer, back through the office to the
         /// main menu at frame 1200.</summary>
-        static readonly string[] Accepted =
+        static readonly string[] Accepted = ShellSession.ToMainMenu.Concat(ShellSession.Menu(500, "Facilities", "Contracts")).Concat(new[]
         {
-            "5 key Space", "40 mouse 500 70", "60 click 500 70",
-            "200 click 260 320", "300 key Return", "320 text Ace", "340 key Return", "360 text Wolves", "380 key Return",
-            "450 click 560 450",
-            "500 mouse 300 5", "502 button Facilities", "504 button Contracts", "600 click 180 400", "700 click 450 450",
-            "900 click 560 450", "1000 click 150 250",
-        };
+            "600 click 180 400", "700 click 450 450", "900 click 560 450", "1000 click 150 250",
+        }).ToArray();
 
         /// <summary>From the main menu: board the drop ship, mission command, the drop ship's
         /// launch, the briefing's launch (the mission is built at about frame 1511).</summary>
@@ -63,65 +45,16 @@ namespace MW2.Tests
             "1200 click 470 330", "1300 click 280 250", "1400 click 120 420", "1500 click 420 445",
         };
 
-        Mw2Shell Start(int frames, params string[] script)
-        {
-            _folder = Path.Combine(Path.GetTempPath(), "mw2-mission-" + Guid.NewGuid().ToString("N"));
-            _home = Path.Combine(_folder, "home");
-            string game = Path.Combine(_folder, "game");
-            SampleGame.SampleFolder.Write(game);
-            Directory.CreateDirectory(_home);
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", _home);
-            TableStore.Default = null;
-            string path = Path.Combine(_folder, "input.txt");
-            File.WriteAllLines(path, script);
-            _clicks = new HashSet<int>(script.Where(l => l.Split(' ')[1] == "click").Select(l => int.Parse(l.Split(' ')[0])));
-            PlayerLoop.Start(new[] { "--input", path });
-            PlayerPrefs.SetString("MW2.GameFolder", game);
-            _shell = new GameObject("Shell").AddComponent<Mw2Shell>();
-            RunTo(frames);
-            return _shell;
-        }
-
-        string Screen => _shell.Handler?.Method.DeclaringType?.Name;
-
-        void RunTo(int frame)
-        {
-            string last = null;
-            while (_frame < frame)
-            {
-                if (_clicks.Contains(_frame + 1)) System.Threading.Thread.Sleep(210);
-                // The launch window waits two seconds of the wall clock, counted from the frame after
-                // it opens, before the mission is built.
-                if (_launchFrames < 2 && UnityEngine.Object.FindAnyObjectByType<Mw2LaunchScreen>() != null && ++_launchFrames == 2)
-                    System.Threading.Thread.Sleep(2100);
-                if (!PlayerLoop.Step())
-                {
-                    _ended = true;
-                    break;
-                }
-                _frame++;
-                var dir = UnityEngine.Object.FindAnyObjectByType<Mw2MissionDirector>();
-                string now = Screen + (_shell.DialogOpen ? "+dialog" : "") + (dir != null ? " mission " + dir.MissionResult : "");
-                if (now != last) _out.WriteLine(_frame + ": " + now + " msg " + _shell.Career.Msg23C7.ToString("x"));
-                last = now;
-            }
-        }
-
         /// <summary>The player's pilot handed to the autopilot: Ctrl+Shift+F8 after the mission is built.</summary>
         static readonly string[] Autopilot =
         {
             "1800 down LeftControl", "1801 down LeftShift", "1802 key F8", "1804 up LeftShift", "1805 up LeftControl",
         };
 
-        /// <summary>A menu command as a player picks it (the pointer to the top edge, the popup, the item).</summary>
-        static string[] Menu(int frame, string popup, string item) =>
-            new[] { frame + " mouse 300 5", (frame + 2) + " button " + popup, (frame + 4) + " button " + item };
-
         [Fact]
         public void MissionRound_TheBriefingLaunchesTheMissionAndTheDebriefPaysTheWinThenReturnsToBase()
         {
-            Mw2Shell s = Start(1600, Accepted.Concat(ToLaunch).Concat(Autopilot).Concat(new[] { "4000 click 520 445" }).ToArray());
+            Mw2Shell s = _run.Start(1600, Accepted.Concat(ToLaunch).Concat(Autopilot).Concat(new[] { "4000 click 520 445" }).ToArray());
             // The launch built the contract's mission; the shell is off while it runs.
             var director = UnityEngine.Object.FindAnyObjectByType<Mw2MissionDirector>();
             Assert.NotNull(director);
@@ -129,8 +62,8 @@ namespace MW2.Tests
             Assert.False(s.enabled);
             Assert.Equal("SMPLSCN1", s.Career.Mission);
 
-            RunTo(3900);
-            Assert.Equal("DebriefScreen", Screen);
+            _run.RunTo(3900);
+            Assert.Equal("DebriefScreen", _run.Screen);
             Career c = s.Career;
             // The mission report says won, the combat record is in the career, and the win is booked.
             Assert.Equal(2, new ShellMissionReport(s.MissionReportFile).TeamByte38);
@@ -142,8 +75,8 @@ namespace MW2.Tests
             // The hangar: the contract's pay, the depot's target pay and the kills' bounties, less the expenses.
             int kills = BitConverter.ToUInt16(s.CombatCareerFile, 30) + BitConverter.ToUInt16(s.CombatCareerFile, 74);
             int expenses = c.UnitExpenses(false);
-            RunTo(4300);
-            Assert.Equal("MainMenuScreen", Screen);
+            _run.RunTo(4300);
+            Assert.Equal("MainMenuScreen", _run.Screen);
             Assert.Equal(SampleGame.SampleCareer.StartFunds + SampleGame.SampleCareer.SuccessPay + c.TargetPay
                 + kills * c.BountyPay - expenses, c.Funds);
             Assert.Null(s.SalvageFile);
@@ -152,11 +85,11 @@ namespace MW2.Tests
         [Fact]
         public void HallOfFame_ARetiredCareerStandsInTheLordsTable()
         {
-            Mw2Shell s = Start(1300, Accepted.Concat(Menu(1200, "Facilities", "Retire")).Concat(new[] { "1210 button Yes" })
-                .Concat(Menu(1400, "Game", "Lords")).Concat(new[] { "1500 rclick 300 300" }).ToArray());
-            Assert.Equal("TitleScreen", Screen);
+            Mw2Shell s = _run.Start(1300, Accepted.Concat(ShellSession.Menu(1200, "Facilities", "Retire")).Concat(new[] { "1210 button Yes" })
+                .Concat(ShellSession.Menu(1400, "Game", "Lords")).Concat(new[] { "1500 rclick 300 300" }).ToArray());
+            Assert.Equal("TitleScreen", _run.Screen);
             int score = s.Career.Funds + ShellEconomy.UnitAssets(s.Career, s.Data.Tables);
-            RunTo(1450);
+            _run.RunTo(1450);
             Assert.NotNull(s.Hook);
             HighScores table = s.LoadHighScores();
             int row = SampleGame.SampleCareerMission.HighScores.Count(h => h.Score >= score);
@@ -164,7 +97,7 @@ namespace MW2.Tests
             Assert.Equal(new object[] { "ACE", "WOLVES", score }, new object[] { table.Pilot(row), table.Unit(row), table.Score(row) });
             Assert.Equal(SampleGame.SampleCareerMission.HighScores[row - 1].Pilot, table.Pilot(row - 1));
             Assert.Contains(Enumerable.Range(0, HighScores.Count), i => table.Pilot(i) == "ACE" && table.NewRecord(i));
-            RunTo(1550);
+            _run.RunTo(1550);
             Assert.Null(s.Hook);
         }
 
@@ -174,28 +107,28 @@ namespace MW2.Tests
         [InlineData("Exit to Main", "Yes")]
         public void MenuCommands_SellOutQuitsAndExitToMainLeavesForANewCareerOrTheSaveScreen(string item, string answer)
         {
-            var script = Accepted.Concat(Menu(1200, "Game", item)).Concat(new[] { "1210 button " + answer });
+            var script = Accepted.Concat(ShellSession.Menu(1200, "Game", item)).Concat(new[] { "1210 button " + answer });
             if (answer == "No") script = script.Concat(new[] { "1300 click 500 70" });
-            Mw2Shell s = Start(1400, script.ToArray());
+            Mw2Shell s = _run.Start(1400, script.ToArray());
             // None of them records a score.
             Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "mw2high.cfg")));
             if (item == "Sell Out")
             {
                 // The game quits.
-                Assert.True(_ended);
+                Assert.True(_run.Ended);
                 Assert.Equal(0, PlayerLoop.ExitCode);
             }
             else if (answer == "No")
             {
                 // The title, and its first button starts a new career from nothing.
-                Assert.Equal("MainMenuScreen", Screen);
+                Assert.Equal("MainMenuScreen", _run.Screen);
                 Assert.False(s.Career.Registered);
                 Assert.Empty(s.Career.UnitPilots);
             }
             else
             {
                 // Yes saves first: the save screen, marked as before a new career.
-                Assert.Equal("SaveLoadScreen", Screen);
+                Assert.Equal("SaveLoadScreen", _run.Screen);
                 Assert.True(SaveLoadScreen.BeforeNewCareer);
             }
         }

@@ -13,7 +13,7 @@ namespace MW2.Tests
 {
     /// <summary>
     /// The career's stores and bays on the sample game folder, each driven by a device script from
-    /// the title on through CareerJobsTests' harness (loading a save, finance, inventory, the mech
+    /// the title on through the ShellSession harness (loading a save, finance, inventory, the mech
     /// factory, the mech lab, weapon groups, repair, the duty roster and the drop ship), then the
     /// rules they rest on through the shell's own records: the mech factory's prices and funds,
     /// the lab's limits and the repair costs.
@@ -21,12 +21,12 @@ namespace MW2.Tests
     [Collection("Engine")]
     public class CareerStoresTests : IDisposable
     {
-        readonly CareerJobsTests _run;
+        readonly ShellSession _run;
         string _rules;
 
         public CareerStoresTests(ITestOutputHelper output)
         {
-            _run = new CareerJobsTests(output);
+            _run = new ShellSession(output, true);
         }
 
         public void Dispose()
@@ -37,7 +37,7 @@ namespace MW2.Tests
 
         static string[] Lines(params string[][] parts) => parts.SelectMany(p => p).ToArray();
 
-        static string[] Menu(int frame, string item) => CareerJobsTests.Menu(frame, "Facilities", item);
+        static string[] Menu(int frame, string item) => ShellSession.Menu(frame, "Facilities", item);
 
         static string Money(int value) => value.ToString("N0", CultureInfo.InvariantCulture);
 
@@ -75,15 +75,15 @@ namespace MW2.Tests
         {
             // Save as Mine in slot 0, Exit to Main without saving, a new career of other names,
             // then the slot's Load and Yes to "Lose current game?".
-            Mw2Shell s = _run.Career(1490, Lines(CareerJobsTests.Menu(500, "Game", "Save/Load"),
+            Mw2Shell s = _run.Career(1490, Lines(ShellSession.Menu(500, "Game", "Save/Load"),
                 new[] { "600 click 100 100", "620 click 100 100", "640 text Mine", "660 key Return", "700 click 560 405" },
-                CareerJobsTests.Menu(800, "Game", "Exit to Main"),
+                ShellSession.Menu(800, "Game", "Exit to Main"),
                 new[]
                 {
                     "850 key N", "900 mouse 500 70", "920 click 500 70", "1040 click 260 320", "1140 key Return",
                     "1160 text Bob", "1180 key Return", "1200 text Hawks", "1220 key Return", "1290 click 560 450",
                 },
-                CareerJobsTests.Menu(1400, "Game", "Save/Load"), new[] { "1500 click 100 100", "1550 click 450 405", "1600 key Y" }));
+                ShellSession.Menu(1400, "Game", "Save/Load"), new[] { "1500 click 100 100", "1550 click 450 405", "1600 key Y" }));
             Assert.Equal("HAWKS", s.Career.UnitName);
             _run.RunTo(1580);
             Assert.Contains("Lose current game?", _run.DialogText);
@@ -221,7 +221,7 @@ namespace MW2.Tests
         }
 
         /// <summary>A contract accepted (the drop ship needs one), from the main menu at 460.</summary>
-        static readonly string[] Contract = Lines(CareerJobsTests.Menu(500, "Facilities", "Contracts"), new[] { "600 click 180 400", "700 click 450 450" });
+        static readonly string[] Contract = Lines(ShellSession.Menu(500, "Facilities", "Contracts"), new[] { "600 click 180 400", "700 click 450 450" });
 
         [Fact]
         public void DropShip_OpensTheDockFacilitiesAndComesBackFromTheInventory()

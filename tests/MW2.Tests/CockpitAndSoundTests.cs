@@ -48,18 +48,9 @@ namespace MW2.Tests
         Mw2MissionDirector Build(string mission, string[] script)
         {
             SampleFolder.Write(_game);
-            string input = Path.Combine(_folder, "input.txt");
-            File.WriteAllLines(input, script);
-            PlayerLoop.Start(new[] { "--input", input });
+            ShellSession.StartLoop(_folder, script);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-            Time.captureFramerate = 60;
-            DifficultyConfig.UserFolder = Application.persistentDataPath;
-            Mw2Input.GameFolder = _game;
-            UnityEngine.Random.InitState(12345);
-            GameObject root;
-            using (var prj = new PrjArchive(Path.Combine(_game, "MW2.PRJ")))
-                root = Mw2MissionBuilder.Build(prj, _game, mission, SampleMission.PlayerMech, 1, SampleMission.PlayerMek);
-            return root.GetComponent<Mw2MissionDirector>();
+            return ShellSession.BuildMission(_game, mission);
         }
 
         static void Run(int frames)

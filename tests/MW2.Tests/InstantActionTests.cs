@@ -19,83 +19,29 @@ namespace MW2.Tests
     [Collection("Engine")]
     public class InstantActionTests : IDisposable
     {
-        readonly ITestOutputHelper _out;
-        string _folder, _oldHome;
-        Mw2Shell _shell;
-        int _frame, _launchSeen;
+        readonly ShellSession _run;
 
         public InstantActionTests(ITestOutputHelper output)
         {
-            _out = output;
-            PlayerLoop.Reset();
+            _run = new ShellSession(output, false);
         }
 
         public void Dispose()
         {
-            PlayerLoop.Reset();
-            TableStore.Default = null;
-            Mission.LooseBwd = null;
-            if (_oldHome != null) Environment.SetEnvironmentVariable("HOME", _oldHome);
-            if (_folder != null) Directory.Delete(_folder, true);
-        }
-
-        /// <summary>A new sample folder under one temp folder; gives the game folder.</summary>
-        string NewGame()
-        {
-            _folder = PlayerRun.NewFolder();
-            string game = Path.Combine(_folder, "game");
-            SampleGame.SampleFolder.Write(game);
-            return game;
-        }
-
-        /// <summary>The shell in-process on a new sample folder with the script's lines, run to the given frame.</summary>
-        Mw2Shell Start(int frames, params string[] script)
-        {
-            string game = NewGame(), home = Path.Combine(_folder, "home");
-            Directory.CreateDirectory(home);
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", home);
-            TableStore.Default = null;
-            string path = Path.Combine(_folder, "input.txt");
-            File.WriteAllLines(path, script);
-            PlayerLoop.Start(new[] { "--input", path });
-            PlayerPrefs.SetString("MW2.GameFolder", game);
-            _shell = new GameObject("Shell").AddComponent<Mw2Shell>();
-            RunTo(frames);
-            return _shell;
-        }
-
-        string Screen => _shell.Handler?.Method.DeclaringType?.Name;
-
-        void RunTo(int frame)
-        {
-            string last = null;
-            while (_frame < frame)
-            {
-                // The launch window waits two seconds of the wall clock, counted from its first
-                // frames, before the mission is built.
-                if (UnityEngine.Object.FindAnyObjectByType<Mw2LaunchScreen>() == null) _launchSeen = 0;
-                else if (++_launchSeen == 3) System.Threading.Thread.Sleep(2100);
-                if (!PlayerLoop.Step()) break;
-                _frame++;
-                var dir = UnityEngine.Object.FindAnyObjectByType<Mw2MissionDirector>();
-                string now = Screen + (_shell.DialogOpen ? "+dialog" : "") + (dir != null ? " mission " + dir.MissionResult : "");
-                if (now != last) _out.WriteLine(_frame + ": " + now + " msg " + _shell.Career.Msg23C7.ToString("x"));
-                last = now;
-            }
+            _run.Dispose();
         }
 
         [Fact]
         public void InstantAction_SettingsThenARandomMissionIsLaunchedFlownAndLeftBackAtTheRoster()
         {
             // Join Battle; MISSION SETTINGS: hard, destroy, the next planet, EXIT; then LAUNCH.
-            Mw2Shell s = Start(850, "5 key Space", "100 key Space", "300 key Space", "400 click 520 307",
+            Mw2Shell s = _run.Start(850, "5 key Space", "100 key Space", "300 key Space", "400 click 520 307",
                 "500 click 250 450", "600 click 340 70", "650 click 220 110", "700 click 230 145", "800 click 550 450",
                 "900 click 500 400");
-            Assert.Equal("InstantActionScreen", Screen);
+            Assert.Equal("InstantActionScreen", _run.Screen);
             RandomMissionParams p = InstantAction.Params;
             Assert.Equal(("Sample Minor", 1, 3), (p.Planet, p.Type, p.Difficulty));
-            _out.WriteLine(s.Data.RmgLog);
+            _run.Output.WriteLine(s.Data.RmgLog);
             Assert.Contains("(Sample Minor)", s.Data.RmgLog);
             foreach (string file in new[] { "ran0scn1.bwd", "randwld1.bwd", "userstar.bwd", "en01star.bwd", "rnd0cam1.bwd" })
                 Assert.True(s.Data.Files.ContainsKey(file), file);
@@ -104,7 +50,7 @@ namespace MW2.Tests
             Assert.Equal((1, 1), (InstantAction.InUse(0), InstantAction.InUse(1)));
             Assert.Equal(p.Str(40, 3), InstantAction.SlotMek(1, 0).Substring(0, 3));
 
-            RunTo(1000);
+            _run.RunTo(1000);
             var director = UnityEngine.Object.FindAnyObjectByType<Mw2MissionDirector>();
             Assert.NotNull(director);
             Assert.False(s.enabled);
@@ -112,8 +58,8 @@ namespace MW2.Tests
             Assert.Contains(Mw2MechCombat.All, m => m != null && !m.IsPlayer && m.Team == 1);
 
             // The player team's time limit ends the mission; the shell is back at the roster.
-            RunTo(5000);
-            Assert.Equal("InstantActionScreen", Screen);
+            _run.RunTo(5000);
+            Assert.Equal("InstantActionScreen", _run.Screen);
             Assert.True(s.enabled);
             Assert.Equal(0xC029u, s.Career.Msg23C7);
             Assert.Null(UnityEngine.Object.FindAnyObjectByType<Mw2MissionDirector>());
@@ -140,7 +86,7 @@ namespace MW2.Tests
         [Fact]
         public void RandomMission_FilesPlaceEachRoomInItsBlockAndTheMissionReaderFindsObjectivesNavsAndStars()
         {
-            string game = NewGame();
+            string game = _run.NewGame();
             var prj = new PrjArchive(Path.Combine(game, "MW2.PRJ"));
             var data = new ShellData(prj, new ShellTables(Path.Combine(game, "MW2SHELL.DLL")), game);
 
@@ -152,7 +98,7 @@ namespace MW2.Tests
 
             var p = Params("Sample Prime");
             var (result, rmg) = Generate(data, p);
-            _out.WriteLine(rmg.Log.ToString());
+            _run.Output.WriteLine(rmg.Log.ToString());
             Assert.Equal(0, result);
             // Every file is a BWD whose header gives its length and a largest chunk no smaller
             // than any chunk in it.

@@ -56,21 +56,12 @@ namespace MW2.Tests
         /// them and the mods folder's mods accepted; builds DUEL as the test child does.</summary>
         Mw2MissionDirector Duel(params string[] script)
         {
-            string input = Path.Combine(_folder, "input.txt");
-            File.WriteAllLines(input, script);
-            PlayerLoop.Start(new[] { "--input", input });
+            ShellSession.StartLoop(_folder, script);
             Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Warning) _warnings.Add(text); };
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             PlayerLoop.RunInitializeMethods(typeof(Mw2WeaponLooks).Assembly, RuntimeInitializeLoadType.AfterSceneLoad);
             Mw2Mods.Apply(ModCatalog.Load(_mods, null));
-            Time.captureFramerate = 60;
-            DifficultyConfig.UserFolder = Application.persistentDataPath;
-            Mw2Input.GameFolder = _game;
-            UnityEngine.Random.InitState(12345);
-            GameObject root;
-            using (var prj = new PrjArchive(Path.Combine(_game, "MW2.PRJ")))
-                root = Mw2MissionBuilder.Build(prj, _game, SamplePlay.Duel, SampleMission.PlayerMech, 1, SampleMission.PlayerMek);
-            return root.GetComponent<Mw2MissionDirector>();
+            return ShellSession.BuildMission(_game, SamplePlay.Duel);
         }
 
         /// <summary>Powered up at about frame 600; Return fires the laser and the cannon together.</summary>
@@ -247,14 +238,11 @@ namespace MW2.Tests
         {
             // The title, Options > Mods, TEST RANGE (the first mission by name, BET3, with its own
             // player mech), then Ctrl+Shift+F10 in the mission.
-            string input = Path.Combine(_folder, "input.txt");
-            File.WriteAllLines(input, new[] { "5 key Space", "100 key Space", "300 key Space", "500 key Space",
+            ShellSession.StartLoop(_folder, new[] { "5 key Space", "100 key Space", "300 key Space", "500 key Space",
                 "600 mouse 300 5", "602 button Options", "604 button Mods", "900 button TEST RANGE",
                 "1000 down LeftControl", "1000 down LeftShift", "1001 key F10", "1002 up LeftShift", "1002 up LeftControl" });
-            PlayerLoop.Start(new[] { "--input", input });
-            PlayerPrefs.SetString("MW2.GameFolder", _game);
             TableStore.Default = null;
-            new GameObject("Shell").AddComponent<Mw2Shell>();
+            ShellSession.AddShell(_game);
             Run(1002);
             var director = All<Mw2MissionDirector>().Single();
             Assert.Equal("BET3", director.MissionId);

@@ -18,81 +18,27 @@ namespace MW2.Tests
     [Collection("Engine")]
     public class OptionsJobsTests : IDisposable
     {
-        readonly ITestOutputHelper _out;
-        string _folder, _oldHome;
-        Mw2Shell _shell;
-        int _frame;
+        readonly ShellSession _run;
 
         public OptionsJobsTests(ITestOutputHelper output)
         {
-            _out = output;
-            PlayerLoop.Reset();
+            _run = new ShellSession(output, false);
         }
 
         public void Dispose()
         {
-            PlayerLoop.Reset();
-            TableStore.Default = null;
-            if (_oldHome != null) Environment.SetEnvironmentVariable("HOME", _oldHome);
-            if (_folder != null) Directory.Delete(_folder, true);
+            _run.Dispose();
         }
-
-        /// <summary>A menu command as a player picks it: the pointer to the top edge, the popup, the item.</summary>
-        static string[] Menu(int frame, string popup, string item) =>
-            new[] { frame + " mouse 300 5", (frame + 2) + " button " + popup, (frame + 4) + " button " + item };
 
         /// <summary>The intro flic ended with Space, pressed again until the title is surely up
         /// (the flic's clock is the wall clock, and the first frames of a run are slow).</summary>
         static readonly string[] Intro = { "5 key Space", "100 key Space", "300 key Space", "500 key Space" };
 
-        /// <summary>A new sample folder (and a HOME) under one temp folder; gives the game folder.</summary>
-        string NewGame()
-        {
-            _folder = PlayerRun.NewFolder();
-            string game = Path.Combine(_folder, "game");
-            SampleGame.SampleFolder.Write(game);
-            return game;
-        }
-
-        /// <summary>The shell in-process on the sample folder with the script's lines, run to the given frame.</summary>
-        Mw2Shell Start(int frames, params string[] script)
-        {
-            string game = NewGame();
-            string home = Path.Combine(_folder, "home");
-            Directory.CreateDirectory(home);
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", home);
-            TableStore.Default = null;
-            string path = Path.Combine(_folder, "input.txt");
-            File.WriteAllLines(path, script);
-            PlayerLoop.Start(new[] { "--input", path });
-            PlayerPrefs.SetString("MW2.GameFolder", game);
-            _shell = new GameObject("Shell").AddComponent<Mw2Shell>();
-            RunTo(frames);
-            return _shell;
-        }
-
-        void RunTo(int frame)
-        {
-            string last = null;
-            while (_frame < frame)
-            {
-                PlayerLoop.Step();
-                _frame++;
-                string now = Screen + (_shell.DialogOpen ? "+dialog" : "") + (ControlsScreen.IsOpen ? "+controls" : "")
-                    + (ModsScreen.IsOpen ? "+mods" : "") + (_shell.Hook != null ? "+hook" : "") + (_shell.enabled ? "" : "+off");
-                if (now != last) _out.WriteLine(_frame + ": " + now + " msg " + _shell.Career.Msg23C7.ToString("x"));
-                last = now;
-            }
-        }
-
-        string Screen => _shell.Handler?.Method.DeclaringType?.Name;
-
         [Fact]
         public void CombatVariables_AChangedSettingIsSavedOnLeavingAndReadAtTheNextStart()
         {
-            string game = NewGame();
-            string home = Path.Combine(_folder, "home");
+            string game = _run.NewGame();
+            string home = _run.Home;
             Directory.CreateDirectory(home);
             string saved = Path.Combine(home, ".config", "unity3d", "MW2");
             // The title's Options button; MEDIUM -> HARD; the first sound switch off; a right click leaves.
@@ -125,9 +71,9 @@ namespace MW2.Tests
         {
             // Options > Cockpit Controls; ADD KEY on the first action (throttle up), R, ACCEPT; then
             // Options > Mods > TEST RANGE flies the sample mission with R held.
-            Mw2Shell s = Start(1300, Intro.Concat(Menu(600, "Options", "Cockpit Controls"))
+            Mw2Shell s = _run.Start(1300, Intro.Concat(ShellSession.Menu(600, "Options", "Cockpit Controls"))
                 .Concat(new[] { "700 button ADD KEY", "720 key R", "740 button ACCEPT" })
-                .Concat(Menu(800, "Options", "Mods"))
+                .Concat(ShellSession.Menu(800, "Options", "Mods"))
                 .Concat(new[] { "900 button TEST RANGE", "1200 down R" }).ToArray());
             string json = File.ReadAllText(Mw2Controls.FilePath);
             Assert.Contains("throttle_up", json);
@@ -144,41 +90,39 @@ namespace MW2.Tests
             // A new career to the office, the mech bay and its credits spot; the first name, the
             // bio's EXIT, the credits' EXIT strip back to the mech bay; then Game > First Circuit,
             // closed by a key.
-            Mw2Shell s = Start(800, new[] { "5 key Space", "40 mouse 500 70", "60 click 500 70",
-                "200 click 260 320", "300 key Return", "320 text Ace", "340 key Return", "360 text Wolves", "380 key Return",
-                "450 click 560 450", "500 click 120 330", "600 click 470 350", "700 click 420 140",
-                "850 click 60 310", "1000 click 550 450", "1150 click 300 10" }
-                .Concat(Menu(1300, "Game", "First Circuit")).Concat(new[] { "1500 key Space" }).ToArray());
-            Assert.Equal("CreditsScreen", Screen);
-            RunTo(950);
-            Assert.Equal("CreditsBioScreen", Screen);
+            Mw2Shell s = _run.Start(800, ShellSession.ToMainMenu.Concat(new[] { "500 click 120 330", "600 click 470 350", "700 click 420 140",
+                "850 click 60 310", "1000 click 550 450", "1150 click 300 10" })
+                .Concat(ShellSession.Menu(1300, "Game", "First Circuit")).Concat(new[] { "1500 key Space" }).ToArray());
+            Assert.Equal("CreditsScreen", _run.Screen);
+            _run.RunTo(950);
+            Assert.Equal("CreditsBioScreen", _run.Screen);
             Assert.Equal(0, CreditsScreen.SelectedIndex);
-            RunTo(1100);
-            Assert.Equal("CreditsScreen", Screen);
-            RunTo(1250);
-            Assert.Equal("MechBayScreen", Screen);
-            RunTo(1400);
+            _run.RunTo(1100);
+            Assert.Equal("CreditsScreen", _run.Screen);
+            _run.RunTo(1250);
+            Assert.Equal("MechBayScreen", _run.Screen);
+            _run.RunTo(1400);
             Assert.NotNull(s.Hook);
             Assert.False(s.Menu.Enabled(ShellMenu.FirstCircuit));
-            RunTo(1550);
+            _run.RunTo(1550);
             Assert.Null(s.Hook);
             Assert.True(s.Menu.Enabled(ShellMenu.FirstCircuit));
-            Assert.Equal("MechBayScreen", Screen);
+            Assert.Equal("MechBayScreen", _run.Screen);
         }
 
         [Fact]
         public void Mods_TwoModsAreListedOneSwitchedOffTheTemplateWrittenAndReportedAndTheTestRangeFlown()
         {
-            string game = NewGame();
-            string home = Path.Combine(_folder, "home"), mods = Path.Combine(_folder, "mods");
+            string game = _run.NewGame();
+            string home = _run.Home, mods = Path.Combine(_run.Folder, "mods");
             Directory.CreateDirectory(home);
             SampleGame.SampleOptions.WriteMod(mods, "alpha", "1");
             SampleGame.SampleOptions.WriteMod(mods, "beta", "2");
             // Options > Mods: the first ON (alpha) switched off, LANGUAGE TEMPLATE, ACCEPT; then
             // Mods again and TEST RANGE.
-            string[] script = new[] { "5 key Space" }.Concat(Menu(300, "Options", "Mods"))
+            string[] script = new[] { "5 key Space" }.Concat(ShellSession.Menu(300, "Options", "Mods"))
                 .Concat(new[] { "400 button ON", "440 button LANGUAGE TEMPLATE", "480 button ACCEPT" })
-                .Concat(Menu(600, "Options", "Mods")).Concat(new[] { "700 button TEST RANGE", "900 quit" }).ToArray();
+                .Concat(ShellSession.Menu(600, "Options", "Mods")).Concat(new[] { "700 button TEST RANGE", "900 quit" }).ToArray();
             var (code, log) = PlayerRun.Run(home, script, "--game-folder", game, "--mods-folder", mods, "-batchmode");
             Assert.True(code == 0, log);
             Assert.Contains("MW2 mods: Sample alpha 1, Sample beta 2 (" + mods + ")", log);
@@ -198,8 +142,8 @@ namespace MW2.Tests
         [Fact]
         public void Migration_AtStartUpCopiesTheOldCompanysFolderOnceAndMarksIt()
         {
-            string game = NewGame();
-            string home = Path.Combine(_folder, "home");
+            string game = _run.NewGame();
+            string home = _run.Home;
             string old = Path.Combine(home, ".config", "unity3d", Mw2UserDataMigration.OldCompany);
             Directory.CreateDirectory(Path.Combine(old, "mek"));
             File.WriteAllBytes(Path.Combine(old, "MW2DIF.CFG"), new byte[] { 1, 0, 0, 0, 0, 2 });

@@ -119,11 +119,8 @@ namespace MW2.Tests
         {
             _folder = Path.Combine(Path.GetTempPath(), "mw2-shell-rules-" + Guid.NewGuid().ToString("N"));
             SampleGame.SampleFolder.Write(_folder);
-            string path = Path.Combine(_folder, "input.txt");
-            File.WriteAllLines(path, new[] { "5 click 10 300" }.Concat(script));
-            PlayerLoop.Start(new[] { "--input", path });
-            PlayerPrefs.SetString("MW2.GameFolder", _folder);
-            var shell = new GameObject("Shell").AddComponent<Mw2Shell>();
+            ShellSession.StartLoop(_folder, new[] { "5 click 10 300" }.Concat(script));
+            Mw2Shell shell = ShellSession.AddShell(_folder);
             Run(10);
             Assert.NotNull(shell.Handler);
             Assert.Equal("Tick", shell.Handler.Method.Name);

@@ -154,20 +154,32 @@ namespace SampleGame
 
         // ---- the archive -------------------------------------------------------------------
 
-        /// <summary>The archive with the career's steps, pilots and techs added on the next free ids.</summary>
-        public static byte[] AddSteps(byte[] archive)
+        /// <summary>A new archive writer holding every entry of the archive on its own id, each
+        /// entry's data first passed to change (with the entry's name) when one is given; nextId
+        /// is the first id after them.</summary>
+        internal static PrjWriter Copy(byte[] archive, Action<string, byte[]> change, out int nextId)
         {
             var prj = new PrjWriter();
-            int nextId = 1, count = BitConverter.ToInt32(archive, 4);
+            nextId = 1;
+            int count = BitConverter.ToInt32(archive, 4);
             for (int i = 0; i < count; i++)
             {
                 int r = 8 + i * 32;
                 int id = BitConverter.ToInt32(archive, r + 20), offset = BitConverter.ToInt32(archive, r + 24), length = BitConverter.ToInt32(archive, r + 28);
                 var data = new byte[length];
                 Buffer.BlockCopy(archive, offset, data, 0, length);
-                prj.Add(Ascii(archive, r, 4), Ascii(archive, r + 4, 16), id, data);
+                string name = Ascii(archive, r + 4, 16);
+                change?.Invoke(name, data);
+                prj.Add(Ascii(archive, r, 4), name, id, data);
                 nextId = Math.Max(nextId, id + 1);
             }
+            return prj;
+        }
+
+        /// <summary>The archive with the career's steps, pilots and techs added on the next free ids.</summary>
+        public static byte[] AddSteps(byte[] archive)
+        {
+            PrjWriter prj = Copy(archive, null, out int nextId);
             prj.Add("BWD", CampStep, nextId++, Step(StartFunds, true));
             prj.Add("BWD", NoviceStep, nextId++, Step(0, true));
             prj.Add("BWD", Contract1, nextId++, Step(SuccessPay, false));
@@ -248,17 +260,8 @@ namespace SampleGame
             Put32(d, 12, 10);
             Put32(d, 16, weapons);
             Put32(d, 20, ammo);
-            int[] front = { 9, 15, 20, 15, 10, 10, 15, 15 };
-            int[] rear = { 0, 5, 7, 5, 0, 0, 0, 0 };
-            int[] inner = { 3, 8, 11, 8, 6, 6, 8, 8 };
-            for (int s = 0; s < 8; s++)
-            {
-                int o = 24 + s * 40;
-                Put32(d, o, front[s]);
-                Put32(d, o + 4, rear[s]);
-                Put32(d, o + 8, inner[s]);
-                Put16(d, o + 36, !fullSlots ? 1 : s == 0 || s >= 6 ? 6 : 12);
-            }
+            SampleMission.PutArmour(d);
+            for (int s = 0; s < 8; s++) Put16(d, 24 + s * 40 + 36, !fullSlots ? 1 : s == 0 || s >= 6 ? 6 : 12);
             int ct = 24 + 2 * 40 + 12, ra = 24 + 4 * 40 + 12, la = 24 + 5 * 40 + 12;
             for (int j = 0; j < 6; j++) Put16(d, ct + j * 2, EngineCrit);
             Put16(d, ct + 12, AmmoCrit);
@@ -425,7 +428,7 @@ namespace SampleGame
         // ---- bytes -------------------------------------------------------------------------
 
         /// <summary>The file offset of a virtual address in a PeWriter image (its first section).</summary>
-        static int Offset(byte[] d, uint va)
+        internal static int Offset(byte[] d, uint va)
         {
             int pe = BitConverter.ToInt32(d, 60);
             int sections = BitConverter.ToUInt16(d, pe + 6);
@@ -456,7 +459,7 @@ namespace SampleGame
 
         static byte[] Zeroed(string text) => Encoding.ASCII.GetBytes(text + "\0");
 
-        static string Ascii(byte[] d, int o, int max)
+        internal static string Ascii(byte[] d, int o, int max)
         {
             int e = o;
             while (e < o + max && d[e] != 0) e++;

@@ -82,20 +82,11 @@ namespace SampleGame
         /// <summary>The archive with the contracts' type set and the briefing resources added on the next free ids.</summary>
         static byte[] Rebuild(byte[] archive)
         {
-            var prj = new PrjWriter();
-            int nextId = 1, count = BitConverter.ToInt32(archive, 4);
-            for (int i = 0; i < count; i++)
+            PrjWriter prj = SampleCareer.Copy(archive, (name, data) =>
             {
-                int r = 8 + i * 32;
-                int id = BitConverter.ToInt32(archive, r + 20), offset = BitConverter.ToInt32(archive, r + 24), length = BitConverter.ToInt32(archive, r + 28);
-                var data = new byte[length];
-                Buffer.BlockCopy(archive, offset, data, 0, length);
-                string name = Ascii(archive, r + 4, 16);
                 if (name == SampleCareer.Contract1 || name == SampleCareer.Contract2) SetStepType(data, ContractType);
                 if (name == SampleCareer.Contract1) SetStepMission(data, SalvagePrefix + "SCN1");
-                prj.Add(Ascii(archive, r, 4), name, id, data);
-                nextId = Math.Max(nextId, id + 1);
-            }
+            }, out int nextId);
             prj.Add("BWD", SampleMission.Prefix + "BRF1", nextId++, Orders(Briefing));
             prj.Add("BWD", SampleMission.Prefix + "DBFS", nextId++, Orders(DebriefWon));
             prj.Add("BWD", SampleMission.Prefix + "DBFF", nextId++, Orders(DebriefLost));
@@ -183,11 +174,6 @@ namespace SampleGame
 
         static byte[] Orders(string text) => new BwdWriter().Add("ORDR", Encoding.ASCII.GetBytes(text + "\0")).ToBytes();
 
-        static string Ascii(byte[] d, int o, int max)
-        {
-            int e = o;
-            while (e < o + max && d[e] != 0) e++;
-            return Encoding.ASCII.GetString(d, o, e - o);
-        }
+        static string Ascii(byte[] d, int o, int max) => SampleCareer.Ascii(d, o, max);
     }
 }

@@ -375,20 +375,7 @@ namespace SampleGame
         // ---- bytes -------------------------------------------------------------------------
 
         /// <summary>The file offset of a virtual address, through the PE section headers.</summary>
-        static int Offset(byte[] d, uint va)
-        {
-            int pe = BitConverter.ToInt32(d, 0x3C);
-            int sections = BitConverter.ToUInt16(d, pe + 6);
-            int table = pe + 24 + BitConverter.ToUInt16(d, pe + 20);
-            uint rva = va - PeWriter.ImageBase;
-            for (int i = 0; i < sections; i++)
-            {
-                int h = table + i * 40;
-                uint start = BitConverter.ToUInt32(d, h + 12), size = BitConverter.ToUInt32(d, h + 16);
-                if (rva >= start && rva < start + size) return (int)(BitConverter.ToUInt32(d, h + 20) + rva - start);
-            }
-            throw new ArgumentOutOfRangeException(nameof(va), $"{va:x8} is not in the image");
-        }
+        static int Offset(byte[] d, uint va) => SampleCareer.Offset(d, va);
 
         static byte[] U16(int v) => new[] { (byte)v, (byte)(v >> 8) };
 

@@ -335,6 +335,21 @@ namespace SampleGame
             return d;
         }
 
+        /// <summary>The sample MEK records' armour in each of the eight sections: front, rear and internal.</summary>
+        internal static void PutArmour(byte[] d)
+        {
+            int[] front = { 9, 15, 20, 15, 10, 10, 15, 15 };
+            int[] rear = { 0, 5, 7, 5, 0, 0, 0, 0 };
+            int[] inner = { 3, 8, 11, 8, 6, 6, 8, 8 };
+            for (int s = 0; s < 8; s++)
+            {
+                int o = 24 + s * 40;
+                Put32(d, o, front[s]);
+                Put32(d, o + 4, rear[s]);
+                Put32(d, o + 8, inner[s]);
+            }
+        }
+
         /// <summary>A MEK record: a laser in the right arm, an autocannon in the left with one
         /// ton of ammunition in the centre torso.</summary>
         internal static byte[] MekBytes(int tons, int walkMp, int jumpMp, int heatSinks, string name)
@@ -347,16 +362,7 @@ namespace SampleGame
             Put32(d, 12, heatSinks);
             Put32(d, 16, weapons);
             Put32(d, 20, ammo);
-            int[] front = { 9, 15, 20, 15, 10, 10, 15, 15 };
-            int[] rear = { 0, 5, 7, 5, 0, 0, 0, 0 };
-            int[] inner = { 3, 8, 11, 8, 6, 6, 8, 8 };
-            for (int s = 0; s < 8; s++)
-            {
-                int o = 24 + s * 40;
-                Put32(d, o, front[s]);
-                Put32(d, o + 4, rear[s]);
-                Put32(d, o + 8, inner[s]);
-            }
+            PutArmour(d);
             // Items: the laser in the right arm, the cannon in the left, its ammo in the centre.
             Put16(d, 24 + 4 * 40 + 12, LaserId);
             Put16(d, 24 + 4 * 40 + 36, 1);

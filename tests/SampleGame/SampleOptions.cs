@@ -136,21 +136,6 @@ namespace SampleGame
         }
 
         // The file offset of a virtual address, through the PE section headers.
-        static int PeOffset(byte[] d, uint va)
-        {
-            int pe = BitConverter.ToInt32(d, 0x3C);
-            int sections = BitConverter.ToUInt16(d, pe + 6);
-            int optionalSize = BitConverter.ToUInt16(d, pe + 20);
-            uint imageBase = BitConverter.ToUInt32(d, pe + 24 + 28);
-            for (int s = 0; s < sections; s++)
-            {
-                int h = pe + 24 + optionalSize + s * 40;
-                uint start = imageBase + BitConverter.ToUInt32(d, h + 12);
-                uint raw = BitConverter.ToUInt32(d, h + 16);
-                uint rawOffset = BitConverter.ToUInt32(d, h + 20);
-                if (va >= start && va - start < raw) return (int)(rawOffset + (va - start));
-            }
-            throw new InvalidDataException($"VA {va:x} is not in the DLL's data");
-        }
+        static int PeOffset(byte[] d, uint va) => SampleMission.FileOffset(d, va);
     }
 }
