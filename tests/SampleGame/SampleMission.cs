@@ -586,7 +586,7 @@ namespace SampleGame
         /// The piloting channels: name, offset in the control block, type (0 an axis, 1 a held
         /// key, 2 a key's press), initial value, minimum, maximum, acceleration shift and output
         /// shift. The throttle float is -1/64..1/64, the legs' turn -1024..1024, the torso's twist
-        /// -90..90 degrees; the rest are the key bytes the mission code reads.
+        /// -90..90 degrees, its pitch -20..20; the rest are the key bytes the mission code reads.
         /// </summary>
         static readonly (string Name, int Offset, int Type, int Min, int Max, int Accel, int Out)[] Channels =
         {
@@ -602,9 +602,12 @@ namespace SampleGame
             ("torso_pan_plus", 106, 1, 0, 0, 0, 0),
             ("torso_pan_minus", 107, 1, 0, 0, 0, 0),
             ("torso_pan_reset", 108, 2, 0, 0, 0, 0),
+            ("torso_tilt", 0, 0, -20, 20, 2, 0),
+            ("torso_tilt_plus", 109, 1, 0, 0, 0, 0),
+            ("torso_tilt_minus", 110, 1, 0, 0, 0, 0),
             ("jumpjet_enabled", 29, 1, 0, 0, 0, 0),
             ("weapon_fire", 37, 1, 0, 0, 0, 0),
-            ("target_reticle", 59, 2, 0, 0, 0, 0),
+            ("target_reticle", 55, 2, 0, 0, 0, 0),
         };
 
         /// <summary>Keyboard bits (as Mw2Input numbers them) and the names inputw.map uses.</summary>
@@ -616,12 +619,14 @@ namespace SampleGame
         };
 
         /// <summary>The bindings written to inputw.map: W and S throttle, A and D turn, Q and E
-        /// twist the torso, X stops, C centres the legs, Space jumps, Enter fires, T targets.</summary>
+        /// twist the torso, G and V pitch it up and down, X stops, C centres the legs, Space jumps,
+        /// Enter fires, T targets at the reticle.</summary>
         public static readonly (string Channel, string Key)[] Bindings =
         {
             ("throttle_plus", "w"), ("throttle_minus", "s"), ("throttle_reset", "x"),
             ("legs_pan_minus", "a"), ("legs_pan_plus", "d"), ("legs_pan_reset", "c"),
             ("torso_pan_minus", "q"), ("torso_pan_plus", "e"), ("torso_pan_reset", "z"),
+            ("torso_tilt_plus", "g"), ("torso_tilt_minus", "v"),
             ("jumpjet_enabled", "Space"), ("weapon_fire", "Enter"), ("target_reticle", "t"),
         };
 

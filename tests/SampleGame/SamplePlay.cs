@@ -8,6 +8,7 @@ namespace SampleGame
     /// WALK adds a low walkable platform in front of the wall, so a mech walked straight ahead
     /// steps up onto it and stops at the wall; DUEL brings the enemy lance to a NAV 40 m ahead
     /// of the player, with a 40 second time limit. WALK's world names a CD track for its music.
+    /// SMPLMKJ is the player's MEK with jump jets.
     /// </summary>
     public static class SamplePlay
     {
@@ -20,11 +21,16 @@ namespace SampleGame
         public const float PlatformTop = 1f, PlatformNear = 72f, PlatformFar = 88f;
         /// <summary>DUEL's time limit in seconds.</summary>
         public const int DuelSeconds = 40;
+        /// <summary>A jump-jet variant of the player's MEK (same chassis and weapons, four jump MP).</summary>
+        public const string JumpMek = "SMPLMKJ";
+        public const int JumpMp = 4;
 
         /// <summary>The mission sounds (SNDS): the map's opening tone, the tone on leaving the
         /// pause, and the pilots' reply to a follow order; silent, of these lengths in seconds.</summary>
         public const int MapSound = 253, ResumeSound = 349, FollowReplySound = 900;
         public const float MapSoundSeconds = 0.5f, ResumeSoundSeconds = 0.25f, FollowReplySeconds = 1f;
+        /// <summary>The jump jets' loop while they thrust, and their low-fuel warning.</summary>
+        public const int JetSound = 243, JetLowSound = 242;
 
         /// <summary>WALK's music entry (MUS), which names SampleMusic.Track.</summary>
         public const string WalkMusic = "WALKMUS";
@@ -40,6 +46,8 @@ namespace SampleGame
             prj.Add("SNDS", "MAPTONE", MapSound, SoundWriter.Silence((int)(MapSoundSeconds * 1000)));
             prj.Add("SNDS", "RESUME", ResumeSound, SoundWriter.Silence((int)(ResumeSoundSeconds * 1000)));
             prj.Add("SNDS", "FOLLOWME", FollowReplySound, SoundWriter.Silence((int)(FollowReplySeconds * 1000)));
+            prj.Add("SNDS", "JETS", JetSound, SoundWriter.Silence(250));
+            prj.Add("SNDS", "JETLOW", JetLowSound, SoundWriter.Silence(250));
             prj.Add("POLY", "PLATFORM", PolyPlatform, PolyWriter.Write(new PolyWriter.Box
             {
                 Name = "PLATFORM", Y = (int)(PlatformTop * 50), SizeX = 1200, SizeY = (int)(PlatformTop * 100),
@@ -65,6 +73,7 @@ namespace SampleGame
                     SampleMission.Order(0x8, false, false, "userstar", "Destroy the intruder")),
                 DuelNav));
             prj.Add("BWD", DuelNav, id++, SampleMission.NavBwd(0, 0, 4000, 180, "Close in", 1));
+            prj.Add("MEK", JumpMek, id++, SampleMission.MekBytes(35, 5, JumpMp, 10, "Sample jumper"));
         }
 
         /// <summary>The SKYGND.PAR lines of the missions.</summary>
