@@ -26,7 +26,7 @@ namespace MW2.Tests
         /// within about ten frames, so small gaps serve everywhere but the arms dealer, where a
         /// click on a list under 201 ms of the wall clock after the click before counts as a
         /// double click and buys or sells at once: there the Player's unthrottled frames (about
-        /// 30,000 a second) need gaps of about 0.7 s.
+        /// 30,000 a second) need gaps of about a second.
         /// </summary>
         static string[] Script(params (int Gap, string Line)[] steps)
         {
