@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using MW2.Formats;
 using MW2.Shell;
 using SampleGame;
 using Xunit;
@@ -75,6 +77,75 @@ namespace MW2.Tests
             Assert.Equal(SampleCareer.Contract2, c.SuccessStep(1));
             var laser = SampleCareer.Weapons[0];
             Assert.Equal(SampleCareer.StartFunds - laser.Price + laser.Price * 6 / 10, c.Funds);
+        }
+        /// <summary>The intro ended, a new career registered as the given pilot and unit (an empty
+        /// name refused first), and the news terminal left for the main menu.</summary>
+        static (int, string)[] NewCareer(string pilot, string unit)
+        {
+            const int G = 300;
+            return new (int, string)[]
+            {
+                (5, "key Space"), (35, "mouse 500 70"), (20, "click 500 70"), (G, "click 260 320"),
+                (G, "key Return"), (G, "text " + pilot), (G, "key Return"), (G, "text " + unit), (G, "key Return"),
+                (G, "click 560 450"),
+            };
+        }
+
+        /// <summary>A menu command: the pointer to the top edge, the popup's button, the item's.</summary>
+        static (int, string)[] Menu(string popup, string item) =>
+            new (int, string)[] { (300, "mouse 300 5"), (20, "button " + popup), (20, "button " + item) };
+
+        [Fact]
+        public void PersonnelFactorySave_ThenLoadAndRetireToTheHallOfFame_FromThePlayerStart()
+        {
+            string game = Path.Combine(_home, "G");
+            SampleFolder.Write(game);
+            const int G = 300, A = 30000;
+            // First run: a pilot and a tech hired and the pilot fired, the market's first mech
+            // bought (Yes), the career saved to slot 0 as Mine.
+            string[] first = Script(NewCareer("Ace", "Wolves")
+                .Concat(Menu("Facilities", "Personnel")).Concat(new (int, string)[]
+                {
+                    (A, "click 450 120"), (A, "click 530 400"), (A, "click 450 220"), (A, "click 530 400"),
+                    (A, "click 235 120"), (A, "click 310 400"), (A, "click 550 450"),
+                })
+                .Concat(Menu("Facilities", "Mech Factory")).Concat(new (int, string)[]
+                {
+                    (A, "click 330 395"), (G, "key Y"), (A, "click 550 450"),
+                })
+                .Concat(Menu("Game", "Save/Load")).Concat(new (int, string)[]
+                {
+                    (G, "click 100 100"), (G, "click 100 100"), (G, "text Mine"), (G, "key Return"), (G, "click 560 405"),
+                    (G, "quit"),
+                }).ToArray());
+            var (code, log) = PlayerRun.Run(_home, first, "--game-folder", game);
+            Assert.Equal(0, code);
+            Assert.Contains("MW2 shell ready; game folder: " + game, log);
+            string save = Path.Combine(_home, ".config", "unity3d", "MW2", "mersave0.sav");
+            Career c = Career.Load(File.ReadAllBytes(save));
+            var tables = ShellTables.FromStore(game, new TableStore(Path.Combine(_home, "T")));
+            Assert.Equal("ACE", Assert.Single(c.UnitPilots).Name);
+            Assert.Equal(SampleCareer.Techs[0].Name, Assert.Single(c.UnitTechs).Name);
+            Assert.Equal(2, c.UnitMechs.Count);
+            Assert.Equal(SampleCareer.StartFunds - new MechFactory(c, tables).Value(c.UnitMechs[1]), c.Funds);
+
+            // Second run on the same HOME: a new career of other names, slot 0's Load and Yes to
+            // "Lose current game?", then Retire and Yes: the loaded career's score is recorded.
+            string[] second = Script(NewCareer("Bob", "Hawks")
+                .Concat(Menu("Game", "Save/Load")).Concat(new (int, string)[]
+                {
+                    (A, "click 100 100"), (A, "click 450 405"), (G, "key Y"),
+                })
+                .Concat(Menu("Facilities", "Retire")).Concat(new (int, string)[] { (20, "button Yes"), (G, "quit") }).ToArray());
+            (code, log) = PlayerRun.Run(_home, second, "--game-folder", game);
+            Assert.Equal(0, code);
+            Assert.Contains("MW2 shell ready; game folder: " + game, log);
+            HighScores table = HighScores.Load(File.ReadAllBytes(Path.Combine(_home, ".config", "unity3d", "MW2", "mw2high.cfg")), tables);
+            // The loaded career's row, flagged as new, scored by its funds and assets.
+            int row = Enumerable.Range(0, HighScores.Count).Single(i => table.Pilot(i) == "ACE" && table.NewRecord(i));
+            Assert.Equal("WOLVES", table.Unit(row));
+            Assert.Equal(c.Funds + ShellEconomy.UnitAssets(c, tables), table.Score(row));
+            Assert.DoesNotContain(Enumerable.Range(0, HighScores.Count), i => table.Unit(i) == "HAWKS");
         }
     }
 }
