@@ -101,8 +101,8 @@ namespace MW2.Tests
         }
 
         /// <summary>Builds the game folder's mission as the test child does (seed 12345, 60 frames a
-        /// second of game time, the player's sample mech); gives its director.</summary>
-        public static Mw2MissionDirector BuildMission(string game, string mission)
+        /// second of game time, the player's sample mech with the given MEK); gives its director.</summary>
+        public static Mw2MissionDirector BuildMission(string game, string mission, string mek = SampleGame.SampleMission.PlayerMek)
         {
             Time.captureFramerate = 60;
             DifficultyConfig.UserFolder = Application.persistentDataPath;
@@ -110,7 +110,7 @@ namespace MW2.Tests
             UnityEngine.Random.InitState(12345);
             GameObject root;
             using (var prj = new PrjArchive(Path.Combine(game, "MW2.PRJ")))
-                root = Mw2MissionBuilder.Build(prj, game, mission, SampleGame.SampleMission.PlayerMech, 1, SampleGame.SampleMission.PlayerMek);
+                root = Mw2MissionBuilder.Build(prj, game, mission, SampleGame.SampleMission.PlayerMech, 1, mek);
             return root.GetComponent<Mw2MissionDirector>();
         }
 

@@ -40,20 +40,13 @@ namespace MW2.Tests
         }
 
         /// <summary>Writes the sample folder, starts the loop with the device script and builds the
-        /// mission with the given player MEK as ShellSession.BuildMission does.</summary>
+        /// mission with the given player MEK.</summary>
         GameObject Build(string mission, string mek, params string[] script)
         {
             SampleFolder.Write(_game);
             ShellSession.StartLoop(_folder, script);
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-            if (mek == SampleMission.PlayerMek) return ShellSession.BuildMission(_game, mission).Player.gameObject;
-            Time.captureFramerate = 60;
-            DifficultyConfig.UserFolder = Application.persistentDataPath;
-            Mw2Input.GameFolder = _game;
-            UnityEngine.Random.InitState(12345);
-            using (var prj = new PrjArchive(Path.Combine(_game, "MW2.PRJ")))
-                return Mw2MissionBuilder.Build(prj, _game, mission, SampleMission.PlayerMech, 1, mek)
-                    .GetComponent<Mw2MissionDirector>().Player.gameObject;
+            return ShellSession.BuildMission(_game, mission, mek).Player.gameObject;
         }
 
         static void Run(int frames)
