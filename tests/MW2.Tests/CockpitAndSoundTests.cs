@@ -15,30 +15,12 @@ namespace MW2.Tests
     /// music route (CD/NN.ogg) has no test: the sample has no OGG encoder.
     /// </summary>
     [Collection("Engine")]
-    public class CockpitAndSoundTests : IDisposable
+    public class CockpitAndSoundTests : MissionFixture
     {
-        readonly string _folder, _game, _oldHome;
-
-        public CockpitAndSoundTests()
-        {
-            PlayerLoop.Reset();
-            _folder = PlayerRun.NewFolder();
-            _game = Path.Combine(_folder, "game");
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            Directory.CreateDirectory(Path.Combine(_folder, "home"));
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(_folder, "home"));
-            TableStore.Default = new TableStore(Path.Combine(_folder, "tables"));
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             Mw2MusicDisc.Save("");
-            Mw2Pause.ResetForMissionExit();
-            PlayerLoop.Reset();
-            TableStore.Default = null;
-            Mw2Input.GameFolder = null;
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            Directory.Delete(_folder, true);
+            base.Dispose();
         }
 
         /// <summary>Writes the sample folder, starts the loop with the device script and builds

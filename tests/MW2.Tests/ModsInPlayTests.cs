@@ -21,35 +21,23 @@ namespace MW2.Tests
     /// starts a series whose first child Player flies the range's mission.
     /// </summary>
     [Collection("Engine")]
-    public class ModsInPlayTests : IDisposable
+    public class ModsInPlayTests : MissionFixture
     {
-        readonly string _folder, _game, _mods, _oldHome;
+        readonly string _mods;
         readonly List<string> _warnings = new List<string>();
 
         public ModsInPlayTests()
         {
-            PlayerLoop.Reset();
-            _folder = PlayerRun.NewFolder();
-            _game = Path.Combine(_folder, "game");
             _mods = Path.Combine(_folder, "mods");
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            Directory.CreateDirectory(Path.Combine(_folder, "home"));
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(_folder, "home"));
-            TableStore.Default = new TableStore(Path.Combine(_folder, "tables"));
             SampleFolder.Write(_game);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            // No mod stays active for the tests after this one.
+            // No mod stays active for the tests after this one. The engine's reset destroys the
+            // series runner too, which ends the child Player it still runs.
             Mw2Mods.Apply(ModCatalog.Load(null, null));
-            Mw2Pause.ResetForMissionExit();
-            // Destroys the series runner too, which ends the child Player it still runs.
-            PlayerLoop.Reset();
-            TableStore.Default = null;
-            Mw2Input.GameFolder = null;
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            Directory.Delete(_folder, true);
+            base.Dispose();
         }
 
         /// <summary>Starts the loop with the device script, the weapon looks as the Player starts

@@ -14,31 +14,8 @@ namespace MW2.Tests
     /// variant MEK), T targets the unit at the reticle, whose damage the target display shows.
     /// </summary>
     [Collection("Engine")]
-    public class TorsoJumpTargetTests : IDisposable
+    public class TorsoJumpTargetTests : MissionFixture
     {
-        readonly string _folder, _game, _oldHome;
-
-        public TorsoJumpTargetTests()
-        {
-            PlayerLoop.Reset();
-            _folder = PlayerRun.NewFolder();
-            _game = Path.Combine(_folder, "game");
-            _oldHome = Environment.GetEnvironmentVariable("HOME");
-            Directory.CreateDirectory(Path.Combine(_folder, "home"));
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(_folder, "home"));
-            TableStore.Default = new TableStore(Path.Combine(_folder, "tables"));
-        }
-
-        public void Dispose()
-        {
-            Mw2Pause.ResetForMissionExit();
-            PlayerLoop.Reset();
-            TableStore.Default = null;
-            Mw2Input.GameFolder = null;
-            Environment.SetEnvironmentVariable("HOME", _oldHome);
-            Directory.Delete(_folder, true);
-        }
-
         /// <summary>Writes the sample folder, starts the loop with the device script and builds the
         /// mission with the given player MEK.</summary>
         GameObject Build(string mission, string mek, params string[] script)
