@@ -21,8 +21,11 @@ namespace MW2.Tests
         /// <summary>Runs the Player with the given switches and device script lines; gives its exit code and log.</summary>
         public static (int Code, string Log) Run(string home, string[] script, params string[] args)
         {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+            // The Player's own executable, so that the children it starts run the same one.
+            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Player.exe" : "Player"))
+            {
+                RedirectStandardOutput = true, RedirectStandardError = true,
+            };
             foreach (string a in args) info.ArgumentList.Add(a);
             if (script != null)
             {

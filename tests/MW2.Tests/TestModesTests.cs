@@ -54,6 +54,34 @@ namespace MW2.Tests
             Assert.Contains("BET3 uses a public NAV instead of 40 km dummy objectives", report);
             Assert.Contains("Archived TRA2 Fighter is an enemy selectable GT without a visible direct destroy binding", report);
             Assert.Contains("Title lifecycle child actually executes its mission checks", report);
+            Assert.Contains("\"casesPassed\":18,\"casesTotal\":22", File.ReadAllText(Path.Combine(output, "title-child", "mission-behavior.json")));
+        }
+
+        [Fact]
+        public void SelfTestWithSystemsCapture_WritesTheCockpitPicturesBeforeAndAfterTheHudIsSwitchedOff()
+        {
+            var (home, game, output) = Folders();
+            var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-selftest", "--systems-capture", "--output", output, "-batchmode");
+            Assert.Equal(2, code);
+            Assert.Contains("\"passed\":false", File.ReadAllText(Path.Combine(output, "selftest.json")));
+            byte[] status = File.ReadAllBytes(Path.Combine(output, "systems-status.png"));
+            byte[] hudOff = File.ReadAllBytes(Path.Combine(output, "systems-status-hud-off.png"));
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, status.Take(4));
+            Assert.NotEqual(status, hudOff);
+            Assert.True(File.Exists(Path.Combine(output, "systems-status-enhanced.png")));
+        }
+
+        [Fact]
+        public void CampaignSeries_FliesEveryStoryMissionTheCareerStepsReach()
+        {
+            var (home, game, output) = Folders();
+            var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-tests", "--campaign", "mercenaries",
+                "--attempts", "1", "--speed", "16", "--quit", "--headless", "--output", output, "-batchmode");
+            Assert.True(code == 0, log);
+            string folder = Path.Combine(output, "Fair");
+            Assert.Equal("[\"SMPL\",\"WOL1\"]", File.ReadAllText(Path.Combine(folder, "missions.json")));
+            Assert.Equal("[]", File.ReadAllText(Path.Combine(folder, "unreachable-campaign-references.json")));
+            Assert.Equal(2, File.ReadAllLines(Path.Combine(folder, "runs.jsonl")).Length);
         }
 
         [Fact]
