@@ -46,15 +46,16 @@ namespace MW2.Tests
         {
             var (home, game, output) = Folders();
             var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-selftest", "--output", output, "-batchmode");
-            // The title check's child runs the mission checks, whose original TRA1 table cases
-            // fail on the sample, so the run fails there with code 2.
+            // The title check's child runs the mission checks: every case passes, TRA1's full table
+            // too, but the story tables (BET1, BET2, BET3 as campaign missions) are not in the
+            // sample, so the child exits 2 and the run fails there with code 2.
             Assert.Equal(2, code);
             string report = File.ReadAllText(Path.Combine(output, "selftest.json"));
             Assert.Contains("\"passed\":false", report);
             Assert.Contains("BET3 uses a public NAV instead of 40 km dummy objectives", report);
             Assert.Contains("Archived TRA2 Fighter is an enemy selectable GT without a visible direct destroy binding", report);
             Assert.Contains("Title lifecycle child actually executes its mission checks", report);
-            Assert.Contains("\"casesPassed\":18,\"casesTotal\":22", File.ReadAllText(Path.Combine(output, "title-child", "mission-behavior.json")));
+            Assert.Contains("\"casesPassed\":22,\"casesTotal\":22", File.ReadAllText(Path.Combine(output, "title-child", "mission-behavior.json")));
         }
 
         [Fact]
@@ -85,14 +86,15 @@ namespace MW2.Tests
         }
 
         [Fact]
-        public void MissionChecks_PassEverySyntheticCaseOnTra1AndFailOnlyTheOriginalTables()
+        public void MissionChecks_PassEveryCaseAndTra1sFullTableAndFailOnlyOnTheMissingStoryTables()
         {
             var (home, game, output) = Folders();
             var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-mission-checks", "--output", output, "-batchmode");
             Assert.Equal(2, code);
             string report = File.ReadAllText(Path.Combine(output, "mission-behavior.json"));
-            Assert.Contains("\"casesPassed\":18,\"casesTotal\":22", report);
-            Assert.Contains("TRA1 archived route changed", report);
+            Assert.Contains("\"casesPassed\":22,\"casesTotal\":22", report);
+            // The one error: the story tables' first mission (BET1) is not a sample story mission.
+            Assert.Contains("OriginalStoryTables", report);
         }
 
         [Fact]

@@ -8,7 +8,9 @@ namespace SampleGame
     /// BET3 and TRA2 fly the sample mission's scene under their own names; TRA1 flies the same
     /// ground with a table of orders that holds one archived source for each order kind the
     /// mission behaviour checks look up (a goto bound to a NAV and one bound to none, a leave, a
-    /// destroy, protect and recon order bound to units and to structures); COMMANDO and
+    /// destroy, protect and recon order bound to units and to structures) and the shape their
+    /// full-table cases play (a five-NAV route that wins, and a failure group that leaving the
+    /// area, losing the player or destroying the depot sets off); COMMANDO and
     /// CMD00STD are the sample player's mech and loadout under the names the self-test builds;
     /// DUMMY is a point model (one vertex, no surface), TL1CBLOK a flat street block, and
     /// ATLAS a mech of four levels of detail with nothing but a right arm box in the first
@@ -30,6 +32,22 @@ namespace SampleGame
         public const string AircraftWorld = "TRA2WLD1", AircraftGeometry = "TRA2GEO";
         /// <summary>The target of TRA1's enemy goto order, which no NAV file answers.</summary>
         public const string NoNav = "TRA1NONE";
+        /// <summary>TRA1's boundary: one hidden NAV (type 0, off the map) at the start, of radius
+        /// 1500 m, that holds the whole route; leaving it fails the training.</summary>
+        public const string TrainingArea = "TRA1AREA";
+        /// <summary>TRA1's time limit in seconds: long enough to walk the route.</summary>
+        public const int TrainingTimeLimit = 400;
+        /// <summary>TRA1's route: five public NAVs of the player's team, radius 100 m, 500 m
+        /// and more apart and from the start (which lies in none of them), flown in this order;
+        /// the first leg goes east, so no leg crosses the sample's wall north of the start.</summary>
+        public static readonly (string File, string Name, int XCm, int ZCm)[] Route =
+        {
+            ("TRA1NVA", "Alpha", 50000, 0),
+            ("TRA1NVB", "Beta", 50000, 50000),
+            ("TRA1NVC", "Gamma", 0, 50000),
+            ("TRA1NVD", "Delta", -50000, 0),
+            ("TRA1NVE", "Echo", 0, -50000),
+        };
 
         /// <summary>COMMANDO's geometry: the sample mech's, with the eye at the origin's height.</summary>
         public const string MechGeometry = "CMDGEO";
@@ -44,7 +62,10 @@ namespace SampleGame
             prj.Add("BWD", "TRA2SCN1", id++, SampleMission.SceneBwd(null, null, AircraftWorld));
             prj.Add("BWD", AircraftWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(AircraftGeometry)).ToBytes());
             prj.Add("BWD", AircraftGeometry, id++, AircraftGeometryBwd());
-            prj.Add("BWD", "TRA1SCN1", id++, SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), TrainingWorld, TrainingFoe));
+            prj.Add("BWD", "TRA1SCN1", id++, TrainingScene());
+            for (int i = 0; i < Route.Length; i++)
+                prj.Add("BWD", Route[i].File, id++, SampleMission.NavBwd(Route[i].XCm, 0, Route[i].ZCm, 0, Route[i].Name, 0));
+            prj.Add("BWD", TrainingArea, id++, AreaBwd());
             prj.Add("BWD", TrainingWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(TrainingGeometry)).ToBytes());
             prj.Add("BWD", TrainingGeometry, id++, TrainingGeometryBwd());
             prj.Add("BWD", TrainingFoe, id++, new BwdWriter()
@@ -102,18 +123,90 @@ namespace SampleGame
             return d;
         }
 
-        /// <summary>TRA1's player orders: goto the start, leave past the depot's NAV, destroy the
-        /// training foe and the depot, protect and recon the training structure, recon the foe.</summary>
+        /// <summary>
+        /// TRA1's scene: the sample scene with TRA1's orders and files (world, foe, route and
+        /// area NAVs), and the player's spawn given objective mask 0x4 | 0x8, so that the
+        /// player's own protect order binds it as well as the enemy's destroy order.
+        /// </summary>
+        static byte[] TrainingScene()
+        {
+            var includes = new List<string> { TrainingWorld, TrainingFoe, TrainingArea };
+            foreach (var nav in Route) includes.Add(nav.File);
+            byte[] scene = SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), includes.ToArray());
+            byte[] player = SampleMission.Spawn(0, true, true, SampleMission.PlayerMech, SampleMission.PlayerMek, "Player", 0x8);
+            byte[] guarded = SampleMission.Spawn(0, true, true, SampleMission.PlayerMech, SampleMission.PlayerMek, "Player", 0x4 | 0x8);
+            int at = IndexOf(scene, player);
+            if (at < 0 || IndexOf(scene, player, at + 1) >= 0) throw new System.InvalidOperationException("the sample scene's player spawn is not unique");
+            System.Buffer.BlockCopy(guarded, 0, scene, at, guarded.Length);
+            return scene;
+        }
+
+        /// <summary>Where part first occurs in data at or after from; -1 when it does not.</summary>
+        static int IndexOf(byte[] data, byte[] part, int from = 0)
+        {
+            for (int i = from; i + part.Length <= data.Length; i++)
+            {
+                int j = 0;
+                while (j < part.Length && data[i + j] == part[j]) j++;
+                if (j == part.Length) return i;
+            }
+            return -1;
+        }
+
+        /// <summary>The area's NAV file: the sample's NAV at the start, made type 0 (hidden) with
+        /// a 1500 m radius.</summary>
+        static byte[] AreaBwd()
+        {
+            byte[] d = SampleMission.NavBwd(0, 0, 0, 0, "Training area", 0);
+            // The NAVP body follows the 12-byte file header and the 8-byte chunk header.
+            SampleMission.Put16(d, 20 + 16, 0);
+            SampleMission.Put16(d, 20 + 24, 1500);
+            return d;
+        }
+
+        /// <summary>
+        /// TRA1's player orders. 0: do nothing at the sample start (the team's start point).
+        /// 1-5: the route, visible and mandatory, each NAV after the one before has succeeded;
+        /// visiting all five wins. 6: leave the area (hidden). 7: protect the player (hidden).
+        /// 8: destroy the depot, a structure the training forbids (hidden). 9-12: the optional
+        /// training tasks: destroy the foe, protect the shed, identify the foe and the shed.
+        /// 13: the failure group (team vitality change that fails team 0), hidden, run when any
+        /// one of 6 succeeds, 7 fails or 8 succeeds; it comes after them, so it fails the mission
+        /// in the same pass.
+        /// </summary>
         static byte[] TrainingOrders()
         {
-            return SampleMission.Orders(0, SampleMission.TimeLimitSeconds,
-                SampleMission.Order(0x100, false, true, SampleMission.NavStart, "Alpha"),
-                SampleMission.Order(0x2000, false, false, SampleMission.NavTarget, "Stay in the area"),
-                SampleMission.Order(0x2, false, false, TrainingFoe, "Destroy the training foe"),
-                SampleMission.Order(0x2, false, false, SampleMission.Geometry, "Destroy the depot"),
-                SampleMission.Order(0x4, false, false, TrainingGeometry, "Protect the shed"),
-                SampleMission.Order(0x8, false, false, TrainingFoe, "Identify the training foe"),
-                SampleMission.Order(0x8, false, false, TrainingGeometry, "Identify the shed"));
+            var orders = new List<byte[]> { SampleMission.Order(0x10, false, false, SampleMission.NavStart, "Start") };
+            for (int i = 0; i < Route.Length; i++)
+            {
+                byte[] visit = SampleMission.Order(0x100, true, true, Route[i].File, "Nav " + Route[i].Name);
+                orders.Add(i == 0 ? visit : Conditions(visit, true, ('S', 0, i)));
+            }
+            orders.Add(SampleMission.Order(0x2000, false, false, TrainingArea, "Stay in the training area"));
+            orders.Add(SampleMission.Order(0x4, false, false, "userstar", "Stay alive"));
+            orders.Add(SampleMission.Order(0x2, false, false, SampleMission.Geometry, "Depot destroyed"));
+            orders.Add(SampleMission.Order(0x2, false, false, TrainingFoe, "Destroy the training foe"));
+            orders.Add(SampleMission.Order(0x4, false, false, TrainingGeometry, "Protect the shed"));
+            orders.Add(SampleMission.Order(0x8, false, false, TrainingFoe, "Identify the training foe"));
+            orders.Add(SampleMission.Order(0x8, false, false, TrainingGeometry, "Identify the shed"));
+            byte[] fail = SampleMission.Order(0x20000, false, false, "", "Training failed");
+            SampleMission.Put16(fail, 83, 0);
+            orders.Add(Conditions(fail, false, ('S', 0, 6), ('F', 0, 7), ('S', 0, 8)));
+            return SampleMission.Orders(0, TrainingTimeLimit, orders.ToArray());
+        }
+
+        /// <summary>Sets an order's condition list: all of them or any one, each a type ('S'
+        /// succeeded, 'F' failed, 'C' finished), a team and an order of that team.</summary>
+        static byte[] Conditions(byte[] order, bool all, params (char Type, int Team, int Order)[] conditions)
+        {
+            order[6] = all ? (byte)1 : (byte)0;
+            for (int i = 0; i < conditions.Length; i++)
+            {
+                order[10 + i * 4] = (byte)conditions[i].Type;
+                order[11 + i * 4] = (byte)conditions[i].Team;
+                order[12 + i * 4] = (byte)conditions[i].Order;
+            }
+            return order;
         }
 
         /// <summary>TRA1's enemy orders: goto its start, goto a NAV that no file holds, hunt.</summary>
