@@ -64,7 +64,8 @@ namespace MW2.Tests
             var (home, game, output) = Folders();
             var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-selftest", "--systems-capture", "--output", output, "-batchmode");
             Assert.Equal(2, code);
-            Assert.Contains("\"passed\":false", File.ReadAllText(Path.Combine(output, "selftest.json")));
+            // The pictures taken, the checks run on to the same stop as without them.
+            Assert.Contains("Title lifecycle child actually executes its mission checks", File.ReadAllText(Path.Combine(output, "selftest.json")));
             byte[] status = File.ReadAllBytes(Path.Combine(output, "systems-status.png"));
             byte[] hudOff = File.ReadAllBytes(Path.Combine(output, "systems-status-hud-off.png"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, status.Take(4));

@@ -5,7 +5,9 @@ namespace SampleGame
 {
     /// <summary>
     /// The missions and mechs that the game's test modes name, added to the sample archive:
-    /// BET3 and TRA2 fly the sample mission's scene under their own names; TRA1 flies the same
+    /// BET3 and TRA2 fly the sample mission's scene under their own names, BET3's foes holding
+    /// their own NAV 1500 m off (inside the player's 1750 m selection range, too far to fight
+    /// while the self-test's systems capture waits three seconds of wall clock); TRA1 flies the same
     /// ground with a table of orders that holds one archived source for each order kind the
     /// mission behaviour checks look up (a goto bound to a NAV and one bound to none, a leave, a
     /// destroy, protect and recon order bound to units and to structures) and the shape their
@@ -49,6 +51,9 @@ namespace SampleGame
             ("TRA1NVE", "Echo", 0, -50000),
         };
 
+        /// <summary>BET3's enemy start: 1500 m north of the player's.</summary>
+        public const string BetEnemyNav = "BET3NVF";
+
         /// <summary>COMMANDO's geometry: the sample mech's, with the eye at the origin's height.</summary>
         public const string MechGeometry = "CMDGEO";
 
@@ -58,7 +63,9 @@ namespace SampleGame
         public static void Add(PrjWriter prj)
         {
             int id = FirstId;
-            prj.Add("BWD", "BET3SCN1", id++, SampleMission.SceneBwd());
+            prj.Add("BWD", "BET3SCN1", id++, SampleMission.SceneBwd(null, SampleMission.Orders(1, 0,
+                SampleMission.Order(0x100, false, false, BetEnemyNav, "Enemy start")), BetEnemyNav));
+            prj.Add("BWD", BetEnemyNav, id++, SampleMission.NavBwd(0, 0, 150000, 180, "Far", 1));
             prj.Add("BWD", "TRA2SCN1", id++, SampleMission.SceneBwd(null, null, AircraftWorld));
             prj.Add("BWD", AircraftWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(AircraftGeometry)).ToBytes());
             prj.Add("BWD", AircraftGeometry, id++, AircraftGeometryBwd());
