@@ -25,10 +25,11 @@ namespace MW2.Tests
 
         /// <summary>
         /// The script's lines, each the given number of frames after the one before. Screens change
-        /// within about ten frames, so small gaps serve everywhere but the arms dealer, where a
-        /// click on a list under 201 ms of the wall clock after the click before counts as a
-        /// double click and buys or sells at once: there the Player's unthrottled frames (about
-        /// 30,000 a second) need gaps of about a second.
+        /// within about ten frames, so small gaps serve everywhere but the screens with lists (the
+        /// arms dealer, lab, grouping, personnel, factory, roster, salvage), where a click under
+        /// 201 ms of the wall clock after the click before counts as a double click: there the
+        /// Player's unthrottled frames (about 30,000 a second) need gaps of about a second. The
+        /// main menu runs about 500 frames a second, so it takes the small gaps only.
         /// </summary>
         static string[] Script(params (int Gap, string Line)[] steps)
         {
@@ -146,6 +147,153 @@ namespace MW2.Tests
             Assert.Equal("WOLVES", table.Unit(row));
             Assert.Equal(c.Funds + ShellEconomy.UnitAssets(c, tables), table.Score(row));
             Assert.DoesNotContain(Enumerable.Range(0, HighScores.Count), i => table.Unit(i) == "HAWKS");
+        }
+        /// <summary>Slot 0 of the save screen named as given (its second click edits the name), then Save.</summary>
+        static (int, string)[] SaveAs(string name) => Menu("Game", "Save/Load").Concat(new (int, string)[]
+        {
+            (300, "click 100 100"), (300, "click 100 100"), (300, "text " + name), (300, "key Return"), (300, "click 560 405"),
+        }).ToArray();
+
+        /// <summary>A capture line for a picture in the test's folder.</summary>
+        string Shot(string name) => "capture " + Path.Combine(_home, name + ".png");
+
+        [Fact]
+        public void StoresLabGroupsAndDropShip_FromThePlayerStart()
+        {
+            string game = Path.Combine(_home, "G");
+            SampleFolder.Write(game);
+            const int G = 300, A = 30000;
+            string[] shots = { "finance", "inventory", "refused", "lab", "groups", "dropship", "roster" };
+            string[] script = Script(NewCareer("Ace", "Wolves")
+                .Concat(Menu("Facilities", "Financial")).Concat(new (int, string)[] { (G, Shot("finance")), (1, "click 550 450") })
+                .Concat(Menu("Facilities", "Arms Merchant")).Concat(new (int, string)[]
+                {
+                    (A, "click 260 170"), (A, "click 330 395"), (A, "click 260 150"), (A, "click 330 395"),   // the heavy gun and the laser bought
+                })
+                .Concat(Menu("Facilities", "Inventory")).Concat(new (int, string)[] { (G, "click 197 58"), (G, Shot("inventory")), (1, "click 550 450") })
+                .Concat(Menu("Facilities", "Customization")).Concat(new (int, string)[]
+                {
+                    // The left torso takes the heavy gun and Exit's Yes is refused; Remove takes it
+                    // out, Add puts the laser in, the left arm's cannon is removed, Exit's Yes pays.
+                    (A, "click 149 128"), (A, "click 500 130"), (A, "click 537 398"), (A, "click 550 450"), (G, "key Y"),
+                    (G, Shot("refused")), (1, "key Return"),
+                    (A, "click 300 118"), (A, "click 330 398"), (A, "click 500 119"), (A, "click 537 398"),
+                    (A, "click 190 170"), (A, "click 300 118"), (A, "click 330 398"), (A, Shot("lab")),
+                    (1, "click 550 450"), (G, "key Y"), (G, "key Return"),
+                })
+                .Concat(Menu("Facilities", "Weapons Grouping")).Concat(new (int, string)[]
+                {
+                    (A, "click 400 127"), (A, "click 400 127"), (A, "click 400 138"), (A, Shot("groups")), (1, "click 550 450"),
+                })
+                .Concat(Menu("Facilities", "Contracts")).Concat(new (int, string)[] { (G, "click 450 450") })
+                .Concat(Menu("Facilities", "Personnel")).Concat(new (int, string)[]
+                {
+                    (A, "click 450 120"), (A, "click 530 400"), (A, "click 450 220"), (A, "click 530 400"), (A, "click 550 450"),
+                })
+                .Concat(Menu("Facilities", "Mech Factory")).Concat(new (int, string)[] { (A, "click 330 395"), (G, "key Y"), (A, "click 550 450") })
+                .Concat(Menu("Facilities", "Dropship")).Concat(new (int, string)[]
+                {
+                    (A, "click 280 250"), (A, Shot("dropship")), (1, "click 120 240"),   // the roster: the hired pilot, Next, the tech
+                    (A, "click 200 128"), (A, "click 570 315"), (A, "click 60 342"), (A, Shot("roster")), (1, "click 550 450"),
+                })
+                .Concat(SaveAs("Mine")).Concat(new (int, string)[] { (G, "quit") }).ToArray());
+            var (code, log) = PlayerRun.Run(_home, script, "--game-folder", game);
+            Assert.Equal(0, code);
+            Assert.All(shots, s => Assert.True(File.Exists(Path.Combine(_home, s + ".png")), s));
+            Career c = Career.Load(File.ReadAllBytes(Path.Combine(_home, ".config", "unity3d", "MW2", "mersave0.sav")));
+            var tables = ShellTables.FromStore(game, new TableStore(Path.Combine(_home, "T")));
+            // The lab's left torso (the record's section 3) holds the laser only, the left arm no
+            // cannon; the refused heavy gun and the cannon are in stock.
+            MechRecord mech = c.UnitMechs[0];
+            int[] Section(int n) => Enumerable.Range(0, 12).Select(j => mech.Crit(n, j)).ToArray();
+            Assert.Equal(SampleCareer.Weapons[0].Index, Assert.Single(Section(3), x => x > 0) / 100);
+            Assert.DoesNotContain(Section(5), x => x / 100 == SampleCareer.Weapons[1].Index);
+            Assert.Equal(new[] { 2, 3 }, c.UnitWeapons.Select(w => w.Index).OrderBy(i => i));
+            // The first row clicked twice, the second once.
+            Assert.Equal(new[] { 2, 1 }, MekLoadout.Decode(mech.ToMek()).WeaponGroups);
+            // The roster gave the hired pilot the bought mech and assigned the tech.
+            Assert.Equal(c.UnitMechs[1].MechId, c.UnitPilots.Single(p => !p.Player).MechId);
+            Assert.Equal(1, Assert.Single(c.UnitTechs).Data[44]);
+            // The weapons at the table's prices, two criticals changed at 50,000 each, the mech at its value.
+            Assert.Equal(SampleCareer.StartFunds - SampleCareer.Weapons[2].Price - SampleCareer.Weapons[0].Price - 100000
+                - new MechFactory(c, tables).Value(c.UnitMechs[1]), c.Funds);
+        }
+
+        /// <summary>
+        /// The briefing's launch, then a capture on each of the next frames: a capture takes tens
+        /// of milliseconds of the wall clock, so these frames cover the launch window's two
+        /// seconds and the mission is built among them, a few dozen frames of game time before
+        /// the autopilot (Ctrl+Shift+F8) takes the player's pilot.
+        /// </summary>
+        (int, string)[] LaunchAndAutopilot() =>
+            new (int, string)[] { (300, "click 420 445") }.Concat(Enumerable.Repeat((1, Shot("launch")), 100)).Concat(new (int, string)[]
+            {
+                (5, "down LeftControl"), (1, "down LeftShift"), (1, "key F8"), (2, "up LeftShift"), (1, "up LeftControl"),
+            }).ToArray();
+
+        [Fact]
+        public void MissionRoundSalvageRepairAndSellOut_FromThePlayerStart()
+        {
+            string game = Path.Combine(_home, "G");
+            SampleFolder.Write(game);
+            const int G = 300, A = 30000;
+            // First run: the first offer (a mission that offers salvage) accepted, the drop ship,
+            // mission command and the briefing; the mission flown; on the debrief the salvage
+            // screen strips the wreck's leg and accepts; back at base the career saved as Won.
+            string[] first = Script(NewCareer("Ace", "Wolves")
+                .Concat(Menu("Facilities", "Contracts")).Concat(new (int, string)[]
+                {
+                    (G, "click 450 450"), (G, "click 560 450"), (G, "click 150 250"),
+                    (G, "click 470 330"), (G, "click 280 250"), (G, "click 120 420"), (G, Shot("briefing")),
+                })
+                .Concat(LaunchAndAutopilot()).Concat(new (int, string)[]
+                {
+                    (5000, Shot("debrief")), (1, "click 330 445"),
+                    (A, "click 320 25"), (A, "click 50 300"), (A, "click 300 115"), (A, "click 330 400"), (A, "click 100 440"),
+                    (A, Shot("salvage")), (1, "click 550 450"), (G, "button Yes"), (A, "click 520 445"),
+                })
+                .Concat(SaveAs("Won")).Concat(new (int, string)[] { (G, "quit") }).ToArray());
+            var (code, log) = PlayerRun.Run(_home, first, "--game-folder", game);
+            Assert.Equal(0, code);
+            Assert.Contains("MW2: Mission successful", log);
+            Assert.All(new[] { "briefing", "launch", "debrief", "salvage" }, s => Assert.True(File.Exists(Path.Combine(_home, s + ".png")), s));
+            string save = Path.Combine(_home, ".config", "unity3d", "MW2", "mersave0.sav");
+            Career c = Career.Load(File.ReadAllBytes(save));
+            var tables = ShellTables.FromStore(game, new TableStore(Path.Combine(_home, "T")));
+            Assert.Equal(SampleCareerMission.SalvagePrefix + "SCN1", c.Mission);
+            // The heat sink stripped from the wreck is in the stores.
+            Assert.Contains(c.UnitWeapons, i => i.Kind == 2 && (i.Index == 1 || i.Index == 2));
+
+            // The mission's part in the saved career: eight points of centre torso armor and five
+            // of structure lost. Second run on the same HOME: a new career loads Won, the repair
+            // bay's Repair All, Accept and Yes, Won saved again (Replace: Yes), then Sell Out and Yes.
+            MechRecord mech = c.UnitMechs[0];
+            MechRecord hit = mech.Clone();
+            hit.SetI32(2272 + 2 * 18 + 8, mech.I32(2272 + 2 * 18 + 8) - 8);
+            hit.SetI32(2272 + 2 * 18, mech.I32(2272 + 2 * 18) - 5);
+            mech.MergeMissionDamage(hit, tables);
+            File.WriteAllBytes(save, c.Save());
+            string[] second = Script(NewCareer("Bob", "Hawks")
+                .Concat(Menu("Game", "Save/Load")).Concat(new (int, string)[] { (A, "click 100 100"), (A, "click 450 405"), (G, "key Y") })
+                .Concat(new (int, string)[]
+                {
+                    (G, "click 120 330"), (G, "click 470 350"), (G, "click 50 300"), (G, "click 120 330"),   // the office, mech bay, mech ops, repair bay
+                    (A, "click 118 406"), (A, Shot("repair")), (1, "click 550 450"), (G, "key Y"),
+                })
+                .Concat(Menu("Game", "Save/Load")).Concat(new (int, string)[] { (A, "click 100 100"), (A, "click 560 405"), (G, "key Y") })
+                .Concat(Menu("Game", "Sell Out")).Concat(new (int, string)[] { (20, "button Yes"), (G, Shot("after")), (G, "quit") }).ToArray());
+            (code, log) = PlayerRun.Run(_home, second, "--game-folder", game);
+            Assert.Equal(0, code);
+            Assert.True(File.Exists(Path.Combine(_home, "repair.png")));
+            // Sell Out quits at once and records no score.
+            Assert.False(File.Exists(Path.Combine(_home, "after.png")));
+            Assert.False(File.Exists(Path.Combine(_home, ".config", "unity3d", "MW2", "mw2high.cfg")));
+            Career fixedUp = Career.Load(File.ReadAllBytes(save));
+            MechRecord repaired = fixedUp.UnitMechs[0];
+            MechRecord pristine = fixedUp.UnitCopies.Single(m => m.MechId == repaired.MechId);
+            Assert.Equal(c.Funds - 8 * 625 - 5 * 200, fixedUp.Funds);
+            Assert.Equal(pristine.I32(2272 + 2 * 18 + 8), repaired.I32(2272 + 2 * 18 + 8));
+            Assert.Equal(pristine.I32(2272 + 2 * 18), repaired.I32(2272 + 2 * 18));
         }
     }
 }
