@@ -60,6 +60,7 @@ namespace MW2.Tests
                 (G, "mouse 300 5"), (20, "button Facilities"), (20, "button Arms Merchant"),
                 (A, "click 260 150"), (A, "click 330 395"),                        // the dealer's laser, Buy
                 (A, "click 465 150"), (A, "click 530 395"),                        // the unit's laser, Sell
+                (A, "click 260 183"), (A, "click 330 395"), (G, "key Return"),     // the prototype, Buy: refused
                 (G, "mouse 300 5"), (20, "button Game"), (20, "button Save/Load"),
                 (G, "click 100 100"), (G, "click 100 100"), (G, "text Mine"), (G, "key Return"),
                 (G, "click 560 405"),                                              // slot 0 named Mine, Save
@@ -73,11 +74,13 @@ namespace MW2.Tests
             Assert.Equal("MINE", c.SaveName);
             Assert.Equal("WOLVES", c.UnitName);
             Assert.Equal("ACE", Assert.Single(c.UnitPilots).Name);
-            // The second offer accepted; the laser bought at the table's price and sold at 60% of it.
+            // The second offer accepted; the laser bought at the table's price and sold at 60% of
+            // it; the prototype, dearer than the funds, not bought.
             Assert.Equal(1, c.NextChoice);
             Assert.Equal(SampleCareer.Contract2, c.SuccessStep(1));
             var laser = SampleCareer.Weapons[0];
             Assert.Equal(SampleCareer.StartFunds - laser.Price + laser.Price * 6 / 10, c.Funds);
+            Assert.DoesNotContain(c.UnitWeapons, w => w.Index == SampleCareer.Weapons[3].Index);
         }
         /// <summary>The intro ended, a new career registered as the given pilot and unit (an empty
         /// name refused first), and the news terminal left for the main menu.</summary>
