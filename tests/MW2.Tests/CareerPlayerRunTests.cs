@@ -54,13 +54,15 @@ namespace MW2.Tests
                 (G, "click 260 320"),                                              // the main menu's terminal
                 (G, "key Return"), (G, "text Ace"), (G, "key Return"),             // an empty name refused, then the pilot
                 (G, "text Wolves"), (G, "key Return"),                             // and the unit
-                (G, "click 560 450"),                                              // the news terminal's exit
+                (G, Shot("news")), (1, "click 560 450"),                           // the news terminal's exit
                 (G, "click 120 330"), (G, "click 220 410"),                        // the office, its computer
-                (G, "click 150 60"), (G, "click 180 400"), (G, "click 450 450"),   // contracts: next offer, accept
+                (G, "click 150 60"), (G, "click 180 400"), (G, Shot("contracts")), // contracts: next offer
+                (1, "click 450 450"),                                              // accept
                 (G, "mouse 300 5"), (20, "button Facilities"), (20, "button Arms Merchant"),
                 (A, "click 260 150"), (A, "click 330 395"),                        // the dealer's laser, Buy
                 (A, "click 465 150"), (A, "click 530 395"),                        // the unit's laser, Sell
                 (A, "click 260 183"), (A, "click 330 395"), (G, "key Return"),     // the prototype, Buy: refused
+                (G, Shot("dealer")),
                 (G, "mouse 300 5"), (20, "button Game"), (20, "button Save/Load"),
                 (G, "click 100 100"), (G, "click 100 100"), (G, "text Mine"), (G, "key Return"),
                 (G, "click 560 405"),                                              // slot 0 named Mine, Save
@@ -69,6 +71,7 @@ namespace MW2.Tests
             Assert.Equal(0, code);
             Assert.Contains("MW2 shell ready; game folder: " + game, log);
             Assert.DoesNotContain("cannot afford", log);
+            Assert.All(new[] { "news", "contracts", "dealer" }, n => Assert.True(File.Exists(Path.Combine(_home, n + ".png")), n));
             string save = Path.Combine(_home, ".config", "unity3d", "MW2", "mersave0.sav");
             Career c = Career.Load(File.ReadAllBytes(save));
             Assert.Equal("MINE", c.SaveName);
@@ -140,10 +143,12 @@ namespace MW2.Tests
                 {
                     (A, "click 100 100"), (A, "click 450 405"), (G, "key Y"),
                 })
-                .Concat(Menu("Facilities", "Retire")).Concat(new (int, string)[] { (20, "button Yes"), (G, "quit") }).ToArray());
+                .Concat(Menu("Facilities", "Retire")).Concat(new (int, string)[] { (20, "button Yes") })
+                .Concat(Menu("Game", "Lords")).Concat(new (int, string)[] { (G, Shot("lords")), (1, "rclick 300 300"), (G, "quit") }).ToArray());
             (code, log) = PlayerRun.Run(_home, second, "--game-folder", game);
             Assert.Equal(0, code);
             Assert.Contains("MW2 shell ready; game folder: " + game, log);
+            Assert.True(File.Exists(Path.Combine(_home, "lords.png")));
             HighScores table = HighScores.Load(File.ReadAllBytes(Path.Combine(_home, ".config", "unity3d", "MW2", "mw2high.cfg")), tables);
             // The loaded career's row, flagged as new, scored by its funds and assets.
             int row = Enumerable.Range(0, HighScores.Count).Single(i => table.Pilot(i) == "ACE" && table.NewRecord(i));
