@@ -40,13 +40,13 @@ namespace MW2.Tests
 
         /// <summary>From the main menu: board the drop ship, mission command, the drop ship's
         /// launch, the briefing's launch (the mission is built at about frame 1511).</summary>
-        static readonly string[] ToLaunch =
+        internal static readonly string[] ToLaunch =
         {
             "1200 click 470 330", "1300 click 280 250", "1400 click 120 420", "1500 click 420 445",
         };
 
         /// <summary>The player's pilot handed to the autopilot: Ctrl+Shift+F8 after the mission is built.</summary>
-        static readonly string[] Autopilot =
+        internal static readonly string[] Autopilot =
         {
             "1800 down LeftControl", "1801 down LeftShift", "1802 key F8", "1804 up LeftShift", "1805 up LeftControl",
         };

@@ -49,24 +49,20 @@ namespace MW2.Tests
             string game = Path.Combine(_home, "G");
             SampleFolder.Write(game);
             const int G = 300, A = 30000;
-            string[] script = Script(
-                (5, "key Space"), (35, "mouse 500 70"), (20, "click 500 70"),     // the intro ended, a new career
-                (G, "click 260 320"),                                              // the main menu's terminal
-                (G, "key Return"), (G, "text Ace"), (G, "key Return"),             // an empty name refused, then the pilot
-                (G, "text Wolves"), (G, "key Return"),                             // and the unit
-                (G, Shot("news")), (1, "click 560 450"),                           // the news terminal's exit
-                (G, "click 120 330"), (G, "click 220 410"),                        // the office, its computer
-                (G, "click 150 60"), (G, "click 180 400"), (G, Shot("contracts")), // contracts: next offer
-                (1, "click 450 450"),                                              // accept
-                (G, "mouse 300 5"), (20, "button Facilities"), (20, "button Arms Merchant"),
-                (A, "click 260 150"), (A, "click 330 395"),                        // the dealer's laser, Buy
-                (A, "click 465 150"), (A, "click 530 395"),                        // the unit's laser, Sell
-                (A, "click 260 183"), (A, "click 330 395"), (G, "key Return"),     // the prototype, Buy: refused
-                (G, Shot("dealer")),
-                (G, "mouse 300 5"), (20, "button Game"), (20, "button Save/Load"),
-                (G, "click 100 100"), (G, "click 100 100"), (G, "text Mine"), (G, "key Return"),
-                (G, "click 560 405"),                                              // slot 0 named Mine, Save
-                (G, "quit"));
+            string[] script = Script(NewCareer("Ace", "Wolves").Concat(new (int, string)[]
+                {
+                    (G, "click 120 330"), (G, "click 220 410"),                        // the office, its computer
+                    (G, "click 150 60"), (G, "click 180 400"), (G, Shot("contracts")), // contracts: next offer
+                    (1, "click 450 450"),                                              // accept
+                })
+                .Concat(Menu("Facilities", "Arms Merchant")).Concat(new (int, string)[]
+                {
+                    (A, "click 260 150"), (A, "click 330 395"),                        // the dealer's laser, Buy
+                    (A, "click 465 150"), (A, "click 530 395"),                        // the unit's laser, Sell
+                    (A, "click 260 183"), (A, "click 330 395"), (G, "key Return"),     // the prototype, Buy: refused
+                    (G, Shot("dealer")),
+                })
+                .Concat(SaveAs("Mine")).Concat(new (int, string)[] { (G, "quit") }).ToArray());
             var (code, log) = PlayerRun.Run(_home, script, "--game-folder", game);
             Assert.Equal(0, code);
             Assert.Contains("MW2 shell ready; game folder: " + game, log);
@@ -86,15 +82,15 @@ namespace MW2.Tests
             Assert.DoesNotContain(c.UnitWeapons, w => w.Index == SampleCareer.Weapons[3].Index);
         }
         /// <summary>The intro ended, a new career registered as the given pilot and unit (an empty
-        /// name refused first), and the news terminal left for the main menu.</summary>
-        static (int, string)[] NewCareer(string pilot, string unit)
+        /// name refused first), the news terminal captured and left for the main menu.</summary>
+        (int, string)[] NewCareer(string pilot, string unit)
         {
             const int G = 300;
             return new (int, string)[]
             {
                 (5, "key Space"), (35, "mouse 500 70"), (20, "click 500 70"), (G, "click 260 320"),
                 (G, "key Return"), (G, "text " + pilot), (G, "key Return"), (G, "text " + unit), (G, "key Return"),
-                (G, "click 560 450"),
+                (G, Shot("news")), (1, "click 560 450"),
             };
         }
 
@@ -120,11 +116,7 @@ namespace MW2.Tests
                 {
                     (A, "click 330 395"), (G, "key Y"), (A, "click 550 450"),
                 })
-                .Concat(Menu("Game", "Save/Load")).Concat(new (int, string)[]
-                {
-                    (G, "click 100 100"), (G, "click 100 100"), (G, "text Mine"), (G, "key Return"), (G, "click 560 405"),
-                    (G, "quit"),
-                }).ToArray());
+                .Concat(SaveAs("Mine")).Concat(new (int, string)[] { (G, "quit") }).ToArray());
             var (code, log) = PlayerRun.Run(_home, first, "--game-folder", game);
             Assert.Equal(0, code);
             Assert.Contains("MW2 shell ready; game folder: " + game, log);

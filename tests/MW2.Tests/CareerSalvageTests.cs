@@ -41,8 +41,8 @@ namespace MW2.Tests
         static readonly string[] Script = ShellSession.ToMainMenu.Concat(ShellSession.Menu(500, "Facilities", "Contracts")).Concat(new[]
         {
             "700 click 450 450", "900 click 560 450", "1000 click 150 250",
-            "1200 click 470 330", "1300 click 280 250", "1400 click 120 420", "1500 click 420 445",
-            "1800 down LeftControl", "1801 down LeftShift", "1802 key F8", "1804 up LeftShift", "1805 up LeftControl",
+        }).Concat(CareerMissionTests.ToLaunch).Concat(CareerMissionTests.Autopilot).Concat(new[]
+        {
             "4000 click 330 445",
             "4100 click 320 25", "4150 click 50 300", "4200 click 300 115", "4250 click 330 400",
             "4300 click 100 440", "4350 click 550 450", "4360 button Yes",

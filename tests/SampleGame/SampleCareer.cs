@@ -316,16 +316,7 @@ namespace SampleGame
         /// <summary>Writes the economy and mech lab tables into MW2SHELL.DLL's bytes.</summary>
         public static void PatchShellDll(byte[] d)
         {
-            uint strings = StringsVa;
-            uint Str(string s)
-            {
-                uint va = strings;
-                byte[] b = Encoding.ASCII.GetBytes(s + "\0");
-                if (va + b.Length > StringsEndVa) throw new InvalidOperationException("the career's string stretch is full");
-                Buffer.BlockCopy(b, 0, d, Offset(d, va), b.Length);
-                strings += (uint)b.Length;
-                return va;
-            }
+            Func<string, uint> Str = Strings(d, StringsVa, StringsEndVa);
             void P32(uint va, int v) => Put32(d, Offset(d, va), v);
             void P16(uint va, int v) => Put16(d, Offset(d, va), v);
             void PStr(uint va, string s) => P32(va, (int)Str(s));
@@ -427,20 +418,22 @@ namespace SampleGame
 
         // ---- bytes -------------------------------------------------------------------------
 
-        /// <summary>The file offset of a virtual address in a PeWriter image (its first section).</summary>
-        internal static int Offset(byte[] d, uint va)
+        static int Offset(byte[] d, uint va) => SampleMission.FileOffset(d, va);
+
+        /// <summary>A writer of NUL-ended strings into a PE image's stretch from va to end: each
+        /// call puts its string at the next free address and gives that address; a string that
+        /// would pass end throws.</summary>
+        internal static Func<string, uint> Strings(byte[] d, uint va, uint end)
         {
-            int pe = BitConverter.ToInt32(d, 60);
-            int sections = BitConverter.ToUInt16(d, pe + 6);
-            int table = pe + 24 + BitConverter.ToUInt16(d, pe + 20);
-            uint rva = va - PeWriter.ImageBase;
-            for (int i = 0; i < sections; i++)
+            return s =>
             {
-                int h = table + i * 40;
-                uint start = BitConverter.ToUInt32(d, h + 12), size = BitConverter.ToUInt32(d, h + 16);
-                if (rva >= start && rva < start + size) return (int)(BitConverter.ToUInt32(d, h + 20) + rva - start);
-            }
-            throw new ArgumentOutOfRangeException(nameof(va), $"{va:x8} is not in the image");
+                uint at = va;
+                byte[] b = Encoding.ASCII.GetBytes(s + "\0");
+                if (at + b.Length > end) throw new InvalidOperationException($"the string stretch from {at:x8} is full");
+                Buffer.BlockCopy(b, 0, d, SampleMission.FileOffset(d, at), b.Length);
+                va += (uint)b.Length;
+                return at;
+            };
         }
 
         static byte[] Names(params string[] names)

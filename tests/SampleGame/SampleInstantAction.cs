@@ -175,23 +175,7 @@ namespace SampleGame
             w.Add("PALG", U16(1));
             w.Add("BMPJ", SampleMission.Concat(SampleMission.S16(3300), SampleMission.Text("SMPLGRND", 9)));
             w.Add("BMID", SampleMission.Concat(U16(330), SampleMission.S16(-1)));
-            var star = new byte[(k + 1) * 24];
-            for (int t = 0; t <= k; t++)
-            {
-                SampleMission.Put32(star, t * 24, t == 0 ? 0 : 1);
-                SampleMission.Put32(star, t * 24 + 4, t == 0 ? 0 : 1);
-                Encoding.ASCII.GetBytes("LANCE", 0, 5, star, t * 24 + 8);
-            }
-            w.Add("STAR", star);
-            var ftbl = new byte[16 + 4 * 12];
-            Encoding.ASCII.GetBytes("LANCE", 0, 5, ftbl, 0);
-            int[][] slots = { new[] { 0, 0 }, new[] { -2000, -1500 }, new[] { 2000, -1500 }, new[] { 0, -3000 } };
-            for (int s = 0; s < 4; s++)
-            {
-                SampleMission.Put32(ftbl, 16 + s * 12, slots[s][0]);
-                SampleMission.Put32(ftbl, 20 + s * 12, slots[s][1]);
-            }
-            w.Add("FTBL", ftbl);
+            SampleMission.AddLances(w, k + 1);
             w.Add("INCL", SampleMission.Incl(StartNav));
             w.Add("INCL", SampleMission.Incl("randwld1"));
             w.Add("INCL", SampleMission.Incl("userstar"));
@@ -213,14 +197,7 @@ namespace SampleGame
             var w = new BwdWriter();
             w.Add("OBJ", SampleMission.Obj(0, -1, 1, 0, 0, 0, 0, 0, SampleMission.PolyDepot));
             w.Add("OBJ", SampleMission.Obj(1, -1, 3, 0, 0, 0, 0, 0, SampleMission.PolyRubble));
-            var gt = new byte[46 + 22];
-            SampleMission.Put16(gt, 0, 0);
-            SampleMission.Put16(gt, 2, 1);
-            SampleMission.Put16(gt, 16, 20);
-            SampleMission.Put16(gt, 18, 0x1);
-            SampleMission.Put16(gt, 20, 0x400);
-            Encoding.ASCII.GetBytes("Target", 0, 6, gt, 24);
-            w.Add("GT", gt);
+            w.Add("GT", SampleMission.Gt(0, 1, 20, 0x1, 0x400, "Target"));
             return w.ToBytes();
         }
 
@@ -259,16 +236,7 @@ namespace SampleGame
         /// <summary>Writes the generator's and instant action's tables into MW2SHELL.DLL's bytes.</summary>
         public static void PatchShellDll(byte[] d)
         {
-            uint strings = StringsVa;
-            uint Str(string s)
-            {
-                uint va = strings;
-                byte[] b = Encoding.ASCII.GetBytes(s + "\0");
-                if (va + b.Length > StringsEndVa) throw new InvalidOperationException("the instant action string stretch is full");
-                Buffer.BlockCopy(b, 0, d, Offset(d, va), b.Length);
-                strings += (uint)b.Length;
-                return va;
-            }
+            Func<string, uint> Str = SampleCareer.Strings(d, StringsVa, StringsEndVa);
             void P32(uint va, int v) => SampleMission.Put32(d, Offset(d, va), v);
             void P16(uint va, int v) => SampleMission.Put16(d, Offset(d, va), v);
             void PStr(uint va, string s) => P32(va, (int)Str(s));
@@ -375,7 +343,7 @@ namespace SampleGame
         // ---- bytes -------------------------------------------------------------------------
 
         /// <summary>The file offset of a virtual address, through the PE section headers.</summary>
-        static int Offset(byte[] d, uint va) => SampleCareer.Offset(d, va);
+        static int Offset(byte[] d, uint va) => SampleMission.FileOffset(d, va);
 
         static byte[] U16(int v) => new[] { (byte)v, (byte)(v >> 8) };
 

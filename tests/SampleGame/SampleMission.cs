@@ -135,25 +135,7 @@ namespace SampleGame
             // Ground texture 330: one CEL in a row, closed by BMID.
             w.Add("BMPJ", Concat(S16(GroundCelId), Text("SMPLGRND", 9)));
             w.Add("BMID", Concat(U16s(330), S16(-1)));
-            // STAR: team 0 is side 0 (paint 0), team 1 side 1 (paint 1), both in formation LANCE.
-            var star = new byte[2 * 24];
-            for (int t = 0; t < 2; t++)
-            {
-                Put32(star, t * 24, t);
-                Put32(star, t * 24 + 4, t);
-                Encoding.ASCII.GetBytes("LANCE", 0, 5, star, t * 24 + 8);
-            }
-            w.Add("STAR", star);
-            // FTBL: a four-slot formation, slots 20 m apart.
-            var ftbl = new byte[16 + 4 * 12];
-            Encoding.ASCII.GetBytes("LANCE", 0, 5, ftbl, 0);
-            int[][] slots = { new[] { 0, 0 }, new[] { -2000, -1500 }, new[] { 2000, -1500 }, new[] { 0, -3000 } };
-            for (int s = 0; s < 4; s++)
-            {
-                Put32(ftbl, 16 + s * 12, slots[s][0]);
-                Put32(ftbl, 20 + s * 12, slots[s][1]);
-            }
-            w.Add("FTBL", ftbl);
+            AddLances(w, 2);
             w.Add("INCL", Incl(NavStart));
             w.Add("INCL", Incl(NavEnemy));
             w.Add("INCL", Incl(NavTarget));
@@ -187,15 +169,45 @@ namespace SampleGame
             w.Add("OBJ", Obj(4, -1, 3, 3000, 0, 6000, 0, 0, PolyRubble));
             // GT: the depot (node 3), its rubble (node 4), strength 20, objective mask 0x1 (read as
             // 0x3: the order succeeds once it is destroyed), flags 0x400 (targetable).
-            var gt = new byte[46 + 22];
-            Put16(gt, 0, 3);
-            Put16(gt, 2, 4);
-            Put16(gt, 16, 20);
-            Put16(gt, 18, 0x1);
-            Put16(gt, 20, 0x400);
-            Encoding.ASCII.GetBytes("Depot", 0, 5, gt, 24);
-            w.Add("GT", gt);
+            w.Add("GT", Gt(3, 4, 20, 0x1, 0x400, "Depot"));
             return w.ToBytes();
+        }
+
+        /// <summary>STAR and FTBL: team 0 is side 0 (paint 0), every other team side 1 (paint 1),
+        /// all in formation LANCE, four slots 20 m apart.</summary>
+        internal static void AddLances(BwdWriter w, int teams)
+        {
+            var star = new byte[teams * 24];
+            for (int t = 0; t < teams; t++)
+            {
+                Put32(star, t * 24, t == 0 ? 0 : 1);
+                Put32(star, t * 24 + 4, t == 0 ? 0 : 1);
+                Encoding.ASCII.GetBytes("LANCE", 0, 5, star, t * 24 + 8);
+            }
+            w.Add("STAR", star);
+            var ftbl = new byte[16 + 4 * 12];
+            Encoding.ASCII.GetBytes("LANCE", 0, 5, ftbl, 0);
+            int[][] slots = { new[] { 0, 0 }, new[] { -2000, -1500 }, new[] { 2000, -1500 }, new[] { 0, -3000 } };
+            for (int s = 0; s < 4; s++)
+            {
+                Put32(ftbl, 16 + s * 12, slots[s][0]);
+                Put32(ftbl, 20 + s * 12, slots[s][1]);
+            }
+            w.Add("FTBL", ftbl);
+        }
+
+        /// <summary>A GT record: the structure's node, its rubble's node, its strength, objective
+        /// mask, flags and name.</summary>
+        internal static byte[] Gt(int node, int rubble, int strength, int mask, int flags, string name)
+        {
+            var gt = new byte[46 + 22];
+            Put16(gt, 0, node);
+            Put16(gt, 2, rubble);
+            Put16(gt, 16, strength);
+            Put16(gt, 18, mask);
+            Put16(gt, 20, flags);
+            Encoding.ASCII.GetBytes(name, 0, name.Length, gt, 24);
+            return gt;
         }
 
         /// <summary>A NAV file: one NAVP of type 1 (a public NAV, shown on the map) for the team, 100 m across.</summary>

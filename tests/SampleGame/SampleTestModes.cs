@@ -233,14 +233,7 @@ namespace SampleGame
             w.Add("OBJ", SampleMission.Obj(0, -1, 1, 4000, 0, 2000, 0, 0, SampleMission.PolyHut));
             w.Add("OBJ", SampleMission.Obj(1, -1, 3, 4000, 0, 2000, 0, 0, SampleMission.PolyRubble));
             w.Add("AFFL", new byte[] { 1, 0, 0, 0 });
-            var gt = new byte[46 + 22];
-            SampleMission.Put16(gt, 0, 0);
-            SampleMission.Put16(gt, 2, 1);
-            SampleMission.Put16(gt, 16, 10);
-            SampleMission.Put16(gt, 18, 0x2);
-            SampleMission.Put16(gt, 20, 1024);
-            Encoding.ASCII.GetBytes("Fighter", 0, 7, gt, 24);
-            w.Add("GT", gt);
+            w.Add("GT", SampleMission.Gt(0, 1, 10, 0x2, 1024, "Fighter"));
             return w.ToBytes();
         }
 
@@ -250,13 +243,7 @@ namespace SampleGame
             var w = new BwdWriter();
             w.Add("OBJ", SampleMission.Obj(0, -1, 1, -3000, 0, 8000, 0, 0, SampleMission.PolyHut));
             w.Add("OBJ", SampleMission.Obj(1, -1, 3, -3000, 0, 8000, 0, 0, SampleMission.PolyRubble));
-            var gt = new byte[46 + 22];
-            SampleMission.Put16(gt, 0, 0);
-            SampleMission.Put16(gt, 2, 1);
-            SampleMission.Put16(gt, 16, 10);
-            SampleMission.Put16(gt, 18, 0x4 | 0x8);
-            Encoding.ASCII.GetBytes("Shed", 0, 4, gt, 24);
-            w.Add("GT", gt);
+            w.Add("GT", SampleMission.Gt(0, 1, 10, 0x4 | 0x8, 0, "Shed"));
             return w.ToBytes();
         }
     }
