@@ -128,6 +128,10 @@ namespace SampleGame
         /// <summary>The root scene file: the player's and the enemy's orders (the sample's own
         /// when null), and any more files it includes after the world file.</summary>
         internal static byte[] SceneBwd(byte[] playerOrders = null, byte[] enemyOrders = null, params string[] includes)
+            => SceneBwd(playerOrders, enemyOrders, 0x8, includes);
+
+        /// <summary>The root scene file, the player's spawn given the objective mask.</summary>
+        internal static byte[] SceneBwd(byte[] playerOrders, byte[] enemyOrders, int playerMask, params string[] includes)
         {
             var w = new BwdWriter();
             // PALG: one palette id for every period.
@@ -150,7 +154,7 @@ namespace SampleGame
                 Order(0x100, false, false, NavEnemy, "Enemy start"),
                 Order(0x8, false, false, "userstar", "Destroy the intruder")));
             // The player's lance (the player and two lancemates) and the enemy lance.
-            w.Add("GPS", Spawn(0, true, true, PlayerMech, PlayerMek, "Player", 0x8));
+            w.Add("GPS", Spawn(0, true, true, PlayerMech, PlayerMek, "Player", playerMask));
             w.Add("GPS", Spawn(0, false, false, PlayerMech, PlayerMek, "Lancemate 1", 0));
             w.Add("GPS", Spawn(0, false, false, PlayerMech, PlayerMek, "Lancemate 2", 0));
             w.Add("GPS", Spawn(1, false, true, EnemyMech, EnemyMek, "Foe leader", 0x8));

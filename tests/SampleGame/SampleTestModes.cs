@@ -139,25 +139,7 @@ namespace SampleGame
         {
             var includes = new List<string> { TrainingWorld, TrainingFoe, TrainingArea };
             foreach (var nav in Route) includes.Add(nav.File);
-            byte[] scene = SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), includes.ToArray());
-            byte[] player = SampleMission.Spawn(0, true, true, SampleMission.PlayerMech, SampleMission.PlayerMek, "Player", 0x8);
-            byte[] guarded = SampleMission.Spawn(0, true, true, SampleMission.PlayerMech, SampleMission.PlayerMek, "Player", 0x4 | 0x8);
-            int at = IndexOf(scene, player);
-            if (at < 0 || IndexOf(scene, player, at + 1) >= 0) throw new System.InvalidOperationException("the sample scene's player spawn is not unique");
-            System.Buffer.BlockCopy(guarded, 0, scene, at, guarded.Length);
-            return scene;
-        }
-
-        /// <summary>Where part first occurs in data at or after from; -1 when it does not.</summary>
-        static int IndexOf(byte[] data, byte[] part, int from = 0)
-        {
-            for (int i = from; i + part.Length <= data.Length; i++)
-            {
-                int j = 0;
-                while (j < part.Length && data[i + j] == part[j]) j++;
-                if (j == part.Length) return i;
-            }
-            return -1;
+            return SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), 0x4 | 0x8, includes.ToArray());
         }
 
         /// <summary>The area's NAV file: the sample's NAV at the start, made type 0 (hidden) with
