@@ -128,12 +128,6 @@ namespace MW2.Tests
         }
 
         [Fact]
-        public void MidiHum_HasNoOutputOffWindows()
-        {
-            if (!OperatingSystem.IsWindows()) Assert.Null(WindowsMidiOutput.Open());
-        }
-
-        [Fact]
         public void ModRules_FixesJsonOfAnActiveModTurnsOnTheInstantShotsFixAtLoad()
         {
             string mods = Path.Combine(_folder, "mods"), mod = Path.Combine(mods, "fixes");

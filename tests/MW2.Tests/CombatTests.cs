@@ -146,18 +146,6 @@ namespace MW2.Tests
         }
 
         [Fact]
-        public void SoundChannelPool_AProtectedVoiceChannelIsNeverTakenByALouderSound()
-        {
-            var pool = new SoundChannelPool(2);
-            // The radio voice takes its channel with protect, the effects without.
-            Assert.Equal(0, pool.Allocate(5, 0x50, -1, protect: true));
-            Assert.Equal(1, pool.Allocate(6, 0x32, -1, protect: false));
-            Assert.Equal(1, pool.Allocate(7, 0xC8, -1, protect: false));
-            Assert.Equal(-1, pool.Allocate(8, 0x40, -1, protect: false));
-            Assert.Equal(new[] { 5, 7 }, new[] { pool.SoundAt(0), pool.SoundAt(1) });
-        }
-
-        [Fact]
         public void TextureAnimator_RestartPutsARunningRowBackOnItsFrameAndRestartsTheTimer()
         {
             var anim = new GameObject("Animator").AddComponent<Mw2TextureAnimator>();

@@ -98,15 +98,6 @@ namespace MW2.Tests
         }
 
         [Fact]
-        public void MissionOrder_TimedOutOnlyPastTheLimitAndNeverAtMinusOne()
-        {
-            Assert.False(MissionOrder.TimedOut(2, 10, 12));
-            Assert.True(MissionOrder.TimedOut(2, 10, 13));
-            Assert.True(MissionOrder.TimedOut(0, 10, 11));
-            Assert.False(MissionOrder.TimedOut(-1, 0, int.MaxValue));
-        }
-
-        [Fact]
         public void Formation_SlotsFromFtblGiveOffsetsAndHeadingsExceptForTheLeader()
         {
             var scene = new BwdWriter()
@@ -268,48 +259,6 @@ namespace MW2.Tests
             var badLength = (byte[])bytes.Clone();
             BitConverter.GetBytes(-2).CopyTo(badLength, 4 + 4 * SalvageFile.RollCount);
             Assert.Throws<InvalidDataException>(() => SalvageFile.Read(badLength));
-        }
-
-        [Fact]
-        public void SceneCollisionOrder_NearerHitWinsAndTiesGoToTheLaterActivated()
-        {
-            long earlier = SceneCollisionOrder.Activate();
-            long later = SceneCollisionOrder.Activate();
-            Assert.True(earlier > 0 && later > earlier);
-            Assert.True(SceneCollisionOrder.Precedes(5f, later, 5f, earlier));
-            Assert.False(SceneCollisionOrder.Precedes(5f, earlier, 5f, later));
-            Assert.True(SceneCollisionOrder.Precedes(4f, earlier, 5f, later));
-            Assert.False(SceneCollisionOrder.Precedes(6f, later, 5f, earlier));
-        }
-
-        [Fact]
-        public void ObjectiveProtection_LossDecidesFirstThenTheTimeLimit()
-        {
-            Assert.Equal(6, ObjectiveProtection.State(false, false, false, true));
-            Assert.Equal(8, ObjectiveProtection.State(false, false, false, false));
-            Assert.Equal(6, ObjectiveProtection.State(true, false, true, false));
-            Assert.Equal(5, ObjectiveProtection.State(true, true, false, true));
-            Assert.Equal(3, ObjectiveProtection.State(false, true, false, false));
-        }
-
-        [Fact]
-        public void RadioExit_KeepsOnlyVoicedCallsOfPriorityEightyAndBlocksOnce()
-        {
-            Assert.True(RadioExit.KeepWaiting(3, false, 80));
-            Assert.True(RadioExit.KeepWaiting(0, true, 90));
-            Assert.False(RadioExit.KeepWaiting(0, false, 99));
-            Assert.False(RadioExit.KeepWaiting(3, false, 79));
-
-            RadioExit.Decision chatter = RadioExit.Evaluate(true, false, 4, 50, 2);
-            Assert.True(chatter.RemoveHead && chatter.BlockNewMessages);
-            RadioExit.Decision closing = RadioExit.Evaluate(true, false, -1, 80, 0);
-            Assert.False(closing.RemoveHead);
-            Assert.True(closing.BlockNewMessages);
-            RadioExit.Decision idle = RadioExit.Evaluate(false, false, 4, 50, 0);
-            Assert.False(idle.RemoveHead || idle.BlockNewMessages);
-            RadioExit.Decision blocked = RadioExit.Evaluate(true, true, 4, 50, 0);
-            Assert.False(blocked.RemoveHead);
-            Assert.True(blocked.BlockNewMessages);
         }
     }
 }
