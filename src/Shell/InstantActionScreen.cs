@@ -54,10 +54,13 @@ namespace MW2.Shell
             // Coming back from the mission options leaves the configuration as it is.
             if (a.Msg23C3 != 49201u)
             {
-                // No warning when Msg23C3 is 49195, the value this screen's exit button posts.
-                if (!InstantAction.LoadParams(s.GameFolder) && a.Msg23C3 != 49195u)
-                    s.Dialog("Warning: Could not load RMG config#Ok");
-                Array.Clear(InstantAction.Params.Data, 0, 243);
+                // Only a failed load clears the configuration; no warning when Msg23C3 is 49195,
+                // the value this screen's exit button posts.
+                if (!InstantAction.LoadParams(s.GameFolder))
+                {
+                    if (a.Msg23C3 != 49195u) s.Dialog("Warning: Could not load RMG config#Ok");
+                    Array.Clear(InstantAction.Params.Data, 0, 243);
+                }
             }
             // Reseeded from the clock every time the screen opens.
             s.Data.Random.Srand((uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds());

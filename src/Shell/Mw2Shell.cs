@@ -576,9 +576,9 @@ namespace MW2.Shell
                     SendScreen(0xC02E);
                     break;
                 case 40106: // Retire Merc
-                    // The high score is recorded before the screen gets 0xC03B. With no handler,
-                    // or a flic running, nothing is sent.
-                    Dialog("Retire Mercenary?#Yes|No", r => { if (r != 0) return; Menu.Enable(40106, false); RecordHighScore(); if (Handler != null && Handler != (System.Action<uint>)FlicHandler) Handler(0xC03B); });
+                    // The screen passes 0xC03B on, and its case records the high score. With no
+                    // handler, or a flic running, nothing is sent or recorded.
+                    Dialog("Retire Mercenary?#Yes|No", r => { if (r != 0) return; Menu.Enable(40106, false); if (Handler != null && Handler != (System.Action<uint>)FlicHandler) Handler(0xC03B); });
                     break;
                 case 40103:
                     if (current != 0xC02B && current != 0xC012 && current != 0xC00A)

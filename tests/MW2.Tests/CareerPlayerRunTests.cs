@@ -142,8 +142,12 @@ namespace MW2.Tests
             Assert.Contains("MW2 shell ready; game folder: " + game, log);
             Assert.True(File.Exists(Path.Combine(_home, "lords.png")));
             HighScores table = HighScores.Load(File.ReadAllBytes(Path.Combine(_home, ".config", "unity3d", "MW2", "mw2high.cfg")), tables);
-            // The loaded career's row, flagged as new, scored by its funds and assets.
-            int row = Enumerable.Range(0, HighScores.Count).Single(i => table.Pilot(i) == "ACE" && table.NewRecord(i));
+            // The loaded career's row, once and flagged as new, scored by its funds and assets;
+            // the sample's rows below it each one down.
+            int row = Enumerable.Range(0, HighScores.Count).Single(i => table.Pilot(i) == "ACE");
+            Assert.True(table.NewRecord(row));
+            Assert.Equal(SampleCareerMission.HighScores.Skip(row).Take(HighScores.Count - 1 - row).Select(h => h.Pilot),
+                Enumerable.Range(row + 1, HighScores.Count - 1 - row).Select(table.Pilot));
             Assert.Equal("WOLVES", table.Unit(row));
             Assert.Equal(c.Funds + ShellEconomy.UnitAssets(c, tables), table.Score(row));
             Assert.DoesNotContain(Enumerable.Range(0, HighScores.Count), i => table.Unit(i) == "HAWKS");

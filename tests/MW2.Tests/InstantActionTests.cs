@@ -66,6 +66,16 @@ namespace MW2.Tests
             // Leaving for the launch saved the settings.
             byte[] cfg = File.ReadAllBytes(Path.Combine(Application.persistentDataPath, "mw2rmg.cfg"));
             Assert.Equal("Sample Minor", Encoding.ASCII.GetString(cfg, 14, 12));
+
+            // The Player started again on the same HOME: Join Battle and LAUNCH at once build the
+            // mission of the saved settings, which the launch saves again.
+            string[] again = new[] { "5 key Space", "100 key Space", "300 key Space", "400 click 520 307", "700 click 500 400" }
+                .Concat(Enumerable.Range(701, 100).Select(f => f + " capture " + Path.Combine(_run.Folder, "c.png"))).Append("1100 quit").ToArray();
+            var (code, log) = PlayerRun.Run(_run.Home, again, "--game-folder", Path.Combine(_run.Folder, "game"));
+            Assert.Equal(0, code);
+            Assert.Contains("MW2: mission RAN0: ", log);
+            cfg = File.ReadAllBytes(Path.Combine(Application.persistentDataPath, "mw2rmg.cfg"));
+            Assert.Equal(("Sample Minor", 1, 3), (Encoding.ASCII.GetString(cfg, 14, 12), (int)cfg[30], (int)cfg[225]));
         }
 
         /// <summary>The generator on the sample's tables and maps with a fixed seed.</summary>

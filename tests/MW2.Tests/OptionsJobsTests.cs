@@ -118,6 +118,10 @@ namespace MW2.Tests
             Directory.CreateDirectory(home);
             SampleGame.SampleOptions.WriteMod(mods, "alpha", "1");
             SampleGame.SampleOptions.WriteMod(mods, "beta", "2");
+            // A briefing the game does not have, already in the template's folder.
+            string template = Path.Combine(mods, "my-language");
+            Directory.CreateDirectory(Path.Combine(template, "lang", "briefings"));
+            File.WriteAllText(Path.Combine(template, "lang", "briefings", "NOSUCH.txt"), "Text");
             // Options > Mods: the first ON (alpha) switched off, LANGUAGE TEMPLATE, ACCEPT; then
             // Mods again and TEST RANGE.
             string[] script = new[] { "5 key Space" }.Concat(ShellSession.Menu(300, "Options", "Mods"))
@@ -126,10 +130,9 @@ namespace MW2.Tests
             var (code, log) = PlayerRun.Run(home, script, "--game-folder", game, "--mods-folder", mods, "-batchmode");
             Assert.True(code == 0, log);
             Assert.Contains("MW2 mods: Sample alpha 1, Sample beta 2 (" + mods + ")", log);
-            string template = Path.Combine(mods, "my-language");
             Assert.True(File.Exists(Path.Combine(template, "mod.json")));
             Assert.True(Directory.GetFiles(Path.Combine(template, "lang"), "*.json").Length > 0);
-            Assert.NotEmpty(File.ReadAllText(Path.Combine(template, "lang-report.txt")));
+            Assert.Contains("briefings/NOSUCH.txt: the game has no such text", File.ReadAllText(Path.Combine(template, "lang-report.txt")));
             string settings = File.ReadAllText(Path.Combine(home, ".config", "unity3d", "MW2", Mw2Mods.SettingsFile));
             ModCatalog saved = ModCatalog.Load(mods, settings);
             Assert.Equal(new[] { "alpha", "beta", "my-language" }, saved.Mods.Select(m => m.Id));
