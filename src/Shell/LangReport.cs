@@ -83,9 +83,9 @@ namespace MW2.Shell {
                     }
                     var pages = ShellBriefing.BuildPages(data, resource, career, "", font, large,
                                                          page.Left, page.Top, page.Width, page.Height);
-                    // Sizes lists lines per page, e.g. "30/30/7" for three pages. No pages: the
-                    // game has no such text.
-                    if (pages.Count > 0) gamePages[resource] = (pages.Count, true, string.Join("/", pages.Select(pg => pg.Lines.Count)));
+                    // Sizes lists lines per page, e.g. "30/30/7" for three pages. Left out when
+                    // the game has no such text (a contract text gives no pages but is the game's).
+                    if (pages.Count > 0 || GameText(data, resource) != null) gamePages[resource] = (pages.Count, true, string.Join("/", pages.Select(pg => pg.Lines.Count)));
                 }
 
                 // Whether each of the game's dossiers fits the personnel page.

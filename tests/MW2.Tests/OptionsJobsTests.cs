@@ -132,7 +132,8 @@ namespace MW2.Tests
             Assert.Contains("MW2 mods: Sample alpha 1, Sample beta 2 (" + mods + ")", log);
             Assert.True(File.Exists(Path.Combine(template, "mod.json")));
             Assert.True(Directory.GetFiles(Path.Combine(template, "lang"), "*.json").Length > 0);
-            Assert.Contains("briefings/NOSUCH.txt: the game has no such text", File.ReadAllText(Path.Combine(template, "lang-report.txt")));
+            // The only problem of the report: the template's own copies of the game's texts pass.
+            Assert.Contains("Problems: 1\n  briefings/NOSUCH.txt: the game has no such text\n", File.ReadAllText(Path.Combine(template, "lang-report.txt")));
             string settings = File.ReadAllText(Path.Combine(home, ".config", "unity3d", "MW2", Mw2Mods.SettingsFile));
             ModCatalog saved = ModCatalog.Load(mods, settings);
             Assert.Equal(new[] { "alpha", "beta", "my-language" }, saved.Mods.Select(m => m.Id));
