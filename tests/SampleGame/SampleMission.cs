@@ -740,7 +740,7 @@ namespace SampleGame
             return d;
         }
 
-        static byte[] CelBytes(int width, int height, byte colour)
+        internal static byte[] CelBytes(int width, int height, byte colour)
         {
             var d = new byte[4 + width * height];
             Put16(d, 0, width);

@@ -53,13 +53,13 @@ namespace SampleGame
                 Name = "PLATFORM", Y = (int)(PlatformTop * 50), SizeX = 1200, SizeY = (int)(PlatformTop * 100),
                 SizeZ = (int)((PlatformFar - PlatformNear) * 100), Material = 0x2040,
             }));
-            prj.Add("BWD", Walk + "SCN1", id++, SampleMission.SceneBwd(null, null, WalkWorld));
+            prj.Add("BWD", Walk + "SCN1", id++, SampleWorld.Scene(SampleMission.SceneBwd(null, null, WalkWorld)));
             // WALK's music: a MUS entry naming the disc's audio track, bound by the world's MUSI.
             prj.Add("MUS", WalkMusic, WalkMusicId, System.Text.Encoding.ASCII.GetBytes(SampleMusic.Track.ToString("00")));
             var musi = new byte[2 + WalkMusic.Length + 1];
             BitConverter.GetBytes((short)WalkMusicId).CopyTo(musi, 0);
             System.Text.Encoding.ASCII.GetBytes(WalkMusic).CopyTo(musi, 2);
-            prj.Add("BWD", WalkWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(WalkGeometry)).Add("MUSI", musi).ToBytes());
+            prj.Add("BWD", WalkWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(WalkGeometry)).Add("INCL", SampleMission.Incl(SampleWorld.Area)).Add("MUSI", musi).ToBytes());
             // Collision type 0: a walkable box.
             prj.Add("BWD", WalkGeometry, id++, new BwdWriter()
                 .Add("OBJ", SampleMission.Obj(0, -1, 0, 0, 0, (int)((PlatformNear + PlatformFar) * 50), 0, 0, PolyPlatform))
@@ -74,6 +74,7 @@ namespace SampleGame
                 DuelNav));
             prj.Add("BWD", DuelNav, id++, SampleMission.NavBwd(0, 0, 4000, 180, "Close in", 1));
             prj.Add("MEK", JumpMek, id++, SampleMission.MekBytes(35, 5, JumpMp, 10, "Sample jumper"));
+            SampleWorld.Add(prj);
         }
 
         /// <summary>The SKYGND.PAR lines of the missions.</summary>
