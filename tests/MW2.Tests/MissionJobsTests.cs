@@ -45,3 +45,90 @@ namespace MW2.Tests
         }
     }
 }
+
+namespace MW2.Tests
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Reflection;
+    using UnityEngine;
+
+    /// <summary>
+    /// The world of WALK (the sample's SampleWorld area) built in this process as the test child
+    /// builds it and run through the frame loop, its detail settings and infrared switched from
+    /// the in-mission menus.
+    /// </summary>
+    [Collection("Engine")]
+    public class MissionWorldTests : MissionFixture
+    {
+        static void Run(int frames)
+        {
+            for (int i = 0; i < frames; i++) Assert.True(PlayerLoop.Step());
+        }
+
+        static float Global(string name) => Shader.GlobalFloats.TryGetValue(Shader.PropertyToID(name), out float v) ? v : 0f;
+
+        [Fact]
+        public void World_TasksTextureWeatherLightPalettesAndDetailRunAndTheMenusSwitchParticlesLightsAndInfrared()
+        {
+            // M: Combat Variables, Particles and Multiple Lights on, accept, out; I: Systems Status,
+            // Light Amplification on, out; then W walks toward the model of two levels of detail.
+            SampleFolder.Write(_game);
+            ShellSession.StartLoop(_folder, new[] { "600 key M", "605 key Alpha3", "610 key Alpha2", "615 key Alpha3",
+                "620 key Alpha0", "625 key Escape", "630 key I", "635 key Alpha1", "640 key Escape", "700 down W" });
+            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+            Transform root = ShellSession.BuildMission(_game, SamplePlay.Walk).transform;
+            Transform Node(int n) => root.Find(SampleWorld.Area).GetChild(n);
+            var row = root.GetComponent<Mw2TextureAnimator>().Rows.Single(r => r.Key == SampleWorld.TextureKey);
+            var cycler = Node(SampleWorld.Cycler).GetComponent<MeshFilter>().mesh;
+            var shown = new HashSet<string>();
+            var colours = new HashSet<Color32>();
+            for (int f = 0; f < 540; f++)
+            {
+                Run(1);
+                shown.Add(row.Materials[0].mainTexture.name);
+                colours.Add(cycler.colors32[0]);
+            }
+
+            // Nine seconds: the spinner has turned 90 degrees a second; the orbiter yawed 45 degrees
+            // a second on its 10 m circle; the follower is 9/10 along its 10 s leg, 0.3 s behind.
+            float t = 9f;
+            Assert.InRange(Mathf.DeltaAngle(SampleWorld.SpinDegrees * t / SampleWorld.SpinSeconds, Node(SampleWorld.Spinner).localRotation.eulerAngles.z), -1f, 1f);
+            Transform orbiter = Node(SampleWorld.Orbiter);
+            Assert.InRange(Mathf.DeltaAngle(360f * t / SampleWorld.OrbitSeconds, orbiter.localRotation.eulerAngles.y), -1f, 1f);
+            var from = SampleWorld.OrbitFrom;
+            var centre = new Vector3(from.X, from.Y, from.Z - SampleWorld.OrbitRadiusCm) * 0.01f;
+            Assert.InRange(Vector3.Distance(orbiter.localPosition, centre), 9.8f, 10.2f);
+            Vector3 follower = Node(SampleWorld.Follower).localPosition;
+            Assert.Equal(new Vector2(30f, 0f), new Vector2(follower.x, follower.y));
+            Assert.InRange(follower.z, 57f, 58f);
+            Assert.True(Node(SampleWorld.Spinner).GetComponent<AudioSource>().isPlaying);
+            // The texture's two CELs and the material task's two colours have taken turns.
+            Assert.Equal(new[] { "WALKTEXA", "WALKTEXB" }, shown.OrderBy(n => n));
+            Assert.Equal(2, colours.Count);
+            // The day's palette after the first period fade; particles and lights are off in the
+            // sample's settings; the model stands beyond its far step's start.
+            var fade = Mw2PaletteFade.Instance;
+            Assert.Equal((0, 63, 63), (fade.Fade.Group, fade.Fade.Display[765], fade.Fade.Display[766]));
+            var weather = (Mesh)typeof(Mw2Weather).GetField("_mesh", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(root.GetComponent<Mw2Weather>());
+            Assert.Equal(0, weather.vertexCount);
+            Assert.Equal(0f, Global("_Mw2PointCount"));
+            var lod = Node(SampleWorld.Detailed).GetComponent<Mw2SceneLod>();
+            Assert.Equal((true, false), (lod.Renderers[0].forceRenderingOff, lod.Renderers[1].forceRenderingOff));
+
+            // From the menus: the rain falls, the light is pushed where MLIT put it, and the
+            // infrared palette group has faded in.
+            Run(220);
+            Assert.True(weather.vertexCount > 0);
+            var l = SampleWorld.Light;
+            Assert.Contains(new Vector4(l.X, l.Y, l.Z, l.Radius) * 0.01f,
+                Shader.GlobalVectorArrays[Shader.PropertyToID("_Mw2PointPos")].Take((int)Global("_Mw2PointCount")));
+            Assert.True(fade.InfraredOn);
+            Assert.Equal((12, 0, 63, 1f), (fade.Fade.Group, fade.Fade.Display[765], fade.Fade.Display[766], Global("_Mw2Infrared")));
+
+            // Walked closer, the model shows its near step.
+            Run(240);
+            Assert.Equal((false, true), (lod.Renderers[0].forceRenderingOff, lod.Renderers[1].forceRenderingOff));
+        }
+    }
+}

@@ -7,7 +7,8 @@ namespace SampleGame
     /// Two more missions on the sample mission's ground, for piloting and fighting by keys:
     /// WALK adds a low walkable platform in front of the wall, so a mech walked straight ahead
     /// steps up onto it and stops at the wall; DUEL brings the enemy lance to a NAV 40 m ahead
-    /// of the player, with a 40 second time limit. WALK's world names a CD track for its music.
+    /// of the player, with a 40 second time limit. WALK's world names a CD track for its music
+    /// and includes the world area of <see cref="SampleWorld"/>, whose palette periods its scene holds.
     /// SMPLMKJ is the player's MEK with jump jets.
     /// </summary>
     public static class SamplePlay

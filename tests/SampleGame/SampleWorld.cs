@@ -22,7 +22,9 @@ namespace SampleGame
         public const int Spinner = 0, Orbiter = 1, Follower = 2, Cycler = 3, Animated = 4, Detailed = 5;
         /// <summary>Spinner: Z degrees per period, period in seconds.</summary>
         public const int SpinDegrees = 90, SpinSeconds = 1;
-        /// <summary>Orbiter: radius in cm, period in seconds.</summary>
+        /// <summary>Orbiter: where it starts (cm), its radius in cm and period in seconds; it
+        /// starts heading along +x, so the circle's centre is one radius towards -z.</summary>
+        public static readonly (int X, int Y, int Z) OrbitFrom = (4000, 300, 2000);
         public const int OrbitRadiusCm = 1000, OrbitSeconds = 8;
         /// <summary>The spinner's looping sound and its range (percent, x100 units).</summary>
         public const string SpinSound = "WINDMILL";
@@ -87,7 +89,7 @@ namespace SampleGame
             var w = new BwdWriter();
             // Collision type 4: nothing stops at these nodes.
             w.Add("OBJ", SampleMission.Obj(Spinner, -1, 4, -2000, 800, 2000, 0, 0, PolySpinner));
-            w.Add("OBJ", SampleMission.Obj(Orbiter, -1, 4, 4000, 300, 2000, 0, 0, PolyOrbiter));
+            w.Add("OBJ", SampleMission.Obj(Orbiter, -1, 4, OrbitFrom.X, OrbitFrom.Y, OrbitFrom.Z, 0, 0, PolyOrbiter));
             w.Add("OBJ", SampleMission.Obj(Follower, -1, 4, PathPoints[0].X, PathPoints[0].Y, PathPoints[0].Z, 0, 0, PolyFollower));
             w.Add("OBJ", SampleMission.Obj(Cycler, -1, 4, -2000, 50, 5000, 0, 0, PolyCycler));
             w.Add("OBJ", SampleMission.Obj(Animated, -1, 4, -2000, 50, 6000, 0, 0, PolyAnimated));
