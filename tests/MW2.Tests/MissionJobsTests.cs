@@ -1,5 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using SampleGame;
+using UnityEngine;
 using Xunit;
 
 namespace MW2.Tests
@@ -44,14 +48,6 @@ namespace MW2.Tests
             Assert.Contains("\"result\":\"Defeat\",\"classification\":\"MissionConditionFailure\",\"reason\":\"TimeExceeded\"", result);
         }
     }
-}
-
-namespace MW2.Tests
-{
-    using System.Collections.Generic;
-    using System.Linq;
-    using System.Reflection;
-    using UnityEngine;
 
     /// <summary>
     /// The world of WALK (the sample's SampleWorld area) built in this process as the test child
@@ -72,10 +68,10 @@ namespace MW2.Tests
         public void World_TasksTextureWeatherLightPalettesAndDetailRunAndTheMenusSwitchParticlesLightsAndInfrared()
         {
             // M: Combat Variables, Particles and Multiple Lights on, accept, out; I: Systems Status,
-            // Light Amplification on, out; then W walks toward the model of two levels of detail.
+            // Light Amplification on, out; then O leaves the cockpit for the chase camera behind it.
             SampleFolder.Write(_game);
             ShellSession.StartLoop(_folder, new[] { "600 key M", "605 key Alpha3", "610 key Alpha2", "615 key Alpha3",
-                "620 key Alpha0", "625 key Escape", "630 key I", "635 key Alpha1", "640 key Escape", "700 down W" });
+                "620 key Alpha0", "625 key Escape", "630 key I", "635 key Alpha1", "640 key Escape", "700 key O" });
             new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
             Transform root = ShellSession.BuildMission(_game, SamplePlay.Walk).transform;
             Transform Node(int n) => root.Find(SampleWorld.Area).GetChild(n);
@@ -92,7 +88,7 @@ namespace MW2.Tests
 
             // Nine seconds: the spinner has turned 90 degrees a second; the orbiter yawed 45 degrees
             // a second on its 10 m circle; the follower is 9/10 along its 10 s leg, 0.3 s behind.
-            float t = 9f;
+            float t = 540 / 60f;
             Assert.InRange(Mathf.DeltaAngle(SampleWorld.SpinDegrees * t / SampleWorld.SpinSeconds, Node(SampleWorld.Spinner).localRotation.eulerAngles.z), -1f, 1f);
             Transform orbiter = Node(SampleWorld.Orbiter);
             Assert.InRange(Mathf.DeltaAngle(360f * t / SampleWorld.OrbitSeconds, orbiter.localRotation.eulerAngles.y), -1f, 1f);
@@ -107,14 +103,14 @@ namespace MW2.Tests
             Assert.Equal(new[] { "WALKTEXA", "WALKTEXB" }, shown.OrderBy(n => n));
             Assert.Equal(2, colours.Count);
             // The day's palette after the first period fade; particles and lights are off in the
-            // sample's settings; the model stands beyond its far step's start.
+            // sample's settings; from the cockpit the model is short of its far step's start.
             var fade = Mw2PaletteFade.Instance;
             Assert.Equal((0, 63, 63), (fade.Fade.Group, fade.Fade.Display[765], fade.Fade.Display[766]));
             var weather = (Mesh)typeof(Mw2Weather).GetField("_mesh", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(root.GetComponent<Mw2Weather>());
             Assert.Equal(0, weather.vertexCount);
             Assert.Equal(0f, Global("_Mw2PointCount"));
             var lod = Node(SampleWorld.Detailed).GetComponent<Mw2SceneLod>();
-            Assert.Equal((true, false), (lod.Renderers[0].forceRenderingOff, lod.Renderers[1].forceRenderingOff));
+            Assert.Equal((false, true), (lod.Renderers[0].forceRenderingOff, lod.Renderers[1].forceRenderingOff));
 
             // From the menus: the rain falls, the light is pushed where MLIT put it, and the
             // infrared palette group has faded in.
@@ -126,9 +122,9 @@ namespace MW2.Tests
             Assert.True(fade.InfraredOn);
             Assert.Equal((12, 0, 63, 1f), (fade.Fade.Group, fade.Fade.Display[765], fade.Fade.Display[766], Global("_Mw2Infrared")));
 
-            // Walked closer, the model shows its near step.
+            // The viewer has backed away behind the mech: the model shows its far step.
             Run(240);
-            Assert.Equal((false, true), (lod.Renderers[0].forceRenderingOff, lod.Renderers[1].forceRenderingOff));
+            Assert.Equal((true, false), (lod.Renderers[0].forceRenderingOff, lod.Renderers[1].forceRenderingOff));
         }
     }
 }

@@ -35,7 +35,7 @@ namespace SampleGame
         {
             ("weapon_next", 83, "n"), ("legs_to_torso", 40, "l"),
             ("pause", 112, "p"), ("main_menu", 74, "m"), ("radar_map", 73, "b"), ("radar_zoom", 70, "r"),
-            ("lance_follow", 30, "f"), ("systems_status", 75, "i"),
+            ("lance_follow", 30, "f"), ("systems_status", 75, "i"), ("external_view", 20, "o"),
         };
 
         /// <summary>The names of the keyboard's Shift and Ctrl bits (118, 119), which chords name.</summary>

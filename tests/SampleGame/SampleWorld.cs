@@ -11,8 +11,10 @@ namespace SampleGame
     /// of 90 degrees a second, with a looping sound), an orbiter (10 m round in 8 s), a path
     /// follower (a script path 20 m forward in 10 s and back), a box whose colours a material task
     /// cycles, a box with an animated texture (two CELs under one key, a frame each 30 ticks) and
-    /// a model of two levels of detail. The area file also holds a rain record and a point light.
-    /// All nodes stand clear of the walk ahead of the start and stop nothing.
+    /// a model of two levels of detail whose far step starts 70 m away: near as seen from the
+    /// cockpit at the start, far from the chase camera behind it. The area file also holds a rain
+    /// record and a point light. All nodes stand clear of the walk ahead of the start and stop
+    /// nothing.
     /// </summary>
     public static class SampleWorld
     {
@@ -35,7 +37,7 @@ namespace SampleGame
         /// <summary>The animated texture's key, its CELs and the ticks each frame shows.</summary>
         public const int TextureKey = 300, FrameTicks = 30;
         /// <summary>The level-of-detail model's node position (cm) and where its far step starts (cm).</summary>
-        public const int DetailXCm = -1200, DetailZCm = 6400, FarStartCm = 3000;
+        public const int DetailXCm = -1200, DetailZCm = 6400, FarStartCm = 7000;
         /// <summary>The point light: position and radius in cm.</summary>
         public static readonly (int X, int Y, int Z, int Radius) Light = (-1000, 800, 3000, 2000);
         /// <summary>The rain record's particles per second per emitter.</summary>
