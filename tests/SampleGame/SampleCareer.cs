@@ -22,6 +22,9 @@ namespace SampleGame
         /// <summary>The contracts offered after the first step; both fly the sample mission
         /// (SampleCareerMission then moves the first to its salvage mission).</summary>
         public const string Contract1 = "SMPLC1", Contract2 = "SMPLC2";
+        /// <summary>The story contracts, offered after the two to a career that joined a unit
+        /// (NOVICE); each flies its story mission (SampleCareerMission sets them so).</summary>
+        public static readonly string[] StorySteps = { "BET1CAM1", "BET2CAM1", "BET3CAM1" };
         /// <summary>The career's year and month, and its starting funds (the step's success pay).</summary>
         public const int Year = 3050, Month = 3, StartFunds = 3000000;
         /// <summary>A contract's pay on success and on failure.</summary>
@@ -181,9 +184,10 @@ namespace SampleGame
         {
             PrjWriter prj = Copy(archive, null, out int nextId);
             prj.Add("BWD", CampStep, nextId++, Step(StartFunds, true));
-            prj.Add("BWD", NoviceStep, nextId++, Step(0, true));
+            prj.Add("BWD", NoviceStep, nextId++, Step(0, true, StorySteps));
             prj.Add("BWD", Contract1, nextId++, Step(SuccessPay, false));
             prj.Add("BWD", Contract2, nextId++, Step(SuccessPay, false));
+            foreach (string step in StorySteps) prj.Add("BWD", step, nextId++, Step(SuccessPay, false));
             prj.Add("MEK", LabMek, nextId++, LabMekBytes(true));
             foreach (var p in Pilots) prj.Add("BWD", p.Bwd, nextId++, Person("PILT", p.Name, p.Salary, ""));
             foreach (var t in Techs) prj.Add("BWD", t.Bwd, nextId++, Person("TECH", t.Name, t.Salary, SampleNet.StandardMek("SMA")));
@@ -193,11 +197,11 @@ namespace SampleGame
         /// <summary>
         /// A campaign step: CPGN (type 0, the year, the sample mission, the pays, expense
         /// multiplier 1, DEATH as the abort step, the employer), the success and failure lists
-        /// (both contracts), and for a first step the unit's mech (SMHL), the market (MHLT), the
+        /// (both contracts, then the given steps), and for a first step the unit's mech (SMHL), the market (MHLT), the
         /// arms dealer's weapons (WNLT) and ammunition (AMMO), the hireable pilots (PTLT) and
         /// techs (THLT), the news and the contract text.
         /// </summary>
-        static byte[] Step(int successPay, bool first)
+        static byte[] Step(int successPay, bool first, params string[] more)
         {
             var cpgn = new byte[152];
             Put32(cpgn, 0, 0);
@@ -216,8 +220,10 @@ namespace SampleGame
             Put32(cpgn, 132, 10000);
             PutText(cpgn, 136, "SAMPLE HOUSE");
             var w = new BwdWriter().Add("CPGN", cpgn);
-            w.Add("SLST", Names(Contract1, Contract2));
-            w.Add("FLST", Names(Contract1, Contract2));
+            var next = new List<string> { Contract1, Contract2 };
+            next.AddRange(more);
+            w.Add("SLST", Names(next.ToArray()));
+            w.Add("FLST", Names(next.ToArray()));
             if (first)
             {
                 w.Add("SMHL", MechList(true, SampleNet.StandardMek("SMA")));

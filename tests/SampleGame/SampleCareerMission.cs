@@ -6,7 +6,8 @@ namespace SampleGame
 {
     /// <summary>
     /// What the career's mission round reads, added to the sample folder after the career's own
-    /// data: the contracts made combat steps (CPGN type 2, one mission that ends the contract), the
+    /// data: the contracts and story steps made combat steps (CPGN type 2, one mission that ends
+    /// the contract; each story step flies its own story mission), the
     /// sample mission's briefing (SMPLBRF1) and its debriefings on success and failure (SMPLDBFS,
     /// SMPLDBFF) as ORDR pages, the hall of fame's ten default rows (written into
     /// MW2SHELL.DLL by SampleDlls), and the shapes of the main menu's drop ship door and of the
@@ -86,6 +87,11 @@ namespace SampleGame
             {
                 if (name == SampleCareer.Contract1 || name == SampleCareer.Contract2) SetStepType(data, ContractType);
                 if (name == SampleCareer.Contract1) SetStepMission(data, SalvagePrefix + "SCN1");
+                if (Array.IndexOf(SampleCareer.StorySteps, name) >= 0)
+                {
+                    SetStepType(data, ContractType);
+                    SetStepMission(data, name.Substring(0, 4) + "SCN1");
+                }
             }, out int nextId);
             prj.Add("BWD", SampleMission.Prefix + "BRF1", nextId++, Orders(Briefing));
             prj.Add("BWD", SampleMission.Prefix + "DBFS", nextId++, Orders(DebriefWon));

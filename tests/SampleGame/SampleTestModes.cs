@@ -5,7 +5,8 @@ namespace SampleGame
 {
     /// <summary>
     /// The missions and mechs that the game's test modes name, added to the sample archive:
-    /// BET3 and TRA2 fly the sample mission's scene under their own names, BET3's foes holding
+    /// BET1, BET2 and BET3, the story missions (see <see cref="StoryFoes"/>), and TRA2 fly the
+    /// sample mission's scene under their own names, BET3's foes holding
     /// their own NAV 1500 m off (inside the player's 1750 m selection range, too far to fight
     /// while the self-test's systems capture waits three seconds of wall clock); TRA1 flies the same
     /// ground with a table of orders that holds one archived source for each order kind the
@@ -22,7 +23,7 @@ namespace SampleGame
     public static class SampleTestModes
     {
         /// <summary>The test modes' mission prefixes; each has a line in SKYGND.PAR.</summary>
-        public static readonly string[] Missions = { "BET3", "TRA1", "TRA2" };
+        public static readonly string[] Missions = { "BET1", "BET2", "BET3", "TRA1", "TRA2" };
         /// <summary>The mech and loadout that the self-test and the plan's defaults name.</summary>
         public const string Mech = "COMMANDO", Mek = "CMD00STD";
         /// <summary>TRA1's own files: its world (a second geometry file), the geometry with one
@@ -54,6 +55,17 @@ namespace SampleGame
         /// <summary>BET3's enemy start: 1500 m north of the player's.</summary>
         public const string BetEnemyNav = "BET3NVF";
 
+        /// <summary>
+        /// The story missions' files: the contract area (a hidden NAV of radius 1500 m at the
+        /// start, which leaving fails the contract), the public NAVs Alpha (500 m east) and Beta
+        /// (500 m south), the governor's car and an allied lance (team 0, bound to protect
+        /// orders); and four enemy lances (team 1, one foe each, bound to destroy and recon
+        /// orders). Each story mission's team 0 starts at the sample start and has 120 s.
+        /// </summary>
+        public const string StoryArea = "BETAREA", StoryAlpha = "BETNVA", StoryBeta = "BETNVB", Car = "BETCAR", Ally = "BETALLY";
+        public static readonly string[] StoryFoes = { "BETFOEA", "BETFOEB", "BETFOEC", "BETFOED" };
+        public const int StoryTimeLimit = 120;
+
         /// <summary>COMMANDO's geometry: the sample mech's, with the eye at the origin's height.</summary>
         public const string MechGeometry = "CMDGEO";
 
@@ -63,8 +75,20 @@ namespace SampleGame
         public static void Add(PrjWriter prj)
         {
             int id = FirstId;
-            prj.Add("BWD", "BET3SCN1", id++, SampleMission.SceneBwd(null, SampleMission.Orders(1, 0,
-                SampleMission.Order(0x100, false, false, BetEnemyNav, "Enemy start")), BetEnemyNav));
+            prj.Add("BWD", "BET1SCN1", id++, SampleMission.SceneBwd(BankOrders(), null, 0x4 | 0x8,
+                StoryArea, StoryBeta, Ally, StoryFoes[0], StoryFoes[1], StoryFoes[2], StoryFoes[3]));
+            prj.Add("BWD", "BET2SCN1", id++, SampleMission.SceneBwd(EscortOrders(), null, 0x4 | 0x8,
+                StoryArea, StoryAlpha, StoryBeta, Car, Ally, StoryFoes[0], StoryFoes[1]));
+            prj.Add("BWD", "BET3SCN1", id++, SampleMission.SceneBwd(RebelOrders(), SampleMission.Orders(1, 0,
+                SampleMission.Order(0x100, false, false, BetEnemyNav, "Enemy start")), 0x4 | 0x8,
+                BetEnemyNav, StoryArea, StoryAlpha, StoryBeta, StoryFoes[0], StoryFoes[1], StoryFoes[2], StoryFoes[3]));
+            prj.Add("BWD", StoryArea, id++, AreaBwd("Contract area"));
+            prj.Add("BWD", StoryAlpha, id++, SampleMission.NavBwd(50000, 0, 0, 0, "Alpha", 0));
+            prj.Add("BWD", StoryBeta, id++, SampleMission.NavBwd(0, 0, -50000, 0, "Beta", 0));
+            prj.Add("BWD", Car, id++, Unit(0, SampleMission.PlayerMech, SampleMission.PlayerMek, "Governor's car", 0x4));
+            prj.Add("BWD", Ally, id++, Unit(0, SampleMission.PlayerMech, SampleMission.PlayerMek, "Allied lance", 0x4));
+            foreach (string foe in StoryFoes)
+                prj.Add("BWD", foe, id++, Unit(1, SampleMission.EnemyMech, SampleMission.EnemyMek, "Enemy " + foe.Substring(6), 0x2 | 0x8));
             prj.Add("BWD", BetEnemyNav, id++, SampleMission.NavBwd(0, 0, 150000, 180, "Far", 1));
             prj.Add("BWD", "TRA2SCN1", id++, SampleMission.SceneBwd(null, null, AircraftWorld));
             prj.Add("BWD", AircraftWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(AircraftGeometry)).ToBytes());
@@ -72,12 +96,10 @@ namespace SampleGame
             prj.Add("BWD", "TRA1SCN1", id++, TrainingScene());
             for (int i = 0; i < Route.Length; i++)
                 prj.Add("BWD", Route[i].File, id++, SampleMission.NavBwd(Route[i].XCm, 0, Route[i].ZCm, 0, Route[i].Name, 0));
-            prj.Add("BWD", TrainingArea, id++, AreaBwd());
+            prj.Add("BWD", TrainingArea, id++, AreaBwd("Training area"));
             prj.Add("BWD", TrainingWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(TrainingGeometry)).ToBytes());
             prj.Add("BWD", TrainingGeometry, id++, TrainingGeometryBwd());
-            prj.Add("BWD", TrainingFoe, id++, new BwdWriter()
-                .Add("GPS", SampleMission.Spawn(1, false, false, SampleMission.EnemyMech, SampleMission.EnemyMek, "Training foe", 0x2 | 0x8))
-                .ToBytes());
+            prj.Add("BWD", TrainingFoe, id++, Unit(1, SampleMission.EnemyMech, SampleMission.EnemyMek, "Training foe", 0x2 | 0x8));
             prj.Add("BWD", Mech, id++, SampleMission.MechBwd(MechGeometry));
             prj.Add("MGEO", MechGeometry, id++, MechGeometryBytes());
             prj.Add("MEK", Mek, id++, SampleMission.MekBytes(35, 5, 0, 10, "Sample commando"));
@@ -142,11 +164,16 @@ namespace SampleGame
             return SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), 0x4 | 0x8, includes.ToArray());
         }
 
-        /// <summary>The area's NAV file: the sample's NAV at the start, made type 0 (hidden) with
+        /// <summary>A unit file: one spawn of the team (not a leader), the mech and loadout, its
+        /// name and objective mask.</summary>
+        static byte[] Unit(int team, string mech, string mek, string name, int mask)
+            => new BwdWriter().Add("GPS", SampleMission.Spawn(team, false, false, mech, mek, name, mask)).ToBytes();
+
+        /// <summary>An area's NAV file: the sample's NAV at the start, made type 0 (hidden) with
         /// a 1500 m radius.</summary>
-        static byte[] AreaBwd()
+        static byte[] AreaBwd(string name)
         {
-            byte[] d = SampleMission.NavBwd(0, 0, 0, 0, "Training area", 0);
+            byte[] d = SampleMission.NavBwd(0, 0, 0, 0, name, 0);
             // The NAVP body follows the 12-byte file header and the 8-byte chunk header.
             SampleMission.Put16(d, 20 + 16, 0);
             SampleMission.Put16(d, 20 + 24, 1500);
@@ -178,10 +205,107 @@ namespace SampleGame
             orders.Add(SampleMission.Order(0x4, false, false, TrainingGeometry, "Protect the shed"));
             orders.Add(SampleMission.Order(0x8, false, false, TrainingFoe, "Identify the training foe"));
             orders.Add(SampleMission.Order(0x8, false, false, TrainingGeometry, "Identify the shed"));
-            byte[] fail = SampleMission.Order(0x20000, false, false, "", "Training failed");
-            SampleMission.Put16(fail, 83, 0);
-            orders.Add(Conditions(fail, false, ('S', 0, 6), ('F', 0, 7), ('S', 0, 8)));
+            orders.Add(Group(0x20000, -1, "Training failed", false, ('S', 0, 6), ('F', 0, 7), ('S', 0, 8)));
             return SampleMission.Orders(0, TrainingTimeLimit, orders.ToArray());
+        }
+
+        /// <summary>An order on team 0 (a team vitality change) or on its order of the index (a
+        /// state change), hidden, run when all or any one of its conditions hold.</summary>
+        static byte[] Group(uint mask, int order, string text, bool all, params (char Type, int Team, int Order)[] conditions)
+        {
+            byte[] group = SampleMission.Order(mask, false, false, "", text);
+            SampleMission.Put16(group, 83, 0);
+            SampleMission.Put16(group, 85, order);
+            return Conditions(group, all, conditions);
+        }
+
+        /// <summary>
+        /// BET1's player orders, the bank raid. 0: do nothing at the sample start. 1: leave the
+        /// area (hidden). 2: destroy the bank floor (the sample's depot), visible and mandatory,
+        /// active from the start; 3: return to Nav Beta once it has succeeded. 4: protect the
+        /// allied lance, visible and optional. 5: the bonus for the enemy lances, visible and
+        /// optional, waiting with no limit; 6-9: destroy each enemy lance (hidden). 10 completes 5
+        /// once 6-9 have all succeeded, and 11 completes 4 once 3 has (a state change, which
+        /// leaves a failed order failed). 12: the failure group, run when 1 succeeds; it comes
+        /// after 1, so leaving fails the mission in the same pass.
+        /// </summary>
+        static byte[] BankOrders()
+        {
+            var orders = new List<byte[]>
+            {
+                SampleMission.Order(0x10, false, false, SampleMission.NavStart, "Start"),
+                SampleMission.Order(0x2000, false, false, StoryArea, "Stay in the area"),
+                SampleMission.Order(0x2, true, true, SampleMission.Geometry, "Destroy the bank floor"),
+                Conditions(SampleMission.Order(0x100, true, true, StoryBeta, "Return to Nav Beta"), true, ('S', 0, 2)),
+                SampleMission.Order(0x4, true, false, Ally, "Protect the allied lance"),
+                SampleMission.Order(0x0, true, false, "", "Destroy the enemy lances"),
+            };
+            foreach (string foe in StoryFoes) orders.Add(SampleMission.Order(0x2, false, false, foe, "Enemy lance"));
+            orders.Add(Group(0x100000, 5, "Enemy lances destroyed", true, ('S', 0, 6), ('S', 0, 7), ('S', 0, 8), ('S', 0, 9)));
+            orders.Add(Group(0x100000, 4, "Allies home", true, ('S', 0, 3)));
+            orders.Add(Group(0x20000, -1, "Contract failed", false, ('S', 0, 1)));
+            return SampleMission.Orders(0, StoryTimeLimit, orders.ToArray());
+        }
+
+        /// <summary>
+        /// BET2's player orders, the escort. 0: do nothing at the sample start. 1: protect the
+        /// governor's car, visible and mandatory, and 2 the allied lance, visible and optional:
+        /// a loss fails them. 3: destroy the raiders' depot, visible and mandatory. 4 and 6:
+        /// destroy the first two enemy lances, 5 and 7 identify them (hidden). 8 and 9 complete 1
+        /// and 3 once 4 and 6 have succeeded. 10: protect the player; 11: leave the area; 12: the
+        /// failure group, run when 11 succeeds or 10 fails. 13-15: the car's route (hidden): Nav
+        /// Alpha, passing it, Nav Beta.
+        /// </summary>
+        static byte[] EscortOrders()
+        {
+            return SampleMission.Orders(0, StoryTimeLimit,
+                SampleMission.Order(0x10, false, false, SampleMission.NavStart, "Start"),
+                SampleMission.Order(0x4, true, true, Car, "Escort the governor's car"),
+                SampleMission.Order(0x4, true, false, Ally, "Protect the allied lance"),
+                SampleMission.Order(0x2, true, true, SampleMission.Geometry, "Destroy the raiders' depot"),
+                SampleMission.Order(0x2, false, false, StoryFoes[0], "First raider lance"),
+                SampleMission.Order(0x8, false, false, StoryFoes[0], "Identify the first raiders"),
+                SampleMission.Order(0x2, false, false, StoryFoes[1], "Second raider lance"),
+                SampleMission.Order(0x8, false, false, StoryFoes[1], "Identify the second raiders"),
+                Group(0x100000, 1, "Car safe", true, ('S', 0, 4), ('S', 0, 6)),
+                Group(0x100000, 3, "Raiders beaten", true, ('S', 0, 4), ('S', 0, 6)),
+                SampleMission.Order(0x4, false, false, "userstar", "Stay alive"),
+                SampleMission.Order(0x2000, false, false, StoryArea, "Stay in the area"),
+                Group(0x20000, -1, "Contract failed", false, ('S', 0, 11), ('F', 0, 10)),
+                SampleMission.Order(0x100, false, false, StoryAlpha, "Nav Alpha"),
+                Conditions(SampleMission.Order(0x10, false, false, "", "The car passes Alpha"), true, ('S', 0, 13)),
+                SampleMission.Order(0x100, false, false, StoryBeta, "Nav Beta"));
+        }
+
+        /// <summary>
+        /// BET3's player orders, the rebels. 0: reach the sample start. 1: Nav Alpha, the rebel
+        /// camp, visible and mandatory; 5 completes it once 2 and 3, destroying the two leaders'
+        /// lances (mandatory, hidden), have succeeded. 4: the other rebel forces, visible and
+        /// mandatory, an order that succeeds once every other mandatory order has: 6 and 16, the
+        /// other two lances (mandatory, hidden). 7, 8, 13 and 14 identify the lances (hidden).
+        /// 9: protect the player; 10: leave the area; 11: the failure group. 12: destroy the
+        /// depot, visible and optional. 15: Nav Beta once 4 has succeeded (hidden).
+        /// </summary>
+        static byte[] RebelOrders()
+        {
+            return SampleMission.Orders(0, StoryTimeLimit,
+                SampleMission.Order(0x100, false, false, SampleMission.NavStart, "Start"),
+                SampleMission.Order(0x100, true, true, StoryAlpha, "Nav Alpha, the rebel camp"),
+                SampleMission.Order(0x2, false, true, StoryFoes[0], "First rebel leader"),
+                SampleMission.Order(0x2, false, true, StoryFoes[1], "Second rebel leader"),
+                SampleMission.Order(0x20, true, true, "", "Destroy the other rebel forces"),
+                Group(0x100000, 1, "Leaders destroyed", true, ('S', 0, 2), ('S', 0, 3)),
+                SampleMission.Order(0x2, false, true, StoryFoes[2], "First rebel force"),
+                SampleMission.Order(0x8, false, false, StoryFoes[0], "Identify the first leader"),
+                SampleMission.Order(0x8, false, false, StoryFoes[1], "Identify the second leader"),
+                SampleMission.Order(0x4, false, false, "userstar", "Stay alive"),
+                SampleMission.Order(0x2000, false, false, StoryArea, "Stay in the area"),
+                Group(0x20000, -1, "Contract failed", false, ('S', 0, 10), ('F', 0, 9)),
+                SampleMission.Order(0x1, true, false, SampleMission.Geometry, "Destroy the depot"),
+                SampleMission.Order(0x8, false, false, StoryFoes[2], "Identify the first force"),
+                SampleMission.Order(0x8, false, false, StoryFoes[3], "Identify the second force"),
+                Conditions(SampleMission.Order(0x100, false, false, StoryBeta, "Nav Beta"), true, ('S', 0, 4)),
+                SampleMission.Order(0x2, false, true, StoryFoes[3], "Second rebel force"));
         }
 
         /// <summary>Sets an order's condition list: all of them or any one, each a type ('S'
