@@ -46,16 +46,17 @@ namespace MW2.Tests
         {
             var (home, game, output) = Folders();
             var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-selftest", "--output", output, "-batchmode");
-            // The title check's child runs the mission checks: every case passes, TRA1's full table
-            // too, but the story tables (BET1, BET2, BET3 as campaign missions) are not in the
-            // sample, so the child exits 2 and the run fails there with code 2.
+            // The title check's child runs the mission checks and passes every case; the career
+            // round trip after it wants a new CAMP career's first contract to be TRA1, where the
+            // sample's is WOL1, so the run fails there with code 2.
             Assert.Equal(2, code);
             string report = File.ReadAllText(Path.Combine(output, "selftest.json"));
             Assert.Contains("\"passed\":false", report);
             Assert.Contains("BET3 uses a public NAV instead of 40 km dummy objectives", report);
             Assert.Contains("Archived TRA2 Fighter is an enemy selectable GT without a visible direct destroy binding", report);
             Assert.Contains("Title lifecycle child actually executes its mission checks", report);
-            Assert.Contains("\"casesPassed\":22,\"casesTotal\":22", File.ReadAllText(Path.Combine(output, "title-child", "mission-behavior.json")));
+            Assert.Contains("Registered CAMP career advances to the original TRA1 contract", report);
+            Assert.Contains("\"casesPassed\":33,\"casesTotal\":33", File.ReadAllText(Path.Combine(output, "title-child", "mission-behavior.json")));
         }
 
         [Fact]
@@ -81,21 +82,20 @@ namespace MW2.Tests
                 "--attempts", "1", "--speed", "16", "--quit", "--headless", "--output", output, "-batchmode");
             Assert.True(code == 0, log);
             string folder = Path.Combine(output, "Fair");
-            Assert.Equal("[\"SMPL\",\"WOL1\"]", File.ReadAllText(Path.Combine(folder, "missions.json")));
+            Assert.Equal("[\"BET1\",\"BET2\",\"BET3\",\"SMPL\",\"WOL1\"]", File.ReadAllText(Path.Combine(folder, "missions.json")));
             Assert.Equal("[]", File.ReadAllText(Path.Combine(folder, "unreachable-campaign-references.json")));
-            Assert.Equal(2, File.ReadAllLines(Path.Combine(folder, "runs.jsonl")).Length);
+            Assert.Equal(5, File.ReadAllLines(Path.Combine(folder, "runs.jsonl")).Length);
         }
 
         [Fact]
-        public void MissionChecks_PassEveryCaseAndTra1sFullTableAndFailOnlyOnTheMissingStoryTables()
+        public void MissionChecks_PassEveryCaseWithTra1sAndTheStoryMissionsFullTables()
         {
             var (home, game, output) = Folders();
             var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-mission-checks", "--output", output, "-batchmode");
-            Assert.Equal(2, code);
+            Assert.True(code == 0, log);
             string report = File.ReadAllText(Path.Combine(output, "mission-behavior.json"));
-            Assert.Contains("\"casesPassed\":22,\"casesTotal\":22", report);
-            // The one error: the story tables' first mission (BET1) is not a sample story mission.
-            Assert.Contains("OriginalStoryTables", report);
+            // The isolated cases, TRA1's four full-table cases and the story missions' eleven.
+            Assert.Contains("\"casesPassed\":33,\"casesTotal\":33", report);
         }
 
         [Fact]
