@@ -224,7 +224,7 @@ namespace MW2.Tests
         [Fact]
         public void TestSeries_CtrlShiftF10InTheTestRangeStartsASeriesWhoseFirstChildFliesTheRangesMission()
         {
-            // The title, Options > Mods, TEST RANGE (the first mission by name, BET3, with its own
+            // The title, Options > Mods, TEST RANGE (the first mission by name, BET1, with its own
             // player mech), then Ctrl+Shift+F10 in the mission.
             ShellSession.StartLoop(_folder, new[] { "5 key Space", "100 key Space", "300 key Space", "500 key Space",
                 "600 mouse 300 5", "602 button Options", "604 button Mods", "900 button TEST RANGE",
@@ -233,7 +233,7 @@ namespace MW2.Tests
             ShellSession.AddShell(_game);
             Run(1002);
             var director = All<Mw2MissionDirector>().Single();
-            Assert.Equal("BET3", director.MissionId);
+            Assert.Equal("BET1", director.MissionId);
             Assert.Single(All<MissionTestRunner>());
 
             // The series folder under the user's folder: its plan (ten attempts of the range's
@@ -244,16 +244,16 @@ namespace MW2.Tests
             var until = DateTime.UtcNow.AddSeconds(60);
             while (!File.Exists(runs) && DateTime.UtcNow < until) Run(1);
             string plan = File.ReadAllText(Path.Combine(series, "plan.json"));
-            Assert.Contains("\"missions\":\"BET3\"", plan);
+            Assert.Contains("\"missions\":\"BET1\"", plan);
             Assert.Contains("\"attempts\":10", plan);
             Assert.Contains("\"mech\":\"" + director.PlayerModel + "\"", plan);
             Assert.Equal(director.Player.GetComponent<Mw2MechCombat>().MekBytes,
                 File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(series), "player-loadout.mek")));
             string first = File.ReadAllLines(runs).Single();
-            Assert.Contains("\"mission\":\"BET3\"", first);
+            Assert.Contains("\"mission\":\"BET1\"", first);
             Assert.Contains("\"attempt\":1,\"seed\":12345", first);
             Assert.Contains("\"result\":\"Victory\"", first);
-            Assert.True(File.Exists(Path.Combine(series, "BET3", "attempt-0001-seed-12345", "Player.log")));
+            Assert.True(File.Exists(Path.Combine(series, "BET1", "attempt-0001-seed-12345", "Player.log")));
             Assert.Contains("\"total\":1", File.ReadAllText(Path.Combine(series, "summary.json")));
         }
     }

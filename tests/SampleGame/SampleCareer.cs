@@ -22,9 +22,14 @@ namespace SampleGame
         /// <summary>The contracts offered after the first step; both fly the sample mission
         /// (SampleCareerMission then moves the first to its salvage mission).</summary>
         public const string Contract1 = "SMPLC1", Contract2 = "SMPLC2";
-        /// <summary>The story contracts, offered after the two to a career that joined a unit
-        /// (NOVICE); each flies its story mission (SampleCareerMission sets them so).</summary>
+        /// <summary>The story: the training contract, offered after the two to a career that
+        /// joined a unit (NOVICE), then the story steps and the final step, each the first of the
+        /// step before's lists; SampleCareerMission sets each to its mission (TRA1, BET1 to BET3,
+        /// LUT4).</summary>
+        public const string TrainingStep = "TRA1CAM1", FinalStep = "LUT4CAM1";
         public static readonly string[] StorySteps = { "BET1CAM1", "BET2CAM1", "BET3CAM1" };
+        /// <summary>The final step's success pay: enough for the rich ending.</summary>
+        public const int FinalPay = 6000000;
         /// <summary>The career's year and month, and its starting funds (the step's success pay).</summary>
         public const int Year = 3050, Month = 3, StartFunds = 3000000;
         /// <summary>A contract's pay on success and on failure.</summary>
@@ -184,10 +189,13 @@ namespace SampleGame
         {
             PrjWriter prj = Copy(archive, null, out int nextId);
             prj.Add("BWD", CampStep, nextId++, Step(StartFunds, true));
-            prj.Add("BWD", NoviceStep, nextId++, Step(0, true, StorySteps));
+            prj.Add("BWD", NoviceStep, nextId++, Step(0, true, Contract1, Contract2, TrainingStep));
             prj.Add("BWD", Contract1, nextId++, Step(SuccessPay, false));
             prj.Add("BWD", Contract2, nextId++, Step(SuccessPay, false));
-            foreach (string step in StorySteps) prj.Add("BWD", step, nextId++, Step(SuccessPay, false));
+            prj.Add("BWD", TrainingStep, nextId++, Step(SuccessPay, false, StorySteps[0]));
+            for (int i = 0; i < StorySteps.Length; i++)
+                prj.Add("BWD", StorySteps[i], nextId++, Step(SuccessPay, false, i + 1 < StorySteps.Length ? StorySteps[i + 1] : FinalStep));
+            prj.Add("BWD", FinalStep, nextId++, Step(FinalPay, false));
             prj.Add("MEK", LabMek, nextId++, LabMekBytes(true));
             foreach (var p in Pilots) prj.Add("BWD", p.Bwd, nextId++, Person("PILT", p.Name, p.Salary, ""));
             foreach (var t in Techs) prj.Add("BWD", t.Bwd, nextId++, Person("TECH", t.Name, t.Salary, SampleNet.StandardMek("SMA")));
@@ -197,11 +205,11 @@ namespace SampleGame
         /// <summary>
         /// A campaign step: CPGN (type 0, the year, the sample mission, the pays, expense
         /// multiplier 1, DEATH as the abort step, the employer), the success and failure lists
-        /// (both contracts, then the given steps), and for a first step the unit's mech (SMHL), the market (MHLT), the
+        /// (the given steps, else both contracts), and for a first step the unit's mech (SMHL), the market (MHLT), the
         /// arms dealer's weapons (WNLT) and ammunition (AMMO), the hireable pilots (PTLT) and
         /// techs (THLT), the news and the contract text.
         /// </summary>
-        static byte[] Step(int successPay, bool first, params string[] more)
+        static byte[] Step(int successPay, bool first, params string[] next)
         {
             var cpgn = new byte[152];
             Put32(cpgn, 0, 0);
@@ -220,10 +228,9 @@ namespace SampleGame
             Put32(cpgn, 132, 10000);
             PutText(cpgn, 136, "SAMPLE HOUSE");
             var w = new BwdWriter().Add("CPGN", cpgn);
-            var next = new List<string> { Contract1, Contract2 };
-            next.AddRange(more);
-            w.Add("SLST", Names(next.ToArray()));
-            w.Add("FLST", Names(next.ToArray()));
+            if (next.Length == 0) next = new[] { Contract1, Contract2 };
+            w.Add("SLST", Names(next));
+            w.Add("FLST", Names(next));
             if (first)
             {
                 w.Add("SMHL", MechList(true, SampleNet.StandardMek("SMA")));

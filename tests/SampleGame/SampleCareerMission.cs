@@ -6,8 +6,9 @@ namespace SampleGame
 {
     /// <summary>
     /// What the career's mission round reads, added to the sample folder after the career's own
-    /// data: the contracts and story steps made combat steps (CPGN type 2, one mission that ends
-    /// the contract; each story step flies its own story mission), the
+    /// data: the contracts and the training step made combat steps (CPGN type 2, one mission that
+    /// ends the contract), the story steps (type 1) and the final step (type 4) set to their
+    /// missions, the
     /// sample mission's briefing (SMPLBRF1) and its debriefings on success and failure (SMPLDBFS,
     /// SMPLDBFF) as ORDR pages, the hall of fame's ten default rows (written into
     /// MW2SHELL.DLL by SampleDlls), and the shapes of the main menu's drop ship door and of the
@@ -20,6 +21,9 @@ namespace SampleGame
     {
         /// <summary>The step type of the contracts: a combat step that ends with its mission.</summary>
         public const int ContractType = 2;
+        /// <summary>The story steps' type (a mission whose outcome loads the next step) and the
+        /// final step's (the last mission, after which the story is complete).</summary>
+        public const int StoryType = 1, FinalType = 4;
         /// <summary>The briefing's and debriefings' texts (\p is the pilot, \m the unit, \q the objectives).</summary>
         public const string Briefing = "Sample briefing for \\p of \\m: destroy the depot.";
         public const string DebriefWon = "Sample debriefing: \\m won.\\n\\q";
@@ -87,9 +91,10 @@ namespace SampleGame
             {
                 if (name == SampleCareer.Contract1 || name == SampleCareer.Contract2) SetStepType(data, ContractType);
                 if (name == SampleCareer.Contract1) SetStepMission(data, SalvagePrefix + "SCN1");
-                if (Array.IndexOf(SampleCareer.StorySteps, name) >= 0)
+                bool story = Array.IndexOf(SampleCareer.StorySteps, name) >= 0;
+                if (story || name == SampleCareer.TrainingStep || name == SampleCareer.FinalStep)
                 {
-                    SetStepType(data, ContractType);
+                    SetStepType(data, story ? StoryType : name == SampleCareer.FinalStep ? FinalType : ContractType);
                     SetStepMission(data, name.Substring(0, 4) + "SCN1");
                 }
             }, out int nextId);

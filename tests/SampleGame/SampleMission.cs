@@ -28,6 +28,10 @@ namespace SampleGame
         public const string NavStart = "SMPLNVA", NavEnemy = "SMPLNVB", NavTarget = "SMPLNVC";
         /// <summary>The world file and the geometry file that holds the structures.</summary>
         public const string World = "SMPLWLD1", Geometry = "SMPLGEO1";
+        /// <summary>The loose file of the player's spawn that the shell writes at a career launch
+        /// (the career's unit), here as a launch of the sample player left it: the sample mech,
+        /// objective mask 0x4 | 0x8. Scenes that include "userstar" fly the career's unit.</summary>
+        public const string UserStarFile = "userstar.bwd";
         /// <summary>The player team's time limit in seconds.</summary>
         public const int TimeLimitSeconds = 90;
         /// <summary>Weapon registry ids: type 1 (a laser) and type 2 (an autocannon with ammo).</summary>
@@ -46,8 +50,8 @@ namespace SampleGame
         /// <summary>
         /// Puts the mission into the sample folder's file list: the archive (MW2.PRJ, which the
         /// start writes with no entries) is replaced by one holding the mission, the weapon,
-        /// effect, HUD and input records go into the mercsw.dll bytes, and SKYGND.PAR and
-        /// inputw.map are added.
+        /// effect, HUD and input records go into the mercsw.dll bytes, and SKYGND.PAR, userstar.bwd
+        /// and inputw.map are added.
         /// </summary>
         public static void AddTo(List<(string Path, byte[] Bytes)> files)
         {
@@ -62,6 +66,7 @@ namespace SampleGame
             foreach (string prefix in SampleTestModes.Missions) sky.Append(SkyGroundWriter.Line(prefix) + "\r\n");
             foreach (string line in SamplePlay.SkyLines()) sky.Append(line + "\r\n");
             files.Add((SkyGroundWriter.FileName, Encoding.ASCII.GetBytes(sky.ToString())));
+            files.Add((UserStarFile, new BwdWriter().Add("GPS", Spawn(0, true, true, PlayerMech, PlayerMek, "Player", 0x4 | 0x8)).ToBytes()));
             files.Add(("inputw.map", Encoding.ASCII.GetBytes(string.Join("\r\n", InputMap()) + "\r\n")));
         }
 
@@ -130,7 +135,8 @@ namespace SampleGame
         internal static byte[] SceneBwd(byte[] playerOrders = null, byte[] enemyOrders = null, params string[] includes)
             => SceneBwd(playerOrders, enemyOrders, 0x8, includes);
 
-        /// <summary>The root scene file, the player's spawn given the objective mask.</summary>
+        /// <summary>The root scene file, the player's spawn given the objective mask; with a
+        /// negative mask it has none (an included file holds it).</summary>
         internal static byte[] SceneBwd(byte[] playerOrders, byte[] enemyOrders, int playerMask, params string[] includes)
         {
             var w = new BwdWriter();
@@ -154,7 +160,7 @@ namespace SampleGame
                 Order(0x100, false, false, NavEnemy, "Enemy start"),
                 Order(0x8, false, false, "userstar", "Destroy the intruder")));
             // The player's lance (the player and two lancemates) and the enemy lance.
-            w.Add("GPS", Spawn(0, true, true, PlayerMech, PlayerMek, "Player", playerMask));
+            if (playerMask >= 0) w.Add("GPS", Spawn(0, true, true, PlayerMech, PlayerMek, "Player", playerMask));
             w.Add("GPS", Spawn(0, false, false, PlayerMech, PlayerMek, "Lancemate 1", 0));
             w.Add("GPS", Spawn(0, false, false, PlayerMech, PlayerMek, "Lancemate 2", 0));
             w.Add("GPS", Spawn(1, false, true, EnemyMech, EnemyMek, "Foe leader", 0x8));

@@ -23,7 +23,7 @@ namespace SampleGame
     public static class SampleTestModes
     {
         /// <summary>The test modes' mission prefixes; each has a line in SKYGND.PAR.</summary>
-        public static readonly string[] Missions = { "BET1", "BET2", "BET3", "TRA1", "TRA2" };
+        public static readonly string[] Missions = { "BET1", "BET2", "BET3", "TRA1", "TRA2", "LUT4", "SIG2" };
         /// <summary>The mech and loadout that the self-test and the plan's defaults name.</summary>
         public const string Mech = "COMMANDO", Mek = "CMD00STD";
         /// <summary>TRA1's own files: its world (a second geometry file), the geometry with one
@@ -66,6 +66,14 @@ namespace SampleGame
         public static readonly string[] StoryFoes = { "BETFOEA", "BETFOEB", "BETFOEC", "BETFOED" };
         public const int StoryTimeLimit = 120;
 
+        /// <summary>LUT4's world and its geometry: 46 city blocks (huts, objective mask 0x4)
+        /// that its mandatory protect order names, more than the 40 an order binds.</summary>
+        public const string CityWorld = "LUT4WLD1", CityGeometry = "LUT4GEO";
+        public const int CityBlocks = 46;
+        /// <summary>SIG2's player spawn file and the vehicle it authors for the player, another
+        /// mech than the career's: PEGASUS with loadout PEG00STD.</summary>
+        public const string ScriptedStar = "SIG2STAR", ScriptedModel = "PEGASUS", ScriptedMek = "PEG00STD";
+
         /// <summary>COMMANDO's geometry: the sample mech's, with the eye at the origin's height.</summary>
         public const string MechGeometry = "CMDGEO";
 
@@ -82,6 +90,14 @@ namespace SampleGame
             prj.Add("BWD", "BET3SCN1", id++, SampleMission.SceneBwd(RebelOrders(), SampleMission.Orders(1, 0,
                 SampleMission.Order(0x100, false, false, BetEnemyNav, "Enemy start")), 0x4 | 0x8,
                 BetEnemyNav, StoryArea, StoryAlpha, StoryBeta, StoryFoes[0], StoryFoes[1], StoryFoes[2], StoryFoes[3]));
+            prj.Add("BWD", "LUT4SCN1", id++, SampleMission.SceneBwd(CityOrders(), null, 0x4 | 0x8, CityWorld));
+            prj.Add("BWD", CityWorld, id++, new BwdWriter().Add("INCL", SampleMission.Incl(CityGeometry)).ToBytes());
+            prj.Add("BWD", CityGeometry, id++, CityGeometryBwd());
+            prj.Add("BWD", "SIG2SCN1", id++, SampleMission.SceneBwd(null, null, ScriptedStar));
+            prj.Add("BWD", ScriptedStar, id++, new BwdWriter()
+                .Add("GPS", SampleMission.Spawn(0, true, true, ScriptedModel, ScriptedMek, "Pegasus", 0x8)).ToBytes());
+            prj.Add("BWD", ScriptedModel, id++, SampleMission.MechBwd("SMPLGEO"));
+            prj.Add("MEK", ScriptedMek, id++, SampleMission.MekBytes(35, 5, 0, 10, "Sample pegasus"));
             prj.Add("BWD", StoryArea, id++, AreaBwd("Contract area"));
             prj.Add("BWD", StoryAlpha, id++, SampleMission.NavBwd(50000, 0, 0, 0, "Alpha", 0));
             prj.Add("BWD", StoryBeta, id++, SampleMission.NavBwd(0, 0, -50000, 0, "Beta", 0));
@@ -154,14 +170,15 @@ namespace SampleGame
 
         /// <summary>
         /// TRA1's scene: the sample scene with TRA1's orders and files (world, foe, route and
-        /// area NAVs), and the player's spawn given objective mask 0x4 | 0x8, so that the
-        /// player's own protect order binds it as well as the enemy's destroy order.
+        /// area NAVs), its player's spawn the loose userstar's (the career's unit at a career
+        /// launch, else the sample's file, objective mask 0x4 | 0x8, so that the player's own
+        /// protect order binds it as well as the enemy's destroy order).
         /// </summary>
         static byte[] TrainingScene()
         {
-            var includes = new List<string> { TrainingWorld, TrainingFoe, TrainingArea };
+            var includes = new List<string> { "userstar", TrainingWorld, TrainingFoe, TrainingArea };
             foreach (var nav in Route) includes.Add(nav.File);
-            return SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), 0x4 | 0x8, includes.ToArray());
+            return SampleMission.SceneBwd(TrainingOrders(), EnemyOrders(), -1, includes.ToArray());
         }
 
         /// <summary>A unit file: one spawn of the team (not a leader), the mech and loadout, its
@@ -329,6 +346,32 @@ namespace SampleGame
                 SampleMission.Order(0x100, false, false, SampleMission.NavEnemy, "Enemy start"),
                 SampleMission.Order(0x100, false, false, NoNav, "Nowhere"),
                 SampleMission.Order(0x8, false, false, "userstar", "Destroy the intruder"));
+        }
+
+        /// <summary>LUT4's player orders: 0 reach the sample start, 1 destroy the depot (visible,
+        /// mandatory), 2 identify the defenders, 3 protect the player, 4 the failure group when 3
+        /// fails, 5 protect the city blocks (visible, mandatory).</summary>
+        static byte[] CityOrders()
+        {
+            return SampleMission.Orders(0, StoryTimeLimit,
+                SampleMission.Order(0x100, false, false, SampleMission.NavStart, "Start"),
+                SampleMission.Order(0x1, true, true, SampleMission.Geometry, "Destroy the depot"),
+                SampleMission.Order(0x8, false, false, "LUT4SCN1", "Identify the defenders"),
+                SampleMission.Order(0x4, false, false, "userstar", "Stay alive"),
+                Group(0x20000, -1, "Contract failed", false, ('F', 0, 3)),
+                SampleMission.Order(0x4, true, true, CityGeometry, "Protect the city"));
+        }
+
+        /// <summary>The city: a row of huts (nodes 0 to 45, no rubble) 300 m south of the start,
+        /// 10 m apart, each a GT of strength 10 and objective mask 0x4.</summary>
+        static byte[] CityGeometryBwd()
+        {
+            var w = new BwdWriter();
+            for (int i = 0; i < CityBlocks; i++)
+                w.Add("OBJ", SampleMission.Obj(i, -1, 1, (i - CityBlocks / 2) * 1000, 0, -30000, 0, 0, SampleMission.PolyHut));
+            for (int i = 0; i < CityBlocks; i++)
+                w.Add("GT", SampleMission.Gt(i, -1, 10, 0x4, 0, "Block " + i));
+            return w.ToBytes();
         }
 
         /// <summary>TRA2's parked aircraft (node 0) and its wreck (node 1), strength 10, objective
