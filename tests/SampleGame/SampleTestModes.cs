@@ -5,8 +5,9 @@ namespace SampleGame
 {
     /// <summary>
     /// The missions and mechs that the game's test modes name, added to the sample archive:
-    /// BET1, BET2 and BET3, the story missions (see <see cref="StoryFoes"/>), and TRA2 fly the
-    /// sample mission's scene under their own names, BET3's foes holding
+    /// BET1, BET2 and BET3, the story missions (see <see cref="StoryFoes"/>), LUT4 (the final
+    /// step's, see <see cref="CityBlocks"/>), SIG2 (see <see cref="ScriptedStar"/>) and TRA2 fly
+    /// the sample mission's scene under their own names, BET3's foes holding
     /// their own NAV 1500 m off (inside the player's 1750 m selection range, too far to fight
     /// while the self-test's systems capture waits three seconds of wall clock); TRA1 flies the same
     /// ground with a table of orders that holds one archived source for each order kind the
