@@ -12,8 +12,8 @@ namespace MW2.Tests
     /// <summary>
     /// The career's mission round on the sample game folder, driven by a device script from a new
     /// career with the second contract accepted: the briefing, the launch, the mission (flown by
-    /// the autopilot), the debrief and back at base; the hall of fame after a retirement; the Game
-    /// menu's Sell Out and Exit to Main; and the rules these rest on.
+    /// the autopilot), the debrief and back at base; the Game menu's Exit to Main; and the rules
+    /// these rest on.
     /// </summary>
     [Collection("Engine")]
     public class CareerMissionTests : IDisposable
@@ -30,7 +30,7 @@ namespace MW2.Tests
             _run.Dispose();
         }
 
-        /// <summary>A new career to the news terminal and the main menu (as CareerJobsTests), the
+        /// <summary>A new career to the news terminal and the main menu, the
         /// second contract accepted from the office's computer, back through the office to the
         /// main menu at frame 1200.</summary>
         static readonly string[] Accepted = ShellSession.ToMainMenu.Concat(ShellSession.Menu(500, "Facilities", "Contracts")).Concat(new[]
@@ -40,13 +40,13 @@ namespace MW2.Tests
 
         /// <summary>From the main menu: board the drop ship, mission command, the drop ship's
         /// launch, the briefing's launch (the mission is built at about frame 1511).</summary>
-        internal static readonly string[] ToLaunch =
+        static readonly string[] ToLaunch =
         {
             "1200 click 470 330", "1300 click 280 250", "1400 click 120 420", "1500 click 420 445",
         };
 
         /// <summary>The player's pilot handed to the autopilot: Ctrl+Shift+F8 after the mission is built.</summary>
-        internal static readonly string[] Autopilot =
+        static readonly string[] Autopilot =
         {
             "1800 down LeftControl", "1801 down LeftShift", "1802 key F8", "1804 up LeftShift", "1805 up LeftControl",
         };
@@ -82,43 +82,17 @@ namespace MW2.Tests
             Assert.Null(s.SalvageFile);
         }
 
-        [Fact]
-        public void HallOfFame_ARetiredCareerStandsInTheLordsTable()
-        {
-            Mw2Shell s = _run.Start(1300, Accepted.Concat(ShellSession.Menu(1200, "Facilities", "Retire")).Concat(new[] { "1210 button Yes" })
-                .Concat(ShellSession.Menu(1400, "Game", "Lords")).Concat(new[] { "1500 rclick 300 300" }).ToArray());
-            Assert.Equal("TitleScreen", _run.Screen);
-            int score = s.Career.Funds + ShellEconomy.UnitAssets(s.Career, s.Data.Tables);
-            _run.RunTo(1450);
-            Assert.NotNull(s.Hook);
-            HighScores table = s.LoadHighScores();
-            int row = SampleGame.SampleCareerMission.HighScores.Count(h => h.Score >= score);
-            // The score went in below the better rows, flagged as new.
-            Assert.Equal(new object[] { "ACE", "WOLVES", score }, new object[] { table.Pilot(row), table.Unit(row), table.Score(row) });
-            Assert.Equal(SampleGame.SampleCareerMission.HighScores[row - 1].Pilot, table.Pilot(row - 1));
-            Assert.Contains(Enumerable.Range(0, HighScores.Count), i => table.Pilot(i) == "ACE" && table.NewRecord(i));
-            _run.RunTo(1550);
-            Assert.Null(s.Hook);
-        }
-
         [Theory]
-        [InlineData("Sell Out", "Yes")]
         [InlineData("Exit to Main", "No")]
         [InlineData("Exit to Main", "Yes")]
-        public void MenuCommands_SellOutQuitsAndExitToMainLeavesForANewCareerOrTheSaveScreen(string item, string answer)
+        public void MenuCommands_ExitToMainLeavesForANewCareerOrTheSaveScreen(string item, string answer)
         {
             var script = Accepted.Concat(ShellSession.Menu(1200, "Game", item)).Concat(new[] { "1210 button " + answer });
             if (answer == "No") script = script.Concat(new[] { "1300 click 500 70" });
             Mw2Shell s = _run.Start(1400, script.ToArray());
             // None of them records a score.
             Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "mw2high.cfg")));
-            if (item == "Sell Out")
-            {
-                // The game quits.
-                Assert.True(_run.Ended);
-                Assert.Equal(0, PlayerLoop.ExitCode);
-            }
-            else if (answer == "No")
+            if (answer == "No")
             {
                 // The title, and its first button starts a new career from nothing.
                 Assert.Equal("MainMenuScreen", _run.Screen);

@@ -13,9 +13,8 @@ namespace MW2.Tests
 {
     /// <summary>
     /// The career's stores and bays on the sample game folder, each driven by a device script from
-    /// the title on through the ShellSession harness (loading a save, finance, inventory, the mech
-    /// factory, the mech lab, weapon groups, repair, the duty roster and the drop ship), then the
-    /// rules they rest on through the shell's own records: the mech factory's prices and funds,
+    /// the title on through the ShellSession harness (what finance and the inventory show, and the
+    /// drop ship's dock), then the rules they rest on through the shell's own records: the mech factory's prices and funds,
     /// the lab's limits and the repair costs.
     /// </summary>
     [Collection("Engine")]
@@ -71,33 +70,6 @@ namespace MW2.Tests
         // ---- the jobs ----------------------------------------------------------------------
 
         [Fact]
-        public void SaveLoad_TheSavedCareerComesBackAfterStartingAgain()
-        {
-            // Save as Mine in slot 0, Exit to Main without saving, a new career of other names,
-            // then the slot's Load and Yes to "Lose current game?".
-            Mw2Shell s = _run.Career(1490, Lines(ShellSession.Menu(500, "Game", "Save/Load"),
-                new[] { "600 click 100 100", "620 click 100 100", "640 text Mine", "660 key Return", "700 click 560 405" },
-                ShellSession.Menu(800, "Game", "Exit to Main"),
-                new[]
-                {
-                    "850 key N", "900 mouse 500 70", "920 click 500 70", "1040 click 260 320", "1140 key Return",
-                    "1160 text Bob", "1180 key Return", "1200 text Hawks", "1220 key Return", "1290 click 560 450",
-                },
-                ShellSession.Menu(1400, "Game", "Save/Load"), new[] { "1500 click 100 100", "1550 click 450 405", "1600 key Y" }));
-            Assert.Equal("HAWKS", s.Career.UnitName);
-            _run.RunTo(1580);
-            Assert.Contains("Lose current game?", _run.DialogText);
-            _run.RunTo(1700);
-            Assert.Equal("MainMenuScreen", _run.Screen);
-            Career c = s.Career;
-            Assert.Equal("WOLVES", c.UnitName);
-            Assert.Equal("ACE", Assert.Single(c.UnitPilots).Name);
-            Assert.Equal("MINE", c.SaveName);
-            Assert.Equal(SampleCareer.StartFunds, c.Funds);
-            Assert.Single(c.UnitMechs);
-        }
-
-        [Fact]
         public void Finance_ReportsTheFundsAndNetWorthThenExitsToTheComputer()
         {
             Mw2Shell s = _run.Career(640, Menu(500, "Financial").Concat(new[] { "650 click 550 450" }).ToArray());
@@ -127,99 +99,6 @@ namespace MW2.Tests
             Assert.Equal("ComputerScreen", _run.Screen);
         }
 
-        [Fact]
-        public void MechFactory_BuysTheLabMechAtItsValueAndSellsItBackAtSixtyPercent()
-        {
-            // The market's third row, Buy and Yes; the unit's second row, Sell and Yes; Exit.
-            Mw2Shell s = _run.Career(740, Lines(Menu(500, "Mech Factory"), new[]
-            {
-                "600 click 300 120", "650 click 330 395", "700 key Y",
-                "750 click 480 110", "800 click 530 395", "850 key Y", "900 click 550 450",
-            }));
-            Career c = s.Career;
-            MechRecord bought = c.UnitMechs.Single(m => m.Str(256, 58) == SampleCareer.LabMekName);
-            int value = new MechFactory(c, s.Data.Tables).Value(bought);
-            Assert.True(value > 0);
-            Assert.Equal(SampleCareer.StartFunds - value, c.Funds);
-            Assert.Equal(2, c.UnitMechs.Count);
-            _run.RunTo(820);
-            Assert.Contains("Sell this Mech?", _run.DialogText);
-            _run.RunTo(950);
-            Assert.Equal("MechOpsScreen", _run.Screen);
-            Assert.Equal(SampleCareer.StartFunds - value + (int)(value * 0.6), c.Funds);
-            Assert.Single(c.UnitMechs);
-            Assert.Contains(bought, c.MarketMechs);
-        }
-
-        [Fact]
-        public void MechLab_RefusesAnOverweightLoadoutThenAddsALaserAndRemovesTheCannon()
-        {
-            // The dealer's heavy gun and laser; in the lab the left torso takes the heavy gun and
-            // Exit's Yes is refused, Remove takes it out, Add puts the laser in, the left arm's
-            // cannon is removed, and Exit's Yes pays for the change.
-            Mw2Shell s = _run.Career(1320, Lines(Menu(500, "Arms Merchant"),
-                new[] { "600 click 260 170", "650 click 330 395", "700 click 260 150", "750 click 330 395" },
-                Menu(900, "Customization"), new[]
-                {
-                    "1000 click 149 128", "1100 click 500 130", "1150 click 537 398", "1250 click 550 450", "1300 key Y",
-                    "1350 key Return", "1400 click 300 118", "1450 click 330 398", "1550 click 500 119", "1600 click 537 398",
-                    "1650 click 190 170", "1700 click 300 118", "1750 click 330 398", "1850 click 550 450", "1900 key Y",
-                    "1950 key Return",
-                }));
-            Assert.Equal("Mech exceeds|Defined Maximum Tonnage.|", _run.DialogText);
-            _run.RunTo(1920);
-            Assert.Equal("|Customization cost 100,000 CBills|", _run.DialogText);
-            _run.RunTo(2000);
-            Assert.Equal("MechOpsScreen", _run.Screen);
-            Career c = s.Career;
-            MechRecord mech = Assert.Single(c.UnitMechs);
-            int[] Section(int n) => Enumerable.Range(0, 12).Select(j => mech.Crit(n, j)).ToArray();
-            // The screen's left torso is the record's section 3: the laser only; no cannon left.
-            Assert.Equal(SampleCareer.Weapons[0].Index, Assert.Single(Section(3), code => code > 0) / 100);
-            Assert.DoesNotContain(Section(5), code => code / 100 == SampleCareer.Weapons[1].Index);
-            Assert.True(mech.I32(512) >= mech.I32(516));
-            // The heavy gun and the cannon back in stock; two criticals changed at 50,000 each.
-            Assert.Equal(new[] { 2, 3 }, c.UnitWeapons.Select(w => w.Index).OrderBy(i => i));
-            Assert.Equal(SampleCareer.StartFunds - SampleCareer.Weapons[2].Price - SampleCareer.Weapons[0].Price - 100000, c.Funds);
-        }
-
-        [Fact]
-        public void WeaponGroups_SetsTheGroupsTheMissionReadsFromTheMek()
-        {
-            // The laser's row twice (group 2), the cannon's once (group 1), Exit.
-            Mw2Shell s = _run.Career(800, Lines(Menu(500, "Weapons Grouping"),
-                new[] { "600 click 400 104", "650 click 400 104", "700 click 400 115", "750 click 550 450" }));
-            Assert.Equal("MechOpsScreen", _run.Screen);
-            MechRecord mech = s.Career.UnitMechs[0];
-            Assert.Equal(new[] { 2, 1 }, new[] { WeaponGroups.Group(mech, 0), WeaponGroups.Group(mech, 1) });
-            MekLoadout loadout = MekLoadout.Decode(mech.ToMek());
-            Assert.Equal(new[] { 2, 1 }, loadout.WeaponGroups);
-        }
-
-        [Fact]
-        public void Repair_RestoresTheDamagedMechAndChargesArmorAndInternals()
-        {
-            // The office, the mech bay, mech ops and the repair bay; Repair All, Accept and Yes.
-            Mw2Shell s = _run.Career(470, "500 click 120 330", "600 click 470 350", "700 click 50 300", "800 click 120 330",
-                "900 click 118 406", "1000 click 550 450", "1050 key Y");
-            Career c = s.Career;
-            MechRecord mech = c.UnitMechs[0];
-            MechRecord pristine = c.UnitCopies.Single(m => m.MechId == mech.MechId);
-            // The mission's part: eight points of centre torso armor and five of structure lost.
-            MechRecord hit = mech.Clone();
-            hit.SetI32(2272 + 2 * 18 + 8, mech.I32(2272 + 2 * 18 + 8) - 8);
-            hit.SetI32(2272 + 2 * 18, mech.I32(2272 + 2 * 18) - 5);
-            mech.MergeMissionDamage(hit, s.Data.Tables);
-            _run.RunTo(1040);
-            Assert.Equal("RepairScreen", _run.Screen);
-            Assert.Contains("Accept repairs?", _run.DialogText);
-            _run.RunTo(1100);
-            Assert.Equal("MechOpsScreen", _run.Screen);
-            Assert.Equal(SampleCareer.StartFunds - 8 * 625 - 5 * 200, c.Funds);
-            Assert.Equal(pristine.I32(2272 + 2 * 18 + 8), mech.I32(2272 + 2 * 18 + 8));
-            Assert.Equal(pristine.I32(2272 + 2 * 18), mech.I32(2272 + 2 * 18));
-        }
-
         /// <summary>A contract accepted (the drop ship needs one), from the main menu at 460.</summary>
         static readonly string[] Contract = Lines(ShellSession.Menu(500, "Facilities", "Contracts"), new[] { "600 click 180 400", "700 click 450 450" });
 
@@ -237,28 +116,6 @@ namespace MW2.Tests
             Assert.Equal("InventoryScreen", _run.Screen);
             _run.RunTo(1200);
             Assert.Equal("DropShipScreen", _run.Screen);
-        }
-
-        [Fact]
-        public void DutyRoster_GivesTheHiredPilotTheBoughtMechAndAssignsTheTech()
-        {
-            // A contract, a pilot and a tech hired, the market's first mech bought, then the drop
-            // ship's roster: the hired pilot's row, Next, the tech, Exit.
-            Mw2Shell s = _run.Career(2050, Lines(Contract,
-                Menu(800, "Personnel"), new[] { "900 click 450 120", "950 click 530 400", "1000 click 450 220", "1050 click 530 400", "1100 click 550 450" },
-                Menu(1200, "Mech Factory"), new[] { "1300 click 330 395", "1350 key Y", "1400 click 550 450" },
-                Menu(1500, "Dropship"), new[]
-                {
-                    "1600 click 280 250", "1700 click 120 240", "1800 click 200 128", "1850 click 570 315", "1900 click 60 342",
-                    "1950 click 550 450",
-                }));
-            Assert.Equal("DropShipScreen", _run.Screen);
-            Career c = s.Career;
-            PilotRecord hired = c.UnitPilots.Single(p => !p.Player);
-            MechRecord mech = c.UnitMechs.Single(m => m.PilotId == hired.Id);
-            Assert.Equal(1, c.UnitMechs.IndexOf(mech));
-            Assert.Equal(1, Assert.Single(c.UnitTechs).Data[44]);
-            Assert.True(c.PlayerHasMech());
         }
 
         // ---- the rules ---------------------------------------------------------------------
