@@ -52,8 +52,8 @@ namespace MW2.Tests
             string[] script = Script(NewCareer("Ace", "Wolves").Concat(new (int, string)[]
                 {
                     (G, "click 120 330"), (G, "click 220 410"),                        // the office, its computer
-                    (G, "click 150 60"), (G, "click 180 400"), (G, Shot("contracts")), // contracts: next offer
-                    (1, "click 450 450"),                                              // accept
+                    (G, "click 150 60"), (G, "click 180 400"), (G, "click 180 400"),   // contracts: the third offer,
+                    (G, Shot("contracts")), (1, "click 450 450"),                      // the generated one, accepted
                 })
                 .Concat(Menu("Facilities", "Arms Merchant")).Concat(new (int, string)[]
                 {
@@ -73,10 +73,14 @@ namespace MW2.Tests
             Assert.Equal("MINE", c.SaveName);
             Assert.Equal("WOLVES", c.UnitName);
             Assert.Equal("ACE", Assert.Single(c.UnitPilots).Name);
-            // The second offer accepted; the laser bought at the table's price and sold at 60% of
-            // it; the prototype, dearer than the funds, not bought.
-            Assert.Equal(1, c.NextChoice);
-            Assert.Equal(SampleCareer.Contract2, c.SuccessStep(1));
+            // The third offer, made by the random mission generator, accepted: its seed and tier
+            // are the career's; the laser bought at the table's price and sold at 60% of it; the
+            // prototype, dearer than the funds, not bought.
+            Assert.Equal(2, c.NextChoice);
+            Assert.Equal(SampleCareer.RandomContract, c.SuccessStep(2));
+            Assert.True(c.OfferSeed(2) >= 0);
+            Assert.Equal(c.OfferSeed(2), c.RandomSeed);
+            Assert.Equal(1, c.RanNumber);
             var laser = SampleCareer.Weapons[0];
             Assert.Equal(SampleCareer.StartFunds - laser.Price + laser.Price * 6 / 10, c.Funds);
             Assert.DoesNotContain(c.UnitWeapons, w => w.Index == SampleCareer.Weapons[3].Index);
@@ -178,7 +182,11 @@ namespace MW2.Tests
                     (A, "click 149 128"), (A, "click 500 130"), (A, "click 537 398"), (A, "click 550 450"), (G, "key Y"),
                     (G, Shot("refused")), (1, "key Return"),
                     (A, "click 300 118"), (A, "click 330 398"), (A, "click 500 119"), (A, "click 537 398"),
-                    (A, "click 190 170"), (A, "click 300 118"), (A, "click 330 398"), (A, Shot("lab")),
+                    (A, "click 190 170"), (A, "click 300 118"), (A, "click 330 398"),
+                    // Equipment's armour row opens the armour panel: the left arm's front armour
+                    // up two points with its arrow.
+                    (A, "click 325 26"), (A, "click 500 130"), (A, "click 537 398"),
+                    (A, "click 568 327"), (A, "click 568 327"), (A, Shot("lab")),
                     (1, "click 550 450"), (G, "key Y"), (G, "key Return"),
                 })
                 .Concat(Menu("Facilities", "Weapons Grouping")).Concat(new (int, string)[]
@@ -203,19 +211,22 @@ namespace MW2.Tests
             Career c = Career.Load(File.ReadAllBytes(Path.Combine(_home, ".config", "unity3d", "MW2", "mersave0.sav")));
             var tables = ShellTables.FromStore(game, new TableStore(Path.Combine(_home, "T")));
             // The lab's left torso (the record's section 3) holds the laser only, the left arm no
-            // cannon; the refused heavy gun and the cannon are in stock.
+            // cannon and two more points of front armour; the refused heavy gun and the cannon
+            // are in stock.
             MechRecord mech = c.UnitMechs[0];
             int[] Section(int n) => Enumerable.Range(0, 12).Select(j => mech.Crit(n, j)).ToArray();
             Assert.Equal(SampleCareer.Weapons[0].Index, Assert.Single(Section(3), x => x > 0) / 100);
             Assert.DoesNotContain(Section(5), x => x / 100 == SampleCareer.Weapons[1].Index);
+            Assert.Equal(c.UnitMechs[1].I32(2272 + 5 * 18 + 8) + 2, mech.I32(2272 + 5 * 18 + 8));
             Assert.Equal(new[] { 2, 3 }, c.UnitWeapons.Select(w => w.Index).OrderBy(i => i));
             // The first row clicked twice, the second once.
             Assert.Equal(new[] { 2, 1 }, MekLoadout.Decode(mech.ToMek()).WeaponGroups);
             // The roster gave the hired pilot the bought mech and assigned the tech.
             Assert.Equal(c.UnitMechs[1].MechId, c.UnitPilots.Single(p => !p.Player).MechId);
             Assert.Equal(1, Assert.Single(c.UnitTechs).Data[44]);
-            // The weapons at the table's prices, two criticals changed at 50,000 each, the mech at its value.
-            Assert.Equal(SampleCareer.StartFunds - SampleCareer.Weapons[2].Price - SampleCareer.Weapons[0].Price - 100000
+            // The weapons at the table's prices, two criticals changed at 50,000 each and two
+            // armour points at 625, the mech at its value.
+            Assert.Equal(SampleCareer.StartFunds - SampleCareer.Weapons[2].Price - SampleCareer.Weapons[0].Price - 100000 - 2 * 625
                 - new MechFactory(c, tables).Value(c.UnitMechs[1]), c.Funds);
         }
 
@@ -263,21 +274,20 @@ namespace MW2.Tests
             Assert.Equal(SampleCareerMission.SalvagePrefix + "SCN1", c.Mission);
             // The heat sink stripped from the wreck is in the stores.
             Assert.Contains(c.UnitWeapons, i => i.Kind == 2 && (i.Index == 1 || i.Index == 2));
-
-            // The mission's part in the saved career: eight points of centre torso armor and five
-            // of structure lost. Second run on the same HOME: a new career loads Won, the repair
-            // bay's Repair All, Accept and Yes, Won saved again (Replace: Yes), then Sell Out and Yes.
+            // The career's own mech flew, and the saved mech carries the foe's hits.
             MechRecord mech = c.UnitMechs[0];
-            MechRecord hit = mech.Clone();
-            hit.SetI32(2272 + 2 * 18 + 8, mech.I32(2272 + 2 * 18 + 8) - 8);
-            hit.SetI32(2272 + 2 * 18, mech.I32(2272 + 2 * 18) - 5);
-            mech.MergeMissionDamage(hit, tables);
-            File.WriteAllBytes(save, c.Save());
+            Assert.Contains("/" + mech.MekName.Substring(0, 8) + "]", log);
+            int repairs = new MechRepair(c, tables).Cost(mech.Clone(), c.UnitCopies.Single(m => m.MechId == mech.MechId), true);
+            Assert.True(repairs > 0);
+
+            // Second run on the same HOME: a new career loads Won and accepts the first offer; at
+            // the drop ship, Facilities' repair bay's Repair All, Accept and Yes, Won saved again
+            // (Replace: Yes), then Sell Out and Yes.
             string[] second = Script(NewCareer("Bob", "Hawks")
                 .Concat(Menu("Game", "Save/Load")).Concat(new (int, string)[] { (A, "click 100 100"), (A, "click 450 405"), (G, "key Y") })
-                .Concat(new (int, string)[]
+                .Concat(Menu("Facilities", "Contracts")).Concat(new (int, string)[] { (G, "click 450 450") })
+                .Concat(Menu("Facilities", "Dropship")).Concat(Menu("Facilities", "Repair")).Concat(new (int, string)[]
                 {
-                    (G, "click 120 330"), (G, "click 470 350"), (G, "click 50 300"), (G, "click 120 330"),   // the office, mech bay, mech ops, repair bay
                     (A, "click 118 406"), (A, Shot("repair")), (1, "click 550 450"), (G, "key Y"),
                 })
                 .Concat(Menu("Game", "Save/Load")).Concat(new (int, string)[] { (A, "click 100 100"), (A, "click 560 405"), (G, "key Y") })
@@ -291,9 +301,9 @@ namespace MW2.Tests
             Career fixedUp = Career.Load(File.ReadAllBytes(save));
             MechRecord repaired = fixedUp.UnitMechs[0];
             MechRecord pristine = fixedUp.UnitCopies.Single(m => m.MechId == repaired.MechId);
-            Assert.Equal(c.Funds - 8 * 625 - 5 * 200, fixedUp.Funds);
-            Assert.Equal(pristine.I32(2272 + 2 * 18 + 8), repaired.I32(2272 + 2 * 18 + 8));
-            Assert.Equal(pristine.I32(2272 + 2 * 18), repaired.I32(2272 + 2 * 18));
+            Assert.Equal(c.Funds - repairs, fixedUp.Funds);
+            int[] Sections(MechRecord m) => Enumerable.Range(0, 8).SelectMany(n => new[] { 0, 8, 12 }.Select(o => m.I32(2272 + n * 18 + o))).ToArray();
+            Assert.Equal(Sections(pristine), Sections(repaired));
         }
     }
 }

@@ -8,7 +8,8 @@ namespace SampleGame
     /// height at 8, one 32-bit glyph offset per character from 16, and per glyph its width (32
     /// bits) and width x height pixel bytes, row by row. Pixel 0 is clear and 1 the ink. The
     /// placeholder glyphs are plain blocks: every printable character is a filled box with a
-    /// one-pixel gap to its right and below, the space is a gap, the others have no width.
+    /// one-pixel gap to its right and below, and so are 1 and 2 (the mech lab's armour arrows); the
+    /// space is a gap, the others have no width.
     /// </summary>
     public static class FontWriter
     {
@@ -34,7 +35,7 @@ namespace SampleGame
             {
                 int gw = GlyphWidth(c, width);
                 w.Write(gw);
-                bool ink = c > 32 && c < 127;
+                bool ink = c > 32 && c < 127 || c == 1 || c == 2;
                 for (int y = 0; y < height; y++)
                     for (int x = 0; x < gw; x++)
                         w.Write((byte)(ink && x < gw - 1 && y < height - 1 ? 1 : 0));
@@ -43,6 +44,6 @@ namespace SampleGame
             return s.ToArray();
         }
 
-        static int GlyphWidth(int c, int width) => c >= 32 && c < 127 ? width : 0;
+        static int GlyphWidth(int c, int width) => c >= 32 && c < 127 || c == 1 || c == 2 ? width : 0;
     }
 }

@@ -6,10 +6,11 @@ namespace SampleGame
 {
     /// <summary>
     /// What the career screens read, added to the sample folder: the screens' pictures in
-    /// DATABASE.MW2 (entries 14 to 48 that are still empty, and silent sounds in 49 to 125) and
+    /// DATABASE.MW2 (entries 13 to 48 that are still empty, and silent sounds in 49 to 125) and
     /// SHELLFIX.MW2 (1 to 5); the buttons and doors in SMK; the
     /// campaign steps, hireable pilots and techs in MW2.PRJ (a new career's CAMP and NOVICE, the
-    /// two contracts SMPLC1 and SMPLC2 that both fly the sample mission, and back to them); and
+    /// two contracts SMPLC1 and SMPLC2 that both fly the sample mission, and back to them, then
+    /// RAN1CAM1, a contract the random mission generator makes); and
     /// the shell tables in MW2SHELL.DLL: the economy's mechs (the net game's two chassis),
     /// weapons (a laser, an autocannon with ammunition, a heavy gun that no sample mech can
     /// carry and a prototype dearer than a new career's funds), engines, structure, equipment and critical items, and the mech lab's weapons,
@@ -22,6 +23,8 @@ namespace SampleGame
         /// <summary>The contracts offered after the first step; both fly the sample mission
         /// (SampleCareerMission then moves the first to its salvage mission).</summary>
         public const string Contract1 = "SMPLC1", Contract2 = "SMPLC2";
+        /// <summary>The third contract: its offer is made by the random mission generator (tier 1).</summary>
+        public const string RandomContract = "RAN1CAM1";
         /// <summary>The career's year and month, and its starting funds (the step's success pay).</summary>
         public const int Year = 3050, Month = 3, StartFunds = 3000000;
         /// <summary>A contract's pay on success and on failure.</summary>
@@ -108,7 +111,7 @@ namespace SampleGame
         {
             int at = files.FindIndex(f => f.Path == "DATABASE.MW2");
             byte[] picture = DatabaseWriter.Pack(PcxWriter.Write(640, 480, SampleFolder.TitleColour, SampleFolder.Palette()));
-            byte[] db = Fill(files[at].Bytes, 14, 48, picture);
+            byte[] db = Fill(files[at].Bytes, 13, 48, picture);
             files[at] = ("DATABASE.MW2", Fill(db, 49, 125, SoundWriter.Silence(100)));
             at = files.FindIndex(f => f.Path == "SHELLFIX.MW2");
             files[at] = ("SHELLFIX.MW2", Fill(files[at].Bytes, 1, 5, picture));
@@ -184,6 +187,7 @@ namespace SampleGame
             prj.Add("BWD", NoviceStep, nextId++, Step(0, true));
             prj.Add("BWD", Contract1, nextId++, Step(SuccessPay, false));
             prj.Add("BWD", Contract2, nextId++, Step(SuccessPay, false));
+            prj.Add("BWD", RandomContract, nextId++, Step(SuccessPay, false));
             prj.Add("MEK", LabMek, nextId++, LabMekBytes(true));
             foreach (var p in Pilots) prj.Add("BWD", p.Bwd, nextId++, Person("PILT", p.Name, p.Salary, ""));
             foreach (var t in Techs) prj.Add("BWD", t.Bwd, nextId++, Person("TECH", t.Name, t.Salary, SampleNet.StandardMek("SMA")));
@@ -193,7 +197,7 @@ namespace SampleGame
         /// <summary>
         /// A campaign step: CPGN (type 0, the year, the sample mission, the pays, expense
         /// multiplier 1, DEATH as the abort step, the employer), the success and failure lists
-        /// (both contracts), and for a first step the unit's mech (SMHL), the market (MHLT), the
+        /// (the three contracts), and for a first step the unit's mech (SMHL), the market (MHLT), the
         /// arms dealer's weapons (WNLT) and ammunition (AMMO), the hireable pilots (PTLT) and
         /// techs (THLT), the news and the contract text.
         /// </summary>
@@ -216,8 +220,8 @@ namespace SampleGame
             Put32(cpgn, 132, 10000);
             PutText(cpgn, 136, "SAMPLE HOUSE");
             var w = new BwdWriter().Add("CPGN", cpgn);
-            w.Add("SLST", Names(Contract1, Contract2));
-            w.Add("FLST", Names(Contract1, Contract2));
+            w.Add("SLST", Names(Contract1, Contract2, RandomContract));
+            w.Add("FLST", Names(Contract1, Contract2, RandomContract));
             if (first)
             {
                 w.Add("SMHL", MechList(true, SampleNet.StandardMek("SMA")));

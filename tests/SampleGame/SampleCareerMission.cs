@@ -101,8 +101,8 @@ namespace SampleGame
 
         /// <summary>The salvage mission's scene: the sample scene's chunks with its own orders
         /// (the player reaches its start and must destroy the units of this file; the foe closes
-        /// in to its NAV and hunts the player) and its spawns replaced by the player alone and
-        /// one foe bound to the destroy order.</summary>
+        /// in to its NAV and hunts the player) and its spawns replaced by one foe bound to the
+        /// destroy order; the player alone is the career's own mech, from the included userstar.</summary>
         static byte[] SalvageScene()
         {
             byte[] scene = SampleMission.SceneBwd(
@@ -111,8 +111,8 @@ namespace SampleGame
                     SampleMission.Order(0x1, true, true, SalvagePrefix + "SCN1", "Destroy the foe")),
                 SampleMission.Orders(1, 0,
                     SampleMission.Order(0x100, false, false, SalvageNav, "Close in"),
-                    SampleMission.Order(0x8, false, false, "userstar", "Destroy the intruder")),
-                SalvageNav);
+                    SampleMission.Order(0x2, false, false, "userstar", "Destroy the intruder")),
+                SalvageNav, "userstar");
             var w = new BwdWriter();
             for (int p = 12; p + 8 <= scene.Length; p += BitConverter.ToInt32(scene, p + 4))
             {
@@ -122,7 +122,6 @@ namespace SampleGame
                 Buffer.BlockCopy(scene, p + 8, body, 0, body.Length);
                 w.Add(tag, body);
             }
-            w.Add("GPS", SampleMission.Spawn(0, true, true, SampleMission.PlayerMech, SampleMission.PlayerMek, "Player", 0x8));
             w.Add("GPS", SampleMission.Spawn(1, false, true, SampleMission.EnemyMech, SalvageFoeMek, "Salvage foe", 0x1 | 0x8));
             return w.ToBytes();
         }
