@@ -122,9 +122,7 @@ namespace SampleGame
                 Buffer.BlockCopy(scene, p + 8, body, 0, body.Length);
                 w.Add(tag, body);
             }
-            byte[] foe = SampleMission.Spawn(1, false, true, SampleMission.EnemyMech, SalvageFoeMek, "Salvage foe", 0x1 | 0x8);
-            foe[8] = 0xFF;              // fire chance -1: every fire check may fire, so the foe's hits land before it falls
-            w.Add("GPS", foe);
+            w.Add("GPS", SampleMission.Spawn(1, false, true, SampleMission.EnemyMech, SalvageFoeMek, "Salvage foe", 0x1 | 0x8));
             return w.ToBytes();
         }
 
