@@ -31,11 +31,11 @@ namespace MW2.Tests
         }
 
         /// <summary>A new career to the news terminal and the main menu, the
-        /// second contract accepted from the office's computer, back through the office to the
+        /// second contract (the third offer) accepted, back through the office to the
         /// main menu at frame 1200.</summary>
         static readonly string[] Accepted = ShellSession.ToMainMenu.Concat(ShellSession.Menu(500, "Facilities", "Contracts")).Concat(new[]
         {
-            "600 click 180 400", "700 click 450 450", "900 click 560 450", "1000 click 150 250",
+            "600 click 180 400", "650 click 180 400", "700 click 450 450", "900 click 560 450", "1000 click 150 250",
         }).ToArray();
 
         /// <summary>From the main menu: board the drop ship, mission command, the drop ship's

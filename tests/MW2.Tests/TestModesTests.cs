@@ -42,31 +42,18 @@ namespace MW2.Tests
         }
 
         [Fact]
-        public void SelfTest_BuildsBet3AndReportsItsChecksUntilOneNeedsTheOriginalData()
-        {
-            var (home, game, output) = Folders();
-            var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-selftest", "--output", output, "-batchmode");
-            // The title check's child runs the mission checks and passes every case; the career
-            // round trip after it wants a new CAMP career's first contract to be TRA1, where the
-            // sample's is WOL1, so the run fails there with code 2.
-            Assert.Equal(2, code);
-            string report = File.ReadAllText(Path.Combine(output, "selftest.json"));
-            Assert.Contains("\"passed\":false", report);
-            Assert.Contains("BET3 uses a public NAV instead of 40 km dummy objectives", report);
-            Assert.Contains("Archived TRA2 Fighter is an enemy selectable GT without a visible direct destroy binding", report);
-            Assert.Contains("Title lifecycle child actually executes its mission checks", report);
-            Assert.Contains("Registered CAMP career advances to the original TRA1 contract", report);
-            Assert.Contains("\"casesPassed\":33,\"casesTotal\":33", File.ReadAllText(Path.Combine(output, "title-child", "mission-behavior.json")));
-        }
-
-        [Fact]
-        public void SelfTestWithSystemsCapture_WritesTheCockpitPicturesBeforeAndAfterTheHudIsSwitchedOff()
+        public void SelfTestWithSystemsCapture_PassesEveryCheckItsMissionChecksChildAndTheCockpitPictures()
         {
             var (home, game, output) = Folders();
             var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-selftest", "--systems-capture", "--output", output, "-batchmode");
-            Assert.Equal(2, code);
-            // The pictures taken, the checks run on to the same stop as without them.
-            Assert.Contains("Title lifecycle child actually executes its mission checks", File.ReadAllText(Path.Combine(output, "selftest.json")));
+            Assert.True(code == 0, log);
+            string report = File.ReadAllText(Path.Combine(output, "selftest.json"));
+            Assert.Contains("\"passed\":true", report);
+            Assert.Contains("BET3 uses a public NAV instead of 40 km dummy objectives", report);
+            Assert.Contains("Registered CAMP career advances to the original TRA1 contract", report);
+            // The title check's child runs the mission checks: the isolated cases, TRA1's four
+            // full-table cases and the story missions' eleven.
+            Assert.Contains("\"casesPassed\":33,\"casesTotal\":33", File.ReadAllText(Path.Combine(output, "title-child", "mission-behavior.json")));
             byte[] status = File.ReadAllBytes(Path.Combine(output, "systems-status.png"));
             byte[] hudOff = File.ReadAllBytes(Path.Combine(output, "systems-status-hud-off.png"));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, status.Take(4));
@@ -85,17 +72,6 @@ namespace MW2.Tests
             Assert.Equal("[\"BET1\",\"BET2\",\"BET3\",\"SMPL\",\"WOL1\"]", File.ReadAllText(Path.Combine(folder, "missions.json")));
             Assert.Equal("[]", File.ReadAllText(Path.Combine(folder, "unreachable-campaign-references.json")));
             Assert.Equal(5, File.ReadAllLines(Path.Combine(folder, "runs.jsonl")).Length);
-        }
-
-        [Fact]
-        public void MissionChecks_PassEveryCaseWithTra1sAndTheStoryMissionsFullTables()
-        {
-            var (home, game, output) = Folders();
-            var (code, log) = PlayerRun.Run(home, null, "--game-folder", game, "--mw2-mission-checks", "--output", output, "-batchmode");
-            Assert.True(code == 0, log);
-            string report = File.ReadAllText(Path.Combine(output, "mission-behavior.json"));
-            // The isolated cases, TRA1's four full-table cases and the story missions' eleven.
-            Assert.Contains("\"casesPassed\":33,\"casesTotal\":33", report);
         }
 
         [Fact]

@@ -6,10 +6,12 @@ namespace SampleGame
 {
     /// <summary>
     /// What the career screens read, added to the sample folder: the screens' pictures in
-    /// DATABASE.MW2 (entries 14 to 48 that are still empty, and silent sounds in 49 to 125) and
+    /// DATABASE.MW2 (entries 13 to 48 that are still empty, and silent sounds in 49 to 125) and
     /// SHELLFIX.MW2 (1 to 5); the buttons and doors in SMK; the
     /// campaign steps, hireable pilots and techs in MW2.PRJ (a new career's CAMP and NOVICE, the
-    /// two contracts SMPLC1 and SMPLC2 that both fly the sample mission, and back to them); and
+    /// two contracts SMPLC1 and SMPLC2 that both fly the sample mission, and back to them, then
+    /// RAN1CAM1, a contract the random mission generator makes; CAMP offers the story's training
+    /// contract first); and
     /// the shell tables in MW2SHELL.DLL: the economy's mechs (the net game's two chassis),
     /// weapons (a laser, an autocannon with ammunition, a heavy gun that no sample mech can
     /// carry and a prototype dearer than a new career's funds), engines, structure, equipment and critical items, and the mech lab's weapons,
@@ -22,14 +24,22 @@ namespace SampleGame
         /// <summary>The contracts offered after the first step; both fly the sample mission
         /// (SampleCareerMission then moves the first to its salvage mission).</summary>
         public const string Contract1 = "SMPLC1", Contract2 = "SMPLC2";
-        /// <summary>The story: the training contract, offered after the two to a career that
-        /// joined a unit (NOVICE), then the story steps and the final step, each the first of the
+        /// <summary>The story: the training contract, CAMP's first offer and offered after the two
+        /// to a career that joined a unit (NOVICE), then the story steps and the final step, each the first of the
         /// step before's lists; SampleCareerMission sets each to its mission (TRA1, BET1 to BET3,
         /// LUT4).</summary>
         public const string TrainingStep = "TRA1CAM1", FinalStep = "LUT4CAM1";
         public static readonly string[] StorySteps = { "BET1CAM1", "BET2CAM1", "BET3CAM1" };
         /// <summary>The final step's success pay: enough for the rich ending.</summary>
         public const int FinalPay = 6000000;
+        /// <summary>The last contract: its offer is made by the random mission generator (tier 1).</summary>
+        public const string RandomContract = "RAN1CAM1";
+        /// <summary>The random contract's pay. The generator's files record in their headers the
+        /// largest chunk it has written in the process so far, and its contract text, written
+        /// last, names the pay; at 500 that text is no longer than the ones the self-test's
+        /// earlier generations wrote, so the world it regenerates from a save matches the first
+        /// byte for byte.</summary>
+        public const int RandomPay = 500;
         /// <summary>The career's year and month, and its starting funds (the step's success pay).</summary>
         public const int Year = 3050, Month = 3, StartFunds = 3000000;
         /// <summary>A contract's pay on success and on failure.</summary>
@@ -116,7 +126,7 @@ namespace SampleGame
         {
             int at = files.FindIndex(f => f.Path == "DATABASE.MW2");
             byte[] picture = DatabaseWriter.Pack(PcxWriter.Write(640, 480, SampleFolder.TitleColour, SampleFolder.Palette()));
-            byte[] db = Fill(files[at].Bytes, 14, 48, picture);
+            byte[] db = Fill(files[at].Bytes, 13, 48, picture);
             files[at] = ("DATABASE.MW2", Fill(db, 49, 125, SoundWriter.Silence(100)));
             at = files.FindIndex(f => f.Path == "SHELLFIX.MW2");
             files[at] = ("SHELLFIX.MW2", Fill(files[at].Bytes, 1, 5, picture));
@@ -188,7 +198,7 @@ namespace SampleGame
         public static byte[] AddSteps(byte[] archive)
         {
             PrjWriter prj = Copy(archive, null, out int nextId);
-            prj.Add("BWD", CampStep, nextId++, Step(StartFunds, true));
+            prj.Add("BWD", CampStep, nextId++, Step(StartFunds, true, TrainingStep, Contract1, Contract2, RandomContract));
             prj.Add("BWD", NoviceStep, nextId++, Step(0, true, Contract1, Contract2, TrainingStep));
             prj.Add("BWD", Contract1, nextId++, Step(SuccessPay, false));
             prj.Add("BWD", Contract2, nextId++, Step(SuccessPay, false));
@@ -196,6 +206,7 @@ namespace SampleGame
             for (int i = 0; i < StorySteps.Length; i++)
                 prj.Add("BWD", StorySteps[i], nextId++, Step(SuccessPay, false, i + 1 < StorySteps.Length ? StorySteps[i + 1] : FinalStep));
             prj.Add("BWD", FinalStep, nextId++, Step(FinalPay, false));
+            prj.Add("BWD", RandomContract, nextId++, Step(RandomPay, false));
             prj.Add("MEK", LabMek, nextId++, LabMekBytes(true));
             foreach (var p in Pilots) prj.Add("BWD", p.Bwd, nextId++, Person("PILT", p.Name, p.Salary, ""));
             foreach (var t in Techs) prj.Add("BWD", t.Bwd, nextId++, Person("TECH", t.Name, t.Salary, SampleNet.StandardMek("SMA")));
@@ -205,7 +216,7 @@ namespace SampleGame
         /// <summary>
         /// A campaign step: CPGN (type 0, the year, the sample mission, the pays, expense
         /// multiplier 1, DEATH as the abort step, the employer), the success and failure lists
-        /// (the given steps, else both contracts), and for a first step the unit's mech (SMHL), the market (MHLT), the
+        /// (the given steps, else the three contracts), and for a first step the unit's mech (SMHL), the market (MHLT), the
         /// arms dealer's weapons (WNLT) and ammunition (AMMO), the hireable pilots (PTLT) and
         /// techs (THLT), the news and the contract text.
         /// </summary>
@@ -228,7 +239,7 @@ namespace SampleGame
             Put32(cpgn, 132, 10000);
             PutText(cpgn, 136, "SAMPLE HOUSE");
             var w = new BwdWriter().Add("CPGN", cpgn);
-            if (next.Length == 0) next = new[] { Contract1, Contract2 };
+            if (next.Length == 0) next = new[] { Contract1, Contract2, RandomContract };
             w.Add("SLST", Names(next));
             w.Add("FLST", Names(next));
             if (first)
