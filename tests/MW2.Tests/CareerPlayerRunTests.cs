@@ -268,21 +268,31 @@ namespace MW2.Tests
                     (A, Shot("salvage")), (1, "click 550 450"), (G, "button Yes"), (A, "click 520 445"),
                 })
                 .Concat(SaveAs("Won")).Concat(new (int, string)[] { (G, "quit") }).ToArray());
-            var (code, log) = PlayerRun.Run(_home, first, "--game-folder", game);
-            Assert.Equal(0, code);
-            Assert.Contains("MW2: Mission successful", log);
-            Assert.All(new[] { "briefing", "launch", "debrief", "salvage" }, s => Assert.True(File.Exists(Path.Combine(_home, s + ".png")), s));
-            string save = Path.Combine(_home, ".config", "unity3d", "MW2", "mersave0.sav");
-            Career c = Career.Load(File.ReadAllBytes(save));
+            // The fight is random (the Player seeds it from the clock): a round where the career's
+            // autopilot did not win, or the foe never hit, is flown again from a fresh start, up
+            // to three times.
+            string save = Path.Combine(_home, ".config", "unity3d", "MW2", "mersave0.sav"), log = null;
             var tables = ShellTables.FromStore(game, new TableStore(Path.Combine(_home, "T")));
+            Career c = null;
+            MechRecord mech = null;
+            int code, repairs = 0;
+            for (int round = 0; round < 3 && repairs == 0; round++)
+            {
+                if (Directory.Exists(Path.Combine(_home, ".config"))) Directory.Delete(Path.Combine(_home, ".config"), true);
+                (code, log) = PlayerRun.Run(_home, first, "--game-folder", game);
+                Assert.Equal(0, code);
+                if (!log.Contains("MW2: Mission successful")) continue;
+                c = Career.Load(File.ReadAllBytes(save));
+                mech = c.UnitMechs[0];
+                repairs = new MechRepair(c, tables).Cost(mech.Clone(), c.UnitCopies.Single(m => m.MechId == mech.MechId), true);
+            }
+            // The career's own mech flew, and the saved mech carries the foe's hits.
+            Assert.True(repairs > 0, log);
+            Assert.Contains("/" + mech.MekName.Substring(0, 8) + "]", log);
+            Assert.All(new[] { "briefing", "launch", "debrief", "salvage" }, s => Assert.True(File.Exists(Path.Combine(_home, s + ".png")), s));
             Assert.Equal(SampleCareerMission.SalvagePrefix + "SCN1", c.Mission);
             // The heat sink stripped from the wreck is in the stores.
             Assert.Contains(c.UnitWeapons, i => i.Kind == 2 && (i.Index == 1 || i.Index == 2));
-            // The career's own mech flew, and the saved mech carries the foe's hits.
-            MechRecord mech = c.UnitMechs[0];
-            Assert.Contains("/" + mech.MekName.Substring(0, 8) + "]", log);
-            int repairs = new MechRepair(c, tables).Cost(mech.Clone(), c.UnitCopies.Single(m => m.MechId == mech.MechId), true);
-            Assert.True(repairs > 0);
 
             // Second run on the same HOME: a new career loads Won and accepts the first offer; at
             // the drop ship, Facilities' repair bay's Repair All, Accept and Yes, Won saved again

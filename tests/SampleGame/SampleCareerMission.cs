@@ -133,7 +133,9 @@ namespace SampleGame
                 Buffer.BlockCopy(scene, p + 8, body, 0, body.Length);
                 w.Add(tag, body);
             }
-            w.Add("GPS", SampleMission.Spawn(1, false, true, SampleMission.EnemyMech, SalvageFoeMek, "Salvage foe", 0x1 | 0x8));
+            byte[] foe = SampleMission.Spawn(1, false, true, SampleMission.EnemyMech, SalvageFoeMek, "Salvage foe", 0x1 | 0x8);
+            foe[8] = 0xFF;              // fire chance -1: every fire check may fire, so the foe's hits land before it falls
+            w.Add("GPS", foe);
             return w.ToBytes();
         }
 
@@ -148,7 +150,7 @@ namespace SampleGame
                 }
         }
 
-        /// <summary>The salvage foe's MEK: the sample foe's loadout with two points of front
+        /// <summary>The salvage foe's MEK: the sample foe's loadout with ten points of front
         /// armour a section, no rear armour, the ammunition moved to the left torso, the engine
         /// in the centre torso and a heat sink in each leg.</summary>
         static byte[] SalvageFoeMekBytes()
@@ -159,7 +161,7 @@ namespace SampleGame
             SampleMission.Put16(d, 24 + 2 * 40 + 12, EngineCrit);
             for (int s = 0; s < 8; s++)
             {
-                SampleMission.Put32(d, 24 + s * 40, 2);
+                SampleMission.Put32(d, 24 + s * 40, 10);
                 SampleMission.Put32(d, 24 + s * 40 + 4, 0);
             }
             for (int s = 6; s < 8; s++)
