@@ -13,6 +13,22 @@ namespace SampleGame
     {
         readonly List<(string Tag, byte[] Body)> _chunks = new List<(string, byte[])>();
 
+        /// <summary>A writer holding a BWD resource's chunks again, in order, each body passed
+        /// through map (a null answer leaves the chunk out).</summary>
+        public static BwdWriter From(byte[] bwd, Func<string, byte[], byte[]> map)
+        {
+            var w = new BwdWriter();
+            for (int p = 12; p + 8 <= bwd.Length; p += BitConverter.ToInt32(bwd, p + 4))
+            {
+                var body = new byte[BitConverter.ToInt32(bwd, p + 4) - 8];
+                Buffer.BlockCopy(bwd, p + 8, body, 0, body.Length);
+                string tag = SampleCareer.Ascii(bwd, p, 4);
+                byte[] kept = map(tag, body);
+                if (kept != null) w.Add(tag, kept);
+            }
+            return w;
+        }
+
         /// <summary>Appends a chunk; the tag is at most 4 ASCII characters.</summary>
         public BwdWriter Add(string tag, byte[] body)
         {

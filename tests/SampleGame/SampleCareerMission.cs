@@ -124,15 +124,7 @@ namespace SampleGame
                     SampleMission.Order(0x100, false, false, SalvageNav, "Close in"),
                     SampleMission.Order(0x2, false, false, "userstar", "Destroy the intruder")),
                 SalvageNav, "userstar");
-            var w = new BwdWriter();
-            for (int p = 12; p + 8 <= scene.Length; p += BitConverter.ToInt32(scene, p + 4))
-            {
-                string tag = Ascii(scene, p, 4);
-                if (tag == "GPS") continue;
-                var body = new byte[BitConverter.ToInt32(scene, p + 4) - 8];
-                Buffer.BlockCopy(scene, p + 8, body, 0, body.Length);
-                w.Add(tag, body);
-            }
+            var w = BwdWriter.From(scene, (tag, body) => tag == "GPS" ? null : body);
             byte[] foe = SampleMission.Spawn(1, false, true, SampleMission.EnemyMech, SalvageFoeMek, "Salvage foe", 0x1 | 0x8);
             foe[8] = 0xFF;              // fire chance -1: every fire check may fire, so the foe's hits land before it falls
             w.Add("GPS", foe);

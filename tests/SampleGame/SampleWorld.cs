@@ -75,15 +75,7 @@ namespace SampleGame
             var ids = new byte[17 * 2];
             for (int mode = 0; mode < 17; mode++)
                 SampleMission.Put16(ids, mode * 2, mode == 16 ? FlashPalette : mode >= 12 ? InfraredPalette : 1);
-            var w = new BwdWriter();
-            for (int p = 12; p < scene.Length; p += BitConverter.ToInt32(scene, p + 4))
-            {
-                string tag = Encoding.ASCII.GetString(scene, p, 4).TrimEnd('\0');
-                var body = new byte[BitConverter.ToInt32(scene, p + 4) - 8];
-                Buffer.BlockCopy(scene, p + 8, body, 0, body.Length);
-                w.Add(tag, tag == "PALG" ? ids : body);
-            }
-            return w.ToBytes();
+            return BwdWriter.From(scene, (tag, body) => tag == "PALG" ? ids : body).ToBytes();
         }
 
         static byte[] AreaBwd()
