@@ -21,9 +21,11 @@ namespace MW2.Autopilot
         internal static bool SteadyAim(float error, float tolerance) =>
             Mathf.Abs(error) < Mathf.Clamp(tolerance, 0.05f, 3f);
 
-        // Autocannons are recognised by their name tokens (AC, UAC, LBX).
+        // Autocannons are recognised by their name tokens (AC, UAC, LBAC, each with an optional
+        // clan "c" and a calibre, as in "cAC20") or by LBX.
         internal static bool IsAutocannon(WeaponDef def) =>
-            (def?.Name ?? "").IndexOf("AC", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+            System.Text.RegularExpressions.Regex.IsMatch(def?.Name ?? "", "(?<![A-Za-z])c?(U|LB)?AC(?![A-Za-z])",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
             (def?.Name ?? "").IndexOf("LBX", System.StringComparison.OrdinalIgnoreCase) >= 0;
 
         public void Aim(Mw2MechCombat self, Mw2TorsoTwist twist, AutopilotSensors sensor, PilotTactic tactic,
