@@ -169,7 +169,7 @@ namespace MW2.Autopilot
             _weaponBefore = Combat.SelectedWeapon;
             Controller.PrepareTestPilot();
             Navigation.Reset();
-            _now = _nextScan = _nextEvade = 0f;
+            _now = _nextScan = _nextEvade = _nextOrders = 0f;
             _lanceCommandSent = false;
             _lastFocusTarget = null;
             _nextStandOff = 0f;
