@@ -30,10 +30,10 @@ public static class AiTables {
     };
 
     /// <summary>
-    /// Row is orderBit + 1; any bit outside 0..14 returns table 0.
+    /// Row is orderBit + 1; any bit outside -1..14 returns table 0.
     /// </summary>
     public static int TableFor(int orderBit, bool leader) =>
-        orderBit is >= 0 and < 15 ? ByOrderBit[orderBit + 1, leader ? 0 : 1] : 0;
+        orderBit is >= -1 and < 15 ? ByOrderBit[orderBit + 1, leader ? 0 : 1] : 0;
 
     /// <summary>
     /// Start index for maneuvers; aircraft use their own.
