@@ -360,8 +360,8 @@ public sealed class AnimTask {
             if (inPath) {
                 int start = cur, prev;   // step back to the frame after the last one flagged as a loop start
                 do { prev = start - 1; if (prev < 0 || (frames[prev].Flags & 2) != 0) break; start = prev; } while (prev > -1);
-                // _frame takes the nearest earlier frame flagged 2, or -1 when there is none.
-                _frame = prev;
+                // _frame takes the frame after the nearest earlier one flagged 2, or 0 when there is none.
+                _frame = start;
             }
         }
 
