@@ -211,10 +211,11 @@ namespace MW2.Formats
             var owners = new Dictionary<string, ControlAction>();
             foreach (KeyValuePair<string, HashSet<string>> kv in channels)
             {
-                // The first action in Actions order whose channels overlap wins. A chord found
-                // only on eyepoint_pan_minus goes to look_left, not glance_left; one only on
-                // jumpjet_enabled goes to jump.
-                var owner = Array.Find(Actions, a => kv.Value.Overlaps(a.Channels));
+                // The action sharing the most channels wins; ties go to the first in Actions
+                // order. A chord found only on eyepoint_pan_minus goes to look_left, not
+                // glance_left; one only on jumpjet_enabled goes to jump.
+                var owner = Actions.Where(a => kv.Value.Overlaps(a.Channels))
+                    .OrderByDescending(a => a.Channels.Count(ch => kv.Value.Contains(ch))).FirstOrDefault();
                 if (owner != null) { owners[kv.Key] = owner; }
             }
             return owners;
@@ -285,9 +286,9 @@ namespace MW2.Formats
             foreach (Block b in blocks)
             {
                 ControlAction owner;
-                // A block is dropped only when its chord is owned by an action the profile
-                // customises.
-                if (b.Chord == null || !owners.TryGetValue(b.Chord, out owner) || !custom.ContainsKey(owner.Id))
+                // A block is dropped only when it sits on a managed channel and its chord is owned
+                // by an action the profile customises.
+                if (b.Chord == null || !Managed.Contains(b.Channel) || !owners.TryGetValue(b.Chord, out owner) || !custom.ContainsKey(owner.Id))
                 {
                     grabbed.Add(b.Channel + " {");
                     foreach (string l in b.Lines) { grabbed.Add("\t" + l); }
