@@ -268,7 +268,7 @@ public sealed class InputSystem
         var list = new List<ChordKey>();
         int last = 0;
         keys = Array.Empty<ChordKey>();
-        while (ReadLine(lines, ref i, out var line) && line[0] != '}')
+        while (ReadLine(lines, ref i, out var line) && line.TrimStart()[0] != '}')
         {
             if (!ScanBinding(line, out char sign, out var device, out var key))
             { Errors.Add($"input mapping error: line {i}, read error"); return false; }
@@ -427,7 +427,7 @@ public sealed class InputSystem
 
     private static void SkipBlock(string[] lines, ref int i)
     {
-        while (ReadLine(lines, ref i, out var line) && line[0] != '}') { }
+        while (ReadLine(lines, ref i, out var line) && line.TrimStart()[0] != '}') { }
     }
 
     public void ParseGameKeys(string[] lines)
