@@ -53,6 +53,7 @@ namespace MW2.Formats
             for (int s = 0; s < 8; s++)
             {
                 int o = 24 + s * 40;
+                special = 0; external = 0; Array.Clear(counts, 0, counts.Length);
                 int n = BitConverter.ToInt16(d, o + 36);
                 for (int i = 0; i < n; i++)
                 {
