@@ -126,7 +126,7 @@ namespace MW2.Formats
                 {
                     for (var x = 0; x < 12; x++)
                     {
-                        if (BitConverter.ToUInt16(og, 0x18 + s * 40 + 12 + x * 2) != id) { continue; }
+                        if (BitConverter.ToUInt16(og, 0x18 + s * 40 + 12 + x * 2) != reg) { continue; }
                         grp = s == 7 ? 3 : s == 6 ? 1 : s;
                     }
                 }
