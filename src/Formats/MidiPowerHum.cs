@@ -42,7 +42,7 @@ namespace MW2.Formats
                 // Bend is centred on 0x2000 with four steps per input unit; the LSB is the low
                 // seven bits.
                 var pitch = (uint)(pitchInput * 4 + 0x2000);
-                Send(0xE0, (int)pitch & 0x7F, ((int)pitch & 0x3F80) >> 8);
+                Send(0xE0, (int)pitch & 0x7F, ((int)pitch & 0x3F80) >> 7);
                 var gain = effectsVolume * 100L;
                 // Volume is effectsVolume × 100 / 65536, rounded at half; 32768 gives 50.
                 Send(0xB0, 0x07, ((int)(gain >> 16) + ((gain & 0x8000L) != 0 ? 1 : 0)) & 0xFF);
