@@ -195,12 +195,12 @@ namespace MW2.Formats
             // centre stays put.
             var t = half + pending - RotateY(half, rotation);
             int parent = _blockStack.Count > 0 ? _blockStack[_blockStack.Count - 1] : -1;
-            // Composes through every enclosing block, innermost first. A parent always has a lower
-            // index, so the walk ends at -1.
-            for (int i = parent; i >= 0; i = Blocks[i].Parent)
+            // Composes with the enclosing block only, since its stored placement already
+            // includes every block around it.
+            if (parent >= 0)
             {
-                t = RotateY(t, Blocks[i].Rotation) + Blocks[i].T;
-                rotation += Blocks[i].Rotation;
+                t = RotateY(t, Blocks[parent].Rotation) + Blocks[parent].T;
+                rotation += Blocks[parent].Rotation;
             }
             Blocks.Add((rotation, t, parent));
             _currentBlock = Blocks.Count - 1;
