@@ -387,6 +387,7 @@ namespace MW2.Formats
                 ushort next = NoId;
                 foreach (ushort other in _peers.Keys) if (other < next) next = other;
                 HostId = next;
+                _hostEnd = _peers.TryGetValue(next, out Peer newHost) ? newHost.End : null;
                 if (IsHost) // new ids carry on past every id still in use
                     foreach (ushort other in _peers.Keys) if (other >= _nextId) _nextId = (ushort)(other + 1);
             }
