@@ -147,7 +147,7 @@ namespace MW2.Formats
                 {
                     Mode = Pending;
                     if (BackSteps == 0) Done = true;
-                    else Fade(FromMode, BackSteps, 0);
+                    else Fade(FromMode, BackSteps * TicksPerFrame, 0);
                 }
             }
             // This runs in the same call that set Done, so Target's palette replaces the faded one
