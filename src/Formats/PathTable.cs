@@ -166,7 +166,7 @@ namespace MW2.Formats
 
             float targetPitch = ang.x;
             if (Task.Rotate)
-                targetPitch -= (float)(Math.Asin((b.y - a.y) / 65536d) * (180 / Math.PI));
+                targetPitch -= (float)(Math.Atan2(b.y - a.y, Math.Sqrt((double)(b.x - a.x) * (b.x - a.x) + (double)(b.z - a.z) * (b.z - a.z))) * (180 / Math.PI));
             SetTarget(ref _pitch, targetPitch);
             SetTarget(ref _roll, ang.z);
 
