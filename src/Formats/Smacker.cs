@@ -108,8 +108,10 @@ namespace MW2.Formats
                 if (sz < 0 || sz > end - o) throw new FormatException("Invalid Smacker audio size");
                 if (t == 0 && (AudioRate[0] & 0x80000000u) != 0)
                     DecodeAudio(o + 4, sz - 4);
-                else if (t == 0)
+                else if (t == 0 && (AudioRate[0] & 0x20000000u) != 0)
                     for (int k = o + 4; k + 1 < o + sz; k += 2) Audio.Add(BitConverter.ToInt16(_d, k));
+                else if (t == 0)
+                    for (int k = o + 4; k < o + sz; k++) Audio.Add((short)((_d[k] - 128) << 8));
                 o += sz;
             }
             DecodeVideo(new BitReader(_d, o, end - o));
