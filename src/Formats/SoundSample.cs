@@ -60,14 +60,14 @@ namespace MW2.Formats
                     // Upsampled in place, from the end of the row.
                     for (int i = rowSamples - 1; i >= 0; i--)
                     {
-                        int a = row[i], b = row[Math.Min(i + 1, blockSize - 1)];
+                        int a = row[i], b = row[Math.Min(i + 1, rowSamples - 1)];
                         row[i * 2] = (byte)a;
                         row[i * 2 + 1] = (byte)((a + b) >> 1);
                     }
                 else if (scale == 2)
                     for (int i = rowSamples - 1; i >= 0; i--)
                     {
-                        int a = row[i], b = row[Math.Min(i + 1, blockSize - 1)], middle = (a + b) >> 1;
+                        int a = row[i], b = row[Math.Min(i + 1, rowSamples - 1)], middle = (a + b) >> 1;
                         row[i * 4] = (byte)a; row[i * 4 + 1] = (byte)((middle + a) >> 1);
                         row[i * 4 + 2] = (byte)middle; row[i * 4 + 3] = (byte)((middle + b) >> 1);
                     }
