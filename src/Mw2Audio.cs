@@ -691,6 +691,7 @@ namespace MW2
             var source = owner.gameObject.AddComponent<AudioSource>();
             source.clip = clip;
             source.loop = true;
+            source.pitch = Pitch(clip);
             source.spatialBlend = 1f;
             source.rolloffMode = AudioRolloffMode.Linear;
             source.minDistance = 5f;
