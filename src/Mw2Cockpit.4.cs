@@ -555,7 +555,7 @@ namespace MW2
 
         void StepRadarRange(int how)
         {
-            // 0 back to the default, 1 and 2 halve the range.
+            // 0 back to the default, 1 halves the range and 2 doubles it.
             if (!Mw2Options.GameOptions.RadarKeys) return;
             int m = RadarMode;
             // Mode 0, modes without a default and anything out of range are never stepped.
@@ -570,7 +570,7 @@ namespace MW2
             else
             {
                 // This never goes below 1. A range above the maximum drops to the minimum.
-                _radarRanges[m] = UnityEngine.Mathf.Max(1, _radarRanges[m] / 2);
+                _radarRanges[m] = UnityEngine.Mathf.Max(1, _radarRanges[m] * 2);
                 if (RadarMax[m] < _radarRanges[m]) _radarRanges[m] = RadarMin[m];
             }
         }
@@ -600,7 +600,7 @@ namespace MW2
                 _mapFlagsSaved = false;
             }
             // A destroyed unit closes the map on the next cockpit frame even when no fold was requested.
-            if (RadarMode == 4 && _combat != null && _combat.Destroyed) _radarRequest = 5;
+            if (RadarMode == 4 && _radarRequest == 4 && _combat != null && _combat.Destroyed) _radarRequest = 5;
             if (RadarMode == _radarRequest) return;
             var sound = Mw2Audio.Instance;
             switch (_radarRequest)
