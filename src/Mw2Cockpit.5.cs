@@ -306,9 +306,15 @@ namespace MW2
             {
                 // Elapsed time in the same 181-per-second ticks the animations count. It is 0 on
                 // the first call and never negative.
-                dt = Mathf.Max(0, Mathf.RoundToInt((Time.time - _lastHudTime) * 181.0f));
+                // Only whole ticks are taken, and the clock advances by just those ticks, so any
+                // fraction carries over to the next frame.
+                dt = Mathf.Max(0, Mathf.FloorToInt((Time.time - _lastHudTime) * 181.0f));
+                _lastHudTime += dt / 181.0f;
             }
-            _lastHudTime = Time.time;
+            else
+            {
+                _lastHudTime = Time.time;
+            }
             bool haveLayoutRects = Layout != null && Layout.Rects != null && Layout.Rects.Length >= 34;
             if (powerState == 2)
             {
