@@ -58,6 +58,7 @@ namespace MW2
                     if (position != 0 && target != null && target.Kind == AiTarget.TargetKind.Unit
                         && target.Unit != null && target.Unit.gameObject == m.gameObject) continue;
                     heard = true;
+                    ai = true;
                     // Lance position 4 never takes a whole-lance order, and on its own takes only
                     // commands 2 and 5. It still counts as having heard, so the reply plays.
                     if (m.LancePosition == 4 && (position == 0
