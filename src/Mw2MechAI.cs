@@ -1287,11 +1287,12 @@ namespace MW2
             Look(_pilotTarget);
             if (_phaseTick < Ticks)
             {
-                // Renewal every 1448 ticks (8 s). The steer point is saved first because
-                // DropPrivateNavs resets it.
+                // Renewal every 1448 ticks (8 s). The centre is saved first because
+                // DropPrivateNavs resets the steer point; a private navpoint gives way to the
+                // pilot target.
                 if (_flat > 0)
                 {
-                    var steer = _steer;
+                    var steer = _privateNavs.Contains(_steer) ? _pilotTarget : _steer;
                     DropPrivateNavs();
                     NavsAround(steer);
                 }
