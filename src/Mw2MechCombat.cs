@@ -1852,9 +1852,9 @@ namespace MW2
             }
             // Equipment damage never leaves speed between 0 and 0.4. Only a full stop reaches 0.
             if (SpeedFactor != 0f && SpeedFactor < 0.4f) SpeedFactor = 0.4f;
+            // A heat sink leaves every slot it fills; any other item leaves only this slot.
             if (kind == 8000) items.RemoveAll(x => x / 10 * 10 == 8000 && x == id);
-            // The slot may already be out of range after the removal above.
-            if (slot < items.Count) items.RemoveAt(slot);
+            else if (slot < items.Count) items.RemoveAt(slot);
         }
 
         /// <summary>
