@@ -916,7 +916,7 @@ namespace MW2
         private Collider _avoidObstacle;
         private float _lookAhead;
         private int _avoidNextTest;
-        private int _savedThrottle;
+        private float _savedThrottle;
         private bool _avoided;
         private static readonly Vector2[] AvoidDirections = {
             new Vector2(0,1), new Vector2(2,1), new Vector2(1,1), new Vector2(1,2),
@@ -1161,7 +1161,7 @@ namespace MW2
                     throttleControl = _savedThrottle;
                     _avoided = false;
                 }
-                _savedThrottle = (int)throttleControl;
+                _savedThrottle = throttleControl;
             }
             else _avoided = true;
             return true;
