@@ -110,7 +110,7 @@ namespace MW2
         {
             _released = Time.time;
             // The beam's far end is frozen here from now on.
-            _to = transform.position;
+            _to = _end;
             foreach (ParticleSystem particles in _particles)
                 if (particles != null)
                     particles.Stop(false, ParticleSystemStopBehavior.StopEmitting);
