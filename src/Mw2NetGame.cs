@@ -311,7 +311,9 @@ namespace MW2
                 // Case order matters here. The host always takes the first "GO" case, and a client
                 // starts only on a "GO" from the host while not yet started.
                 case "GO" when IsHost:
-                    _clientReady[index] = true; break;
+                    _clientReady[index] = true;
+                    if (Started) Send(from, EncodeTag("GO"), false);
+                    break;
                 case "GO" when !Started && from == Net.HostId:
                     BeginPlay(); break;
                 case "SN" when d.Length == 39:
