@@ -64,13 +64,12 @@ namespace MW2 { public sealed class Mw2PaletteFade : MonoBehaviour {
 	void Begin()
 	{
 		if (_modes == null || _modes.Count == 0) { Debug.LogWarning("MW2 palette: no PALG, palette fades off"); return; }
-		// Begin runs from both Add and OnEnable; the second call must not rebuild the fade or the
-		// texture.
-		if (_fade != null) return;
+		// Begin runs from both Add and OnEnable; the second call must not rebuild the fade, and
+		// rebuilds the texture only after OnDisable destroyed it.
+		if (_fade != null && _texture != null) return;
 		Instance = this;
-		_fade = new PaletteFade { Palettes = Raw };
+		if (_fade == null) { _fade = new PaletteFade { Palettes = Raw }; _fade.Begin(); }
 		_texture = new Texture2D(256, 1, TextureFormat.RGBA32, false) { name = "MW2 live palette", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
-		_fade.Begin();
 		Publish();
 		Shader.SetGlobalTexture(PaletteId, _texture);
 		Shader.SetGlobalFloat(LiveId, 1f);
@@ -82,7 +81,7 @@ namespace MW2 { public sealed class Mw2PaletteFade : MonoBehaviour {
 		// below.
 		Shader.SetGlobalFloat(LiveId, 0f);
 		Shader.SetGlobalFloat(InfraredId, 0f);
-		if (_texture != null) Destroy(_texture);
+		if (_texture != null) { Destroy(_texture); _texture = null; }
 	}
 	private byte[] Raw(int mode) { return mode >= 0 && mode < _modes.Count ? _modes[mode].Data : null; }
 	private void Publish()
