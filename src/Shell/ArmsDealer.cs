@@ -263,10 +263,11 @@ namespace MW2.Shell
                 for (int k = i + 1; k < count; ++k)
                     if (l[k].Index == l[i].Index && l[k].Kind == l[i].Kind)
                         same++;
-                for (int k = i; k < i - 1 + same; ++k)
-                    if (l[k + 1].Field16 < l[k].Field16)
-                        (l[k], l[k + 1]) = (l[k + 1], l[k]);
-                i += same + 1;
+                for (int p = 0; p < same; ++p)
+                    for (int k = i; k < i - 1 + same; ++k)
+                        if (l[k + 1].Field16 < l[k].Field16)
+                            (l[k], l[k + 1]) = (l[k + 1], l[k]);
+                i += same;
             }
         }
 
