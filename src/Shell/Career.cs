@@ -657,7 +657,7 @@ namespace MW2.Shell
         if(name.StartsWith("RAN",StringComparison.OrdinalIgnoreCase))LoadRnd(name.ToUpperInvariant(),data);
         return true;
     }
-    static ItemRecord StepItem(int[] e,ShellTables t){int k=Campaign.ItemKind(e[0]),i=ItemIndex(k,e[0],t);var item=new ItemRecord();if(k==1){item.Index=i;item.Kind=1;item.Price=e[2];item.Field16=e[1];item.Field12=e[3];item.FieldE=1;item.FieldA=-1;InitAmmo(item,t);}else{item.Index=k==2?i:e[0];item.Kind=k;item.Price=e[2];item.FieldE=e[3];item.Field12=e[1];item.FieldA=-1;InitWeapon(item,t);}return item;}
+    static ItemRecord StepItem(int[] e,ShellTables t){int k=Campaign.ItemKind(e[0]),i=ItemIndex(k,e[0],t);var item=new ItemRecord();if(k==1){item.Index=i;item.Kind=1;InitAmmo(item,t);item.Price=e[2];item.Field16=e[1];item.Field12=e[3];item.FieldE=1;item.FieldA=-1;}else{item.Index=k==2?i:e[0];item.Kind=k;InitWeapon(item,t);item.Price=e[2];item.FieldE=e[3];item.Field12=e[1];item.FieldA=-1;}return item;}
     public static void RemoveItem(List<ItemRecord> list,ItemRecord item)
     {
         // Matches by Index only and removes the first such entry, whatever its Kind.
