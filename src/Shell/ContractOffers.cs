@@ -77,8 +77,8 @@ public static class ContractOffers
                     count++;
                 }
             }
-            var randomSeed = new int[3];
-            var piped = new bool[3];
+            var randomSeed = new int[count + 3];
+            var piped = new bool[count + 3];
             if (!career.Byte23B8)
             {
                 for (int k = 0; k < 3; k++)
@@ -86,19 +86,19 @@ public static class ContractOffers
                     // One value is drawn and dropped before each kept one, so the seeds come from
                     // every second draw.
                     data.Random.Rand();
-                    career.SetStr(514 + k * 16, "RAN1cam1");
-                    career.SetStr(674 + k * 16, "RAN1cam1");
-                    randomSeed[k] = data.Random.Rand();
-                    piped[k] = true;
+                    career.SetStr(514 + (count + k) * 16, "RAN1cam1");
+                    career.SetStr(674 + (count + k) * 16, "RAN1cam1");
+                    randomSeed[count + k] = data.Random.Rand();
+                    piped[count + k] = true;
                     // The stored seed is the slot index, never -1.
-                    career.SetOfferSeed(k, k);
+                    career.SetOfferSeed(count + k, count + k);
                 }
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < count + 3; i++)
             {
                 var offer = new Offer { Generated = piped[i] };
-                // With Byte23B8 set, no slot is marked generated and all three are read from their
+                // With Byte23B8 set, no slot is marked generated and all of them are read from their
                 // stored names.
                 if (!piped[i])
                     Read(career, data, 514 + i * 16, offer, tickSeed, newSeed, tick, rmgError);
