@@ -1170,7 +1170,7 @@ namespace MW2.Shell
                     {
                         for (int s = s0; s < 8; s++)
                         {
-                            for (int j = j0 + 1; j < 12; j++)
+                            for (int j = s == s0 ? j0 + 1 : 0; j < 12; j++)
                             {
                                 if (Mech.Crit(s, j) == code)
                                 {
@@ -1185,7 +1185,7 @@ namespace MW2.Shell
                     MarkCode(section, slot, it);
                     for (int s = section; s < 8; s++)
                     {
-                        for (int j = slot; j < 12; j++)
+                        for (int j = s == section ? slot : 0; j < 12; j++)
                         {
                             if (_marks[s * 12 + j])
                             {
