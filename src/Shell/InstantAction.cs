@@ -467,7 +467,7 @@ namespace MW2.Shell
                     string std = Variants[o].Count > 0 ? Variants[o][0] : "";
                     if (String.CompareOrdinal(VariantMech[p].MekName, 0, std, 0, 3) != 0) continue;
                     Variants[o].Add(LabMech.MekName);
-                    VariantMech[p] = FromMek(data, Variants[o][Math.Min(VariantIndex[o], Variants[o].Count - 1)], career);
+                    VariantMech[o] = FromMek(data, Variants[o][Math.Min(VariantIndex[o], Variants[o].Count - 1)], career);
                 }
             }
             if (from == 0xc013u || from == 0xc016u) // proc_165/170: dimmed BACK leaves
