@@ -60,9 +60,9 @@ public sealed class MechCustomizer
     {
         Index = 0;
         Mech = lab;
+        if (Section < 0 || Section > 7) Mech.SetI32(868, 0);
         Mech.Refit(_t);
         Backup = Mech.Clone();
-        if (Section < 0 || Section > 7) Mech.SetI32(868, 0);
         // Lab stocks are rebuilt from the tables.
         _c.UnitWeapons.Clear();
         _c.UnitAmmo.Clear();
@@ -208,16 +208,15 @@ public sealed class MechCustomizer
             {
                 // A removed item is taken back out of the first bin holding its index, searched in
                 // this order.
-                foreach (var bin in new[] { Stock.Projectiles, Stock.Energy, Stock.Missiles, Stock.Equipment })
+                foreach (var bin in it.Kind == 2 ? new[] { Stock.Equipment } : new[] { Stock.Projectiles, Stock.Energy, Stock.Missiles, Stock.Equipment })
                     if (bin.FirstOfIndex(it.Index) != null) { bin.RemoveSameIndex(it); break; }
             }
             else if (it.Kind == 1)
             {
                 var ammo = Stock.Ammo;
-                // RemoveSameIndex is called for each ammo entry with the index, not just the
-                // first.
+                // RemoveSameIndex is called for the first ammo entry with the index only.
                 for (int i = 0; i < ammo.Count; i++)
-                    if (ammo[i].Index == it.Index) ammo.RemoveSameIndex(ammo[i]);
+                    if (ammo[i].Index == it.Index) { ammo.RemoveSameIndex(ammo[i]); break; }
             }
     }
 
@@ -519,7 +518,7 @@ public sealed class MechCustomizer
         {
             int code2 = _t.Item(index).Code;
             foreach (var it in Stock.Equipment.Items)
-                if (code2 == 8000 && it.Index is 1 or 2 || code2 == 8500 && it.Index == 6 || code2 == 9550 && it.Index == 5)
+                if (code2 == 8000 && it.Index == (Mech.I32(552) == 0 ? 1 : 2) || code2 == 8500 && it.Index == 6 || code2 == 9550 && it.Index == 5)
                 { Current!.RemoveRecord(it); Taken.Add(it); break; }
                 else if (code2 == 7000 && it.Index == 10) { Stock.Equipment.RemoveSameIndex(it); Taken.Add(it); break; }
         }
@@ -942,12 +941,15 @@ public sealed class MechCustomizer
         var parts = Mech.Technology == 1 ? new[] { 0, 1, 2 } : new[] { 0, 1 };
         if (Mech.I32(524) < 10000)
         {
-            Mech.SetI32(524, Mech.I32(524) + 10000);
             // Whatever sits in those slots is removed whole, across every section it fills, before
             // 7850 is written.
             foreach (int s in new[] { 3, 1 })
                 foreach (int c in parts)
                     if (Mech.Crit(s, c) > 0) Remove(Mech.Crit(s, c));
+            foreach (int s in new[] { 3, 1 })
+                foreach (int c in parts)
+                    if (Mech.Crit(s, c) > 0) return;
+            Mech.SetI32(524, Mech.I32(524) + 10000);
             foreach (int s in new[] { 3, 1 })
                 foreach (int c in parts)
                     Mech.SetCrit(s, c, 7850);
