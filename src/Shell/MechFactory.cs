@@ -197,7 +197,7 @@ namespace MW2.Shell
                         // Later slots already marked by Mark are skipped. Only other codes with
                         // the same table index and kind add to the count.
                         for (int k = s; k < 8; k++)
-                            for (int l = j; l < Capacity; l++)
+                            for (int l = k == s ? j : 0; l < Capacity; l++)
                                 if (!seen[k * Capacity + l])
                                 {
                                     int next = m.Crit(k, l);
@@ -225,7 +225,7 @@ namespace MW2.Shell
             // Slots holding the identical code are one item spanning them. Copies of a weapon are
             // counted apart only when their codes differ.
             for (int k = section; k < 8; k++)
-                for (int l = slot + 1; l < Capacity; l++)
+                for (int l = k == section ? slot + 1 : 0; l < Capacity; l++)
                     if (m.Crit(k, l) == code) seen[k * Capacity + l] = true;
         }
     }
