@@ -27,10 +27,10 @@ namespace MW2.Shell
         public int SalvageChance { get => I32(2503); set => SetI32(2503, value); }
         public bool Custom { get => Data[2507] != 0; set => Data[2507] = (byte)(value ? 1 : 0); }
         /// <summary>
-        /// &amp;&amp; binds tighter than ||, so this is true when section 0 has structure, front
-        /// and rear all zero, or section 2 does.
+        /// &amp;&amp; binds tighter than ||, so this is true when section 0 has structure and front
+        /// zero and rear below 1, or section 2 has structure, front and rear all zero.
         /// </summary>
-        public bool Destroyed => I32(2272) == 0 && I32(2280) == 0 && I32(2284) == 0 || I32(2308) == 0 && I32(2316) == 0 && I32(2320) == 0;
+        public bool Destroyed => I32(2272) == 0 && I32(2280) == 0 && I32(2284) < 1 || I32(2308) == 0 && I32(2316) == 0 && I32(2320) == 0;
         public int Technology => I32(2511);
 
         /// <summary>
@@ -367,7 +367,7 @@ namespace MW2.Shell
             // Walk MP = rating / tons, e.g. 250 × 100 / 5000 = 5; run is walk × 1.5 rounded up, 5
             // gives 8.
             SetI32(640, I32(528) * 100 / I32(512));
-            SetI32(644, (I32(640) * 3 + 2) / 2);
+            SetI32(644, (I32(640) * 3 + 1) / 2);
         }
 
         public void WeaponMass(ShellTables t)
