@@ -55,6 +55,8 @@ namespace MW2.Shell
             Index += step;
             if (Index >= count) Index = 0;
             if (Index < 0) Index = count - 1;
+            // Parts taken for the mech being left stay with it.
+            TakenWeapons.Clear(); TakenAmmo.Clear();
             Mech = _c.UnitMechs[Index];
             Pristine = _c.UnitCopies.Find(m => m.MechId == Mech.MechId);
             Backup = Mech.Clone();
@@ -234,10 +236,17 @@ namespace MW2.Shell
             return true;
         }
 
-        // What the repairs made since opening cost.
-        public int Pending() => Cost(Backup, Pristine, true) - Cost(Mech, Pristine, true);
+        // What the repairs made since opening, or since the last accept, cost.
+        public int Pending()
+        {
+            // Both are priced against the stock held at the snapshot, taken parts included.
+            _c.UnitWeapons.AddRange(TakenWeapons);
+            int pending = Cost(Backup, Pristine, true) - Cost(Mech, Pristine, true);
+            _c.UnitWeapons.RemoveRange(_c.UnitWeapons.Count - TakenWeapons.Count, TakenWeapons.Count);
+            return pending;
+        }
 
-        /// <summary>Restores the design and its replaced parts from the copy taken on entry.</summary>
+        /// <summary>Restores the design and its replaced parts from the copy taken on entry or the last accept.</summary>
         public void Undo()
         {
             _c.UnitWeapons.AddRange(TakenWeapons); TakenWeapons.Clear();
@@ -288,6 +297,10 @@ namespace MW2.Shell
                 // The touched flag is cleared only when something was paid.
                 Mech.Data[2508] = 0;
             }
+            // Accepted repairs become the new snapshot for Pending and Undo.
+            Backup = Mech.Clone();
+            TakenWeapons.Clear();
+            TakenAmmo.Clear();
             return true;
         }
 
