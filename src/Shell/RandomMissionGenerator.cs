@@ -113,7 +113,7 @@ namespace MW2.Shell
         // a spot that covers the origin is skipped. False once the rows run past the top bound.
         private static bool Place(Area a, Rect4 bounds, Rect4 c, out int x, out int z)
         {
-            c.Right = (int)((double)c.Left + a.Depth);
+            c.Right = (int)((double)c.Left + a.Width);
             // Wrap: back to the left bound and up past the row's tallest room plus a 25000 gap;
             // Top is reset to start the new row's height.
             if (c.Right > bounds.Right) { Shift(c, bounds.Left - c.Left, c.Top - c.Bottom + 25000); c.Top = c.Bottom; }
