@@ -193,7 +193,7 @@ namespace MW2.Shell
                     // Destroyed (state 3) uses frame 6, the same as 3 + 3 for a marked frame.
                     // Frames 0 to 2 are unmarked and 3 to 5 are marked. For example, state 2
                     // marked gives frame 5.
-                    if (marked) { a.SetFrame(6); a.Show(); }
+                    if (marked) { a.SetFrame(6); a.Show(); _shown = Mech.I32(868); }
                     else a.Hide();
                 }
                 else
