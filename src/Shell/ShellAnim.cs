@@ -175,7 +175,7 @@ namespace MW2.Shell
             // The decoder only steps forward, so seeking rebuilds it and decodes from the start,
             // stopping early if the stream ends.
             _smk = new Smacker(_smkBytes);
-            for (int i = 0; i <= n; i++)
+            for (int i = 0; i < n; i++)
             {
                 if (!_smk.NextFrame()) break;
             }
@@ -185,7 +185,7 @@ namespace MW2.Shell
         /// died. Returns true when the animation is dead and should leave the list.</summary>
         public bool PreUpdate()
         {
-            if (Has(Dead))
+            if (Has(Dead) && !Has(Drawn))
             {
                 ReleaseAudio(); // a track that dies by itself must not keep playing sound
                 return true;
