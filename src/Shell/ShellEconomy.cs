@@ -62,7 +62,7 @@ namespace MW2.Shell
                     int kind = code < 7000 ? 0 : 1;
                     int i0 = Career.ItemIndex(kind, code, tables);
                     for (int o = a; o < 8; o++)
-                        for (int d = c + 1; d < 12; d++)
+                        for (int d = o == a ? c + 1 : 0; d < 12; d++)
                         {
                             if (mech.Crit(o, d) != code) continue;
                             seen[o, d] = true;
