@@ -17,7 +17,7 @@ namespace MW2.Shell
 
         readonly AudioSource _source;
         readonly AudioClip _clip;
-        int _volume = 1;
+        int _volume = 127;
         int _loops = 1;
     
         public ShellSound(GameObject host, ShellDatabase db, int record)
