@@ -61,7 +61,7 @@ text = ShellFont.Tr(text);
 int len = text.Length, pos = start, width = 0;
 var line = new StringBuilder();
 var word = new StringBuilder();
-bool center = false, large = false;
+bool center = false, large = false, go = false;
 int tabs = 0, link = -1, back = -1;
 // Token starts at 4 so the first pass skips the end-of-text branch. The loop ends only through a
 // return.
@@ -127,7 +127,10 @@ marked.Append(word);
 word.Clear().Append(marked);
 if (back != -1)
 {
-width -= back;
+// \G sets the pen to the target; its mark draws nothing, so the mark's width w, added below,
+// is taken off.
+width = go ? back - w : width - back;
+go = false;
 back = -1;
 }
 bool wrapped = false;
@@ -166,7 +169,9 @@ break;
 break;
 case 6: // \A
 case 7: // \B
+break;
 case 8: // \G
+go = true;
 break;
 case 9: large = true; break; // \L
 default:
@@ -188,6 +193,8 @@ Links.Add(wrapped
 
 private int Flush(StringBuilder line, string next, bool large)
 {
+// A word wrapped off an empty line stays on it, so no line is used up.
+if (line.Length == 0 && next != null) { line.Append(next); return _font.RawWidth(next); }
 // _y advances even for an empty line, so a bare \N still uses up a line of height.
 _y += LineHeight;
 if (line.Length == 0) return 0;
