@@ -178,5 +178,19 @@ namespace MW2.Tests
             Assert.True(MechPowerTiming.WeaponControlsEnabled(2));
             Assert.False(MechPowerTiming.WeaponControlsEnabled(1));
         }
+
+        [Fact]
+        public void AnimTask_LoopRestartsOnTheFrameAfterTheLoopStart()
+        {
+            var anim = new Anim
+            {
+                Tracks = new[] { new Anim.Track { Deltas = new float[4] } },
+                Frames = new[] { new Anim.Frame(), new Anim.Frame { Flags = 2 }, new Anim.Frame(), new Anim.Frame { Flags = 8 } },
+            };
+            var task = new AnimTask(anim, new MechAnimState { TargetState = 0 }, 0, 10, 128, 0, 0);
+            for (int now = 0; now <= 30; now += 10) task.Update(now);
+            task.Update(40);
+            Assert.Equal(2, task.CurrentFrame);
+        }
     }
 }
