@@ -84,6 +84,15 @@ namespace MW2.Tests
             Assert.False(editor.CommandChanged(command));
         }
 
+        [Fact]
+        public void ControlBindings_ChordOnAGlanceGoesToTheGlanceNotTheLook()
+        {
+            string[] map = { "glance_left {", "+ keyboard g", "}", "eyepoint_pan_minus {", "+ keyboard g", "}" };
+            Dictionary<string, List<string>> defaults = ControlBindings.DefaultChords(map);
+            Assert.Equal(new[] { "+keyboard:g" }, defaults["glance_left"]);
+            Assert.Empty(defaults["look_left"]);
+        }
+
         static void Mod(string mods, string id, string version, params string[] files)
         {
             string dir = Path.Combine(mods, id);
