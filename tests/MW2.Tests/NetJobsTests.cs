@@ -190,6 +190,36 @@ namespace MW2.Tests
                 Mw2NetShell.ScoresText(a).Split('\n'));
         }
 
+        [Fact]
+        public void Transport_AfterTheHostLeavesTheNewHostStillHearsAPlayerOnceTheRosterChanges()
+        {
+            using var host = new NetTransport("Alpha");
+            host.Host("Alpha's Ready Room", 4);
+            var players = new[] { new NetTransport("Bravo"), new NetTransport("Charlie"), new NetTransport("Delta") };
+            var all = players.Prepend(host).ToArray();
+            Action poll = () => { foreach (NetTransport t in all) t.Poll(Now); };
+            try
+            {
+                foreach (NetTransport p in players)
+                {
+                    p.Join(new IPEndPoint(IPAddress.Loopback, host.Port));
+                    Until(() => p.MyId != NetTransport.NoId, poll);
+                }
+                Until(() => all.All(t => t.NumPlayers == 4), poll);
+                // Alpha leaves and Bravo takes over; then Delta leaves, so Bravo sends Charlie the roster.
+                host.Close();
+                Until(() => players.All(p => p.HostId == players[0].MyId), poll);
+                players[2].Close();
+                Until(() => players[0].NumPlayers == 2 && players[1].NumPlayers == 2, poll);
+                float settle = Now + 0.3f;
+                Until(() => Now >= settle, poll);
+                players[1].Send(players[0].MyId, new byte[] { 7 }, 1, true);
+                byte[] got = null;
+                Until(() => players[0].Receive(out _, out got) && got[0] == 7, poll);
+            }
+            finally { foreach (NetTransport p in players) p.Dispose(); }
+        }
+
         /// <summary>Starts the Player on its own, as PlayerRun does, without waiting for it.</summary>
         static Process Start(string home, string script, params string[] args)
         {
