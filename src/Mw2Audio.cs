@@ -41,7 +41,7 @@ namespace MW2
         private readonly SoundChannelPool _channels = new(8);
         private readonly AudioSource[] _channelSources = new AudioSource[8];
         private AudioSource _music;
-        private int _musicTicks;
+        private float _musicTicks;
 
         public bool RadioIdle => !_radioActive && _voices.Count == 0;
         private PrjArchive _archive;
@@ -196,9 +196,9 @@ namespace MW2
             _music.volume = MusicGain; // the options screen changes the Music volume while playing
             if (_musicPaused || (Mw2Options.SoundFlags & 8) == 0) return; // frame stages and options changes
             // Time is counted in ticks of about 181 per second. At 60 frames per second each frame
-            // adds Round(0.0167 * 181) = 3 ticks, so the check below runs roughly every 121
-            // frames, about two seconds.
-            _musicTicks += Mathf.RoundToInt(Time.deltaTime * 181);
+            // adds 0.0167 * 181 = 3.02 ticks, fractions kept, so the check below runs roughly every
+            // 120 frames, about two seconds.
+            _musicTicks += Time.deltaTime * 181;
             // Only after more than 361 ticks does a stopped track get started again. This is what
             // repeats the track once it ends.
             if (_musicTicks <= 361) return; // 0x169 ticks
