@@ -62,6 +62,7 @@ namespace MW2
                 _source = gameObject.AddComponent<AudioSource>();
                 _source.clip = clip;
                 _source.loop = true;
+                _source.pitch = Mw2Audio.Instance.Pitch(clip);
                 _source.spatialBlend = 1f;
                 _source.rolloffMode = AudioRolloffMode.Linear;
                 _source.minDistance = 0.01f;

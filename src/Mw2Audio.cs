@@ -603,7 +603,7 @@ namespace MW2
         }
 
         // MW2_SND_Manager, 05f785a0/05f78710: DAT_00413c38 overwrites the source rate.
-        private float Pitch(AudioClip clip)
+        internal float Pitch(AudioClip clip)
         {
             if (clip == null) return 1f;
             foreach (var pair in _clips)
