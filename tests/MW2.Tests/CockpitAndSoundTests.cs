@@ -67,6 +67,19 @@ namespace MW2.Tests
         }
 
         [Fact]
+        public void Cockpit_RadarRangeUpDoublesTheGroundRadarRange()
+        {
+            var cockpit = Build().Player.GetComponent<Mw2Cockpit>();
+            Run(599);
+            Assert.Equal(1, cockpit.RadarMode);
+            int range = cockpit.RadarRange;
+            // Command 71, range up: the sample binds no key to it.
+            typeof(Mw2Cockpit).GetMethod("StepRadarRange", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(cockpit, new object[] { 2 });
+            Assert.Equal(range * 2, cockpit.RadarRange);
+        }
+
+        [Fact]
         public void Pause_StopsMissionTimeUntilTheKeyAgainAndTheMenuKeyOpensTheMenuUntilEscape()
         {
             var director = Build("600 key P", "700 key P", "800 key M", "900 key Escape");
