@@ -100,6 +100,22 @@ namespace MW2.Tests
         }
 
         [Fact]
+        public void Damage_ACriticalOnAHeatSinkLeavesTheItemAfterIt()
+        {
+            // The centre torso holds a heat sink, then weapon 100; seed 1 makes the critical take slot 0.
+            byte[] mek = MekImage.Write(50, new[] { 3, 4, 5, 4, 2, 2, 4, 4 }, new[] { 0, 2, 3, 2, 0, 0, 0, 0 }, new[] { 3, 10, 12, 10, 4, 4, 8, 8 },
+                new[] { null, null, new[] { 8000, 100 }, null, null, null, null, null }, new int[8], new[] { 100 }, "TST00STD");
+            var go = new GameObject("Target");
+            Mw2MechCombat.Setup(go, MekLoadout.Decode(mek), Table, 1, false, "Target");
+            var unit = go.GetComponent<Mw2MechCombat>();
+            int sinks = unit.HeatSinks;
+            UnityEngine.Random.InitState(1);
+            unit.ApplyDamage(16f, Centre, InFront, null);
+            Assert.Equal(sinks - 1, unit.HeatSinks);
+            Assert.Equal(new[] { 100 }, unit.SectionItems[2]);
+        }
+
+        [Fact]
         public void Damage_FromBehindTakesRearArmourOnlyOnTheTorso()
         {
             var unit = Unit("Target", 1, false, Centre);
