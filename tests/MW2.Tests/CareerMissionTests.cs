@@ -108,6 +108,23 @@ namespace MW2.Tests
         }
 
         [Fact]
+        public void ContractOffers_AnEndlessCareerOffersItsUnfinishedPlanetsBeforeThreeRandomMissions()
+        {
+            string game = _run.NewGame();
+            var tables = ShellTables.FromStore(game, new TableStore(Path.Combine(_run.Folder, "tables")));
+            var data = new ShellData(new PrjArchive(Path.Combine(game, "MW2.PRJ")), tables, game);
+            Career c = Career.New(1, data);
+            c.SetI32(9263, 1);
+            // Planets 0 and 2 finished: 1, 3 and 4 are the first three unfinished.
+            c.SetI32(9171, 1);
+            c.SetI32(9171 + 2 * 4, 1);
+            for (int p = 0; p < 23; p++) tables.Economy.Planets[p] = "p" + (char)('a' + p) + "a1scn1";
+            var offers = ContractOffers.Read(c, data, 777);
+            Assert.Equal(new[] { "PBA1CAM1", "PDA1CAM1", "PEA1CAM1", "RAN1CAM1", "RAN1CAM1", "RAN1CAM1" },
+                offers.Select(o => o.Step.ToUpperInvariant()));
+        }
+
+        [Fact]
         public void SalvageAllowed_OnlyTheListedMissionFamiliesAndTheirStepsOfferSalvage()
         {
             // The sample mission's family is not listed, so its debrief offers no salvage.

@@ -152,6 +152,19 @@ namespace MW2.Tests
         }
 
         [Fact]
+        public void MechFactory_ListsOneWeaponTwiceOnOneLineAcrossSections()
+        {
+            Career c = NewCareer(out ShellData data);
+            MechRecord m = c.UnitMechs[0];
+            // A second laser of its own code in the left torso's sixth slot: an earlier section
+            // than the right arm's laser, but a later slot.
+            m.SetCrit(3, 5, m.Crit(4, 0) + 1);
+            List<string> lines = new MechFactory(c, data.Tables).Figures(m);
+            Assert.Contains("2 Sample Laser", lines);
+            Assert.DoesNotContain("1 Sample Laser", lines);
+        }
+
+        [Fact]
         public void MechLabCheck_AcceptsTheLabMechAndRefusesOneSlotSectionsAndAnOverweightLoadout()
         {
             Career c = NewCareer(out ShellData data);
