@@ -183,5 +183,16 @@ namespace MW2.Tests
             pilot.Data[8292] = 1;
             Assert.Equal("ACE", ShellBriefing.ExpandNames("\\P", career));
         }
+
+        [Fact]
+        public void TextPage_AWordWiderThanTheBoxStaysOnTheFirstLine()
+        {
+            var db = new ShellDatabase(Path.Combine(_run.NewGame(), "DATABASE.MW2"));
+            var font = new ShellFont(db.Raw(ShellDatabase.SlotFont11));
+            var page = new ShellTextPage(font, font, 0, 0, 20, 100);
+            Assert.Equal(-1, page.Layout("Sampleworld news "));
+            Assert.Equal(new[] { "Sampleworld ", "news " }, page.Lines.Select(l => l.Text));
+            Assert.Equal(0, page.Lines[0].Y);
+        }
     }
 }
