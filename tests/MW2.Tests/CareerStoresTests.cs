@@ -219,5 +219,41 @@ namespace MW2.Tests
             Assert.True(r.Answer(0));
             Assert.Equal(1900, c.Funds);
         }
+
+        [Fact]
+        public void MechRepair_ChargesTheLastHeatSinkInStock()
+        {
+            Career c = NewCareer(out ShellData data);
+            MechRecord mech = c.UnitMechs[0];
+            mech.SetCrit(6, 0, 0);
+            var r = new MechRepair(c, data.Tables);
+            r.Open();
+            // A heat sink (item 20, price 10000) lost from the right leg, and the one sink in stock.
+            r.Pristine.SetCrit(6, 0, 8001);
+            c.UnitWeapons.Add(new ItemRecord { Index = 1, Kind = 2, FieldA = -1 });
+            Assert.Equal(10000, r.RepairAll(false));
+            Assert.Empty(c.UnitWeapons);
+            Assert.Equal(10000, r.Pending());
+        }
+
+        [Fact]
+        public void MechRepair_KeepsTheLeftMechsPartsWhenTheNextMechIsUndone()
+        {
+            Career c = NewCareer(out ShellData data);
+            MechRecord mech = c.UnitMechs[0];
+            c.UnitMechs.Add(mech.Clone());
+            int laser = mech.Crit(4, 0);
+            mech.SetCrit(4, 0, 0);
+            mech.SetI32(868, 4);
+            var r = new MechRepair(c, data.Tables);
+            r.Open();
+            c.UnitWeapons.Add(new ItemRecord { Index = SampleCareer.Weapons[0].Index, FieldA = -1 });
+            // The laser is free, so nothing asks to accept before cycling.
+            Assert.Equal(0, r.RepairCritical(0, false));
+            r.Cycle(1);
+            r.Undo();
+            Assert.Equal(laser, mech.Crit(4, 0));
+            Assert.Empty(c.UnitWeapons);
+        }
     }
 }
