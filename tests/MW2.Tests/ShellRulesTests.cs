@@ -72,6 +72,14 @@ namespace MW2.Tests
         }
 
         [Fact]
+        public void SalvagePrepare_AWreckWithItsHeadGoneCannotBeRecovered()
+        {
+            SalvageFile.Wreck wreck = Wreck();
+            wreck.Flags[0] = 0x2000;
+            Assert.False(SalvageRecovery.Prepare(wreck, Data(), 0).CanRecover);
+        }
+
+        [Fact]
         public void SalvageTakeCritical_StripsAWeaponFromEverySlotUnlessTheDropshipIsFull()
         {
             ShellData data = Data();
