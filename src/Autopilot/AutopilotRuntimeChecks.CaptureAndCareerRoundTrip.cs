@@ -14,7 +14,7 @@ namespace MW2.Autopilot
         /// </summary>
         private IEnumerator CaptureSystemsStatus()
         {
-            oo a=new oo(0);a.bvq=this;return a;
+            CaptureSystemsStatusIterator a=new CaptureSystemsStatusIterator(0);a.owner=this;return a;
         }
 
         /// <summary>
@@ -24,20 +24,20 @@ namespace MW2.Autopilot
         /// </summary>
         private IEnumerator CheckCareerRoundTrip()
         {
-            op a=new op(0);a.bvu=this;return a;
+            CareerRoundTripIterator a=new CareerRoundTripIterator(0);a.owner=this;return a;
         }
 
-        private sealed partial class oo
+        private sealed partial class CaptureSystemsStatusIterator
         {
-            private int bvo;
-            private object bvp;
-            public AutopilotRuntimeChecks bvq;
-            private om bvr;
+            private int state;
+            private object current;
+            public AutopilotRuntimeChecks owner;
+            private CaptureContext context;
 
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public oo(int initialState)
+            public CaptureSystemsStatusIterator(int initialState)
             {
-                bvo=initialState;
+                state=initialState;
             }
 
             [System.Diagnostics.DebuggerHiddenAttribute]
@@ -49,88 +49,88 @@ namespace MW2.Autopilot
             /// Presses USER_MENU once: queues command 75 and runs one menu pass of the player's
             /// cockpit, which opens the SYSTEMS STATUS window or folds it when it is open.
             /// </summary>
-            private static void xf(ref om a)
+            private static void PressUserMenu(ref CaptureContext a)
             {
                 a.commands.Add(75);
                 typeof(Mw2Cockpit).GetMethod("UpdateMainMenu",BindingFlags.Instance|BindingFlags.NonPublic).Invoke(a.cockpit,null);
             }
         }
 
-        private sealed class ns
+        private sealed class LaunchClosure
         {
             public Mw2MechCombat player;
         }
 
-        private sealed partial class oo : IEnumerator<object>,IEnumerator,IDisposable
+        private sealed partial class CaptureSystemsStatusIterator : IEnumerator<object>,IEnumerator,IDisposable
         {
             bool IEnumerator.MoveNext()
             {
-                // Each yield stores the next step in bvo. A MoveNext after the final step falls to
+                // Each yield stores the next step in state. A MoveNext after the final step falls to
                 // default and returns false.
-                int a=bvo;AutopilotRuntimeChecks b=bvq;switch(a){default:return false;case 0:bvo=-1;
+                int a=state;AutopilotRuntimeChecks b=owner;switch(a){default:return false;case 0:state=-1;
             System.IO.Directory.CreateDirectory(b.Plan.output);
-            bvr.cockpit=Mw2Cockpit.Player;
-            RequireCapture(bvr.cockpit!=null,"Capture has no player cockpit");
+            context.cockpit=Mw2Cockpit.Player;
+            RequireCapture(context.cockpit!=null,"Capture has no player cockpit");
             // Reads Mw2Input's private static _commands list by reflection, hence GetValue(null).
             // If the field is renamed, GetField returns null and this line throws.
-            bvr.commands=(List<int>)typeof(Mw2Input).GetField("_commands",BindingFlags.Static|BindingFlags.NonPublic).GetValue(null);
+            context.commands=(List<int>)typeof(Mw2Input).GetField("_commands",BindingFlags.Static|BindingFlags.NonPublic).GetValue(null);
             // Real-time wait, so Time.timeScale cannot stretch or freeze it before the first
             // capture.
-            bvp=new WaitForSecondsRealtime(3f);bvo=1;return true;
-        case 1:bvo=-1;
-            xf(ref bvr);
-            bvp=null;bvo=2;return true;
-        case 2:bvo=-1;
-            bvp=new WaitForEndOfFrame();bvo=3;return true;
-        case 3:bvo=-1;
+            current=new WaitForSecondsRealtime(3f);state=1;return true;
+        case 1:state=-1;
+            PressUserMenu(ref context);
+            current=null;state=2;return true;
+        case 2:state=-1;
+            current=new WaitForEndOfFrame();state=3;return true;
+        case 3:state=-1;
             // Every capture is followed by an end-of-frame yield before the next option change, so
             // each image is written with the settings in force when it was requested.
             ScreenCapture.CaptureScreenshot(System.IO.Path.Combine(b.Plan.output,"systems-status.png"));
-            bvp=new WaitForEndOfFrame();bvo=4;return true;
-        case 4:bvo=-1;
+            current=new WaitForEndOfFrame();state=4;return true;
+        case 4:state=-1;
             // The option change gets its own end-of-frame yield, so the next capture is taken
             // after it has been applied. That capture is saved as systems-status-hud-off.png.
-            bvr.cockpit.SystemOptionSet(0x2a,0);
-            bvp=new WaitForEndOfFrame();bvo=5;return true;
-        case 5:bvo=-1;
+            context.cockpit.SystemOptionSet(0x2a,0);
+            current=new WaitForEndOfFrame();state=5;return true;
+        case 5:state=-1;
             ScreenCapture.CaptureScreenshot(System.IO.Path.Combine(b.Plan.output,"systems-status-hud-off.png"));
-            bvp=new WaitForEndOfFrame();bvo=6;return true;
-        case 6:bvo=-1;
+            current=new WaitForEndOfFrame();state=6;return true;
+        case 6:state=-1;
             // Option 0x2a goes back to 1 before the enhanced capture, so that image differs from
             // the first one only in option 0xc0.
-            bvr.cockpit.SystemOptionSet(0x2a,1);bvr.cockpit.SystemOptionSet(0xc0,1);
-            bvp=new WaitForEndOfFrame();bvo=7;return true;
-        case 7:bvo=-1;
+            context.cockpit.SystemOptionSet(0x2a,1);context.cockpit.SystemOptionSet(0xc0,1);
+            current=new WaitForEndOfFrame();state=7;return true;
+        case 7:state=-1;
             ScreenCapture.CaptureScreenshot(System.IO.Path.Combine(b.Plan.output,"systems-status-enhanced.png"));
-            bvp=new WaitForEndOfFrame();bvo=8;return true;
-        case 8:bvo=-1;
-            xf(ref bvr);
+            current=new WaitForEndOfFrame();state=8;return true;
+        case 8:state=-1;
+            PressUserMenu(ref context);
             // Option 0xc0 goes back to 0 so the setting used for the enhanced capture does not
             // carry into later checks.
-            bvr.cockpit.SystemOptionSet(0xc0,0);
+            context.cockpit.SystemOptionSet(0xc0,0);
             return false;
         }
     }
 
-            object IEnumerator<object>.Current{[System.Diagnostics.DebuggerHiddenAttribute]get{return bvp;}}
+            object IEnumerator<object>.Current{[System.Diagnostics.DebuggerHiddenAttribute]get{return current;}}
             [System.Diagnostics.DebuggerHiddenAttribute]
             void IEnumerator.Reset(){throw new NotSupportedException();}
-            object IEnumerator.Current{[System.Diagnostics.DebuggerHiddenAttribute]get{return bvp;}}
+            object IEnumerator.Current{[System.Diagnostics.DebuggerHiddenAttribute]get{return current;}}
         }
 
-        private struct oh
+        private struct ReflectedMember
         {
             public Type type;
             public BindingFlags flags;
         }
 
-        private sealed class op : IEnumerator<object>,IEnumerator,IDisposable
+        private sealed class CareerRoundTripIterator : IEnumerator<object>,IEnumerator,IDisposable
         {
             private int state;
             private object current;
-            public AutopilotRuntimeChecks bvu;
+            public AutopilotRuntimeChecks owner;
 
-            private AutopilotRuntimeChecks.ns closure;
+            private AutopilotRuntimeChecks.LaunchClosure closure;
             private MW2.Shell.Mw2Shell shell;
             private Formats.PrjArchive archive;
             private int funds;
@@ -143,7 +143,7 @@ namespace MW2.Autopilot
             private List<MW2.Shell.Career.LaunchEntry> roster;
 
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public op(int initialState)
+            public CareerRoundTripIterator(int initialState)
             {
                 state = initialState;
             }
@@ -168,14 +168,14 @@ namespace MW2.Autopilot
             {
                 // Stays false only if an exception leaves MoveNext. The finally then calls Dispose
                 // so the shell and archive are still released.
-                bool dx=false;
+                bool returnedNormally=false;
                 try
                 {
-                    AutopilotRuntimeChecks b=bvu;
+                    AutopilotRuntimeChecks b=owner;
                     switch (state)
                     {
                         default:
-                            dx=true;
+                            returnedNormally=true;
                             return false;
                         case 0:
                             state=-1;
@@ -202,7 +202,7 @@ namespace MW2.Autopilot
                             state=-4;launchIndex=0;
                             break;
                         case 1:
-                            state=-4;current=null;state=2;dx=true;
+                            state=-4;current=null;state=2;returnedNormally=true;
                             return true;
                         case 2:
                             state=-4;
@@ -233,12 +233,12 @@ namespace MW2.Autopilot
                             byte[] saved=shell.Career.Save();
                             shell.Career=MW2.Shell.Career.Load(saved);
                             b.Check(shell.Career.Save().SequenceEqual(saved)&&shell.Career.Funds==funds&&shell.Career.UnitPilots[0].Id==pilotId&&shell.Career.UnitMechs[0].MechId==mechId&&shell.Career.UnitPilots[0].MechId==mechId,$"Returned career round-trips without changing funds or assignments {launchIndex}");
-                            current=null;state=3;dx=true;
+                            current=null;state=3;returnedNormally=true;
                             return true;
                         case 3:
                             // Two more frames pass before checking that no director or combat unit
                             // is left over.
-                            state=-4;current=null;state=4;dx=true;
+                            state=-4;current=null;state=4;returnedNormally=true;
                             return true;
                         case 4:
                             state=-4;
@@ -248,7 +248,7 @@ namespace MW2.Autopilot
                         case 5:
                             state=-4;
                             bool resumed=StepScriptedPlayer();
-                            dx=true;
+                            returnedNormally=true;
                             return resumed;
                     }
 
@@ -258,7 +258,7 @@ namespace MW2.Autopilot
                     {
                         // Each launch gets a repeatable seed that differs from the other launch.
                         // For example, seed 7 gives 7 and then 8.
-                        closure=new ns();UnityEngine.Random.InitState(b.Plan.seed+launchIndex);
+                        closure=new LaunchClosure();UnityEngine.Random.InitState(b.Plan.seed+launchIndex);
                         roster=shell.Career.BuildLaunchRoster(shell.Data);
                         b.Check(roster.Count==1&&roster[0].MekData!=null,$"Career launch {launchIndex} carries the assigned player's serialized MEK");
                         if(writtenMek!=null){Formats.MekLoadout previous=Formats.MekLoadout.Decode(writtenMek);Formats.MekLoadout launched=Formats.MekLoadout.Decode(roster[0].MekData);b.Check(launched.FrontArmor.SequenceEqual(previous.FrontArmor)&&launched.Internal.SequenceEqual(previous.Internal),"Second launch preserves returned damage across career serialization");}
@@ -268,16 +268,16 @@ namespace MW2.Autopilot
                         b.Check(launch.MoveNext()&&!launch.MoveNext(),$"Real shell launch coroutine completes {launchIndex}");
                         // This yield and state 1 give two frames before state 2 looks for the
                         // director.
-                        current=null;state=1;dx=true;
+                        current=null;state=1;returnedNormally=true;
                         return true;
                     }
                     b.CheckCareerDebrief(shell);
                     scriptedPlayer=b.CheckScriptedCareerPlayer(shell);
                     bool more=StepScriptedPlayer();
-                    dx=true;
+                    returnedNormally=true;
                     return more;
                 }
-                finally{if(!dx){((IDisposable)this).Dispose();}}
+                finally{if(!returnedNormally){((IDisposable)this).Dispose();}}
             }
 
             /// <summary>
@@ -319,7 +319,7 @@ namespace MW2.Autopilot
             object IEnumerator.Current { [System.Diagnostics.DebuggerHiddenAttribute]get { return current; } }
         }
 
-        private struct nq
+        private struct MenuPressContext
         {
         public List<int> commands;
         public List<int> keys;
@@ -327,7 +327,7 @@ namespace MW2.Autopilot
         public Mw2Cockpit cockpit;
         }
 
-    private struct om
+    private struct CaptureContext
     {
 
         public List<int> commands;
