@@ -336,7 +336,7 @@ namespace MW2
             // For example, 8 columns give the bands 0-2, 2-4, 4-6 and 6-8.
             int threeQuarters = half + (bar.Columns - half) / 2;
 
-            void Col_(int from, int to, int color)
+            void Columns(int from, int to, int color)
             {
                 if (to <= from)
                 {
@@ -349,10 +349,10 @@ namespace MW2
                     Texture2D.whiteTexture);
             }
 
-            Col_(0, quarter, MainSelected);
-            Col_(quarter, half, 11);
-            Col_(half, threeQuarters, MainSelected);
-            Col_(threeQuarters, bar.Columns, 9);
+            Columns(0, quarter, MainSelected);
+            Columns(quarter, half, 11);
+            Columns(half, threeQuarters, MainSelected);
+            Columns(threeQuarters, bar.Columns, 9);
             GUI.color = saved;
         }
         private static bool DrawAtWorld(Camera cam, Texture2D tex, Vector3 world, float scale, out Vector2 screen)

@@ -297,7 +297,7 @@ namespace MW2
                         mascCombat.AddHeat(mascCombat.Heat * 0.5f);
                         MascActive = false;
                         if (Mw2Audio.Instance != null) Mw2Audio.Instance.Play(218, transform.position, true, 100, false);
-                        if (TryGetComponent<Mw2Cockpit>(out var masc)) masc.ShowMessage("MASC malfunction.", 362);
+                        if (TryGetComponent<Mw2Cockpit>(out var cockpit)) cockpit.ShowMessage("MASC malfunction.", 362);
                         else Debug.LogWarning("MASC malfunction.", this);
                     }
                 }
@@ -907,7 +907,7 @@ namespace MW2
                         if (MascActive) Mw2Audio.Instance.Computer(31, 1);
                     }
                 }
-                else if (TryGetComponent<Mw2Cockpit>(out var masc)) masc.ShowMessage("Not equipped with MASC.", 362);
+                else if (TryGetComponent<Mw2Cockpit>(out var cockpit)) cockpit.ShowMessage("Not equipped with MASC.", 362);
                 else Debug.Log("Not equipped with MASC.", this);
             }
         }

@@ -642,8 +642,8 @@ namespace MW2
             if (weapons + units == 0)
                 Say("Weapon effects reloaded: no effect files in the active mods", false);
             else
-                Say("Weapon effects reloaded: " + te(weapons)
-                    + (units > 0 ? ", unit effects: " + te(units) : ""), false);
+                Say("Weapon effects reloaded: " + FileCount(weapons)
+                    + (units > 0 ? ", unit effects: " + FileCount(units) : ""), false);
         }
 
         /// <summary>A line for the player - and into the Console, because the one who did the
@@ -665,9 +665,9 @@ namespace MW2
         }
 
         /// <summary>
-        /// te(1) gives "1 file", te(3) gives "3 files".
+        /// FileCount(1) gives "1 file", FileCount(3) gives "3 files".
         /// </summary>
-        internal static string te(int n) => n + (n == 1 ? " file" : " files");
+        internal static string FileCount(int n) => n + (n == 1 ? " file" : " files");
 
         struct Message { public string Text; public bool Error; public float Until; }
 

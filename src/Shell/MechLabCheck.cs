@@ -50,7 +50,7 @@ namespace MW2.Shell
             for (int i = 0; i < 133; i++)
             {
                 // Ammo class 200 + i belongs to weapon class i, at one ton (100) a slot.
-                names[200 + i] = uf(lm.AmmoFor, names[i]);
+                names[200 + i] = FillArgs(lm.AmmoFor, names[i]);
                 masses[200 + i] = 100;
                 slots[200 + i] = 1;
             }
@@ -126,7 +126,7 @@ namespace MW2.Shell
                     if (u < 132 && (u & 1) != 0) return lm.OlderVersion;
                     // An empty mandatory slot gets its item filled in.
                     if (it == 0) SetU16(off + 0x0c + j * 2, (int)sl & 0x7fffffff);
-                    else return uf(lm.MissingMandatory, names[cls], lab.SectionNames[p]);
+                    else return FillArgs(lm.MissingMandatory, names[cls], lab.SectionNames[p]);
                 }
             }
 
@@ -230,7 +230,7 @@ namespace MW2.Shell
                 // Refused only when there are fewer slots than the listed weapons need. Two of a
                 // three-slot weapon need six at least.
                 if (slots[i] * weapons[i] != counts[i] && counts[i] < slots[i] * weapons[i])
-                    return uf(lm.IllegalWeaponCount, names[i]);
+                    return FillArgs(lm.IllegalWeaponCount, names[i]);
             }
 
             // Ammunition to match.
@@ -250,18 +250,18 @@ namespace MW2.Shell
             foreach (var e in lab.Equipment)
             {
                 int c = e.Code / 50;
-                if (counts[c] < e.Minimum) return uf(lm.MissingComponents, names[c]);
+                if (counts[c] < e.Minimum) return FillArgs(lm.MissingComponents, names[c]);
             }
             // Inner sphere refuses weapon classes 70 to 131 and their ammo. Any other technology
             // refuses 0 to 69 and theirs.
             int beg = technology == 0 ? 70 : 0, end = technology == 0 ? 132 : 70;
-            for (int c = beg; c < end; c++) if (counts[c] != 0) return uf(lm.WeaponDenied, names[c]);
-            for (int c = beg + 200; c < end + 200; c++) if (counts[c] != 0) return uf(lm.AmmoDenied, names[c]);
+            for (int c = beg; c < end; c++) if (counts[c] != 0) return FillArgs(lm.WeaponDenied, names[c]);
+            for (int c = beg + 200; c < end + 200; c++) if (counts[c] != 0) return FillArgs(lm.AmmoDenied, names[c]);
             return null;
         }
 
         // Replaces up to two %s in turn.
-        internal static string uf(string format, string arg1, string arg2 = null)
+        internal static string FillArgs(string format, string arg1, string arg2 = null)
         {
             var d = format;
             foreach (string a in new[] { arg1, arg2 })

@@ -74,15 +74,15 @@ namespace MW2.Shell
                 _black.SetPixel(0, 0, Color.black);
                 _black.Apply();
             }
-            _title = vf(Red, size * 2, FontStyle.Bold);
+            _title = LabelStyle(Red, size * 2, FontStyle.Bold);
             _title.alignment = TextAnchor.MiddleCenter;
             _titleShadow = new GUIStyle(_title) { normal = { textColor = TitleShadow } };
-            _grey = vf(Grey, size, FontStyle.Normal);
+            _grey = LabelStyle(Grey, size, FontStyle.Normal);
             _greyWrap = new GUIStyle(_grey) { wordWrap = true };
-            _white = vf(White, size, FontStyle.Bold);
-            _redWrap = vf(Red, size, FontStyle.Normal);
+            _white = LabelStyle(White, size, FontStyle.Bold);
+            _redWrap = LabelStyle(Red, size, FontStyle.Normal);
             _redWrap.wordWrap = true;
-            _option = vf(White, size, FontStyle.Normal);
+            _option = LabelStyle(White, size, FontStyle.Normal);
             _option.hover.textColor = Red;
             _option.active.textColor = Red;
             // The right margin of one font size spaces the buttons in a row apart.
@@ -315,7 +315,7 @@ namespace MW2.Shell
         /// A label style with no background and the same colour in every state. Callers set their
         /// own hover and active colours where they need them.
         /// </summary>
-        internal static GUIStyle vf(Color c, int fontSize, FontStyle style = FontStyle.Normal)
+        internal static GUIStyle LabelStyle(Color c, int fontSize, FontStyle style = FontStyle.Normal)
         {
             return new GUIStyle(GUI.skin.label)
             {

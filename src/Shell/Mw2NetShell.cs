@@ -440,10 +440,10 @@ namespace MW2.Shell
             int me = r.Find(_net.MyId);
             if (me >= 0)
             {
-                bool redy = (r.Players[me].Flags & 0x80) != 0;
+                bool ready = (r.Players[me].Flags & 0x80) != 0;
                 // XOR switches between teams 0 and 1.
                 if (r.TeamGame && GUILayout.Button(T("Click here to change your clan allegiance"))) _session.SetTeam(r.Players[me].Team ^ 1);
-                if (GUILayout.Button(T(redy ? "Launch (waiting)" : "Click here when you are ready to launch."))) _session.SetReady(!redy);
+                if (GUILayout.Button(T(ready ? "Launch (waiting)" : "Click here when you are ready to launch."))) _session.SetReady(!ready);
             }
             _scroll = GUILayout.BeginScrollView(_scroll, GUILayout.Height(110));
             foreach (var line in _session.ChatLines) GUILayout.Label(line);

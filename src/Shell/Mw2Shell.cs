@@ -264,14 +264,14 @@ namespace MW2.Shell
 
         private void InitializeShell()
         {
-            string Path_(string f) => System.IO.Path.Combine(GameFolder, f);
-            Db = new ShellDatabase(Path_("DATABASE.MW2"));
-            Fix = new ShellDatabase(Path_("SHELLFIX.MW2"));
+            string GameFile(string f) => System.IO.Path.Combine(GameFolder, f);
+            Db = new ShellDatabase(GameFile("DATABASE.MW2"));
+            Fix = new ShellDatabase(GameFile("SHELLFIX.MW2"));
             Surface = new ShellSurface();
-            Anims = new ShellAnimList(Surface, Path_("SMK"), gameObject);
+            Anims = new ShellAnimList(Surface, GameFile("SMK"), gameObject);
             // Prj must be open before ShellData is built from it, and Data must exist before the
             // menu is built from its tables.
-            Prj = new PrjArchive(Path_("MW2.PRJ"));
+            Prj = new PrjArchive(GameFile("MW2.PRJ"));
             Data = new ShellData(Prj, ShellTables.FromStore(GameFolder, null), GameFolder);
             Menu = ShellMenu.From(Data.Tables.Defaults.Menu);
             // the menus carry a Mods item after 40011
