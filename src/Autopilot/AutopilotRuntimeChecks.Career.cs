@@ -274,7 +274,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
                 "Continuous career follows original CPGN " + expectedAssets);
             BriefingScreen.Open(shell);
             Check(!career.Byte23B7 && career.PlayerHasMech(), "Next real briefing resets debrief visit and retains assigned mech " + expectedAssets);
-            shell.Handler!(49169);
+            shell.Handler!(Mw2Ev.LaunchMission);
             var roster = career.BuildLaunchRoster(shell.Data);
             Check(roster.Count == 1 && roster[0].MekData != null && career.UnitPilots[0].Id == pilotId
                     && career.UnitPilots[0].MechId == mechId,
@@ -327,7 +327,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
         Check(career.StepType == 4 && career.Mission.Equals("lut4scn1", StringComparison.OrdinalIgnoreCase),
             "Continuous saved career reaches the original LUT4 final mission without replacing career state");
         BriefingScreen.Open(shell);
-        shell.Handler!(49169);
+        shell.Handler!(Mw2Ev.LaunchMission);
         int finalBefore = career.Funds;
         int finalIncome = career.SuccessPay;
         int finalExpenses = career.UnitExpenses(false);

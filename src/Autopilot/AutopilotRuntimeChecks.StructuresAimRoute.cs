@@ -591,7 +591,7 @@ public sealed partial class AutopilotRuntimeChecks : MonoBehaviour
 
         IEnumerator launch = (IEnumerator)((MethodBase)
             typeof(Mw2Shell).GetMethod("LaunchMission", BindingFlags.Instance | BindingFlags.NonPublic)!)
-            .Invoke(shell, [roster, roster[0], 0xC012u])!;
+            .Invoke(shell, [roster, roster[0], Mw2Ev.BriefingDone])!;
         // The launch routine must yield exactly once and then finish when driven this way.
         Check(launch.MoveNext() && !launch.MoveNext(), "Scripted SIG2 shell launch completes");
 

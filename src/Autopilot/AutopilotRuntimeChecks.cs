@@ -332,7 +332,7 @@ namespace MW2.Autopilot
                 // exercises the retained real MercNet and child process.
                 MW2.Shell.TitleScreen.WaitForMercNet(shell,child);
                 // The pending-quit handler stays in place while the child runs.
-                shell.Handler(49156u);
+                shell.Handler(MW2.Shell.Mw2Ev.Tick);
                 Check(shell.Handler!=null&&posted.Count==0,"Title retains the parent handler and posts no quit while its real child runs");
                 // A real-time limit is used because game time is locked to the capture frame rate.
                 float deadline=Time.realtimeSinceStartup+45;
@@ -343,7 +343,7 @@ namespace MW2.Autopilot
                 }
                 int code=child.ExitCode;
                 // From here the finally block no longer kills or disposes the child.
-                shell.Handler(49156u); disposed=true;
+                shell.Handler(MW2.Shell.Mw2Ev.Tick); disposed=true;
                 Check(code==0&&File.Exists(Path.Combine(output,"mission-behavior.json")),
                     "Title lifecycle child actually executes its mission checks and exits normally");
                 Check(shell.Handler==null&&posted.Count==1&&posted.Peek().Item1==49154u&&

@@ -602,7 +602,7 @@ namespace MW2.Shell {
         _sell.Show();
       }
 
-      if (ev == 0xC004) {
+      if (ev == Mw2Ev.Tick) {
         // idle
         if (_firstLists) {
           _firstLists = false;
@@ -673,7 +673,7 @@ namespace MW2.Shell {
 
       // Any event other than idle, including exit and the no-affordable-machine close, falls
       // through to the teardown.
-      if (ev == 0xC004) return;
+      if (ev == Mw2Ev.Tick) return;
 
       // Exit the screen.
       _regions.Dispose();

@@ -331,7 +331,7 @@ namespace MW2.Shell
     public uint Abort(ShellData data,bool moviesOn)
     {
         // LoadStep fails before changing anything, so a refused abort leaves the career as it was.
-        if(!CanAbortCampaign()||!LoadStep(AbortCampaign,data))return 49156;
+        if(!CanAbortCampaign()||!LoadStep(AbortCampaign,data))return Mw2Ev.Tick;
         // The step aborted to brings no step mechs or items.
         StepMechs.Clear();StepItems.Clear();
         Finished239D=true;Outcome239C=false;Byte23A2=false;Byte23B8=false;

@@ -17,7 +17,7 @@ namespace MW2.Shell
         /// <summary>
         /// EvCreditsRetn is also the event CreditsScreen posts when a name is clicked.
         /// </summary>
-        const uint EvTick = 49156;
+        const uint EvTick = Mw2Ev.Tick;
         const uint EvCancel = 49176;
         const uint EvCreditsRetn = 49208;
 

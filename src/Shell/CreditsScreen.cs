@@ -12,7 +12,7 @@ namespace MW2.Shell
     /// </summary>
     public static class CreditsScreen
     {
-        const uint EvTick = 49156;
+        const uint EvTick = Mw2Ev.Tick;
         const uint EvContinue = 49176;
         /// <summary>
         /// Compared with the career's message field and also posted when EXIT is clicked.

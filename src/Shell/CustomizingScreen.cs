@@ -17,7 +17,6 @@ namespace MW2.Shell
         private const int TwoBelow = -2147483648 + 34;
         private const int Same = -2147483648;
 
-        private const uint MouseMessage = 49156u;
         private const uint ExitMessage = 49198u;
         private const uint LabDoneMessage = 49193u;
         private const uint InitialAccessDoneMessage = 49206u;
@@ -1709,7 +1708,7 @@ namespace MW2.Shell
                 EditTick();
                 return;
             }
-            if (ev == MouseMessage)
+            if (ev == Mw2Ev.Tick)
             {
                 s.Anims.Step();
                 bool was = s.MouseClicked;
@@ -1740,7 +1739,7 @@ namespace MW2.Shell
                         _exitButton.SetFrame(0);
                         return;
                     }
-                    if (target != MouseMessage)
+                    if (target != Mw2Ev.Tick)
                     {
                         Leave(target);
                     }
@@ -1748,7 +1747,7 @@ namespace MW2.Shell
                 return;
             }
             // Any other message leaves the screen and is passed on.
-            if (ev != MouseMessage)
+            if (ev != Mw2Ev.Tick)
             {
                 Leave(ev);
             }

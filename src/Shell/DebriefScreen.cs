@@ -347,7 +347,7 @@ public static class DebriefScreen
 
         // Only TICK does work here. Any other event, whether posted in or chosen below, falls
         // through to Leave.
-        if (ev == 49156)                // TICK
+        if (ev == Mw2Ev.Tick)
         {
             if (_firstTick)
             {
@@ -396,12 +396,12 @@ public static class DebriefScreen
                         _continue?.SetFrame(1); s.Anims.Step();
                         s.BlockUntilEnd(_click);
                         if (_continue == _hangar) ev = 49180;            // HANGAR_SCREEN
-                        else if (_continue == _briefing) ev = 49170;     // BRIEFING_SCREEN
+                        else if (_continue == _briefing) ev = Mw2Ev.BriefingDone;     // BRIEFING_SCREEN
                         break;
                     case 4:             // replay the mission
                         _continue?.SetFrame(1); s.Anims.Step();
                         s.BlockUntilEnd(_click);
-                        ev = 49170;     // BRIEFING_SCREEN
+                        ev = Mw2Ev.BriefingDone;     // BRIEFING_SCREEN
                         break;
                     case 6:             // the salvage screen
                         if (_salvageAvailable)
@@ -414,7 +414,7 @@ public static class DebriefScreen
             }
         }
 
-        if (ev != 49156) Leave(ev);
+        if (ev != Mw2Ev.Tick) Leave(ev);
     }
 
     private static void Leave(uint ev)

@@ -90,7 +90,7 @@ public static class DropShipScreen
     private static void Tick(uint ev)
     {
         var s = _s;
-        if (ev == 49156)                // TICK
+        if (ev == Mw2Ev.Tick)
         {
             s.TickCounter++;
             s.Anims.Step();
@@ -116,7 +116,7 @@ public static class DropShipScreen
                         if (!s.Career.PlayerHasMech()) UnityEngine.Debug.Log("Assign yourself a mech on the duty roster.");
                         else if (s.Career.CrewCountForLaunch() > s.Career.DropShipSlots)
                             UnityEngine.Debug.Log($"You can assign only {s.Career.DropShipSlots} starmates.");
-                        else ev = 49170;        // BRIEFING_SCREEN
+                        else ev = Mw2Ev.BriefingDone;        // BRIEFING_SCREEN
                         break;
                     case 5:
                         if (!s.Career.PlayerHasMech()) UnityEngine.Debug.Log("Assign yourself a mech on the duty roster.");
@@ -130,11 +130,11 @@ public static class DropShipScreen
                 }
                 // The sound finishes before leaving: the exit sound for the back arrow, the select
                 // sound for everything else.
-                if (ev != 49156) s.BlockUntilEnd(ev == 49174 ? _exit : _select);
+                if (ev != Mw2Ev.Tick) s.BlockUntilEnd(ev == 49174 ? _exit : _select);
             }
         }
 
-        if (ev == 49156) return;   // nothing selected: stay put
+        if (ev == Mw2Ev.Tick) return;   // nothing selected: stay put
         _regions.Dispose(); _regions = null;
         s.Anims.Clear();
         s.Surface.DrawAfter.Clear();

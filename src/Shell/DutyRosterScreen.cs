@@ -311,9 +311,9 @@ namespace MW2.Shell
         {
             Mw2Shell s = _s;
             Career career = s.Career;
-            // 49156 is the per-frame event. Any other event skips input handling and tears the
+            // Mw2Ev.Tick is the per-frame event. Any other event skips input handling and tears the
             // screen down.
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 s.Anims.Step();
                 bool clicked = s.MouseClicked;
@@ -344,7 +344,7 @@ namespace MW2.Shell
                     if (MayLeave(true))
                     {
                         s.BlockUntilEnd(_exit);
-                        // Changing ev away from 49156 is what lets the teardown below run.
+                        // Changing ev away from Mw2Ev.Tick is what lets the teardown below run.
                         ev = 49206u;
                     }
                     else
@@ -371,10 +371,10 @@ namespace MW2.Shell
             if (career.Byte23BA)
             {
                 if (!MayLeave(false))
-                    ev = 49156u;
+                    ev = Mw2Ev.Tick;
                 career.Byte23BA = false;
             }
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
                 return;
             _regions.Dispose();
             _regions = null;

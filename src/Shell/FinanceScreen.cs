@@ -45,7 +45,7 @@ namespace MW2.Shell
         private static void Tick(uint ev)
         {
             Mw2Shell s = _shell;
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 s.TickCounter++;
                 s.Anims.Step();
@@ -61,7 +61,7 @@ namespace MW2.Shell
                     ev = (uint)(s.Career.Byte23B9 ? 49206 : 49185);
                 }
             }
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
                 return;
 
             _page?.Hide();

@@ -257,7 +257,7 @@ namespace MW2.Shell
                         if (InstantAction.InUse(0) == 0) { s.Dialog("You have no mech to pilot#Ok"); break; }
                         if (InstantAction.InUse(1) == 0) { s.Dialog("You must select at least 1 enemy for combat!#Ok"); break; }
                         Press(_launch, _exit, true);
-                        ev = 49169u;
+                        ev = Mw2Ev.LaunchMission;
                         break;
                     case 6:
                         ev = MechLab();

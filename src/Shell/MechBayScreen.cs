@@ -71,9 +71,9 @@ namespace MW2.Shell
         static void Tick(uint ev)
         {
             var s = _shell;
-            // Any event other than 49156u, whether passed in or set by a click below, tears the
+            // Any event other than Mw2Ev.Tick, whether passed in or set by a click below, tears the
             // screen down.
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 s.TickCounter++;
                 s.Anims.Step();
@@ -99,7 +99,7 @@ namespace MW2.Shell
                 }
             }
 
-            if (ev != 49156u)
+            if (ev != Mw2Ev.Tick)
             {
                 _regions.Dispose();
                 _regions = null;
@@ -483,7 +483,7 @@ namespace MW2.Shell
         {
             var s = _s;
             var career = s.Career;
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 Chat();
                 if (_buttonsDown)
@@ -554,7 +554,7 @@ namespace MW2.Shell
             }
             // Leave may already have run from a sell dialog. Its _closed flag keeps the teardown
             // and Post to once.
-            if (ev != 49156u) Leave(ev);
+            if (ev != Mw2Ev.Tick) Leave(ev);
         }
 
         static void Pick(ShellItemList.Entry e, ShellItemList list, ShellItemList other)
@@ -701,7 +701,7 @@ namespace MW2.Shell
         static void Tick(uint ev)
         {
             var s = _shell;
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 s.TickCounter++;
                 s.Anims.Step();
@@ -730,7 +730,7 @@ namespace MW2.Shell
                 }
             }
 
-            if (ev != 49156u)
+            if (ev != Mw2Ev.Tick)
             {
                 _regions.Dispose();
                 _regions = null;
@@ -867,7 +867,7 @@ namespace MW2.Shell
         static void Tick(uint ev)
         {
             var s = _s;
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 s.TickCounter++;
                 s.Anims.Step();
@@ -878,9 +878,9 @@ namespace MW2.Shell
                     if (Input.GetKeyDown(KeyCode.Y))
                     {
                         ev = s.Career.Abort(s.Data, Mw2Shell.MoviesOn == 1);
-                        // When Abort returns 49156u the screen stays open and the prompt is
+                        // When Abort returns Mw2Ev.Tick the screen stays open and the prompt is
                         // dropped. Any other value leaves the screen with that event.
-                        if (ev == 49156u) _confirm = false;
+                        if (ev == Mw2Ev.Tick) _confirm = false;
                     }
                     else if (Input.GetKeyDown(KeyCode.N) || Input.GetKeyDown(KeyCode.Escape))
                         _confirm = false;
@@ -913,7 +913,7 @@ namespace MW2.Shell
                     }
                 }
             }
-            if (ev != 49156u)
+            if (ev != Mw2Ev.Tick)
             {
                 // The prompt can still be showing when an incoming event ends the screen, so it is
                 // hidden here as well.

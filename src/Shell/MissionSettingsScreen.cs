@@ -101,7 +101,7 @@ namespace MW2.Shell
         {
             Mw2Shell s = _s;
             RandomMissionParams p = InstantAction.Params;
-            if (ev == 49156)
+            if (ev == Mw2Ev.Tick)
             {
                 s.Anims.Step();
                 // Without a click the hit is -1, which matches no case.
@@ -142,9 +142,9 @@ namespace MW2.Shell
                         break;
                 }
             }
-            // Any event other than 49156 leaves the screen, including the 49193 set by the exit
+            // Any event other than Mw2Ev.Tick leaves the screen, including the 49193 set by the exit
             // button.
-            if (ev != 49156) Leave(ev);
+            if (ev != Mw2Ev.Tick) Leave(ev);
         }
 
         // Releases the regions, the text, the animations and the sounds, then passes the event on.

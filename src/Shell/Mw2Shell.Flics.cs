@@ -99,7 +99,7 @@ namespace MW2.Shell
         public void PlayFlic(string name, uint msg, uint wParam)
         {
             // mintro and mend always play; the others only with movies on
-            if (MoviesOn == 0 && name != "mintro" && name != "mend" && msg != 0xC004)
+            if (MoviesOn == 0 && name != "mintro" && name != "mend" && msg != Mw2Ev.Tick)
             { Post(msg, wParam); return; }
             var path = Path.Combine(GameFolder, "SMK", name + ".smk");
             // Without the file, the next message is posted as if the flic had ended.
@@ -115,17 +115,17 @@ namespace MW2.Shell
         {
             // The flic runs until it finishes, a click or a key ends it, or
             // another message arrives.
-            if (_flic != null && !_flic.Finished && !MouseClicked && ReadKey(out var _) == 0 && ev == 0xC004) return;
+            if (_flic != null && !_flic.Finished && !MouseClicked && ReadKey(out var _) == 0 && ev == Mw2Ev.Tick) return;
             var flic = _flic;
             _flic = null;
             flic?.Stop();
             Unregister();
-            if (ev == 0xC004)
+            if (ev == Mw2Ev.Tick)
             {
-                // A flic whose next message is 0xC004 posts nothing when it ends.
-                if (flic != null && flic.Msg != 0xC004) Post(flic.Msg, flic.WParam);
+                // A flic whose next message is Mw2Ev.Tick posts nothing when it ends.
+                if (flic != null && flic.Msg != Mw2Ev.Tick) Post(flic.Msg, flic.WParam);
             }
-            else Post(ev, (uint)(flic != null ? flic.WParam : 0xC004)); // the message that stopped it
+            else Post(ev, (flic != null ? flic.WParam : Mw2Ev.Tick)); // the message that stopped it
             LowRes = false;
             // the screen's palette is set again after the flic
             Surface.PaletteDirty = true;

@@ -13,7 +13,7 @@ namespace MW2.Shell
     // one queued message runs its screen synchronously and every anim after
     // it until the anim asks for an Update() (ShellAnim.Step), then the loop
     // returns to the queue — which is what the original's GetMessage/Dispatch
-    // does between its Update() calls. A pass beginning with 49156 stands for
+    // does between its Update() calls. A pass beginning with Mw2Ev.Tick stands for
     // the idle key/mouse poll the game does while PeekMessage reports nothing
     // pending.
     public sealed partial class Mw2Shell : MonoBehaviour
@@ -384,7 +384,7 @@ namespace MW2.Shell
             Anims.MouseY = MouseY;
             if (_passCounter < 2)
             {
-                ev = 0xC004; // idle poll pass before the hot-key lookups start
+                ev = Mw2Ev.Tick; // idle poll pass before the hot-key lookups start
             }
             else
             {
@@ -435,7 +435,7 @@ namespace MW2.Shell
         // allows it; otherwise the pass is an idle poll.
         private uint HotKey()
         {
-            const uint Idle = 0xC004;
+            const uint Idle = Mw2Ev.Tick;
             uint current = Career.Msg23C7;
             if (current == 0xC02D || current == 0xC00A || current == 0xC02B || current == 0xC039) return Idle;
             uint sel = Idle;

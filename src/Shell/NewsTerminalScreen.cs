@@ -123,7 +123,7 @@ namespace MW2.Shell
         static void Tick(uint ev)
         {
             Mw2Shell s = _shell;
-            if (ev == 49156)
+            if (ev == Mw2Ev.Tick)
             {
                 s.TickCounter++;
                 s.Anims.Step();
@@ -163,7 +163,7 @@ namespace MW2.Shell
             }
             // Any other event, including the 49180 from the exit, releases everything and passes
             // the event on.
-            if (ev == 49156) return;
+            if (ev == Mw2Ev.Tick) return;
             foreach (ShellTextPage page in _pages) page.Hide();
             _typing?.Release();
             _typing = null;

@@ -58,7 +58,7 @@ namespace MW2.Shell
         static void Tick(uint ev)
         {
             Mw2Shell s = _shell;
-            if (ev == 49156)
+            if (ev == Mw2Ev.Tick)
             {
                 s.TickCounter++;
                 s.Anims.Step();
@@ -92,7 +92,7 @@ namespace MW2.Shell
                     }
                 }
             }
-            if (ev == 49156) return;
+            if (ev == Mw2Ev.Tick) return;
             _regions.Dispose();
             _regions = null;
             s.Anims.Clear();

@@ -328,9 +328,9 @@ namespace MW2.Shell
         static void Tick(uint ev)
         {
             var s = _s; var c = s.Career;
-            // 49156u is the per-frame event. Any other event, or an exit click, falls through to
+            // Mw2Ev.Tick is the per-frame event. Any other event, or an exit click, falls through to
             // the teardown below.
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 _bio?.Advance();
                 if (_buttonsDown)
@@ -411,7 +411,7 @@ namespace MW2.Shell
                 }
             }
 
-            if (ev != 49156u)
+            if (ev != Mw2Ev.Tick)
             {
                 _regions?.Dispose();
                 _regions = null;

@@ -98,7 +98,7 @@ namespace MW2.Shell
                 return;
             }
 
-            if (ev != 49156u)
+            if (ev != Mw2Ev.Tick)
             {
                 Leave(ev);
                 return;

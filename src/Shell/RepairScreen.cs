@@ -503,7 +503,7 @@ namespace MW2.Shell
         {
             Mw2Shell s = _s;
             Career c = s.Career;
-            if (ev == 0xc004u)
+            if (ev == Mw2Ev.Tick)
             {
                 s.Anims.Step();
 
@@ -604,12 +604,12 @@ namespace MW2.Shell
                     if (!ok) { _accept.SetFrame(0); return; }
                     // When the flag is raised during a tick, the target is the tick event itself.
                     // An accepted check then keeps the screen instead of leaving.
-                    if (target != 0xc004u) Leave(target);
+                    if (target != Mw2Ev.Tick) Leave(target);
                 });
                 return;
             }
             // Any other event leaves at once without the accept check.
-            if (ev != 0xc004u) Leave(ev);
+            if (ev != Mw2Ev.Tick) Leave(ev);
         }
 
         /// <summary>Refits the Mech, frees the screen and posts the next event.</summary>

@@ -251,8 +251,8 @@ namespace MW2.Shell
         static void Tick(uint ev)
         {
             var s = _s;
-            // Any event other than 49156 closes the screen and is passed on through Leave.
-            if (ev != 49156u) { Leave(ev); return; }
+            // Any event other than Mw2Ev.Tick closes the screen and is passed on through Leave.
+            if (ev != Mw2Ev.Tick) { Leave(ev); return; }
             s.Anims.Step();
             if (!s.MouseClicked) return;
             var h = _list?.Hit(s.MouseX, s.MouseY);

@@ -353,7 +353,7 @@ namespace MW2.Shell
             // close the screen.
             if (_editing) { s.Anims.Step(); EditTick(); return; }
             // Any event other than the tick closes the screen and is posted on.
-            if (ev != 49156u) { Leave(ev); return; }
+            if (ev != Mw2Ev.Tick) { Leave(ev); return; }
             s.Anims.Step();
             int spot = _regions.Hit(s.MouseX, s.MouseY);
             if (s.MouseClicked) switch (spot)

@@ -72,7 +72,7 @@ namespace MW2.Shell
         private static void Tick(uint ev)
         {
             Mw2Shell s = _s;
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 if (_firstTick)
                 {
@@ -141,7 +141,7 @@ namespace MW2.Shell
                 }
             }
             // Only a button that changed ev, or an event other than the tick, gets past here.
-            if (ev == 49156u) return;
+            if (ev == Mw2Ev.Tick) return;
             s.Srand((uint)s.TickCounter);
             _regions.Dispose(); _regions = null;
             s.Anims.Clear();
@@ -443,7 +443,7 @@ namespace MW2.Shell
         private static void Tick(uint ev)
         {
             Mw2Shell s = _s; Career c = s.Career;
-            if (ev == 49156u)
+            if (ev == Mw2Ev.Tick)
             {
                 // Pressed frames are shown for one tick, then reset here.
                 if (_buttonsDown)
@@ -489,7 +489,7 @@ namespace MW2.Shell
             }
             // Exit's 49202, or any event that arrived other than the tick, tears the screen down
             // and is posted on.
-            if (ev == 49156u) return;
+            if (ev == Mw2Ev.Tick) return;
             _regions.Dispose(); _regions = null;
             _weapons.Free(); _name.Free();
             s.Anims.Clear();
