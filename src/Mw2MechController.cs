@@ -535,7 +535,7 @@ namespace MW2
                 int index = gait == 0 && _lastGaitSound == 2 ? 1 : 1 + (gait + 1) * 4 + target;
                 if (table != null && index >= 0 && index < table.Length && table[index] != -1)
                     audio.Play(table[index], transform.position, false, 100, cockpit);
-                _lastGaitSound = gait == target ? -2 : (int)gait;
+                _lastGaitSound = gait == target ? -2 : gait;
             }
 
             // Torso servo sweeping in the cockpit.

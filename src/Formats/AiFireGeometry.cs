@@ -76,7 +76,7 @@ pitch = -pitch;
 }
 else
 {
-pitch = (float)(-Math.Asin((double)forward.Y) * (180.0 / Math.PI));
+pitch = (float)(-Math.Asin(forward.Y) * (180.0 / Math.PI));
 }
 
 yaw = AiLeadPoint.Heading(forward.X, forward.Z);

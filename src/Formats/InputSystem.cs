@@ -445,7 +445,7 @@ public sealed class InputSystem
                 if (token.Length == 0) continue;
                 int value = 0;
                 foreach (var (name, v) in KeyTokens)
-                    if (name.Equals(token, StringComparison.OrdinalIgnoreCase)) { value = (int)v; break; }
+                    if (name.Equals(token, StringComparison.OrdinalIgnoreCase)) { value = v; break; }
                 // A token found in the table adds its value. Any other token adds only its first
                 // character, lower-cased.
                 code += value != 0 ? value : char.ToLowerInvariant(token[0]); // single chars pass through

@@ -199,7 +199,7 @@ namespace MW2.Formats
             {
                 // On the ground, velocity closes the gap to the heading velocity over at least 45
                 // ticks; dt 10 covers 10/45 of the gap, and dt 0 adds nothing.
-                var dto = dt < 45 ? 45f : (float)dt;
+                var dto = dt < 45 ? 45f : dt;
                 ax = dt < 1 ? 0f : (gx - VelX) / dto;
                 az = dt < 1 ? 0f : (gz - VelZ) / dto;
             }

@@ -382,7 +382,7 @@ namespace MW2.Formats
                 var lo = SmallTree.Read(bits);
                 var hi = SmallTree.Read(bits);
                 int e0 = bits.Bits(16), e1 = bits.Bits(16), e2 = bits.Bits(16);
-                int capacity = (int)Math.Max(0L, Math.Min((size + 3L) >> 2, (long)bits.Remaining));
+                int capacity = (int)Math.Max(0L, Math.Min((size + 3L) >> 2, bits.Remaining));
                 var values = new List<int>(capacity + 4);
                 t.ReadBig(bits, lo, hi, e0, e1, e2, values, 0);
                 bits.Bit();

@@ -29,7 +29,7 @@ namespace MW2.Shell
             return new GUIStyle(GUI.skin.label)
             {
                 fontSize = fontSize, fontStyle = style,
-                normal = { textColor = c, background = (Texture2D)null },
+                normal = { textColor = c, background = null },
                 hover = { textColor = c }, active = { textColor = c },
                 padding = new RectOffset(0, 0, 1, 1), margin = new RectOffset(0, 0, 0, 0),
                 wordWrap = false,

@@ -343,7 +343,6 @@ public static class DebriefScreen
     private static void Tick(uint ev)
     {
         var s = _s;
-        var c = s.Career;
 
         // Only TICK does work here. Any other event, whether posted in or chosen below, falls
         // through to Leave.
