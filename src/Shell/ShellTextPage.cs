@@ -174,6 +174,7 @@ case 8: // \G
 go = true;
 break;
 case 9: large = true; break; // \L
+case 0: break; // end of text: the branch above places the last word
 default:
 word.Clear();
 tabs = 0;
@@ -212,7 +213,7 @@ private static bool _pendingGo;
 
 private static int Token(string t, StringBuilder word, ref int pos, int len, ref int link, ref int back)
 {
-if (pos >= len) return 0;
+if (pos >= len) { word.Clear(); return 0; }
 // A \B or \G target comes back on the next call as a marked word.
 if (_pendingBack)
 {

@@ -185,7 +185,7 @@ namespace MW2.Tests
         }
 
         [Fact]
-        public void TextPage_AWordWiderThanTheBoxStaysOnTheFirstLine()
+        public void TextPage_AWordWiderThanTheBoxStaysOnTheFirstLineAndTheLastWordStays()
         {
             var db = new ShellDatabase(Path.Combine(_run.NewGame(), "DATABASE.MW2"));
             var font = new ShellFont(db.Raw(ShellDatabase.SlotFont11));
@@ -193,6 +193,10 @@ namespace MW2.Tests
             Assert.Equal(-1, page.Layout("Sampleworld news "));
             Assert.Equal(new[] { "Sampleworld ", "news " }, page.Lines.Select(l => l.Text));
             Assert.Equal(0, page.Lines[0].Y);
+            // A text that ends mid-word keeps its last word.
+            var ending = new ShellTextPage(font, font, 0, 0, 100, 100);
+            Assert.Equal(-1, ending.Layout("Cash bounty 150,000"));
+            Assert.Equal("Cash bounty 150,000", string.Concat(ending.Lines.Select(l => l.Text)));
         }
     }
 }
