@@ -125,7 +125,7 @@ namespace MW2.Shell
                 // A flic whose next message is Mw2Ev.Tick posts nothing when it ends.
                 if (flic != null && flic.Msg != Mw2Ev.Tick) Post(flic.Msg, flic.WParam);
             }
-            else Post(ev, (flic != null ? flic.WParam : Mw2Ev.Tick)); // the message that stopped it
+            else Post(ev, flic != null ? flic.WParam : Mw2Ev.Tick); // the message that stopped it
             LowRes = false;
             // the screen's palette is set again after the flic
             Surface.PaletteDirty = true;
