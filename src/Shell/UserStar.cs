@@ -16,8 +16,6 @@ private static readonly short[] Defaults = { 1, 500, 300, 400, 1, 0, 0, 0 };
 public static byte[] Build(List<Career.LaunchEntry> roster, Career career, ShellTables tables, MW2.Formats.PrjArchive prj)
 {
 var chunks = new List<byte[]>();
-// This is not reset per entry, so an entry with no matching pilot reuses the previous match.
-int wolfPilot = -1;
 var sorted = new List<Career.LaunchEntry>(roster);
 sorted.Sort((x, y) => x.Slot.CompareTo(y.Slot));
 foreach (var e in sorted)
@@ -26,6 +24,8 @@ if (!e.Technician && e.Slot <= 2)
 int page = tables.FindMech(e.MekName, 71);
 // Entries whose mech is not in the tables are skipped, so there can be fewer chunks than slots.
 if (page < 0) continue;
+// Each entry looks for its own pilot; one with none keeps no earlier entry's match.
+int wolfPilot = -1;
 foreach (var p in career.UnitPilots)
 {
 if (p.MechId == -1) continue;

@@ -46,6 +46,29 @@ namespace MW2.Tests
         }
 
         [Fact]
+        public void UserStar_AnEntryWhoseMechNoPilotHoldsGetsNoEarlierPilotsValues()
+        {
+            var economy = new ShellEconomyTables();
+            economy.Mechs.Add(new ShellMechDef { Code = "SMA", Model = "sma" });
+            economy.Mechs.Add(new ShellMechDef { Code = "OTH", Model = "oth" });
+            var t = new ShellTables("none.dll", economy, new ShellLabTables(), new ShellRmgTables(),
+                new ShellInstantActionTables(), new ShellDefaultTables());
+            var c = new Career();
+            c.UnitMechs.Add(new MechRecord { MekName = "SMA00STD", MechId = 1 });
+            var pilot = new PilotRecord { Id = 5, MechId = 1 };
+            pilot.Data[40] = 7;
+            c.UnitPilots.Add(pilot);
+            byte[] file = UserStar.Build(new System.Collections.Generic.List<Career.LaunchEntry>
+            {
+                new Career.LaunchEntry { Slot = 0, MekName = "SMA00STD", PilotName = "ACE" },
+                new Career.LaunchEntry { Slot = 1, MekName = "OTH00STD", PilotName = "TWO" },
+            }, c, t, null);
+            // The chunks start at 52 and 152; their first record value is at 16.
+            Assert.Equal(7, BitConverter.ToInt16(file, 52 + 16));
+            Assert.Equal(0, BitConverter.ToInt16(file, 152 + 16));
+        }
+
+        [Fact]
         public void SaveGame_LoadGivesBackTheHeaderAndEveryListInOrder()
         {
             var c = new Career { Funds = 123456, UnitName = "WOLVES", Year = 3050, Mode = 1 };
