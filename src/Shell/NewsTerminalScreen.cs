@@ -146,10 +146,9 @@ namespace MW2.Shell
                     }
                 }
                 int hit = _regions.Hit(s.MouseX, s.MouseY);
-                // GetKey holds true for as long as the key is down, so a held key turns one page
-                // on every tick.
-                if (Input.GetKey(KeyCode.PageUp)) ChangePage(-1);
-                else if (Input.GetKey(KeyCode.PageDown)) ChangePage(1);
+                // A press turns one page, however long the key is held.
+                if (Input.GetKeyDown(KeyCode.PageUp)) ChangePage(-1);
+                else if (Input.GetKeyDown(KeyCode.PageDown)) ChangePage(1);
                 if (s.MouseClicked)
                 {
                     if (hit == 0)

@@ -198,5 +198,16 @@ namespace MW2.Tests
             Assert.Equal(-1, ending.Layout("Cash bounty 150,000"));
             Assert.Equal("Cash bounty 150,000", string.Concat(ending.Lines.Select(l => l.Text)));
         }
+
+        [Fact]
+        public void NewsTerminal_AHeldPageKeyTurnsOnePage()
+        {
+            Mw2Shell s = _run.Career(470, ShellSession.Menu(500, "Facilities", "Newsfeed").Concat(new[] { "540 down PageDown", "550 up PageDown" }).ToArray());
+            // Long news, three pages or more, from the main menu's Newsfeed.
+            System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("Sample news: the sample world is quiet. ", 90))).CopyTo(s.Career.Data, 834);
+            _run.RunTo(560);
+            Assert.Equal("NewsTerminalScreen", _run.Screen);
+            Assert.Equal(1, typeof(NewsTerminalScreen).GetField("_page", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
+        }
     }
 }
