@@ -293,8 +293,9 @@ return n * sign;
 // --- drawing ---
 public void Create(ShellSurface surface, byte[] remap, byte[] largeRemap)
 {
+// Layout has translated the text already, so the lines are drawn as they stand.
 foreach (var l in Lines)
-if (l.Object == null) l.Object = new ShellText(surface, l.Large ? _large : _font, l.Text, l.X, l.Y, l.Large ? largeRemap : remap);
+if (l.Object == null) l.Object = new ShellText(surface, l.Large ? _large : _font, l.Text, l.X, l.Y, l.Large ? largeRemap : remap, false);
 }
 
 public void Draw()

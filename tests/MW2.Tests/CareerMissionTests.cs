@@ -197,6 +197,16 @@ namespace MW2.Tests
             var ending = new ShellTextPage(font, font, 0, 0, 100, 100);
             Assert.Equal(-1, ending.Layout("Cash bounty 150,000"));
             Assert.Equal("Cash bounty 150,000", string.Concat(ending.Lines.Select(l => l.Text)));
+            // A translated text is drawn as Layout translated it, not translated once more.
+            ShellFont.Translate = t => t == "news" ? "nova" : t == "nova" ? "wrong" : null;
+            try
+            {
+                var translated = new ShellTextPage(font, font, 0, 0, 100, 100);
+                translated.Layout("news");
+                translated.Create(new ShellSurface(), null, null);
+                Assert.Equal("nova", translated.Lines[0].Object.Text);
+            }
+            finally { ShellFont.Translate = null; }
         }
 
         [Fact]
