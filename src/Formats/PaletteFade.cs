@@ -93,8 +93,8 @@ namespace MW2.Formats
             Pending = mode;
             FromMode = fromMode;
 
-            // flag 1 halves the interval and fades back afterwards; flag 2 takes a
-            // single step and then fades back.
+            // flag 1 halves the interval and fades back afterwards; flag 2 lands on the
+            // target in a single step and then fades back.
             int totalSteps;
             if (TicksPerFrame == 0) totalSteps = 20;
             else {
@@ -114,7 +114,7 @@ namespace MW2.Formats
             var cur = new byte[768]; var delta = new sbyte[768];
             Buffer.BlockCopy(from, 0, cur, 0, 768);
             for (int i = 0; i < 768; i++) delta[i] = (sbyte)(to[i] - from[i]);
-            _cur = cur; _delta = delta; _acc = new short[768]; _steps = totalSteps; _step = 0;
+            _cur = cur; _delta = delta; _acc = new short[768]; _steps = Remaining; _step = 0;
             return true;
         }
 

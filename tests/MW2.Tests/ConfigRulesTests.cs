@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using MW2.Formats;
 using UnityEngine;
 using Xunit;
@@ -35,6 +36,19 @@ namespace MW2.Tests
             Assert.Equal(130, colours[1].g);
             Assert.Equal(0, colours[1].b);
             Assert.Equal(255, colours[1].a);
+        }
+
+        [Fact]
+        public void PaletteFade_AFlashLandsOnItsTargetAndFadesBackFromThere()
+        {
+            var fade = new PaletteFade { Palettes = mode => Enumerable.Repeat((byte)(mode == 5 ? 60 : 0), 768).ToArray() };
+            fade.Begin();
+            // Flag 2: 30 ticks at 6 a frame give a one-step flash and a five-step return.
+            Assert.True(fade.Fade(5, 30, 2));
+            fade.Frame();
+            Assert.Equal(60, fade.Display[0]);
+            fade.Frame();
+            Assert.Equal(48, fade.Display[0]);
         }
 
         [Fact]
